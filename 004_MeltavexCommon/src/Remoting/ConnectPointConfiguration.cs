@@ -1,0 +1,22 @@
+using System;
+using System.Data.SqlClient;
+
+namespace Meltavex.Common.Remoting
+{
+    [Serializable]
+    public class ConnectPointConfiguration
+    {
+        /// <summary>
+        /// One serialized list per product, in the format read by
+        /// ConnectPointManager.StringToConnectPoints.
+        /// </summary>
+        public string SiteManagementPoints;
+        public string NovaPACSPoints;
+        public string NovaRISPoints;
+        public string ObjectStorePoints;
+        public string DatabasePoints;
+        public ConnectPointConfiguration()
+        {
+        }
+    }
+}

@@ -1,0 +1,2 @@
+using Newtonsoft.Json;
+using Meltavex.Json.Nodes.Interfaces;

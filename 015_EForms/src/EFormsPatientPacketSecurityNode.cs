@@ -1,0 +1,3 @@
+using Newtonsoft.Json;
+using Meltavex.Json.Nodes.Interfaces;
+using System;

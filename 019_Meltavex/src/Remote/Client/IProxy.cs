@@ -1,0 +1,11 @@
+using System.ServiceModel;
+
+namespace Meltavex.Remote.Client
+{
+    [ServiceContract]
+    public interface IProxy
+    {
+        [OperationContract]
+        void ValidateEndpointReachable(int currentHopCount);
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+using System.ServiceModel;
+
+namespace Meltavex.Remote.Client
+{
+    [ServiceContract]
+    public interface IVersionData
+    {
+        [OperationContract]
+        Version ReadVersion();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Meltavex.Remote.Client
+{
+    public static class Proxy
+    {
+        public static readonly string IProxyMoniker = "IProxyHost";
+    }
+}

@@ -1,0 +1,8 @@
+namespace Meltavex.Utilities.Cryptography
+{
+    public enum CertificateFormat
+    {
+        Pem,
+        Pfx,
+    }
+}

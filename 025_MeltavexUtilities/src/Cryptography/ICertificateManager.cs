@@ -1,0 +1,8 @@
+namespace Meltavex.Utilities.Cryptography
+{
+    public interface ICertificateManager
+    {
+        ISigningCertificateManager SigningCertificateManager { get; }
+        IEncryptionCertificateManager EncryptionCertificateManager { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Meltavex.Utilities
+{
+    public interface IFileProcessor
+    {
+        void Process(string filename);
+    }
+}

@@ -1,0 +1,9 @@
+namespace Meltavex.Utilities
+{
+    public enum LimitedUseAccessType
+    {
+        Unknown,
+        StudyAccess,
+        PatientAccess
+    }
+}

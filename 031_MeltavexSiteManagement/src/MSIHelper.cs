@@ -1,0 +1,9 @@
+using Meltavex.Instrumentation;
+
+namespace Meltavex.SiteManagement
+{
+    class MSIHelper
+    {
+
+    }
+}
