@@ -524,7 +524,7 @@ namespace Meltavex.Configuration
         {
             try
             {
-                var cnnPoint = Common.Remoting.ConnectPointManager.Current.GetPreferredConnectPoint();
+                var cnnPoint = Common.Remoting.ConnectPointManager.GetPreferredConnectPoint();
                 var retval = Remote.Client.RemotingHelper.GetRemoteObject<IConfigurationStore>("ConfigurationStore", cnnPoint);
                 return retval;
             }
@@ -538,7 +538,7 @@ namespace Meltavex.Configuration
         {
             try
             {
-                var cnnPoint = Common.Remoting.ConnectPointManager.Current.GetPreferredConnectPoint();
+                var cnnPoint = Common.Remoting.ConnectPointManager.GetPreferredConnectPoint();
                 return Remote.Client.RemotingHelper.GetRemoteObject<IConfigurationStore2>("ConfigurationStore", cnnPoint);
             }
             catch (Exception err)

@@ -1,4 +1,4 @@
-using Meltavex.Common.Configuration.Settings;
+using static Meltavex.Common.Configuration.Settings;
 using Meltavex.Configuration.Data;
 using Meltavex.Instrumentation;
 using System;

@@ -2,16 +2,15 @@ using Microsoft.Win32;
 using System;
 using System.Diagnostics;
 using Meltavex.Common.Configuration;
-using Meltavex.Common.Configuration.Settings;
+using static Meltavex.Common.Configuration.Settings;
 
 namespace Meltavex.Configuration
 {
     public class DatabaseSettingsStoreFactory : ISettingsStoreFactory
     {
         /// <summary>
-        /// Machine, User and Roaming get a database store that pulls older values from the
-        /// registry. All gets a registry-only store with no database and no migration. Any other
-        /// type throws NotImplementedException.
+        /// Machine, User (and Site, site-wide) and Roaming get a database store that pulls older values from the
+        /// registry. All (and Ubiquitous) gets a registry-only store with no database and no migration.
         /// </summary>
         private static ISettingsStore GetStore(StoreType storeType, string company, string product, Version productVersion, string application, string edition, string userName)
         {
@@ -37,6 +36,7 @@ namespace Meltavex.Configuration
                     break;
 
                 case StoreType.User:
+                case StoreType.Site:
                     // Like Machine, User reads its older values from the local-machine hive, not
                     // the current-user hive.
                     oldSettings = new RegistrySettings(Registry.LocalMachine, company, product, version, application, edition);
@@ -50,6 +50,7 @@ namespace Meltavex.Configuration
 
                 // This store is returned as is, so All settings never reach the database.
                 case StoreType.All:
+                case StoreType.Ubiquitous:
                     settingsStore = new RegistrySettings(Registry.LocalMachine, company, product, version, application, edition);
                     break;
 

@@ -1,4 +1,4 @@
-using Meltavex.Common.Configuration.Settings;
+using static Meltavex.Common.Configuration.Settings;
 using System;
 using System.Collections.Generic;
 

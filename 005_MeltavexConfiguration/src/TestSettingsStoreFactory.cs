@@ -1,5 +1,5 @@
 using Meltavex.Common.Configuration;
-using Meltavex.Common.Configuration.Settings;
+using static Meltavex.Common.Configuration.Settings;
 using System;
 using System.Transactions;
 
@@ -9,7 +9,7 @@ namespace Meltavex.Configuration
     {
         /// <summary>
         /// Database stores made here get no OldSettings, so no registry migration takes place. Only
-        /// All is kept in memory.
+        /// All (and Ubiquitous) is kept in memory.
         /// </summary>
         private static ISettingsStore GetStore(StoreType storeType, string company, string product, Version productVersion, string application, string edition, string userName)
         {
@@ -20,10 +20,12 @@ namespace Meltavex.Configuration
             {
                 case StoreType.Machine:
                 case StoreType.User:
+                case StoreType.Site:
                 case StoreType.Roaming:
                     settingsStore = new DatabaseSettingsStore(storeType, company, product, application, edition, userName);
                     break;
                 case StoreType.All:
+                case StoreType.Ubiquitous:
                     // Each call returns a new store with an empty dictionary, so values do not
                     // carry over between GetStore calls.
                     settingsStore = new TestSettingsStore(storeType, company, product, application, edition, userName);

@@ -11,7 +11,7 @@ using System.Runtime.CompilerServices;
 
 namespace Meltavex.Configuration
 {
-    using ToolConfiguration = Meltavex.Common.Configuration.ToolConfiguration;
+    using CommonToolConfiguration = Meltavex.Common.Configuration.ToolConfiguration;
 
     /// <summary>
     /// Derives from MarshalByRefObject so it can be served remotely. The interface members forward
@@ -29,7 +29,7 @@ namespace Meltavex.Configuration
         {
             try
             {
-                return RemotingHelper.GetRemoteObject<IToolConfigurationStore>("ToolConfigurationStore", Common.Remoting.ConnectPointManager.Current.GetPreferredConnectPoint());
+                return RemotingHelper.GetRemoteObject<IToolConfigurationStore>("ToolConfigurationStore", Common.Remoting.ConnectPointManager.GetPreferredConnectPoint());
             }
             catch (Exception ex)
             {
@@ -42,19 +42,19 @@ namespace Meltavex.Configuration
         /// The product must match exactly, and no match gives an empty array. WriteToFile is stored
         /// as a short, and only 1 reads as true.
         /// </summary>
-        public static ToolConfiguration[] GetToolConfigurations(string product)
+        public static CommonToolConfiguration[] GetToolConfigurations(string product)
         {
             Logging.Default.Verbose(string.Format("Getting tool configurations for product '{0}'.", product));
 
             using (var context = new ConfigurationContext())
             {
-                var configs = new List<ToolConfiguration>();
+                var configs = new List<CommonToolConfiguration>();
 
                 foreach (var tc in context.ToolConfigurations
                     .Select(tc => tc)
                     .Where(tc => tc.ProductName == product))
                 {
-                    configs.Add(new ToolConfiguration(tc.DisplayName, tc.Description, tc.ToolType, tc.PermissionType, tc.ProductName, tc.ParameterFormat, tc.Mappings, tc.FilePath, tc.FileFormat, tc.Location, tc.WriteToFile == 1, tc.DisableTool));
+                    configs.Add(new CommonToolConfiguration(tc.DisplayName, tc.Description, tc.ToolType, tc.PermissionType, tc.ProductName, tc.ParameterFormat, tc.Mappings, tc.FilePath, tc.FileFormat, tc.Location, tc.WriteToFile == 1, tc.DisableTool));
                 }
 
                 return configs.ToArray();
@@ -64,7 +64,7 @@ namespace Meltavex.Configuration
         /// <summary>
         /// Matches DisplayName exactly within the product. More than one row can come back.
         /// </summary>
-        public static ToolConfiguration[] GetToolConfigurationsByName(string product, string name)
+        public static CommonToolConfiguration[] GetToolConfigurationsByName(string product, string name)
         {
             Logging.Default.Verbose(string.Format("Getting tool configurations for product '{0}' by name {1}.", product, name));
 
@@ -72,7 +72,7 @@ namespace Meltavex.Configuration
             {
                 return context.ToolConfigurations
                     .Where(t => t.ProductName == product && t.DisplayName == name)
-                    .Select(info => new ToolConfiguration(
+                    .Select(info => new CommonToolConfiguration(
                                                 info.DisplayName,
                                                 info.Description,
                                                 info.ToolType,
@@ -88,7 +88,7 @@ namespace Meltavex.Configuration
             }
         }
 
-        public static void UpdateToolConfigurations(ToolConfiguration toolConfiguration, string productName)
+        public static void UpdateToolConfigurations(CommonToolConfiguration toolConfiguration, string productName)
         {
             // ProductName and DisplayName are checked before the database is opened, and
             // InvalidConstraintException is thrown if either is empty.
@@ -130,17 +130,17 @@ namespace Meltavex.Configuration
 
         #region IToolConfigurationStore Members
 
-        ToolConfiguration[] IToolConfigurationStore.GetToolConfigurations(string productName)
+        CommonToolConfiguration[] IToolConfigurationStore.GetToolConfigurations(string productName)
         {
             return GetToolConfigurations(productName);
         }
 
-        ToolConfiguration[] IToolConfigurationStore.GetToolConfigurationsByName(string productID, string name)
+        CommonToolConfiguration[] IToolConfigurationStore.GetToolConfigurationsByName(string productID, string name)
         {
             return GetToolConfigurationsByName(productID, name);
         }
 
-        void IToolConfigurationStore.UpdateToolConfigurations(ToolConfiguration tool, string productID)
+        void IToolConfigurationStore.UpdateToolConfigurations(CommonToolConfiguration tool, string productID)
         {
             UpdateToolConfigurations(tool, productID);
         }

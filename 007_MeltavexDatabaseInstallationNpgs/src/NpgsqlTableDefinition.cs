@@ -137,9 +137,9 @@ namespace Meltavex.DatabaseInstallation.Npgsql {
             columnOptions.IsKey = true;
             return AddColumn(columnOptions);
         }
-        public NpgsqlColumnDefinition AddColumn(string name, string dbType, bool allowNull)
+        public NpgsqlColumnDefinition AddColumn(string name, string dbType, bool isKey, string defaultValue = null)
         {
-            return AddColumn(name, dbType, isKey: false, defaultValue: null, allowNull: allowNull);
+            return AddColumn(name, dbType, isKey: isKey, defaultValue: defaultValue, allowNull: false);
         }
         public NpgsqlColumnDefinition AddColumn(string name, string dbType, bool isKey, string defaultValue, bool allowNull)
         {

@@ -60,7 +60,7 @@ namespace Meltavex.DatabaseInstallation.Npgsql {
 				new NpgsqlParameter("prm_process_name", Process.GetCurrentProcess().ProcessName)
 			};
 			foreach(var p in ps) {
-				if(p.NpgsqlDbType == NpgsqlDbType.Unknown) {
+				if(p.NpgsqlDbType == NpgsqlDbType.Text) {
 					p.NpgsqlDbType = NpgsqlDbType.Citext;
 				}
 			}
@@ -239,10 +239,10 @@ VALUES (:prm_schema, :prm_test_sql, :prm_execute_sql)";
 				new NpgsqlParameter("prm_process_id", Process.GetCurrentProcess().Id) ,
 				new NpgsqlParameter("prm_expiration_utc", DateTime.UtcNow.Add(timeRequired))
 			};
-			// Parameters whose type is still unknown are sent as citext to match the CITEXT
+			// Text parameters are sent as citext to match the CITEXT
 			// arguments of the site functions.
 			foreach(var p in ps) {
-				if(p.NpgsqlDbType == NpgsqlDbType.Unknown) {
+				if(p.NpgsqlDbType == NpgsqlDbType.Text) {
 					p.NpgsqlDbType = NpgsqlDbType.Citext;
 				}
 			}
@@ -256,7 +256,7 @@ VALUES (:prm_schema, :prm_test_sql, :prm_execute_sql)";
 				return (Guid)prmOutput.Value;
 			} catch(NpgsqlException npe) {
 				//unique_violation
-				if(npe.ErrorCode == 23505) {
+				if((npe as PostgresException)?.SqlState == "23505") {
 					// acquire_lock deletes expired rows before inserting, so a unique violation
 					// here means an unexpired lock from another caller still exists.
 					throw new ExclusiveLockException("The database cannot be upgraded at this time because another process has an exclusive lock on the database.");
@@ -277,7 +277,7 @@ VALUES (:prm_schema, :prm_test_sql, :prm_execute_sql)";
 				new NpgsqlParameter("prm_process_name", processName)
 			};
 			foreach(var p in ps) {
-				if(p.NpgsqlDbType == NpgsqlDbType.Unknown) {
+				if(p.NpgsqlDbType == NpgsqlDbType.Text) {
 					p.NpgsqlDbType = NpgsqlDbType.Citext;
 				}
 			}
@@ -290,7 +290,7 @@ VALUES (:prm_schema, :prm_test_sql, :prm_execute_sql)";
 				new NpgsqlParameter("prm_process_id", processID)
 			};
 			foreach(var p in ps) {
-				if(p.NpgsqlDbType == NpgsqlDbType.Unknown) {
+				if(p.NpgsqlDbType == NpgsqlDbType.Text) {
 					p.NpgsqlDbType = NpgsqlDbType.Citext;
 				}
 			}

@@ -1,9 +1,8 @@
 using System.Xml.Serialization;
 using Meltavex.Common.Configuration;
-using Meltavex.Common.ResourceManagement;
 using Meltavex.DatabaseInstallation.Npgsql;
 using Meltavex.Instrumentation;
-using Meltavex.Instrumentation.Logging;
+using static Meltavex.Instrumentation.Logging;
 using Meltavex.Integration.Site;
 using Meltavex.PostgreSql.InstallationSupport;
 
@@ -30,7 +29,7 @@ public class MaintenanceManager : DatabaseMaintenanceManager, IConfigurationProc
 
     string IConfigurationProcessor.ConfigurationType => "PostgreSQL Maintenance";
 
-    void IConfigurationProcessor.Process(Configuration configuration)
+    void IConfigurationProcessor.Process(Meltavex.Common.Configuration.Configuration configuration)
     {
         var xmlSerializer = new XmlSerializer(typeof(PostgreSQLMaintenanceConfiguration));
         // The whole configuration is replaced, not merged. Processors built earlier keep the

@@ -1,9 +1,11 @@
+using System;
+using System.Collections.Generic;
 using System.Data;
 using Npgsql;
 using Meltavex.Common.Configuration;
 using Meltavex.DatabaseInstallation.Npgsql;
 using Meltavex.Instrumentation;
-using Meltavex.Instrumentation.Logging;
+using static Meltavex.Instrumentation.Logging;
 using Meltavex.Database.Management.RabbitMq;
 using System.Threading;
 
@@ -245,7 +247,7 @@ public class MaintenanceProcessor : DatabaseMaintenanceProcessor
                 catch (Exception ex)
                 {
                     ex.Data["Operation"] = operation;
-                    Logging.Default.Error("An error occurred performing routine maintenance on the database.", ErrorSeverity.Warning, ex, GetContext());
+                    Logging.Default.Error("An error occurred performing routine maintenance on the database.", ErrorSeverity.Minor, ex, GetContext());
                 }
             }
         }

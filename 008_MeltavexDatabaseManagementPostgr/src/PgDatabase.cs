@@ -2279,7 +2279,7 @@ FROM (
                 if (count > 60)
                 {
                     // Data["Seconds"] records how long the wait lasted.
-                    throw new TimeoutException("Replication did not start in the time alloted.") { Data = { { "Seconds", watch.Elapsed.TotalSeconds.ToString() } } };
+                    throw new System.TimeoutException("Replication did not start in the time alloted.") { Data = { { "Seconds", watch.Elapsed.TotalSeconds.ToString() } } };
                 }
             }
 
@@ -2777,7 +2777,7 @@ FROM (
             {
                 controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromMinutes(5));
             }
-            catch (TimeoutException)
+            catch (System.ServiceProcess.TimeoutException)
             {
                 // With safe set, a stop that times out is rethrown. Otherwise pg_ctl stops the
                 // server in immediate mode.

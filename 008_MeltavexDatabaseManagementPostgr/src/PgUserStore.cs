@@ -1,11 +1,12 @@
+using System;
+using System.Collections.Generic;
 using System.Data;
 using Npgsql;
 using NpgsqlTypes;
 using Meltavex.Data;
 using Meltavex.Data.Npgsql;
 using Meltavex.Instrumentation;
-using Meltavex.Instrumentation.Logging;
-using Meltavex.Integration.Definition;
+using static Meltavex.Instrumentation.Logging;
 using Meltavex.Integration.Site;
 using Meltavex.PostgreSql.InstallationSupport;
 using PostgreSQL.Data.Helper;
@@ -146,7 +147,7 @@ public class PgUserStore
         {
             UserName = managedUserInfo.UserName.ToLower(),
             ForMain = forMain,
-            IsSuperuser = managedUserInfo.IsAdministrator(ManagedUserInfo.PlatformCategory.Postgres),
+            IsSuperuser = managedUserInfo.IsAdministrator(ManagedUserInfo.PlatformCategory.Database),
             LoopbackAuthenticationMethod = authenticationMethod,
             AuthenticationMethod = authenticationMethod,
         };

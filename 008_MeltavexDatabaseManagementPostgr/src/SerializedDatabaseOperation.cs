@@ -1,9 +1,11 @@
+using System;
+using System.Collections.Generic;
 using System.Data;
 using Npgsql;
 using Meltavex.Data.Npgsql;
 using Meltavex.DatabaseInstallation.Npgsql;
 using Meltavex.Instrumentation;
-using Meltavex.Instrumentation.Logging;
+using static Meltavex.Instrumentation.Logging;
 
 namespace Meltavex.Database.Management.PostgreSql;
 

@@ -12,7 +12,7 @@ namespace Meltavex.Diagnostics
         /// <param name="interfaceName">The name of the remote interface being used</param>
         /// <param name="methodName">the name of the remote method being called</param>
         public RemotingDiagnosticsHelper(string interfaceName, string methodName = null)
-            : base(methodName ?? interfaceName, "Remote Calls", interfaceName)
+            : base(methodName ?? interfaceName, Interfaces.OperationDetail.StandardCategories.RemotedCalls, interfaceName)
         { }
     }
 }

@@ -63,6 +63,8 @@ public class BasicStore<Item, ItemFilter> : IItemWriter<Item, ItemFilter>, IDisp
     }
 
     public ItemFilter Filter { get; set; }
+    public ItemFilter GetFilter() { return Filter; }
+    public void SetFilter(ItemFilter value) { Filter = value; }
 
     public Action<Item> CustomItemHandler { get; set; }
 

@@ -181,10 +181,15 @@ namespace Meltavex.Instrumentation
             Created = Updated = DateTime.Now;
         }
 
-        public Statistic(string name, bool initializeDiscoverableProperties)
+        /// <summary>
+        /// With throwIfDuplicate, adding a property whose name is already present throws
+        /// ArgumentException instead of adding a second value under that name.
+        /// </summary>
+        public Statistic(string name, bool initializeDiscoverableProperties = true, bool throwIfDuplicate = false)
             : this()
         {
             Name = name;
+            _throwIfDuplicate = throwIfDuplicate;
             if (initializeDiscoverableProperties)
             {
                 MachineName = System.Environment.MachineName;
@@ -212,13 +217,24 @@ namespace Meltavex.Instrumentation
             return _properties;
         }
 
+        [NonSerialized]
+        private bool _throwIfDuplicate;
+
         public void AddProperty(StatisticProperty prop)
         {
+            if (_throwIfDuplicate && _properties.Exists(p => p.Name == prop.Name))
+                throw new ArgumentException(string.Format("The statistic '{0}' already has a property named '{1}'.", Name, prop.Name), "prop");
             _properties.Add(prop);
         }
 
         public void AddProperties(IEnumerable<StatisticProperty> props)
         {
+            if (_throwIfDuplicate)
+            {
+                foreach (var prop in props)
+                    AddProperty(prop);
+                return;
+            }
             _properties.AddRange(props);
         }
     }

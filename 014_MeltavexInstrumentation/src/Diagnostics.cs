@@ -3,7 +3,6 @@ namespace Meltavex.Instrumentation
 using System;
 using System.Security;
 using System.Collections.Generic;
-using System.ComponentModel;
 using Meltavex.Common.Configuration;
 using Meltavex.Security;
 using Meltavex.Common.Remoting;

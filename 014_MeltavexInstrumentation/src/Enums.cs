@@ -21,7 +21,10 @@ namespace Meltavex.Instrumentation
         /// </summary>
         Critical = 1,
         Severe = 3,
+        Medium = 4,
+        Warning = 4,
         Minor = 5,
+        Low = 5,
     }
     // -------------------------------------------------------------------------
 

@@ -1,6 +1,8 @@
 namespace Meltavex.Instrumentation
 {
 using System;
+using System.IO;
+using Meltavex.Common.Services.HealthMonitor.Monitors.Standard;
 
 public class EnvironmentHelper
 {
@@ -23,6 +25,36 @@ public class EnvironmentHelper
             }
             return _machineName;
         }
+    }
+
+    /// <summary>
+    /// Gets the highest installed version of a .NET (Core) shared runtime, such as "Microsoft.NETCore.App",
+    /// "Microsoft.WindowsDesktop.App" or "Microsoft.AspNetCore.App", or <c>null</c> when none is installed.
+    /// The runtimes are the version-named folders under &lt;dotnet root&gt;\shared\&lt;runtimeName&gt;; the root is
+    /// DOTNET_ROOT when set, else the dotnet folder under Program Files.
+    /// </summary>
+    public static Version DotNetVersion(string runtimeName)
+    {
+        var dotNetRoot = Environment.GetEnvironmentVariable("DOTNET_ROOT");
+        if (string.IsNullOrEmpty(dotNetRoot))
+            dotNetRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "dotnet");
+        var runtimeFolder = Path.Combine(dotNetRoot, "shared", runtimeName);
+        if (!Directory.Exists(runtimeFolder))
+            return null;
+        Version version = null;
+        // Folders whose names are not plain versions (e.g. previews) are skipped.
+        foreach (var folder in Directory.GetDirectories(runtimeFolder))
+            if (Version.TryParse(Path.GetFileName(folder), out var folderVersion) && (version == null || folderVersion > version))
+                version = folderVersion;
+        return version;
+    }
+
+    /// <summary>
+    /// Gets the latest version number for the Microsoft .NET Framework that is installed on the machine.
+    /// </summary>
+    public static Version DotNetFrameworkVersion()
+    {
+        return SystemStatisticsMonitor.DotNetFrameworkVersion();
     }
 }
 

@@ -57,6 +57,13 @@ public interface IItemWriter<Item, ItemFilter> where ItemFilter : IItemFilter<It
     /// Each element is handled as if Add had been called for it individually.
     /// </summary>
     void AddRange (Item[] newItems);
+
+    /// <summary>
+    /// Filter is settable, so a writer's accepted items can be changed at runtime.
+    /// </summary>
+    ItemFilter Filter { get; set; }
+    ItemFilter GetFilter();
+    void SetFilter(ItemFilter value);
 }
 
 /// <summary>

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.Security.Principal;
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
 using System.Text;
 using Microsoft.Win32;
 using Meltavex.Security;
@@ -16,7 +17,7 @@ namespace Meltavex.Instrumentation
     /// Logs events, audits and statistics through the stores of an IInstrumentationManager; every
     /// public logging call swallows store failures and reports them only to Trace.
     /// </summary>
-    public class Logging : IDisposable
+    public class Logging : IDisposable, ILogging
         {
         /// <summary>
         /// Shared instance built on BasicInstrumentationManager with no authentication token, so
@@ -327,12 +328,12 @@ namespace Meltavex.Instrumentation
 
         public void Audit(string operation, string details, string user)
             {
-            Audit(operation, details, user, null, null, null);
+            Audit(operation, details, user, null, referenceID: null, referenceType: null);
             }
 
         public void Audit(string operation, string details, string user, Context context)
             {
-            Audit(operation, details, user, context, null, null);
+            Audit(operation, details, user, context, referenceID: null, referenceType: null);
             }
 
         /// <summary>
@@ -349,6 +350,24 @@ namespace Meltavex.Instrumentation
             // The enum is narrowed to a byte, so ReferenceType values above 255 wrap.
             if (referenceType.HasValue) AuditLogEntry.ReferenceType = (byte)(int)referenceType.Value;
             LogAudit(AuditLogEntry);
+            }
+
+        /// <summary>
+        /// Records the pairs of all contexts, in the order given; a key used by more than one
+        /// context gets a numeric suffix (see Context.FromArgs). Null contexts are skipped.
+        /// </summary>
+        public void Audit(string operation, string details = null, string userName = null, params Context[] context)
+            {
+            var args = new List<object>();
+            if (context != null)
+                foreach (Context c in context)
+                    if (c != null)
+                        foreach (KeyValuePair<string, string> pair in c)
+                            {
+                            args.Add(pair.Key);
+                            args.Add(pair.Value);
+                            }
+            Audit(operation, details, userName, args.Count == 0 ? null : Context.FromArgs(args.ToArray()), referenceID: null, referenceType: null);
             }
 
         private void LogAudit(Audit a)
@@ -401,7 +420,7 @@ namespace Meltavex.Instrumentation
         /// </summary>
         /// <param name="msg"></param>
         /// <param name="args"></param>
-        public void Verbose(string msg, object[] args)
+        public void Verbose(string msg, params object[] args)
             {
             // Arguments are appended to the message text rather than kept as context entries.
             string messageWithArgs = MessageBuilder.MsgAndArgList(msg, args);
@@ -415,6 +434,11 @@ namespace Meltavex.Instrumentation
         public void Notify(string msg)
             {
             Notify(msg, (string)null);
+            }
+
+        public void Info(string msg)
+            {
+            Notify(msg);
             }
 
         public void Notify(string msg, string details)
@@ -437,9 +461,22 @@ namespace Meltavex.Instrumentation
 
         #region Error
 
+        public void Error(string msg)
+            {
+            Error(msg, (Exception)null);
+            }
+
         public void Error(string msg, Exception exception)
             {
-            Error(msg, exception, null);
+            Error(msg, exception, (Context)null);
+            }
+
+        /// <summary>
+        /// The calling member is recorded as the "Location" context, as LogExceptionReport does.
+        /// </summary>
+        public void Error(string msg, Exception exception, [CallerMemberName] string memberName = "")
+            {
+            Error(msg, exception, new Context("Location", memberName));
             }
 
         public void Error(string msg, Exception exception, Context context)
@@ -513,6 +550,15 @@ namespace Meltavex.Instrumentation
         public void Warning(string msg, Exception exception, Context context)
             {
             LogEvent(TraceEventType.Warning, msg, ExceptionMessages(exception), context, ExceptionCallstack(exception));
+            }
+
+        /// <summary>
+        /// The calling member, file and line are recorded as the "Location" context, e.g.
+        /// "ProductName (/path/File.cs:70)".
+        /// </summary>
+        public void Warning(string msg, Exception exception, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0)
+            {
+            Warning(msg, exception, new Context("Location", string.Format("{0} ({1}:{2})", memberName, sourceFilePath, sourceLineNumber)));
             }
 
         public void Warning(string msg, Exception exception, ErrorSeverity severity)

@@ -99,6 +99,7 @@ namespace Meltavex.Instrumentation
         public static readonly string Browser = "Browser";
         public static readonly string BrowserVersion = "BrowserVersion";
         public static readonly string CacheDirectory = "CacheDirectory";
+        public static readonly string CallingProcess = "CallingProcess";
         public static readonly string CardHolder = "CardHolder";
         public static readonly string CardSecurityCodeResultCode = "CardSecurityCodeResultCode";
         public static readonly string CardSecurityCodeResultMessage = "CardSecurityCodeResultMessage";
@@ -165,6 +166,7 @@ namespace Meltavex.Instrumentation
         public static readonly string DaysOfTheWeek = "DaysOfTheWeek";
         public static readonly string DecisionSupportNumber = "DecisionSupportNumber";
         public static readonly string DefaultFacilityName = "DefaultFacilityName";
+        public static readonly string DefaultPropertyKey = "DefaultPropertyKey";
         public static readonly string Department = "Department";
         public static readonly string DependencyID = "DependencyID";
         public static readonly string Description = "Description";
@@ -550,6 +552,7 @@ namespace Meltavex.Instrumentation
         public static readonly string PatientFirstName = "FirstName";
         public static readonly string PatientFullName = "Name";
         public static readonly string PatientGroup = "Group";
+        public static readonly string PatientGroupDescription = "PatientGroupDescription";
         public static readonly string PatientID = "PatientID";
         public static readonly string PatientLastName = "LastName";
         public static readonly string PatientName = "PatientName";
@@ -620,6 +623,7 @@ namespace Meltavex.Instrumentation
         /// </summary>
         public static readonly string ProductCodeNdc = "ProductCodeNDC";
         public static readonly string ProductCodeType = "ProductCodeType";
+        public static readonly string PropertyName = "PropertyName";
         public static readonly string ProtocolID = "ProtocolID";
         public static readonly string ProviderUID = "ProviderUID";
         public static readonly string Quality = "Quality";

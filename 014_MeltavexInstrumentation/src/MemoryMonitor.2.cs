@@ -1,7 +1,4 @@
-using Meltavex.Common.Logging;
-using Meltavex.Common.Extensions;
 using Meltavex.Common.Configuration;
-using Meltavex.Common.Support;
 
 namespace Meltavex.Instrumentation
 {

@@ -5,7 +5,7 @@ using System;
 using System.Threading;
 using System.Diagnostics;
 using Meltavex.Common.Configuration;
-using Meltavex.Utilities.BackgroundJobs;
+using Meltavex.BackgroundJobs;
 
 /// <summary>
 /// This background job posts the installed product version as a statistic once a day and retries

@@ -11,7 +11,7 @@ namespace Meltavex.Instrumentation
         /// </summary>
         public const char TypeValueSeparator = '\x02';
         public const char DateTimeInfoSeparator = '^';
-        internal const char DateTimeTypeID = 'T';
+        internal const char DateTimeTypeID = 'D';
         internal const char StringTypeID = 'S';
         internal const char LongTypeID = 'L';
         internal const char DoubleTypeID = 'F';

@@ -13,7 +13,7 @@ namespace Meltavex.Remote.Client.Wcf
 
         public void ApplyClientBehavior(ServiceEndpoint endpoint, ClientRuntime clientRuntime)
         {
-            clientRuntime.ClientMessageInspectors.Add(new TokenAttachInspector());
+            clientRuntime.MessageInspectors.Add(new TokenAttachInspector());
         }
 
         public void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)

@@ -37,7 +37,7 @@ namespace Meltavex.Remote.Client.Wcf
         /// <param name="serviceName">Service Name.</param>
         /// <param name="connection">Server Connection.</param>
         /// <returns>WCF object of the requested interface type.</returns>
-        public TRequestedInterface GetRemoteObject<TRequestedInterface>(string serviceName, IConnectionInfo connection)
+        public TRequestedInterface GetRemoteObject<TRequestedInterface>(string serviceName, IConnectionInfo connection) where TRequestedInterface : class
         {
             try
             {
@@ -158,8 +158,9 @@ namespace Meltavex.Remote.Client.Wcf
                 string wcfConfigPath = Path.Combine(directory,  "client_wcf.config");
                 if (File.Exists(machineConfigPath) && File.Exists(wcfConfigPath))
                 {
-                    var fileMap = new ExeConfigurationFileMap(machineConfigPath)
+                    var fileMap = new ExeConfigurationFileMap
                     {
+                        MachineConfigFilename = machineConfigPath,
                         ExeConfigFilename = wcfConfigPath
                     };
                     serviceModelSectionGroup = ServiceModelSectionGroup.GetSectionGroup(ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None));
@@ -294,6 +295,8 @@ namespace Meltavex.Remote.Client.Wcf
 
                     this._channelFactory = new ChannelFactory<T>(_binding, _endpointAddress);
 
+                    try
+                    {
                     if (_disableCertificateValidation)
                     {
                         this._channelFactory.Credentials.ServiceCertificate.SslCertificateAuthentication = new System.ServiceModel.Security.X509ServiceCertificateAuthentication() { CertificateValidationMode = X509CertificateValidationMode.None, RevocationMode = X509RevocationMode.NoCheck };
@@ -301,6 +304,11 @@ namespace Meltavex.Remote.Client.Wcf
                     else
                     {
                         this._channelFactory.Credentials.ServiceCertificate.SslCertificateAuthentication = new System.ServiceModel.Security.X509ServiceCertificateAuthentication() { CertificateValidationMode = X509CertificateValidationMode.Custom, RevocationMode = X509RevocationMode.NoCheck, CustomCertificateValidator = new MeltavexCertificateValidator() };
+                    }
+                    }
+                    catch (NotImplementedException) // Mono's WCF lacks SslCertificateAuthentication; its HTTPS transport asks ServicePointManager
+                    {
+                        System.Net.ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => _disableCertificateValidation || errors == System.Net.Security.SslPolicyErrors.None || IsValidMeltavexCertificate(certificate);
                     }
                     this._channelFactory.Endpoint.EndpointBehaviors.Add(new TokenAttachBehavior());
                 }
@@ -325,6 +333,19 @@ namespace Meltavex.Remote.Client.Wcf
                 throw;
             }
 
+        }
+
+        private static bool IsValidMeltavexCertificate(X509Certificate certificate)
+        {
+            try
+            {
+                new MeltavexCertificateValidator().Validate(new X509Certificate2(certificate));
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         /// <summary>

@@ -73,7 +73,7 @@ namespace Meltavex.Remoting.Server.Wcf
 
 			// Reference WCF bindings from wcf.config
 			var customWcfConfigPath = Path.Combine(dirName, "wcf.config");
-			var sectionGroup = ServiceModelSectionGroup.GetSectionGroup(System.Configuration.ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap(Path.Combine(dirName, "CoreWCF.machine.config")) { ExeConfigFilename = customWcfConfigPath }, ConfigurationUserLevel.None));
+			var sectionGroup = ServiceModelSectionGroup.GetSectionGroup(System.Configuration.ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { MachineConfigFilename = Path.Combine(dirName, "CoreWCF.machine.config"), ExeConfigFilename = customWcfConfigPath }, ConfigurationUserLevel.None));
 			// Null when the file has no serviceModel section group, which keeps the built-in
 			// defaults.
 			Bindings = sectionGroup?.Bindings;

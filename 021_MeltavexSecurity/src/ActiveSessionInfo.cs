@@ -39,6 +39,9 @@ namespace Meltavex.Security
         [DataMember]
         public virtual bool IsLimitedUse { get; set; }
 
+        [DataMember]
+        public virtual long? LimitedUseID { get; set; }
+
         #endregion
     }
 }

@@ -42,11 +42,14 @@ namespace Meltavex.Security
         // true if the user has an alias
         public readonly Boolean HasAlias;
 
+        // name to audit the session's actions under (limited-use tokens)
+        String _auditAs;
+
         public AuthenticatedUserInformation() { }
 
         public AuthenticatedUserInformation(Int32 userID, String user, Guid systemID,
                                             Boolean isSystem, Int32 productID, String productName,
-                                            Boolean isProxy, Boolean isLimitedUse, String limitedUseParameters, String userAlias = null)
+                                            Boolean isProxy, Boolean isLimitedUse, String limitedUseParameters, String userAlias = null, String auditAs = null)
         {
             UserID = userID;
             UserName = user;
@@ -59,7 +62,24 @@ namespace Meltavex.Security
             LimitedUseParameters = limitedUseParameters;
             UserAlias = userAlias;
             HasAlias = !String.IsNullOrWhiteSpace(userAlias);
+            _auditAs = auditAs;
         }
+
+        /// <summary>
+        /// The name the session's actions are audited under: the limited-use token's audit name when given, else the user name.
+        /// </summary>
+        public String AuditAs
+        {
+            get
+            {
+                return _auditAs ?? UserName;
+            }
+        }
+
+        /// <summary>
+        /// How long the session may stay inactive before it expires.
+        /// </summary>
+        public TimeSpan InactivityTimeout { get; set; }
 
         public Int32 UserID
         {

@@ -202,7 +202,7 @@ namespace Meltavex.Security
         {
             X509Certificate2 certificate = CryptoHelper.FindLocalCertificate(new CertificateFilter(CertificateDistinguishedNameHelper.GetMyClientCertificateSubjectName()));
 
-            byte[] responseBytes = authStore.AuthenticateCertificate(certificate, Environment.MachineName).ToMemoryStream().ExtractData(new EncryptionCertificateManager());
+            byte[] responseBytes = authStore.AuthenticateCertificate(new CertificateAuthenticationInfo { CertificateRawData = certificate.RawData, UserLocation = Environment.MachineName }).ToMemoryStream().ExtractData(new EncryptionCertificateManager());
 
             BinaryFormatter f = new BinaryFormatter();
             AuthenticationResult uid = f.Deserialize(responseBytes.ToMemoryStream()) as AuthenticationResult;
@@ -226,7 +226,7 @@ namespace Meltavex.Security
 
         public static byte[] BeginAuthenticateWithCertificate(IAuthentication authStore, X509Certificate2 certificate)
         {
-            return authStore.AuthenticateCertificate(certificate, Environment.MachineName);
+            return authStore.AuthenticateCertificate(new CertificateAuthenticationInfo { CertificateRawData = certificate.RawData, UserLocation = Environment.MachineName });
         }
 
         public static AuthenticationToken EndAuthenticateWithCertificate(IAuthentication authStore, byte[] data)
@@ -341,6 +341,14 @@ namespace Meltavex.Security
         public static Guid GetAuthenticationTicket(AuthenticationToken token)
         {
             return token.AuthenticationStore.GetAuthenticationTicket();
+        }
+
+        /// <summary>
+        /// The name under which the security key for the authenticating system is kept in the call context.
+        /// </summary>
+        public static string GetSystemCallContextName(Guid systemID)
+        {
+            return SecurityKeyPrefix + systemID.ToString();
         }
 
         public static void Attach(AuthenticationToken token)

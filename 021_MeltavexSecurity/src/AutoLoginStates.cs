@@ -30,5 +30,7 @@ namespace Meltavex.Security
                 /// </summary>
 		[System.Runtime.Serialization.EnumMember()]
 		EnabledByMachine,
+		[System.Runtime.Serialization.EnumMember()]
+		UserBased,
 	}
 }

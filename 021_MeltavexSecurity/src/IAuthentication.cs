@@ -4,6 +4,7 @@ using Meltavex.Security;
 
 using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
+using System.Threading.Tasks;
 
 namespace Meltavex.Security
 {
@@ -32,9 +33,47 @@ namespace Meltavex.Security
         /// <param name="userLocation">friendly name of the calling machine.</param>
         /// <returns>An certificate with tokenized information</returns>
         [OperationContract]
-        byte[] AuthenticateCertificate(X509Certificate2 certificate, string userLocation);
+        Task<AsyncAuthenticationResult> AuthenticateAsync(MeltavexUserCredentials credentials, string userLocation);
 
-        
+        /// <summary>
+        /// Authenticates a user by an access token (JWT) from an OpenID Connect provider.
+        /// </summary>
+        [OperationContract]
+        AsyncAuthenticationResult AuthenticateJWT(string accessToken, string userLocation);
+
+        /// <summary>
+        /// Validates the certificate and returns the authentication result encrypted for the certificate.
+        /// </summary>
+        /// <param name="certificateAuthenticationInfo">The raw certificate of the calling machine and its friendly name.</param>
+        /// <returns>An certificate with tokenized information</returns>
+        [OperationContract]
+        byte[] AuthenticateCertificate(CertificateAuthenticationInfo certificateAuthenticationInfo);
+
+        [OperationContract]
+        Task<byte[]> AuthenticateCertificateAsync(CertificateAuthenticationInfo certificateAuthenticationInfo);
+
+        /// <summary>
+        /// Returns the description of the security challenge of a limited-use token, by parameter UID,
+        /// by URL key, or by encrypted parameter UID and salt.
+        /// </summary>
+        [OperationContract]
+        string GetSecurityChallengeDescription(Guid credential);
+
+        [OperationContract]
+        Task<string> GetSecurityChallengeDescriptionAsync(Guid credential);
+
+        [OperationContract]
+        string GetSecurityChallengeDescription(string key);
+
+        [OperationContract]
+        Task<string> GetSecurityChallengeDescriptionAsync(string key);
+
+        [OperationContract]
+        string GetSecurityChallengeDescription(string encryptedGuid, string salt);
+
+        [OperationContract]
+        Task<string> GetSecurityChallengeDescriptionAsync(string encryptedGuid, string salt);
+
 
         /// <summary>
         /// Notifies the authentication service the user is still active, so the server
@@ -43,11 +82,17 @@ namespace Meltavex.Security
         [OperationContract]
         DateTime ReportActivity();
 
+        [OperationContract]
+        Task<DateTime> ReportActivityAsync();
+
         /// <summary>
         /// Gets the expiration time (of the last reactivity)
         /// </summary>
         [OperationContract]
         DateTime GetExpiration();
+
+        [OperationContract]
+        Task<DateTime> GetExpirationAsync();
 
         /// <summary>
         /// Tells the session manage to expire this authentication ID
@@ -55,11 +100,17 @@ namespace Meltavex.Security
         [OperationContract]
         void LogOut();
 
+        [OperationContract]
+        Task LogOutAsync();
+
         /// <summary>
         /// Returns current information about the calling user.
         /// </summary>
         [OperationContract]
         AuthenticatedUserInformation GetCurrentUser();
+
+        [OperationContract]
+        Task<AuthenticatedUserInformation> GetCurrentUserAsync();
 
         /// <summary>
         /// Returns a unique identifier for the authenticating system.
@@ -72,6 +123,9 @@ namespace Meltavex.Security
         [OperationContract]
         Guid GetAuthenticatingSystemID();
 
+        [OperationContract]
+        Task<Guid> GetAuthenticatingSystemIDAsync();
+
         /// <summary>
         /// Returns a unique identifier for the ticket.
         /// </summary>
@@ -81,6 +135,9 @@ namespace Meltavex.Security
         /// </remarks>
         [OperationContract]
         Guid GetAuthenticationTicket();
+
+        [OperationContract]
+        Task<Guid> GetAuthenticationTicketAsync();
 
     }
 }

@@ -125,6 +125,12 @@ namespace Meltavex.Security
         [OperationContract]
         void DeleteFacilityAlias(int facilityID, string alias);
 
+        [OperationContract]
+        FacilityInfo[] GetUserFacilities(int userID);
+
+        [OperationContract]
+        void SetUserFacilities(int userID, int[] facilityIDs);
+
 
 
 

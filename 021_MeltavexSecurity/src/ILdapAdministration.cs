@@ -137,5 +137,32 @@ namespace Meltavex.Security
         /// 
         [OperationContract]
         List<LdapGroupDNInfo> GetGroupsDNInfosLdapDirectoryInfoWithPwd(LdapDirectoryInfoPassword directoryInfoPassword);
+
+        /// <summary>
+        /// Gets the groups found under <paramref name="baseDN"/> in the directory.
+        /// </summary>
+        [OperationContract]
+        List<LdapGroupDNInfo> GetSubGroupsDNForLdapDirectory(LdapDirectory ldapDirectory, string baseDN);
+
+        /// <summary>
+        /// Tests the connection to the directory's secondary server.
+        /// </summary>
+        [OperationContract]
+        bool TestSecondaryLdapConnection(string encryptedString, LdapDirectoryInfo ldapDirectoryInfo);
+
+        /// <summary>
+        /// Moves the existing users found in the directories to LDAP authentication; returns how many were moved.
+        /// </summary>
+        [OperationContract]
+        int MigrateUsersToLdap();
+
+        /// <summary>
+        /// Gets the directory users that are members of groups mapped to roles.
+        /// </summary>
+        [OperationContract]
+        LdapUserInfo[] GetUsersWithMappedRoles(bool shouldIncludeLdapMaps = false);
+
+        [OperationContract]
+        LdapUserDetailInfo[] GetAllUsersWithMappedRoles(bool shouldIncludeLdapMaps = false);
     }
 }

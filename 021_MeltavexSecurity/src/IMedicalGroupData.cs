@@ -14,6 +14,9 @@ namespace Meltavex.Security
         /// </summary>
         [OperationContract]
         MedicalGroupInfo[] GetAllMedicalGroups();
+
+        [OperationContract]
+        MedicalGroupInfo[] ForceGetAllMedicalGroups();
         /// <summary>
         /// Takes a plain ID, while create and save take a full MedicalGroup object.
         /// </summary>
@@ -70,6 +73,9 @@ namespace Meltavex.Security
         /// </summary>
         [OperationContract]
         void AddUserToMedicalGroup(int medicalGroupID, int userID);
+
+        [OperationContract]
+        System.Threading.Tasks.Task AddUserToMedicalGroupAsync(int medicalGroupID, int userID);
         /// <summary>
         /// Reverse of AddUserToMedicalGroup for the same pair of IDs.
         /// </summary>

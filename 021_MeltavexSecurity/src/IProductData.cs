@@ -1,4 +1,5 @@
 using System.ServiceModel;
+using System.Threading.Tasks;
 
 namespace Meltavex.Security
 {
@@ -22,6 +23,9 @@ namespace Meltavex.Security
         [OperationContract]
         int? GetProductID(string productName);
 
+        [OperationContract]
+        Task<int?> GetProductIDAsync(string productName);
+
         /// <summary>
         /// Determines if this server is the active Meltavex server
         /// </summary>
@@ -33,6 +37,9 @@ namespace Meltavex.Security
         /// </summary>
         [OperationContract]
         bool IsIsolated();
+
+        [OperationContract]
+        bool IsBackupServer();
 
         /// <summary>
         /// Sets this server as the active Meltavex server.  machineName represents the server's fully qualified domain name (example: "machine.domain.com")

@@ -1,4 +1,6 @@
 using System.ServiceModel;
+using System.Threading.Tasks;
+using Meltavex.Security.Filters;
 
 namespace Meltavex.Security
 {
@@ -14,11 +16,17 @@ namespace Meltavex.Security
         [OperationContract]
         RoleInfo[] GetRoles();
 
+        [OperationContract]
+        RoleInfo[] GetRoles(RoleFilter filter);
+
         /// <summary>
         /// Retrieves information about a given role, by using its id.
         /// </summary>
         [OperationContract]
         RoleInfo GetRole(int roleID);
+
+        [OperationContract]
+        Task<RoleInfo> GetRoleAsync(int roleID);
 
         /// <summary>
         /// Creates a new role with the given name and no description.
@@ -80,12 +88,21 @@ namespace Meltavex.Security
         [OperationContract]
         UserInfo[] GetUsers(int roleID);
 
+        [OperationContract]
+        UserInfo[] GetEnabledUsers(int roleID);
+
+        [OperationContract]
+        UserInfo[] GetUsersUnrestricted(int roleID);
+
         /// <summary>
         /// Returns UserInfo array of users in the specified role name.
         /// </summary>
         /// <param name="roleName">role name to retrieve users in</param>
         [OperationContract]
         UserInfo[] GetUsers(string roleName);
+
+        [OperationContract]
+        UserInfo[] GetUsersUnrestricted(string roleName);
     }
 
     /// <summary>
@@ -151,6 +168,9 @@ namespace Meltavex.Security
         [OperationContract]
         PermissionSet GetPermissions(int roleID);
 
+        [OperationContract]
+        Task<PermissionSet> GetPermissionsAsync(int roleID);
+
         /// <summary>
         /// Retrieves the default permissions for the default admin role.
         /// </summary>
@@ -163,6 +183,9 @@ namespace Meltavex.Security
         /// <param name="roleID">ID of role to retrieve available permissions for.</param>
         [OperationContract]
         PermissionSet GetAvailablePermissions(int roleID);
+
+        [OperationContract]
+        Task<PermissionSet> GetAvailablePermissionsAsync(int roleID);
 
         /// <summary>
         /// Revokes the specified permissions from the specified role.
@@ -245,6 +268,46 @@ namespace Meltavex.Security
         /// Ability to view and/or modify Auto-Link To Composite Study settings for users in OTHER products.
         /// </summary>
         [System.Runtime.Serialization.EnumMember()]
-        ModifyUsersInOtherProducts
+        ModifyUsersInOtherProducts,
+        [System.Runtime.Serialization.EnumMember()]
+        AadminProfileRead,
+        [System.Runtime.Serialization.EnumMember()]
+        AccessNSSuites,
+        [System.Runtime.Serialization.EnumMember()]
+        AccessRoles,
+        [System.Runtime.Serialization.EnumMember()]
+        AccessUserAccounts,
+        [System.Runtime.Serialization.EnumMember()]
+        AccessUserGroups,
+        [System.Runtime.Serialization.EnumMember()]
+        AdminModifyAdminUser,
+        [System.Runtime.Serialization.EnumMember()]
+        BreakTheGlass,
+        [System.Runtime.Serialization.EnumMember()]
+        ConfigurationManager,
+        [System.Runtime.Serialization.EnumMember()]
+        EditDepartments,
+        [System.Runtime.Serialization.EnumMember()]
+        EditMedicalGroups,
+        [System.Runtime.Serialization.EnumMember()]
+        EditSite,
+        [System.Runtime.Serialization.EnumMember()]
+        EditUser,
+        [System.Runtime.Serialization.EnumMember()]
+        EmergencyAccess,
+        [System.Runtime.Serialization.EnumMember()]
+        HonorReferringInMedicalGroupRestrictions,
+        [System.Runtime.Serialization.EnumMember()]
+        IgnoreMedicalGroupRestrictions,
+        [System.Runtime.Serialization.EnumMember()]
+        ManageRoles,
+        [System.Runtime.Serialization.EnumMember()]
+        ManageUsers,
+        [System.Runtime.Serialization.EnumMember()]
+        RemoteAdmin,
+        [System.Runtime.Serialization.EnumMember()]
+        SaveUsers,
+        [System.Runtime.Serialization.EnumMember()]
+        ViewMedicalGroups
     }
 }

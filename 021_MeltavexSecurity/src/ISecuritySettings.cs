@@ -69,6 +69,12 @@ namespace Meltavex.Security
         [OperationContract]
         void SetAutoLoginState(AutoLoginStates state);
 
+        [OperationContract]
+        bool GetApplyTenantFilter();
+
+        [OperationContract]
+        SSOClientConfig[] GetSSOConfigurations();
+
 		/// <summary>
 		/// Whether to apply tenant filter upon login
 		/// </summary>

@@ -2,6 +2,7 @@ using System;
 using Meltavex.Security;
 
 using System.ServiceModel;
+using System.Threading.Tasks;
 
 namespace Meltavex.Security
 {
@@ -32,6 +33,9 @@ namespace Meltavex.Security
         [OperationContract]
         UserInfo GetUser(string fullUserName, string userName, string domain);
 
+        [OperationContract]
+        Task<UserInfo> GetUserAsync(string fullUserName, string userName, string domain);
+
         /// <summary>
         /// Retrieves information about all users in the configuration database. 
         /// WARNING: Can enumerate users not in the given product. Use GetAllUsersAndAuthorization for products.
@@ -49,6 +53,9 @@ namespace Meltavex.Security
         /// </summary>
         [OperationContract]
         AuthorizeUserInfo[] GetAllUsersAndAuthorization();
+
+        [OperationContract]
+        AuthorizeUserInfo[] GetAllUsersAndAuthorizationUnrestricted();
 
         /// <summary>
         /// Retrieves detailed user information for the users associated with this product.
@@ -88,6 +95,9 @@ namespace Meltavex.Security
 		[OperationContract]
         UserInfo GetUser(int userID);
 
+        [OperationContract]
+        Task<UserInfo> GetUserAsync(int userID);
+
         /// <summary>
         /// Modifies information about an existing user in the user database.
         /// If a security ID is found for the given username/password, it is used.
@@ -95,6 +105,9 @@ namespace Meltavex.Security
         /// <param name="userData">UserInfo data structure. </param>
 		[OperationContract]
         UserInfo SaveUser(UserInfo userData);
+
+        [OperationContract]
+        Task<UserInfo> SaveUserAsync(UserInfo userData);
 
         /// <summary>
         /// Saves a user's information into user database.
@@ -256,6 +269,9 @@ namespace Meltavex.Security
 		[OperationContract]
         bool IsUserLocked(int userID);
 
+        [OperationContract]
+        Task<bool> IsUserLockedAsync(int userID);
+
         /// <summary>
         /// Flags a user such that the next time they log in, they will be required to
         /// update their password.
@@ -280,6 +296,16 @@ namespace Meltavex.Security
     /// <summary>
     /// Provides server methods to manipulate user membership in medical groups.
     /// </summary>
+    /// <summary>
+    /// Queries that combine users with their roles.
+    /// </summary>
+    [ServiceContract]
+    public interface IUserCombined
+    {
+        [OperationContract]
+        UserInfo[] GetAllUsersByRole(int roleId, bool includeUsersNotAuthorizedForThisProduct);
+    }
+
     [ServiceContract]
     public interface IUserMedicalGroups
     {
@@ -314,12 +340,18 @@ namespace Meltavex.Security
 		[OperationContract]
         void AuthorizeUser(int userID, bool userIsAuthorized);
 
+        [OperationContract]
+        Task AuthorizeUserAsync(int userID, bool userIsAuthorized);
+
         /// <summary>
         /// Authorizes a user to have access to a different product on another server
         /// </summary>
         /// <remarks>Use for limited data, to allow IDSource to update CDI.  Not for full security-use, the parameter is not validated, use at your own risk!</remarks>
         [OperationContract]
         void AuthorizeUser(int userID, bool userIsAuthorized, int productID);
+
+        [OperationContract]
+        Task AuthorizeUserAsync(int userID, bool userIsAuthorized, int productID);
 
 		/// <summary>
 		/// Determine whether or not a specified user is authorized to access this server's product.
@@ -328,6 +360,9 @@ namespace Meltavex.Security
 		/// <param name="userID">ID of user to check for product authorization.</param>
 		[OperationContract]
         bool IsUserAuthorized(int userID);
+
+        [OperationContract]
+        Task<bool> IsUserAuthorizedAsync(int userID);
 
 		/// <summary>
 		/// Determine whether or not a specified user is authorized to access a different
@@ -339,6 +374,9 @@ namespace Meltavex.Security
         /// <param name="productName">The name of the product to check (i.e. MediTrak, RISTrak, PACSFlight, NovaGuide)</param>
 		[OperationContract]
         bool IsUserAuthorized(int userID, string productName);
+
+        [OperationContract]
+        Task<bool> IsUserAuthorizedAsync(int userID, string productName);
 
         /// <summary>
         /// Returns the acceptance of license agreement mode for this current user

@@ -23,6 +23,11 @@ namespace Meltavex.Security
         [DataMember]
         public string Email { get; set; }
         /// <summary>
+        /// The domain of the user's directory (from its root DN; "LDAP" when it has none).
+        /// </summary>
+        [DataMember]
+        public string DomainName { get; set; }
+        /// <summary>
         /// Ids of roles and medical groups matched from the user's directory groups.
         /// </summary>
         [DataMember]

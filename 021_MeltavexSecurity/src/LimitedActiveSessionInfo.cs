@@ -31,6 +31,9 @@ namespace Meltavex.Security
         [DataMember]
         public virtual bool IsLimitedUse { get; set; }
 
+        [DataMember]
+        public virtual long? LimitedUseID { get; set; }
+
         /// <summary>
         /// Explicit parameterless constructor; DataContractSerializer does not call it on
         /// deserialize.

@@ -13,7 +13,7 @@ namespace Meltavex.Security
         readonly Boolean _isLimitedUseToken;
         readonly Boolean _adAuthentication;
         readonly Boolean _allowExpiredPasswords;
-        readonly Boolean _isSystem;
+        Boolean _isSystem;
         DateTime _credentialExpiration = DateTime.UtcNow.AddMinutes(5.0); // credentials are good for 5 minutes
 
         public MeltavexUserCredentials() { }
@@ -147,7 +147,32 @@ namespace Meltavex.Security
             {
                 return _isSystem;
             }
+            set
+            {
+                _isSystem = value;
+            }
         }
+
+        /// <summary>
+        /// The limited-use token's parameter UID, encrypted with the server's encryption key (used with <see cref="Salt"/>
+        /// when <see cref="Evidence"/> is empty).
+        /// </summary>
+        public String EncryptedGUID { get; set; }
+
+        /// <summary>
+        /// The salt <see cref="EncryptedGUID"/> was encrypted with.
+        /// </summary>
+        public String Salt { get; set; }
+
+        /// <summary>
+        /// The limited-use token's URL key.
+        /// </summary>
+        public String Key { get; set; }
+
+        /// <summary>
+        /// The user's response to the limited-use token's security challenge.
+        /// </summary>
+        public String UserResponse { get; set; }
 
         public DateTime CredentialExpiration
         {

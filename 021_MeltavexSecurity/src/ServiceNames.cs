@@ -25,5 +25,6 @@ namespace Meltavex.Security
         /// numbers.
         /// </summary>
         FacilityDataService,
+        SiteManagement,
     }
 }

@@ -13,5 +13,7 @@ namespace Meltavex.Security
     {
         public string[] RoleNames { get; set; }
         public string[] MedicalGroupNames { get; set; }
+        public bool MfaEnrolled { get; set; }
+        public bool MfaExempt { get; set; }
     }
 }

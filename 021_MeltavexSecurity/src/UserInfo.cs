@@ -56,5 +56,15 @@ namespace Meltavex.Security
         public bool IsVendor { get; set; }
         [DataMember]
         public bool IsLdapUser { get; set; }
+        /// <summary>
+        /// The object ID of the user at the OpenID Connect identity provider; null for other users.
+        /// </summary>
+        [DataMember]
+        public string OID { get; set; }
+        /// <summary>
+        /// The kind of account, a name of <see cref="AccountTypes"/>.
+        /// </summary>
+        [DataMember]
+        public string AccountType { get; set; }
     }
 }

@@ -10,7 +10,6 @@ using Meltavex.Security.Server.InternalInterfaces;
 using Meltavex.Utilities;
 using Meltavex.Utilities.Cryptography;
 using Npgsql;
-using Win32Security;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
@@ -24,12 +23,9 @@ using Microsoft.IdentityModel.Protocols.OpenIdConnect;
 using System.DirectoryServices.Protocols;
 using Meltavex.Utilities.Extensions;
 using System.Text.Json;
-using Meltavex.Security.Interfaces;
 using System.Diagnostics.CodeAnalysis;
 using Meltavex.Configuration;
 using Meltavex.Configuration.Authentication;
-using Meltavex.Configuration.Interfaces;
-using Meltavex.Configuration.Server;
 using Meltavex.Remote;
 using Newtonsoft.Json.Serialization;
 using Newtonsoft.Json;
@@ -487,7 +483,7 @@ namespace Meltavex.Security
                 string identityName;
                 string securityId = null;
                 Logging.Default.Verbose("Attempting to create a user token for user.", domain + "\\" + userName);
-                if (!Win32.LogonUser(userName, domain, Encoding.Unicode.GetString(evidence), Win32.LogonType.LOGON32_LOGON_NETWORK, Win32.LogonProvider.LOGON32_PROVIDER_DEFAULT, out handle))
+                if (!Win32.LogonUser(userName, domain, Encoding.Unicode.GetString(evidence), Win32.LogonType.LOGON32_LOGON_NETWORK, Win32.LogonProvider.LOGON32_PROVIDER_DEFAULT, ref handle))
                     throw new InvalidUserOrPasswordException();
 
                 Logging.Default.Verbose("Creating a WindowsIdentity with the user token.", userName);
@@ -651,7 +647,7 @@ namespace Meltavex.Security
             if (useLegacySerialization && LegacyBinarySerializer == null)
                 throw new NotSupportedException("The client version is not supported.");
 
-            var certificate = X509CertificateLoader.LoadCertificate(certificateRawData);
+            var certificate = new X509Certificate2(certificateRawData);
             Logging.Default.Verbose("Authenticating user by certificate.", certificate.Subject, ProductDataProvider.ProductID, userLocation);
             UserSessionData userSessionInfo;
             using (var context = new InternalSecurityContext())
@@ -1036,7 +1032,7 @@ namespace Meltavex.Security
 
         private async Task CheckMfaStateSettingAsync(string fullUsername)
         {
-            if (SecuritySettingsProvider.Current.MfaState != MfaRequirementState.NotRequired)
+            if ((MfaRequirementState)SecuritySettingsProvider.Current.MfaState != MfaRequirementState.NotRequired)
             {
                 //if the setting is NotRequired we don't care about anything else
 

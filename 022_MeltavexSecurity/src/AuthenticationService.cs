@@ -1,4 +1,3 @@
-using Meltavex.Security.Interfaces;
 using System;
 using System.Threading.Tasks;
 namespace Meltavex.Security

@@ -55,6 +55,16 @@ namespace Meltavex.Security
             get { return _Current; }
             set { _Current = value; }
         }
+
+        /// <summary>
+        /// Creates the process-wide instance and the timer that empties the permission cache every five minutes, so changed
+        /// roles and permissions are picked up.
+        /// </summary>
+        static AuthorizationProvider()
+        {
+            _Current = new AuthorizationProvider();
+            _PermissionCacheTimer = new Timer(ClearPermissionCache, null, TimeSpan.FromMinutes(5), TimeSpan.FromMinutes(5));
+        }
         #endregion
 
         internal AuthorizationProvider()
@@ -298,7 +308,7 @@ namespace Meltavex.Security
             {
                 int userID = session.UserInformation.UserID;
                 // Check if user is Vendor
-                IUser user = ((IUserData)UserDataProvider.Current).GetUser(userID);
+                UserInfo user = ((IUserData)UserDataProvider.Current).GetUser(userID);
                 if (user.IsVendor)
                     isVendor = true;
                 if (!isVendor)
@@ -317,7 +327,7 @@ namespace Meltavex.Security
             {
                 int userID = session.UserInformation.UserID;
                 // Check if user is Vendor
-                IUser user = await ((IUserData)UserDataProvider.Current).GetUserAsync(userID).ConfigureAwait(false);
+                UserInfo user = await ((IUserData)UserDataProvider.Current).GetUserAsync(userID).ConfigureAwait(false);
                 if (user.IsVendor)
                     isVendor = true;
                 if (!isVendor)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Meltavex.Security.Interfaces;
 using Meltavex.Security.Data.Internal;
 using Meltavex.Instrumentation;
 

@@ -50,7 +50,7 @@ namespace Meltavex.Security
             return await tokenHandler.ValidateTokenAsync(token, validationParameters);
         }
 
-        private async Task<IEnumerable<SecurityKey>> GetSigningKeysAsync(SSOServerConfig ssoConfig)
+        private async Task<IEnumerable<Microsoft.IdentityModel.Tokens.SecurityKey>> GetSigningKeysAsync(SSOServerConfig ssoConfig)
         {
             // Keys are reloaded when none are held yet or the last load is over five minutes old,
             // e.g. loaded at 10:00, reused until 10:05.

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Meltavex.Configuration.Server;
 using Meltavex.Data;
 using Meltavex.HealthInformation.Data;
 using Meltavex.Instrumentation;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Meltavex.Instrumentation;
-using Meltavex.Instrumentation.Logging;
+using Log = Meltavex.Instrumentation.Logging;
 using Meltavex.Instrumentation.LoggingContext;
 using Meltavex.Security.Data.Internal;
 using static Meltavex.HealthInformation.Data.SecurityExtensions;

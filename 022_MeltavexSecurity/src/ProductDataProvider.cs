@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 using Meltavex.Common.Configuration;
 using Meltavex.HealthInformation.Data;
 
-using Meltavex.Instrumentation.Logging;
+using Log = Meltavex.Instrumentation.Logging;
 using Meltavex.Security.Data.Internal;
 using Npgsql;
 

@@ -8,9 +8,9 @@ namespace Meltavex.Security;
 /// Maps per-user property rows from shared.vw_profile. The view is keyless, so these rows can be
 /// queried but not saved through SaveChanges.
 /// </summary>
-internal class ProfileConfiguration : IEntityTypeConfiguration<Profile>
+internal class ProfileConfiguration : IEntityTypeConfiguration<Meltavex.Security.Data.Internal.Profile>
 {
-    public void Configure(EntityTypeBuilder<Profile> builder)
+    public void Configure(EntityTypeBuilder<Meltavex.Security.Data.Internal.Profile> builder)
     {
         builder.ToView(name: "vw_profile", schema: "shared")
                .HasNoKey();

@@ -64,7 +64,7 @@ namespace Meltavex.Security
 		{
 			if (Meltavex.Common.Configuration.SecureFileLoader.SecureFiles)
 			{
-				Meltavex.Remote.Client.ConnectPoint[] connectPoints = Meltavex.Common.Remoting.ConnectPointManager.Current.GetConnectPoints("Site Management");
+				Meltavex.Remote.Client.ConnectPoint[] connectPoints = Meltavex.Common.Remoting.ConnectPointManager.GetConnectPoints("Site Management");
 				RemotingHelper.GetRemoteObject<IProductData>(ServiceNames.SiteManagement.ToString(), connectPoints[0]).IsActiveServer();
 			}
 			else

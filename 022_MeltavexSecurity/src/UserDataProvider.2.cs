@@ -42,13 +42,13 @@ namespace Meltavex.Security
         /// <param name="userName">SAM Account Name (Pre-Windows 2000 Logon Name)</param>
         /// <param name="domain">Domain name used for login</param>
         /// <returns>UserInfo</returns>
-        private static async Task<UserInfo> GetUserAsync(string fullUserName, string userName, string domain)
+        private async Task<UserInfo> GetUserAsync(string fullUserName, string userName, string domain)
         {
             // A null or empty domain falls back to the machine domain. That value is also what the
             // multi-match branch compares against and what the warning logs.
             if (String.IsNullOrEmpty(domain))
             {
-                domain = ActiveDirectoryDataProvider.GetMachineDomain(); //include default value of the machine domain
+                domain = Environment.UserDomainName; //include default value of the machine domain
             }
 			
 			UserInfo result = null;
@@ -73,17 +73,15 @@ namespace Meltavex.Security
 					if (users != null && users.Length == 1)
 					{
 						result = users[0];
-						result.ErrorMessage = String.Empty;
 					}
 				}
                 else
                 {
-                    // When several accounts match, all users are loaded, including non-human and
-                    // anonymous accounts, and the first ID in the order returned by the lookup
-                    // wins. It must hold this product and match the domain, ignoring case. IDs
-                    // that are not found or have incomplete details are skipped. If no ID
-                    // qualifies, the result is null.
-                    UserInfo[] users = GetUsers(new UserFilter { IncludeNonHumanAccount = true, Anonymous = true });
+                    // When several accounts match, all users are loaded, including non-human
+                    // accounts, and the first ID in the order returned by the lookup wins. It
+                    // must hold this product and match the domain, ignoring case. IDs that are
+                    // not found are skipped. If no ID qualifies, the result is null.
+                    UserInfo[] users = GetUsers(new UserFilter { IsNonHumanAccount = null });
 
                     foreach (int currentUser in intIDForUsers)
                     {
@@ -92,15 +90,10 @@ namespace Meltavex.Security
                         {
                             continue;
                         }
-                        if (!allUserDetails.HasValue())
-                        {
-                            //There was a problem getting some aspect of the user.
-                            continue;
-                        }
 
-                        if (allUserDetails.IsLDAPUser)
+                        if (allUserDetails.IsLdapUser)
                         {
-                            if (allUserDetails.HasProduct(ProductDataProvider.ProductName))
+                            if (((IUserProducts)this).IsUserAuthorized(allUserDetails.UserID, ProductDataProvider.ProductName))
                             {
                                 if (String.Compare(allUserDetails.Domain, domain, true) == 0)
                                 //LDAP Users use the same User Domain as the Product and has Product Access
@@ -112,7 +105,7 @@ namespace Meltavex.Security
                         }
                         else
                         {
-                            if (allUserDetails.HasProduct(ProductDataProvider.ProductName))
+                            if (((IUserProducts)this).IsUserAuthorized(allUserDetails.UserID, ProductDataProvider.ProductName))
                             {
                                 if (String.Compare(allUserDetails.Domain, domain, true) == 0)
                                 {
@@ -133,39 +126,6 @@ namespace Meltavex.Security
                 Logging.Default.Warning("No matching user for : UserName:" + userName + " Domain:" + domain + " FullUserName:" + fullUserName);
                 return null;
             }
-			
-			//Set field appropriately
-			if (result.PBKDF2Version != PasswordHash.CurrentPBKDF2Version)
-			{
-				Utilities.Extensions.Assert.AssertTrue(result.PasswordIsSet(), "User PBKDF2 Version does not match and Password is not Set.");
-				try
-				{
-					PasswordHash original;
-					original = new PasswordHash(result.PBKDF2HashValue, result.PBKDF2Salt, result.PBKDF2Version, result.PBKDF2Iterations);
-					// The new hash is derived from the stored hash string rather than from a
-					// plaintext password, because this method has no password to work with.
-					PasswordHash converted = PasswordHash.GeneratePBKDF2Hash(original.HashString);
-					// Nothing is written back when the converted hash matches the stored one,
-					// which avoids a database write on every lookup.
-					if (string.CompareOrdinal(converted.HashString, result.PBKDF2HashValue) != 0)
-					{
-						result.PBKDF2HashValue = converted.HashString;
-						result.PBKDF2Iterations = converted.Iterations;
-						// The timestamp is stored in UTC.
-						result.PBKDF2LastPasswordHashAt = DateTime.Now.ToUniversalTime();
-						result.PBKDF2Salt = converted.SaltString;
-						result.PBKDF2Version = converted.Version;
-						Meltavex.Instrumentation.Logging.Default.Info(String.Format("UserName:{0}, PK:{1} AutoUpdated", result.UserName, result.UserID));
-						((UserDataProvider)UserDataProvider.Current).RestoreUser(new[] { result });
-					}
-				}
-				catch (Exception ex)
-				{
-					// A failed rehash is logged and the user is still returned, so a login never
-					// fails because of the upgrade.
-					Meltavex.Instrumentation.Logging.Default.Info(String.Format("UserName:{0}, PK:{1} Unable to automatically rehash password for customer. {2}", result.UserName, result.UserID, ex.ToString()));
-				}
-			}
 			
             return result;
         }

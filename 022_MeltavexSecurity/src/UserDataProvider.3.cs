@@ -9,7 +9,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using Meltavex.Instrumentation;
 using Meltavex.Instrumentation.Extensions;
-using Meltavex.Instrumentation.Logging;
+using static Meltavex.Instrumentation.Logging;
 using Meltavex.Security.Data.Internal;
 using Meltavex.Security.Exceptions;
 using Meltavex.Utilities;
@@ -28,7 +28,7 @@ public partial class UserDataProvider : IUserDataInternal, IUserData, IUserMedic
     {
         Logging.Default.Verbose("Reading system users by product.", ProductDataProvider.ProductID);
         using InternalSecurityReadOnlyContext context = new InternalSecurityReadOnlyContext();
-        ProductDataProvider productDataProvider = ProductDataProvider.Current;
+        IProductData productDataProvider = ProductDataProvider.Current;
         string productName = ProductDataProvider.ProductName;
         int productID = productDataProvider.GetProductID(productName).GetValueOrDefault();
         // The membership IDs are loaded first and then used as a list in the user query.
@@ -190,7 +190,7 @@ public partial class UserDataProvider : IUserDataInternal, IUserData, IUserMedic
 
         // This runs after the scope has completed, so the saved row is committed before group
         // placement starts.
-        AssignNewUserToMedicalGroupsByPermissionsAsync(userID, userInfo).GetAwaiter().GetResult();
+        AddNewUserToCurrentUserMedicalGroupsAsync(userID, userInfo).GetAwaiter().GetResult();
 
         Logging.Context context3 = new Logging.Context();
         context3.Add(LoggingContextNames.UserName, userName);
@@ -215,74 +215,6 @@ public partial class UserDataProvider : IUserDataInternal, IUserData, IUserMedic
         }
 
         return userInfo;
-    }
-
-    /// <summary>
-    /// Runs only for users whose IsVisible is false; a visible user counts as already placed. Every
-    /// path that ends the setup without an exception saves the user as visible, except an empty
-    /// group list, which leaves the user hidden.
-    /// </summary>
-    private async Task AssignNewUserToMedicalGroupsByPermissionsAsync(int userID, UserInfo userInfo)
-    {
-        if (userInfo.IsVisible)
-        {
-            return;
-        }
-
-        Random random = new Random();
-        int currentAttempt = 1;
-        // The loop repeats while IsUserLockedAsync reports false. With the default limit of 3,
-        // attempt 1 and attempt 2 each wait, and attempt 3 logs the error and gives up, so there
-        // are two delays in all. IsUserLockedAsync throws if no user has this ID.
-        while (!(await IsUserLockedAsync(userID)))
-        {
-            if (currentAttempt == (SecuritySettingsProvider.Current?.MaximumRetryAttempts ?? 3))
-            {
-                Logging.Default.Error(
-                    $"Failed to add new user to medical groups because the record is locked after {currentAttempt} attempts.",
-                    userID);
-                userInfo.IsVisible = true;
-                ((IUserData)this).SaveUser(userInfo);
-                return;
-            }
-
-            // random.Next(int.MaxValue) % 5 + 1 yields 1 to 5, so each wait lasts 1 to 5 seconds.
-            // The wait blocks the calling thread.
-            Task.Delay((random.Next(int.MaxValue) % 5 + 1) * 1000).GetAwaiter().GetResult();
-            currentAttempt++;
-        }
-
-        string text = SecuritySettingsProvider.Current?.NewUserGroup ?? string.Empty;
-        if (string.IsNullOrEmpty(text))
-        {
-            Logging.Default.Verbose("No new user group found. Skipping permissions-based group assignment.");
-            userInfo.IsVisible = true;
-            ((IUserData)this).SaveUser(userInfo);
-            return;
-        }
-
-        // The groups are copied from the users in the configured new-user role group. That lookup
-        // applies the active user's medical group restriction when one is in force, so the result
-        // depends on who is signed in.
-        UserInfo[] usersByRoleGroup = ((IUserData)this).GetUsersByRoleGroup(text);
-        List<MedicalGroup> usersMedicalGroups = ((IUserMedicalGroups)this).GetMedicalGroups(usersByRoleGroup.Select((UserInfo ug)
-            => ug.UserID).ToArray());
-        // New MedicalGroup objects carry only the ID and name, with UsersInGroup set to null, so
-        // no member lists from the source groups are passed on.
-        List<MedicalGroup> newUserMedicalGroups = usersMedicalGroups.Select((MedicalGroup g) => new MedicalGroup
-        {
-            MedicalGroupID = g.MedicalGroupID,
-            MedicalGroupName = g.MedicalGroupName,
-            UsersInGroup = null
-        }).ToList();
-        ((IUserMedicalGroups)this).SetMedicalGroups(userID, newUserMedicalGroups);
-        if (newUserMedicalGroups.Count == 0)
-        {
-            return;
-        }
-
-        userInfo.IsVisible = true;
-        ((IUserData)this).SaveUser(userInfo);
     }
 
     /// <summary>

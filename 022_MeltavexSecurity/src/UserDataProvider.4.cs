@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Meltavex.HealthInformation.Data;
 using Meltavex.Instrumentation;
-using Meltavex.Instrumentation.Enumerations;
 using Meltavex.Instrumentation.Extensions;
 using Meltavex.Instrumentation.LoggingContext;
 using Meltavex.Security.Data.Internal;

@@ -1,13 +1,7 @@
-using Meltavex.HealthInformation.Data.Server;
 using Meltavex.Instrumentation;
 using Meltavex.Instrumentation.Extensions;
-using Meltavex.Producers.CodeSet.Interfaces.Sync;
-using Meltavex.Remoting.HealthInformation.Interfaces;
-using Meltavex.Security.CodeSet;
-using Meltavex.Security.Config;
 using Meltavex.Security.Data.Internal;
 using Meltavex.Security.Extensions;
-using Meltavex.Utilities.IO.Extensions;
 using Meltavex.Utilities.Extensions;
 using System;
 using System.Collections.Generic;
@@ -18,9 +12,7 @@ using System.Threading.Tasks;
 using System.Transactions;
 using System.Security.Authentication;
 using Meltavex.Instrumentation.LoggingContext;
-using Meltavex.Security.Interfaces;
 using Meltavex.HealthInformation.Data;
-using Meltavex.Security.Plugins;
 using Microsoft.IdentityModel.Tokens;
 using System.Security.Claims;
 using Microsoft.IdentityModel.JsonWebTokens;
@@ -31,12 +23,9 @@ using Microsoft.Extensions.Caching.Memory;
 using Microsoft.IdentityModel.Protocols;
 using Microsoft.IdentityModel.Protocols.OpenIdConnect;
 using Microsoft.AspNetCore.Http.Features;
-using Meltavex.Configuration.Server;
 using Meltavex.Configuration;
-using Meltavex.Remoting.Configuration;
 using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.AspNetCore.Http;
-using Meltavex.BackgroundJobs.Client;
 using Microsoft.EntityFrameworkCore;
  
 
@@ -407,33 +396,11 @@ namespace Meltavex.Security
             return GetAllRolesAsync(userID, productID).ConfigureAwait(false).GetAwaiter().GetResult();
         }
         /// <summary>
-        /// Merges two grant paths. Application roles ('AR') come through the organisation
-        /// entitlement tables and count only when the user's grant is not revoked and neither the
-        /// org entitlement nor the entitled role is disabled. Product roles ('PR') are granted
-        /// directly and need only an unrevoked grant and an enabled role. A null er.IsDisabled
-        /// counts as enabled. UNION ALL keeps duplicates, so a role reached both ways appears
-        /// twice, once with IsProductOwned false and once true. Default roles sort first, then by
-        /// name and group.
+        /// The roles assigned to the user in the product (see GetRoles(int, int)).
         /// </summary>
         async Task<RoleInfo[]> GetAllRolesAsync(int userID, int productID)
         {
-            using var dc = new InternalSecurityReadOnlyContext();
-            var sqlParams = new Dictionary<string, string> { { dc.GetParamKey("_userID"), dc.GetParamValue(userID) }, { dc.GetParamKey("_authAppProductID"), dc.GetParamValue(productID) } };
-            var sql_query = @"SELECT * FROM
-                                (-- Application Roles
-                                SELECT r.Role_ID AS RoleID, r.RoleName, r.RoleGroupName, erasi.IsDefault, FALSE AS IsProductOwned, er.IsPublic, r.UsageNarrative
-                                FROM Roles r JOIN EntitledRolesInOrg erasi ON r.Role_ID = erasi.Role_ID JOIN EntitledRolesForUsers erasiu ON erasi.EntitledRoleInOrg_ID = erasiu.EntitledRoleInOrg_ID
-                                JOIN EntitledRoles er on erasi.EntitledRole_ID = er.EntitledRole_ID JOIN EntitledProductRolesInOrg epr on er.EntitledProductRoleInOrg_ID = epr.EntitledProductRoleInOrg_ID
-                                WHERE er.EntitlementTypeInApp_ID IN (SELECT t.EntitlementTypeInApp_ID FROM EntitlementTypeInApp t WHERE t.EntitlementTypeInAppAcronym = 'AR') AND erasiu.UserID = _userID
-                                AND epr.AuthAppProductID = _authAppProductID AND erasiu.IsRevoked IS FALSE AND erasi.IsDisabled IS FALSE AND COALESCE(er.IsDisabled, FALSE) IS FALSE
-                                UNION ALL -- Product Roles
-                                SELECT r.Role_ID AS RoleID, r.RoleName, r.RoleGroupName, er.IsDefault, TRUE AS IsProductOwned, er.IsPublic, r.UsageNarrative
-                                FROM Roles r JOIN EntitledRoles er ON r.Role_ID = er.Role_ID JOIN EntitledRolesForUsers eru ON er.EntitledRole_ID = eru.EntitledRole_ID
-                                WHERE er.EntitlementTypeInApp_ID IN (SELECT t.EntitlementTypeInApp_ID FROM EntitlementTypeInApp t WHERE t.EntitlementTypeInAppAcronym = 'PR') AND eru.UserID = _userID
-                                AND er.AuthAppProductID = _authAppProductID AND eru.IsRevoked IS FALSE AND COALESCE(er.IsDisabled, FALSE) IS FALSE) a
-                                ORDER BY IsDefault DESC, RoleName, RoleGroupName";
-            // ProductID on each RoleInfo comes from the argument, not from the row.
-            return await dc.Roles.FromSqlRaw(sql_query, sqlParams.Values.ToArray()).Select(r => new RoleInfo(r.RoleID, r.RoleName, r.RoleGroupName, productID, r.IsDefault, r.IsProductOwned, r.IsPublic)).ToArrayAsync();
+            return GetRoles(userID, productID);
         }
 
         UserInfo IUserDataInternal.CreateUser(string userName, string firstName, string lastName, string homePhone, string workPhone, string domain, string email,
@@ -595,35 +562,8 @@ namespace Meltavex.Security
 
         async Task IUserDataInternal.UpdateVerifiedUserRolesAsync(int userId, IEnumerable<RoleInfo> newRoles, IEnumerable<RoleInfo> rolesToRemove)
         {
-            using var dc = new InternalSecurityContext();
-            // Without the role-change notification setting the update is refused before any
-            // change. The error is logged with the acting user, the target user and both role
-            // lists, then thrown as an ArgumentNullException named after the setting.
-            var settingIdc = dc.SettingInfo.Where(s => s.NameSpace == MessagingManager.SecurityNamespace && s.ConfigName == MessagingManager.SecurityRoleChangeNotification).FirstOrDefault();
-            if (settingIdc == null)
-            {
-                var r1 = "RoleID: " + string.Join(';',newRoles.Select(r=> r.RoleID));
-                var r2 = "RoleID: " + string.Join(';',rolesToRemove.Select(r => r.RoleID));
-                var msg = string.Format(SecurityMessages.SecurityConfigurationUnavailableMessage, MessagingManager.SecurityRoleChangeNotification);
-                msg = msg + $" Action initiated by UserID: {AuthorizationProvider.Current.SessionData.UserID} on User: {userId} with Roles: {r1};{r2}";
-                Logging.Default.Error(msg);
-                throw new ArgumentNullException(MessagingManager.SecurityRoleChangeNotification, msg);
-            }
-            
-            // ExecuteDeleteAsync runs against the database at once and is not part of the later
-            // SaveChangesAsync, so the removals stand even if adding fails. An empty rolesToRemove
-            // deletes nothing. A role in both lists is removed and then added back.
-            await dc.RoleAssignments.Where(x => x.UserID == userId && rolesToRemove.Select(r => r.RoleID).Contains(x.RoleID)).ExecuteDeleteAsync();
-            //Add new roles
-            foreach(var newRole in newRoles)
-            {
-                var roleAssignment = new RoleAssignment() { RoleID = newRole.RoleID, UserID = userId };
-                dc.RoleAssignments.Add(roleAssignment);
-            }
-            await dc.SaveChangesAsync();
-
-            // Runs after the save so the forced user update sees the new assignments.
-            await ((ISecurityAdmin)Interfaces.SecurityProvider.Current).ForceUserUpdateAsync(userId);
+            // Removes rolesToRemove, then adds newRoles, and audits the change.
+            await SetUserRolesAsync(userId, newRoles, rolesToRemove).ConfigureAwait(false);
         }
 
         UserInfo IUserDataInternal.GetUser(string securityID)

@@ -86,7 +86,6 @@ namespace Meltavex.Security
                             WorkPhone = u.WorkPhone,
                             HomePhone = u.HomePhone,
                             Email = u.Email,
-                            DisplayName = u.DisplayName,
                         }).SingleOrDefault();
             }
             catch (Exception ex)
@@ -94,59 +93,6 @@ namespace Meltavex.Security
                 Logging.Default.Error("Multiple threads were prevented from accessing the database synchronously. - " + ex.Message);
                 throw;
             }
-        }
-
-        /// <summary>
-        /// Soft-deleted users, those with DeletedAt set, are skipped. If several live rows share an
-        /// OID, FirstOrDefault returns one of them.
-        /// </summary>
-        private async Task<UserInfo> GetUserByOIDAsync(string oid)
-        {
-            using var securityContext = new InternalSecurityReadOnlyContext();
-
-            return (from u in securityContext.Users
-                    where u.OID == oid && u.DeletedAt == null
-                    select new UserInfo
-                    {
-                        UserID = u.UserID,
-                        FirstName = u.FirstName,
-                        LastName = u.LastName,
-                        UserName = u.UserName,
-                        Domain = u.Domain,
-                        Email = u.Email,
-                        HomePhone = u.HomePhone,
-                        WorkPhone = u.WorkPhone,
-                        UseADAuthentication = u.UseADAuthentication,
-                        IsLdapUser = u.IsLdapUser,
-                        NPI = u.NPI,
-                        OID = u.OID
-                    }).FirstOrDefault();
-        }
-
-        private async Task<UserInfo> SaveUserAsync(UserInfo userData, bool assignNewUserToMedicalGroups = true)
-        {
-            UserInfo newUser = null;
-
-            // Only an admin caller or a new account (UserID 0) passes. IsAdminUser is blocked on
-            // synchronously.
-            if (this.IsAdminUser().ConfigureAwait(false).GetAwaiter().GetResult() || userData.UserID == 0)
-            {
-                using (var securityContext = new InternalSecurityContext())
-                {
-                    // The new account inherits every medical group of the session's active user.
-                    // It gets none if that user has no groups.
-                    var medicalGroups = (from umg in securityContext.UsersInMedicalGroups
-                                         where umg.UserID == AuthenticationSessionProvider.Current.GetActiveUsersID()
-                                         select umg.MedicalGroupID).ToArray();
-
-                    foreach (var medicalGroup in medicalGroups)
-                    {
-                        await ((IMedicalGroupMembership)MedicalGroupDataProvider.Current).AddUserToMedicalGroupAsync(medicalGroup, userData.UserID).ConfigureAwait(false);
-                    }
-                }
-            }
-
-            return newUser;
         }
 
         /// <summary>
@@ -171,8 +117,7 @@ namespace Meltavex.Security
                         // check the database once more to function as a last-ditch effort to prevent duplicate usernames
                         if (!userCount)
                         {
-                            // UserID 0 marks a new account. SaveUserAsync lets it through without
-                            // the admin check.
+                            // UserID 0 marks a new account.
                             var userData = new UserInfo
                             {
                                 UserID = 0,
@@ -305,75 +250,5 @@ namespace Meltavex.Security
         }
 
         #endregion
-    }
-
-    partial class UserDataProvider : IUserData
-    {
-        /// <summary>
-        /// Opens and disposes its own context. The overload that takes a context lets callers such
-        /// as CreateLdapUser share one.
-        /// </summary>
-        public async Task AuthorizeUserAsync(int userID, bool userIsAuthorized, int productID)
-        {
-            using (var securityContext = new InternalSecurityContext())
-            {
-                await AuthorizeUserAsync(userID, userIsAuthorized, productID, securityContext).ConfigureAwait(false);
-            }
-        }
-
-        /// <summary>
-        /// A role is returned only when it appears in both sets: an authorized LinkedUsers row for
-        /// this product where the user is either primary or linked, and a selected UserRoles row
-        /// for the same user and product. For example, linked roles {3, 5} and selected roles {5,
-        /// 8} give only role 5. If either set is empty, the result is empty.
-        /// </summary>
-        public async Task<RoleInfo[]> GetUserRolesAsync(int userID, int productID)
-        {
-            using (var securityContext = new InternalSecurityReadOnlyContext())
-            {
-                // These two queries are left as IQueryable so Entity Framework composes them into
-                // the final Roles query as subqueries, with one database round trip.
-                var actUserRoleIDs = from liu in securityContext.LinkedUsers
-                                     where (liu.PrimaryUserID == userID && liu.ProductID == productID && liu.IsAuthorized == true)
-                                         || (liu.LinkedUserID == userID && liu.ProductID == productID && liu.IsAuthorized == true)
-                                     select liu.RoleID;
-
-                var roleIDs = from ur in securityContext.UserRoles
-                              where ur.UserID == userID && ur.ProductID == productID && ur.IsSelected == true
-                              select ur.RoleID;
-
-                 return await (from r in securityContext.Roles
-                              where actUserRoleIDs.Any(ari => ari == r.RoleID)
-                              && roleIDs.Any(ri => ri == r.RoleID)
-                              select new RoleInfo
-                              {
-                                  // The role's IsRoleReadOnly column is exposed as IsReadOnly.
-                                  RoleID = r.RoleID,
-                                  RoleName = r.RoleName,
-                                  RoleDescription = r.RoleDescription,
-                                  ProductID = r.ProductID,
-                                  IsSecurityAdmin = r.IsSecurityAdmin,
-                                  IsCreator = r.IsCreator,
-                                  IsContact = r.IsContact,
-                                  IsEditor = r.IsEditor,
-                                  IsReviewer = r.IsReviewer,
-                                  IsBilling = r.IsBilling,
-                                  IsView = r.IsView,
-                                  IsReadOnly = r.IsRoleReadOnly,
-                                  IsBatchCreate = r.IsBatchCreate,
-                                  IsBetaTester = r.IsBetaTester,
-                                  IsProductManager = r.IsProductManager,
-                                  IsScheduler = r.IsScheduler,
-                                  IsRouter = r.IsRouter, 
-                                  IsChanger = r.IsChanger,
-                                  IsPriorReview = r.IsPriorReview,
-                                  IsJobFunction = r.IsJobFunction,
-                                  IsVendor = r.IsVendor,
-                                  IsDictator = r.IsDictator,
-                                  IsAssigner = r.IsAssigner,
-                                  IsCertification = r.IsCertification
-                              }).ToArrayAsync().ConfigureAwait(false);
-            }
-        }
     }
 }

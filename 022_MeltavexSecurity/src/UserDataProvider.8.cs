@@ -6,9 +6,9 @@ namespace Meltavex.Security
     using System.Linq.Expressions;
     using System.Threading.Tasks;
     using System.Transactions;
-    using Instrumentation.Logging;
+    using Meltavex.Instrumentation;
+    using static Instrumentation.Logging;
     using Microsoft.EntityFrameworkCore;
-    using Meltavex.Configuration.Interfaces;
     using Meltavex.HealthInformation.Data;
     using Meltavex.Security.Data;
     using Meltavex.Security.Data.Internal;

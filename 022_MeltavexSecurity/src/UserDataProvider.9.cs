@@ -5,7 +5,7 @@ using System.Transactions;
 
 using Meltavex.Utilities.Cryptography;
 using Meltavex.Data;
-using Meltavex.Instrumentation.Logging;
+using static Meltavex.Instrumentation.Logging;
 using Meltavex.Security.Data.Internal;
 
 namespace Meltavex.Security
@@ -14,7 +14,7 @@ namespace Meltavex.Security
     public partial class UserDataProvider : IUserDataInternal
     {
         //-----------------------------------------------------------------------------------------
-        async Task<UserInfo> IUserDataInternal.SaveUserAsync(UserInfo userData, bool assignNewUserToMedicalGroups)
+        private async Task<UserInfo> SaveUserAsync(UserInfo userData, bool assignNewUserToMedicalGroups = true)
         {
             //---------------------------------------------------------------
             // Store empty contact values as null
@@ -67,14 +67,14 @@ namespace Meltavex.Security
             }
 
             //---------------------------------------------------------------
-            // When requested, grant access to any medical groups that the new user
-            // should have access to based on what their new privileges/roles are.
+            // When requested, grant a new user the medical groups of the creating user
+            // (when the creating user's medical groups restrict what it sees).
             //---------------------------------------------------------------
             if (assignNewUserToMedicalGroups)
             {
                 // Runs after the commit, outside the transaction. A failure here leaves the saved
                 // user in place and still reaches the caller as an exception.
-                await this.AssignNewUserToMedicalGroupsByPermissionsAsync(userData.UserID, saved)
+                await this.AddNewUserToCurrentUserMedicalGroupsAsync(userData.UserID, saved)
                           .ConfigureAwait(false);
             }
 

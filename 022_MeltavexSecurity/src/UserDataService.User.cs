@@ -1,4 +1,3 @@
-using Meltavex.ComponentModel;
 using Meltavex.Instrumentation;
 using Meltavex.Instrumentation.Extensions;
 using Meltavex.Instrumentation.LoggingContext;

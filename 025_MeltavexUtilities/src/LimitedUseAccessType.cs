@@ -4,6 +4,7 @@ namespace Meltavex.Utilities
     {
         Unknown,
         StudyAccess,
-        PatientAccess
+        PatientAccess,
+        Normal
     }
 }

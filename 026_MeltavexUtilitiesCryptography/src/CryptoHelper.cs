@@ -13,7 +13,7 @@ namespace Meltavex.Utilities.Cryptography
     /// Static entry point for locating certificates in the local stores, signing and encrypting
     /// payloads, and creating random access keys.
     /// </summary>
-    public static class CryptoHelper
+    public static partial class CryptoHelper
     {
         /// <summary>
         /// One shared instance, used by Encrypt and Decrypt whenever the caller passes no

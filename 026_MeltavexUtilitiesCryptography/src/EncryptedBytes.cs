@@ -3,13 +3,11 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using Newtonsoft.Json;
-using Meltavex.IO.Streams.Peekable;
 
 [assembly: InternalsVisibleTo("Meltavex.Utilities.Cryptography.Tests")]
 namespace Meltavex.Utilities.Cryptography
 {
-    [Serializable]
-    public class EncryptedBytes
+    public partial class EncryptedBytes
     {
         private EncryptedBytes(Stream unencryptedInputStream, Stream encryptedOutputStream, IEncryptionCertificateManager certificateManager)
             : this(unencryptedInputStream, encryptedOutputStream, certificateManager, null)
@@ -41,16 +39,6 @@ namespace Meltavex.Utilities.Cryptography
             throw new NotSupportedException(); // we cannot be sure the Encrypted bytes actually start at the beginning of the stream
         }
         
-        public static byte[] ExtractData(Stream encryptedInputStream, IEncryptionCertificateManager certificateManager, string altKeyContainerName = null)
-        {
-            using (var unencryptedOutputStream = new MemoryStream())
-            {
-                ExtractData(encryptedInputStream, unencryptedOutputStream, certificateManager, altKeyContainerName);
-                // The whole plaintext is buffered in memory before being returned.
-                return unencryptedOutputStream.ToArray();
-            }
-        }
-
         public static void ExtractData(Stream encryptedInputStream, Stream decryptedOutputStream, IEncryptionCertificateManager certificateManager, bool verifyCheckSum = true)
         {
             // Null cannot bind to a bool, so this resolves to the overload taking a key container
@@ -73,17 +61,6 @@ namespace Meltavex.Utilities.Cryptography
         /// <summary>
         /// Tests to see if the provided byte array is encrypted or not
         /// </summary>
-        /// <param name="encryptedBytes">When test is over the position of the encryptedBytes will be at the beginning</param>
-        /// <returns>true if the byte array is encrypted. false otherwise.</returns>
-        [Obsolete("This method depends on the stream being a seekable stream and can fail and runtime, therefore it shouldn't be used. Consider using a PeekableStream and checking using the PeekedBytes.")]
-        public static bool IsEncrypted(Stream encryptedBytes)
-        {
-            return EncryptionHelper.IsEncrypted(encryptedBytes);
-        }
-
-        /// <summary>
-        /// Tests to see if the provided byte array is encrypted or not
-        /// </summary>
         /// <param name="encryptedBytes">If caller determines stream is encrypted, the bytes are not read and the stream is rewrapped in a PeekableStream</param>
         /// <returns>true if the byte array is encrypted. false otherwise.</returns>
         public static bool IsEncrypted(ref Stream encryptedBytes)
@@ -96,17 +73,6 @@ namespace Meltavex.Utilities.Cryptography
         public static bool IsEncrypted(byte[] encryptedBytes)
         {
             return EncryptionHelper.IsEncrypted(encryptedBytes);
-        }
-
-        public static string ComputeThumbprintForKey(string xmlKeyRepresentation)
-        {
-            using (var parser = new RSACryptoServiceProvider())
-            {
-                parser.FromXmlString(xmlKeyRepresentation);
-                // Only public parameters are exported, so public and private XML of the same pair
-                // yield the same thumbprint.
-                return CryptoHelper.ComputeThumbprintForKey(parser.ExportParameters(false));
-            }
         }
     }
 }

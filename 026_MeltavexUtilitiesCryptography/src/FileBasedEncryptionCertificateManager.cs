@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
-using Meltavex.Common.Security;
 
 namespace Meltavex.Utilities.Cryptography
 {

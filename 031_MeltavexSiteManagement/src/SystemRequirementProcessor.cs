@@ -171,8 +171,8 @@ namespace Meltavex.SiteManagement
 
             //get the name of the appropriate windows hosting bundle from TELBEVEX.
             var sid = Win32.GetLocalMachineSID();
-            var preferredConnectPointForAnyMeltavexServices = ConnectPointManager.Current.GetPreferredConnectPoint();
-            IFileStore fileStore = RemotingHelper.GetRemoteObject<IFileStore>("FileStore", preferredConnectPointForAnyMeltavexServices);
+            var preferredConnectPointForAnyMeltavexServices = ConnectPointManager.GetPreferredConnectPoint();
+            IFileStore fileStore = Common.Remoting.RemotingHelper.GetRemoteObject<IFileStore>("FileStore", preferredConnectPointForAnyMeltavexServices);
             var boqualifier = new VersionQualifier(requiredVersion);
             var installerFileInfo = fileStore.GetFileInformation(sid, runtime, boqualifier);
             if (string.IsNullOrEmpty(installerFileInfo?.Name) || !Version.TryParse(installerFileInfo.VersionString, out var installerVersion))
@@ -351,7 +351,7 @@ namespace Meltavex.SiteManagement
                 }
                 else
                 {
-                    Logging.Default.Error($"The Microsoft {updateName} Installer update failed.", dotNetUpdate.ExitCode.ToString());
+                    Logging.Default.Error($"The Microsoft {updateName} Installer update failed.", dotNetUpdate.ExitCode.ToString(), null);
                     return false;
                 }
             }

@@ -22,7 +22,7 @@ namespace Meltavex.Common.Configuration
             // Use the DefaultSettingsStoreFactory since this is a library and we don't know what the product
             // for sure should be.
             ISettingsStoreFactory defaultSettingsStoreFactory = new DefaultSettingsStoreFactory();
-            ISettingsStore store = defaultSettingsStoreFactory.GetStore(Settings.StoreType.Ubiquitous, Settings.CompanyName, Settings.ProductName, Settings.ProductVersion, null, null);
+            Settings.ISettingsStore store = defaultSettingsStoreFactory.GetStore(Settings.StoreType.Ubiquitous, Settings.CompanyName, Settings.ProductName, Settings.ProductVersion, null, null);
             var productFolder = store.GetString("InstallPath", "");
             if (string.IsNullOrWhiteSpace(productFolder))
             {

@@ -23,7 +23,7 @@ namespace Meltavex.Common.Configuration
             _configurationUpdatedUTC = configurationUpdatedUTC;
             // The SID, product and application are always taken from the process that creates the
             // acknowledgement, not from the configuration.
-            _machineSid = global::Meltavex.Common.Configuration.MachineSid.GetSid();
+            _machineSid = global::Meltavex.Services.Security.MachineIdentifier.CurrentMachineSid();
             _productName = Settings.ProductName;
             _application = ApplicationSettings.ApplicationName;
         }

@@ -98,5 +98,6 @@ namespace Meltavex.Common.Configuration
             // other.
             return new string[] { SiteManagement, Database, ObjectStore, PACS, RIS };
         }
+        public static string GetMarketingName(string productName) => productName == "COVID-19 AI Client" ? "Meltavex AI COVID-19" : productName;
     }
 }

@@ -44,7 +44,14 @@ namespace Meltavex.Common.Configuration
         Type = 33,
         NonSecurity = 34,
         Security = 35,
-        EncryptedGuid = 36
+        EncryptedGuid = 36,
+        Restriction = 37,
+        PatientIDRestriction = 38,
+        PatientGroupRestriction = 39,
+        StudyUIDRestriction = 40,
+        MedicalGroupRestriction = 41,
+        AccessType = 42,
+        PatientAccessGuidIdentifier = 43
     }
 
 }

@@ -41,7 +41,7 @@ namespace Meltavex.Common.Configuration
 
         static License()
         {
-            LocalMachineSID = MachineIdentification.GetMachineSID();
+            LocalMachineSID = Meltavex.Services.Security.MachineIdentifier.CurrentMachineSid();
         }
 
         [XmlIgnore]

@@ -17,7 +17,7 @@ namespace Meltavex.Common.Configuration
 
             try
             {
-                address = ConnectPointManager.Current.GetPreferredConnectPoint("Database").Address;
+                address = ConnectPointManager.GetPreferredConnectPoint("Database").Address;
             }
             catch
             {

@@ -222,6 +222,14 @@ namespace Meltavex.Common.Configuration
         }
 
         /// <summary>
+        /// Gets the representative assembly's product version from its numeric parts (e.g. 7.2.0.15).
+        /// </summary>
+        public static Version ProductVersion
+        {
+            get { return FileVersionInfo.GetProductVersion(); }
+        }
+
+        /// <summary>
         /// Gets the company component of the registry path to this process's InstallPath registry key.
         /// <para>(i.e. \\Software\\MeltaVex\\NovaPACS\\2.0\\InstallPath)<para>
         /// </summary>
@@ -496,7 +504,9 @@ namespace Meltavex.Common.Configuration
             Machine,
             Site,
             Ubiquitous,
-            User
+            User,
+            All,
+            Roaming
         }
 
         #endregion
@@ -707,6 +717,14 @@ namespace Meltavex.Common.Configuration
             {
                 SetString(name, newValue.ToString(NumberFormatInfo.InvariantInfo));
             }
+            public long GetLong(string name, long defaultValue)
+            {
+                return Int64.Parse(GetString(name, defaultValue.ToString(NumberFormatInfo.InvariantInfo), false), NumberFormatInfo.InvariantInfo);
+            }
+            public void SetLong(string name, long newValue)
+            {
+                SetString(name, newValue.ToString(NumberFormatInfo.InvariantInfo));
+            }
             public double GetDouble(string name, double defaultValue)
             {
                 return Double.Parse(GetString(name, defaultValue.ToString(NumberFormatInfo.InvariantInfo), false), NumberFormatInfo.InvariantInfo);
@@ -762,7 +780,7 @@ namespace Meltavex.Common.Configuration
             /// <returns></returns>
             public String GetString(string name, string defaultValue)
             {
-                string value = ConfigurationManager.AppSettings[name];
+                string value = System.Configuration.ConfigurationManager.AppSettings[name];
                 if (value == null)
                 {
                     // Unlike the registry store, the default is returned without being saved and
@@ -789,7 +807,7 @@ namespace Meltavex.Common.Configuration
             /// <returns><b>True</b> if the setting exists.</returns>
             public bool Exists(string name)
             {
-                return (ConfigurationManager.AppSettings[name] != null);
+                return (System.Configuration.ConfigurationManager.AppSettings[name] != null);
             }
             public bool GetBool(string name, bool defaultValue)
             {
@@ -806,6 +824,14 @@ namespace Meltavex.Common.Configuration
                 return Int32.Parse(GetString(name, defaultValue.ToString(NumberFormatInfo.InvariantInfo)), NumberFormatInfo.InvariantInfo);
             }
             public void SetInt(string name, int newValue)
+            {
+                SetString(name, newValue.ToString(NumberFormatInfo.InvariantInfo));
+            }
+            public long GetLong(string name, long defaultValue)
+            {
+                return Int64.Parse(GetString(name, defaultValue.ToString(NumberFormatInfo.InvariantInfo)), NumberFormatInfo.InvariantInfo);
+            }
+            public void SetLong(string name, long newValue)
             {
                 SetString(name, newValue.ToString(NumberFormatInfo.InvariantInfo));
             }
@@ -913,6 +939,9 @@ namespace Meltavex.Common.Configuration
 
             int GetInt(string name, int defaultValue);
             void SetInt(string name, int newValue);
+
+            long GetLong(string name, long defaultValue);
+            void SetLong(string name, long newValue);
 
             double GetDouble(string name, double defaultValue);
             void SetDouble(string name, double newValue);

@@ -30,7 +30,7 @@ namespace Meltavex.Common.Configuration {
             _siteCode = siteCode;
             // The SID is taken from the machine that builds the qualifier, not the machine the
             // configuration is for.
-            _machineSID = MachineSid.GetSid();
+            _machineSID = Meltavex.Services.Security.MachineIdentifier.CurrentMachineSid();
         }
 
         /// <summary>

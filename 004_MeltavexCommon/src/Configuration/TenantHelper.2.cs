@@ -4,43 +4,8 @@ namespace Meltavex.Common.Configuration
     using Microsoft.Win32;
 
     // These two classes are what will be used to allow a tenant to create new services that need individual ports (for now).
-    internal class TenantHelper
+    public partial class TenantHelper
     {
-        /// <summary>
-        /// GetTenantInfo writes a registry index for an unknown tenant, and it runs before the
-        /// isolated check, so both modes have that side effect.
-        /// </summary>
-        public static int GetDefaultPortForService(String tenantName, String serviceName)
-        {
-            int manualTenantIndex = new TenantInfoHelper().GetTenantInfo(tenantName).Index;
-            Int32 portRangeBase = ServicePortTool.Get_PortRange_Base_FromRegistry();
-            if (ProductSettings.Current.IsIsolated)
-            {
-                return GetDefaultPortForServiceInIsolatedMode(serviceName);
-            }
-
-            try
-            {
-                // Only a FormatException is wrapped with the service name; other exceptions pass
-                // through unchanged.
-                return ServiceResolver.GetServicePort(serviceName).PortNumber;
-            }
-            catch (System.FormatException formatException)
-            {
-                throw new System.Exception(string.Format("Unable to determine the number of the {0}", serviceName), formatException);
-            }
-        }
-
-        internal static int GetDefaultPortForServiceInIsolatedMode(String serviceName)
-        {
-            if (serviceName == null)
-            {
-                throw new System.ArgumentNullException("serviceName");
-            }
-
-            return ServiceResolver.GetServicePort(serviceName).PortNumber;
-        }
-
         /// <summary>
         /// Tries writable HKLM\Software\Meltavex, then HKCU, and finally creates the key under
         /// HKCU. A key that exists but can't be opened for writing throws instead of falling

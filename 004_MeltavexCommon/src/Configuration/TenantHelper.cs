@@ -7,7 +7,7 @@ namespace Meltavex.Common.Configuration
 {
     // This class is responsible for determining the system tenant index and port number
     // generation for each service of each product in multi-tenant mode.
-    public class TenantHelper
+    public partial class TenantHelper
     {
         // This private static variable contains the calculated ports for each known
         // service for each known product.
@@ -145,6 +145,12 @@ namespace Meltavex.Common.Configuration
             int count = subKeys.Count(p => !allProducts.Contains(p));
             return count;
         }       
+
+        // Returns the number of tenants on this machine; 0 on a single-tenant installation.
+        public static int TenantCount
+        {
+            get { return Settings.IsMultiTenant ? GetCurrentTenantCount() : 0; }
+        }
 
         public static int CurrentTenantIndex
         {

@@ -18,5 +18,15 @@ namespace Meltavex.Common.Remoting
         public ConnectPointConfiguration()
         {
         }
+
+        /// <summary>
+        /// Address and port of one connect point, in serializable form.
+        /// </summary>
+        [Serializable]
+        public class ConnectPointInfo
+        {
+            public string Address;
+            public int Port;
+        }
     }
 }

@@ -64,6 +64,16 @@ namespace Meltavex.Common.Remoting
                 }
             }
         }
+        /// <summary>
+        /// The product's points from the last configuration processed; empty when none was received.
+        /// </summary>
+        internal ConnectPoint[] GetConfiguredConnectPoints(string productName)
+        {
+            string serializedPoints;
+            this.connectPointCache.TryGetValue(productName, out serializedPoints);
+            return ConnectPointManager.StringToConnectPoints(serializedPoints);
+        }
+
         void IConfigurationProcessor.RevertToDefault()
         {
             // Changing a value while enumerating Keys throws InvalidOperationException on .NET

@@ -76,6 +76,14 @@ namespace Meltavex.Common.Remoting
             }
         }
 
+        /// <summary>
+        /// Gets the name of the product whose connect points are selected by default.
+        /// </summary>
+        public static string GetProductName()
+        {
+            return CurrentProduct;
+        }
+
         internal static string ProductToEscalateTo
         {
             get

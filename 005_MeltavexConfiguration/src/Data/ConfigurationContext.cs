@@ -10,7 +10,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.Extensions.Logging;
-using Meltavex.Configuration.Interfaces;
 using Meltavex.Configuration.Data;
 using Meltavex.Data;
 

@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using Meltavex.Configuration.Interfaces;
 
 namespace Meltavex.Configuration.Data
 {

@@ -1,5 +1,5 @@
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
-using Meltavex.Configuration.Common;
+using Microsoft.EntityFrameworkCore;
 
 namespace Meltavex.Configuration.Data
 {

@@ -236,7 +236,7 @@ namespace Meltavex.Common.Installation
         var context = GetWorkingContextType();
         password = Encryption.AsymmetricDecrypt(encryptedPassword, new CryptoKeyManager().GetPrivateKey());
         var accessToken = IntPtr.Zero;
-        return InstallationManager.LogonUser(accountName, GetDomainPrefix(), password, InstallationManager.LogonType.LOGON32_LOGON_NETWORK, InstallationManager.LogonProvider.LOGON32_PROVIDER_DEFAULT, ref accessToken);
+        return MachineIdentity.LogonUser(accountName, GetDomainPrefix(), password, MachineIdentity.LogonType.LOGON32_LOGON_NETWORK, MachineIdentity.LogonProvider.LOGON32_PROVIDER_DEFAULT, ref accessToken);
       }
       catch(Exception e)
       {

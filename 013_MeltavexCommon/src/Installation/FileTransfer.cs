@@ -201,7 +201,7 @@ namespace Meltavex.Common.Installation
                 catch (Exception ex2)
                 {
                     ex2.Data["FileName"] = to;
-                    Logging.Default.Error("Unable to delete file that was only partially downloaded.", ErrorSeverity.Warning, ex2);
+                    Logging.Default.Error("Unable to delete file that was only partially downloaded.", ErrorSeverity.Minor, ex2);
                 }
             }
             else // move the temp file to the final spot
@@ -369,7 +369,7 @@ namespace Meltavex.Common.Installation
             getter.compressedStore = store;
             getter.file = file;
             getter.versionQualifier = version;
-            getter.machineSID = SecurityHelper.GetSID();
+            getter.machineSID = MachineIdentity.GetMachineIdentifier();
             getter.useCompressedStore = true;
             getter.pageHash = null;
             getter.pageIsCompressed = false;
@@ -597,6 +597,8 @@ namespace Meltavex.Common.Installation
         {
             CopyFileFromRemote(file, to, null, null, null, null);
         }
+
+        public static System.Threading.Tasks.Task GetFileAsync(string file, string to, VersionQualifier version = null, WaitHandle quit = null) => System.Threading.Tasks.Task.Run(() => CopyFileFromRemote(file, to, version, null, null, quit));
         #endregion
     }
 }

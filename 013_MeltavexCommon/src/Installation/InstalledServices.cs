@@ -7,7 +7,7 @@ using System.Data.SqlClient;
 
 using Meltavex.Common.Configuration;
 using Meltavex.Instrumentation;
-using Meltavex.Instrumentation.Logging;
+using static Meltavex.Instrumentation.Logging;
 
 namespace Meltavex.Common.Installation
 {

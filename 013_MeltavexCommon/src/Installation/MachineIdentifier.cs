@@ -39,7 +39,7 @@ namespace Meltavex.Common.Installation
       MachineIdentifier id = new MachineIdentifier();
 
       id._computerName = System.Environment.MachineName;
-      id._securityID = InstallationManager.GetSID();
+      id._securityID = MachineIdentity.GetMachineIdentifier();
       id._siteCode = CompanySettings.SiteCode;
       id._domainName = null;
       id.IsDomainController = GetIsDomainController();

@@ -206,7 +206,7 @@ namespace Meltavex.Common.Installation
         /// Builds a reduced copy for status reporting. Settings, MinimumTelbevexVersion and IsIsolated
         /// keep their defaults, and each package is replaced by its own status report.
         /// </summary>
-        internal ProductManifest CloneForStatusReport()
+        public ProductManifest ToStatusReport()
         {
             var pm = new ProductManifest();
             pm.InstallStatus = this._installStatus;

@@ -13,13 +13,13 @@ namespace Meltavex.Common.Interfaces
         /// <summary>
         /// Pages are fetched one call at a time; totalPages tells the caller how many to request.
         /// </summary>
-        byte[] GetCompressedFile(string machineSID, string file, Meltavex.TelbevexApi.ComponentVersionQualifier.VersionQualifier versionQualifier, int page, out int totalPages);
+        byte[] GetCompressedFile(string machineSID, string file, VersionQualifier versionQualifier, int page, out int totalPages);
 
         /// <summary>
         /// pageHash comes with each page, and fileIsCompressed tells the caller whether the
         /// returned bytes still need decompressing.
         /// </summary>
-        byte[] GetFile(string machineSID, string file, Meltavex.TelbevexApi.ComponentVersionQualifier.VersionQualifier versionQualifier
+        byte[] GetFile(string machineSID, string file, VersionQualifier versionQualifier
                             , int page, out int totalPages, out byte[] pageHash, out bool fileIsCompressed);
 
         /// <summary>

@@ -52,6 +52,11 @@ namespace Meltavex.Common.Interfaces {
     /// </summary>
     void UpdateInstallationStatus(MachineIdentifier machineID, InstallationManifest status);
 
+    /// <summary>
+    ///   Authorizes the machine with an activation key and returns the site it belongs to.
+    /// </summary>
+    TelbevexPostAuthInstallInfo Authorize(MachineInfo machineInfo, string activationKey);
+
   }
 
 }

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 namespace Meltavex.Instrumentation.Tasks
 {
@@ -13,6 +15,24 @@ namespace Meltavex.Instrumentation.Tasks
         private Thread _taskThread;
         private readonly ManualResetEvent _quitEvent = new ManualResetEvent(false);
         private readonly bool _isAsynchronous;
+
+        /// <summary> Raised after each task succeeds. </summary>
+        public event EventHandler TaskCompleted;
+
+        /// <summary> Description of the task being tried, or null before the first one starts. </summary>
+        public string CurrentTaskName { get; private set; }
+
+        /// <summary> Description of the last task that succeeded. </summary>
+        public string LastTaskCompleted { get; private set; }
+
+        /// <summary> Local time the last task succeeded; MinValue until one has. </summary>
+        public DateTime LastTaskCompletionTime { get; private set; }
+
+        /// <summary> Descriptions of all tasks, in the order they run. </summary>
+        public IEnumerable<string> GetTaskList()
+        {
+            return _tasks.Select(t => t.Description).ToList();
+        }
 
         public TaskManager(RetryTask[] tasks, bool isAsynchronous)
         {
@@ -59,6 +79,7 @@ namespace Meltavex.Instrumentation.Tasks
                 {
                     break;
                 }
+                CurrentTaskName = task.Description;
                 // MinValue makes sure the first failure of each task is logged as a warning.
                 var lastNotification = DateTime.MinValue;
                 do
@@ -68,6 +89,9 @@ namespace Meltavex.Instrumentation.Tasks
                         Logging.Default.Verbose(string.Format("Trying Task: {0}", task.Description));
                         task.Run();
                         Logging.Default.Verbose(string.Format("Task completed successfully: {0}", task.Description));
+                        LastTaskCompleted = task.Description;
+                        LastTaskCompletionTime = DateTime.Now;
+                        TaskCompleted?.Invoke(this, EventArgs.Empty);
                         break;
                     }
                     catch (Exception ex)

@@ -36,6 +36,14 @@ namespace Meltavex.Security.Exceptions
 		}
 
 		/// <summary>
+		/// Initializes a new instance of the InvalidUserOrPasswordException class with the exception that caused it.
+		/// </summary>
+		/// <param name="innerException">The exception that is the cause of this exception.</param>
+		public InvalidUserOrPasswordException(Exception innerException) : base(innerException)
+		{
+		}
+
+		/// <summary>
 		/// Initializes a new instance of the InvalidUserOrPasswordException class with serialized data.
 		/// </summary>
 		/// <param name="info">The object that holds the serialized object data</param>

@@ -92,10 +92,10 @@ namespace Meltavex.Security.Implementation
         {
             // A ProductId of 0 means unset, so the ID is looked up from the product name; any
             // non-zero ID is used as given.
-            var productId = lut.ProductId == 0 ? ProductDataProvider.Current.GetProductID(product: lut.Product) : (int?)lut.ProductId;
+            var productId = lut.ProductId == 0 ? ProductDataProvider.Current.GetProductID(productName: lut.Product) : (int?)lut.ProductId;
             // The challenge response is never stored as given, only as the Base64 text of its
             // Hash() bytes; a null, empty or whitespace response stores null.
-            string requiredResponse = string.IsNullOrWhiteSpace(lut.RequiredResponse) ? null : System.Convert.ToBase64String(lut.RequiredResponse.Hash());
+            string requiredResponse = string.IsNullOrWhiteSpace(lut.RequiredResponse) ? null : System.Convert.ToBase64String(Meltavex.Utilities.Encryption.GetHash(lut.RequiredResponse));
 
             using (var internalContext = new InternalSecurityContext())
             {
@@ -103,16 +103,16 @@ namespace Meltavex.Security.Implementation
                 // not disposed before the insert ends; a failure surfaces as an
                 // AggregateException.
                 internalContext.LimitedUseTokensInsertAsync(
-                    key: lut.Key,
-                    parameterUID: lut.ParameterUID,
-                    parameters: lut.Parameters,
-                    expirationUTC: lut.ExpirationUtc,
-                    productID: productId,
-                    auditAs: lut.AuditAs,
-                    maximumUses: lut.MaximumUses,
-                    requiredResponseEncoded: requiredResponse,
-                    responseCaseInsensitive: lut.ResponseCaseInsensitive,
-                    lockoutAttemptThreshold: lut.LockoutAttemptThreshold
+                    prmKey: lut.Key,
+                    prmParameterUid: lut.ParameterUID,
+                    prmParameters: lut.Parameters,
+                    prmExpirationUtc: lut.ExpirationUtc,
+                    prmProductId: productId,
+                    prmAuditAs: lut.AuditAs,
+                    prmMaximumUses: lut.MaximumUses,
+                    prmRequiredResponse: requiredResponse,
+                    prmResponseCaseInsensitive: lut.ResponseCaseInsensitive,
+                    prmLockoutAttemptThreshold: lut.LockoutAttemptThreshold
                 ).Wait();
             }
         }
@@ -132,7 +132,7 @@ namespace Meltavex.Security.Implementation
             {
                 // update(lut) runs before the write call is made, so an exception thrown by update
                 // leaves the stored parameters unchanged.
-                context.LimitedUseTokensUpdateParametersAsync(key: key, parameters: update(lut)).Wait();
+                context.LimitedUseTokensUpdateParametersAsync(prmKey: key, prmParameters: update(lut)).Wait();
             }
         }
 
@@ -144,7 +144,7 @@ namespace Meltavex.Security.Implementation
             var lut = (await GetLUTEntryAsync(key: key, parameterUID: Guid.Empty, limitedUseID: null).ConfigureAwait(continueOnCapturedContext: false)).ToLimitedUseToken();
             using (var context = new InternalSecurityContext())
             {
-                await context.LimitedUseTokensUpdateParametersAsync(key: key, parameters: update(lut)).ConfigureAwait(continueOnCapturedContext: false);
+                await context.LimitedUseTokensUpdateParametersAsync(prmKey: key, prmParameters: update(lut)).ConfigureAwait(continueOnCapturedContext: false);
             }
         }
 
@@ -174,7 +174,7 @@ namespace Meltavex.Security.Implementation
             {
                 // Unlike the key-based overloads, this one writes through the legacy update keyed
                 // on parameter UID.
-                await context.LimitedUseTokensUpdateParametersLegacyAsync(parameterUID: parameterUID, parameters: update(lut)).ConfigureAwait(continueOnCapturedContext: false);
+                await context.LimitedUseTokensUpdateParametersLegacyAsync(prmParameterUid: parameterUID, prmParameters: update(lut)).ConfigureAwait(continueOnCapturedContext: false);
             }
         }
 
@@ -262,7 +262,7 @@ namespace Meltavex.Security.Implementation
             // the next.
             try
             {
-                var eformToken = new LimitedUseParametersRoot(parameterUIDsJson: parameters);
+                var eformToken = new LimitedUseParametersRoot(json: parameters);
                 // Any non-null challenge info ends the search here, even when its description is
                 // null.
                 if (eformToken.Security.SecurityChallengeInfo != null)
@@ -274,7 +274,7 @@ namespace Meltavex.Security.Implementation
 
             try
             {
-                var eformToken = new EFormPatientPacketLimitedUseParameters(parameterUIDsJson: parameters);
+                var eformToken = new EFormPatientPacketLimitedUseParameters(json: parameters);
                 // Here the description itself must be non-null. A null Security or
                 // SecurityChallengeInfo throws and is caught by the empty catch.
                 if (eformToken.Security.SecurityChallengeInfo.ChallengeDescription != null)
@@ -297,7 +297,7 @@ namespace Meltavex.Security.Implementation
 
             try
             {
-                var eformToken = new LimitedUseParametersRoot(parameterUIDsJson: parameters);
+                var eformToken = new LimitedUseParametersRoot(json: parameters);
                 if (eformToken.Security.SecurityChallengeInfo != null)
                 {
                     return eformToken.Security.SecurityChallengeInfo?.ChallengeDescription;
@@ -307,7 +307,7 @@ namespace Meltavex.Security.Implementation
 
             try
             {
-                var eformToken = new EFormPatientPacketLimitedUseParameters(parameterUIDsJson: parameters);
+                var eformToken = new EFormPatientPacketLimitedUseParameters(json: parameters);
                 if (eformToken.Security.SecurityChallengeInfo.ChallengeDescription != null)
                 {
                     return eformToken.Security.SecurityChallengeInfo?.ChallengeDescription;

@@ -19,7 +19,7 @@ namespace Meltavex.Utilities.Cryptography
 	/// Please note that the key uses 2 different certificates for encryption/decryption.
 	/// </summary>
 	[Serializable]
-	public class EncryptedBytes
+	public partial class EncryptedBytes
 	{
 		/// <summary>
 		/// Default SymmetricAlgorithm used for .NET is Rijndael (AES); Default key sizes: 128, 192 (default), 256. KeySize is in bits.
@@ -278,6 +278,17 @@ namespace Meltavex.Utilities.Cryptography
 		{
 			// Convert input data to EncryptedBytes object
 			var bf = new BinaryFormatter { Binder = new EncryptedBytesBinder() };
+
+			// Data in the "NRE\x1d" format of AesProvider (CryptoHelper.Encrypt, EncryptedBytes.Encrypt(Stream, Stream, ...))
+			// is decrypted by that provider.
+			if (EncryptionHelper.IsEncrypted(encryptedBytes))
+			{
+				using (var decrypted = new MemoryStream())
+				{
+					ExtractData(encryptedBytes, decrypted, certificateManager, altKeyContainerName);
+					return decrypted.ToArray();
+				}
+			}
 
 			// Input that does not look encrypted is returned unchanged rather than rejected, so
 			// plain data passes through.

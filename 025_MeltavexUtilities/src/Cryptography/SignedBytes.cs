@@ -8,7 +8,7 @@ using System.Security.Cryptography.X509Certificates;
 namespace Meltavex.Utilities.Cryptography
 {
     [Serializable]
-    public class SignedBytes
+    public partial class SignedBytes
     {
         // this just makes it so we can version this.
         readonly short _version;

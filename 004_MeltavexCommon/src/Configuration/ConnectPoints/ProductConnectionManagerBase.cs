@@ -319,7 +319,7 @@ namespace Meltavex.Common.Configuration.ConnectPoints
 
                 // While the manager-wide flag is off, the loop goes back to waiting without
                 // testing.
-                if (ConnectPointManager.Current.TestingConnectPotints == false)
+                if (ConnectPointManager.TestingConnectPotints == false)
                     continue;
 
                 // Assigned out into a local variable to ensure values are not changed in the middle of the iteration.

@@ -1605,4 +1605,61 @@ namespace Meltavex.Configuration.Data.Local
             return procResults.AsQueryable();
         }
     }
+
+    /// <summary>
+    /// The base local configuration context: the connection to the local database and the
+    /// defaults the derived context overrides.
+    /// </summary>
+    public class LocalConfigurationContextBase<T> : DbContext where T : DbConnection
+    {
+        /// <summary>
+        /// Database connection string
+        /// </summary>
+        private readonly string _connectionString;
+
+        public LocalConfigurationContextBase(string connectionString)
+        {
+            // This is used only when OnConfiguring finds no connection already supplied.
+            _connectionString = connectionString;
+        }
+
+        /// <summary>
+        /// Returns command timeout for the context: the Database facade's, else 30 seconds.
+        /// </summary>
+        protected virtual TimeSpan GetCommandTimeout()
+        {
+            return TimeSpan.FromSeconds(Database.GetCommandTimeout() ?? 30);
+        }
+
+        /// <summary>
+        /// Gets the description of how the result parameter is bound in the command.
+        /// </summary>
+        protected virtual ParameterDirection ReturnValueParameterDirection
+        {
+            get { return ParameterDirection.ReturnValue; }
+        }
+
+        protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
+        {
+            if (optionsBuilder == null)
+            {
+                throw new ArgumentNullException(nameof(optionsBuilder));
+            }
+            // Same rule as ConfigurationContextBase<T>: the constructor's connection string is used
+            // unless a connection string or connection was supplied already.
+            if (!optionsBuilder.IsConfigured || !optionsBuilder.Options.Extensions.OfType<Microsoft.EntityFrameworkCore.Infrastructure.RelationalOptionsExtension>().Any(ext => !string.IsNullOrEmpty(ext.ConnectionString) || ext.Connection != null) && !optionsBuilder.Options.Extensions.Any(ext => !(ext is Microsoft.EntityFrameworkCore.Infrastructure.RelationalOptionsExtension) && !(ext is Microsoft.EntityFrameworkCore.Infrastructure.CoreOptionsExtension)))
+            {
+                if (typeof(T) == typeof(NpgsqlConnection))
+                {
+                    optionsBuilder.UseNpgsql(_connectionString);
+                }
+                else
+                {
+                    throw new NotSupportedException();
+                }
+            }
+
+            base.OnConfiguring(optionsBuilder);
+        }
+    }
 }

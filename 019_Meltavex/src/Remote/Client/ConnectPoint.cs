@@ -1,3 +1,4 @@
+global using ConnectPoint = Meltavex.Remote.Client.ConnectPoint;
 using System;
 
 using Meltavex.Remote.Client;

@@ -6,7 +6,6 @@ using System.Data;
 using System.Data.Common;
 
 using Microsoft.EntityFrameworkCore;
-using Meltavex.Security.Interfaces.Models;
 using Npgsql;
 using NpgsqlTypes;
 using System.Threading;

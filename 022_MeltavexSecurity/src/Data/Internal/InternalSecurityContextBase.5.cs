@@ -17,12 +17,6 @@ namespace Meltavex.Security.Data.Internal
 
     public partial class InternalSecurityContextBase : InternalSecurityContextBase<NpgsqlConnection>
     {
-        /// <summary>
-        /// Every call below reads the procedure's integer result through an unnamed parameter with
-        /// this direction. Changing it changes how all of them get their result back.
-        /// </summary>
-        protected override ParameterDirection ReturnValueParameterDirection => ParameterDirection.ReturnValue;
-
         //****************************
         #region MembershipUpdateLicenseAcceptanceByUserAndProduct
 

@@ -11,7 +11,6 @@ using System.Threading.Tasks;
 
 using Microsoft.EntityFrameworkCore;
 
-using Meltavex.Configuration.Interfaces;
 
 using Newtonsoft.Json;
 
@@ -312,9 +311,9 @@ namespace Meltavex.Security.Data.Internal
         }
         /// <summary>
         /// Bounds the call by GetCommandTimeout. The await stays inside the using block so the
-        /// token source lives until the call finishes.
+        /// token source lives until the call finishes. A null permission deletes every revocation of the role.
         /// </summary>
-        public async Task<int> RevokedPermissionsDeleteAsync(int? prmRoleId, string prmPermission)
+        public async Task<int> RevokedPermissionsDeleteAsync(int? prmRoleId, string prmPermission = null)
         {
             TimeSpan commandTimeout = GetCommandTimeout();
             using (var cancellationTokenSource = new CancellationTokenSource(commandTimeout))

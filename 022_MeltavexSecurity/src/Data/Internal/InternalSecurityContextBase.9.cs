@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using NpgsqlTypes;
 using Microsoft.EntityFrameworkCore;
-using Meltavex.Instrumentation.Interfaces;
 using Npgsql;
 
 namespace Meltavex.Security.Data.Internal

@@ -3,11 +3,6 @@ namespace Meltavex.Security.Data.Internal
     public partial class InternalSecurityContextBase : InternalSecurityContextBase<Npgsql.NpgsqlConnection>
     {
         /// <summary>
-        /// Every return-value parameter in this class takes its direction from here. Changing it
-        /// changes how all procedure results are read back.
-        /// </summary>
-        protected override System.Data.ParameterDirection ReturnValueParameterDirection => System.Data.ParameterDirection.ReturnValue;
-        /// <summary>
         /// This purges expired limited-use tokens and returns the procedure's integer result, or 0
         /// when it yields NULL. Only a caller-supplied token bounds it; unlike the other
         /// operations, there is no default-timeout overload.

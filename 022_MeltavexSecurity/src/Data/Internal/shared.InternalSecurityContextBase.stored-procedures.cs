@@ -9,29 +9,13 @@ using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using Microsoft.EntityFrameworkCore;
 using Meltavex.Data;
-using Meltavex.Security.Data.BackupManagement;
-using Meltavex.Security.Data.CardiologyImplantablesIntegration;
-using Meltavex.Security.Data.Core;
-using Meltavex.Security.Data.ExternalFacilityConfigurations;
-using Meltavex.Security.Data.ExternalFacilityIntegration;
 using Meltavex.Security.Data.Internal;
-using Meltavex.Security.Data.StudyDispatch;
-using Meltavex.Security.Data.ThirdPartyAuthentication;
 using Npgsql;
 
 namespace Meltavex.Security.Data.Internal
 {
     public partial class InternalSecurityContextBase : InternalSecurityContextBase<NpgsqlConnection>
     {
-        /// <summary>
-        /// Direction given to the unnamed parameter that receives each procedure's return value. It
-        /// is always ReturnValue here, and every method in this file uses it for that parameter.
-        /// </summary>
-        protected override System.Data.ParameterDirection ReturnValueParameterDirection
-        {
-            get { return System.Data.ParameterDirection.ReturnValue; }
-        }
-
         /// <remarks>
         /// Shared.medical_group_privileges_insert_or_update_2
         /// </remarks>

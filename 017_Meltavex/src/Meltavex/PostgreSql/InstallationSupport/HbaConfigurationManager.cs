@@ -1,4 +1,4 @@
-using Meltavex.PostgreSQL.Data.Helper;
+using PostgreSQL.Data.Helper;
 
 namespace Meltavex.PostgreSql.InstallationSupport
 {

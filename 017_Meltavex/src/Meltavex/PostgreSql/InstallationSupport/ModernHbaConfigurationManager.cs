@@ -1,5 +1,8 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using Meltavex.Common.Installation;
-using Meltavex.Installation;
 using Meltavex.PostgreSql.InstallationSupport.HbaConfigFileManagement;
 using PostgreSQL.Data.Helper;
 
@@ -624,8 +627,8 @@ public class ModernHbaConfigurationManager : IHbaConfigurationManager
          
          var defaultUserNames = new[]
          {
-             AccountManager.ServiceUserName,
-             AccountManager.DbServiceUserName,
+             AccountManager.NRServicesUser,
+             AccountManager.PostgreSQLServicesUser,
              "nradmin",
              "nrsupport",
              "nrdbadmin"

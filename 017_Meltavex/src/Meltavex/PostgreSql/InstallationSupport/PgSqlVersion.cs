@@ -12,6 +12,8 @@ namespace Meltavex.PostgreSql.InstallationSupport
 
 		public PgSqlVersion(string versionString)
 		{
+			// SHOW server_version may carry a suffix, as in "15.18 (Debian 15.18-0+deb12u1)"; only the first word is the version.
+			versionString = versionString?.Split(' ')[0];
 			// PostgreSQL doesn't always report a full version like "17.2", some report just "17" (which becomes "17.0")
 			if (!Version.TryParse(versionString, out _version))
 			{

@@ -2,16 +2,12 @@ using System;
 using System.Linq;
 using Npgsql;
 using Meltavex.Configuration;
-using Meltavex.ExceptionHandling;
 using Meltavex.Instrumentation;
-using Meltavex.Instrumentation.Task;
 using Meltavex.Security;
 using Meltavex.Security.Data;
 using Meltavex.Security.Data.Internal;
 using Meltavex.Security.Exceptions;
-using Meltavex.Security.Interfaces;
 using Meltavex.Security.Server;
-using Meltavex.Defs;
 using Microsoft.EntityFrameworkCore;
 using System.Data.Common;
 

@@ -1,6 +1,6 @@
 using CommandLine;
 using Meltavex.Configuration;
-using Meltavex.Instrumentation.Logging;
+using static Meltavex.Instrumentation.Logging;
 using Meltavex.Remote.Client;
 using Meltavex.Remote.Client.Wcf;
 using System;

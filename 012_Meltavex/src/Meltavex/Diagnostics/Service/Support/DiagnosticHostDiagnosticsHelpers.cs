@@ -5,14 +5,14 @@ using Meltavex.Common.Configuration;
 using Meltavex.Common.Remoting;
 using Meltavex.Diagnostics.Interfaces;
 using Meltavex.Instrumentation;
-using Meltavex.Instrumentation.Logging;
+using static Meltavex.Instrumentation.Logging;
 using Meltavex.Security;
 
 namespace Meltavex.Diagnostics.Service.Support
 {
     /// <summary>
     /// Reports the preferred connect point for one named product. The lookup runs on every query
-    /// and is never cached, which is why the cost is marked Moderate.
+    /// and is never cached, which is why the cost is marked Expensive.
     /// </summary>
     internal class ConnectPointDiagnosticsHelper : IAdHocDataProvider
     {
@@ -23,7 +23,7 @@ namespace Meltavex.Diagnostics.Service.Support
             _product = productName;
             _info = new AdHocStateInfo
             {
-                Cost = InformationCost.Moderate,
+                Cost = InformationCost.Expensive,
                 Name = productName,
                 Path = "Connect Points",
                 HelpText = $"Get connection information for {productName}."
@@ -36,7 +36,7 @@ namespace Meltavex.Diagnostics.Service.Support
         DiagnosticValue IAdHocDataProvider.GetValue()
         {
             // Interpolation turns a null connect point into an empty string instead of failing.
-            return new DiagnosticValue($"{ConnectPointManager.Current.GetPreferredConnectPoint(_product)}");
+            return new DiagnosticValue($"{ConnectPointManager.GetPreferredConnectPoint(_product)}");
         }
     }
 
@@ -50,7 +50,7 @@ namespace Meltavex.Diagnostics.Service.Support
         {
             _info = new AdHocStateInfo
             {
-                Cost = InformationCost.Moderate,
+                Cost = InformationCost.Expensive,
                 Name = "Parent",
                 Path = "Connect Points",
                 HelpText = $"Get connection information for the products \"Parent\"."
@@ -64,7 +64,7 @@ namespace Meltavex.Diagnostics.Service.Support
         {
             // Calls the overload with no product argument. A null result is reported as an empty
             // string.
-            return new DiagnosticValue($"{ConnectPointManager.Current.GetPreferredConnectPoint()}");
+            return new DiagnosticValue($"{ConnectPointManager.GetPreferredConnectPoint()}");
         }
     }
 }

@@ -16,7 +16,7 @@ namespace Meltavex.Diagnostics.Service.Support
             _job = job;
             _info = new AdHocStateInfo
             {
-                Cost = InformationCost.Direct,
+                Cost = InformationCost.Inexpensive,
                 Name = $"{_job.FriendlyName} Activity",
                 Path = "Background Tasks",
                 HelpText = $"Get current activity and start time for {_job.FriendlyName}."
@@ -27,7 +27,7 @@ namespace Meltavex.Diagnostics.Service.Support
         private readonly AdHocStateInfo _info;
 
         /// <summary>
-        /// Cost is Direct, so every query calls into the job itself.
+        /// Cost is Inexpensive, so every query calls into the job itself.
         /// </summary>
         DiagnosticValue IAdHocDataProvider.GetValue()
         {

@@ -2,7 +2,7 @@ using System;
 
 using Meltavex.Diagnostics.Interfaces;
 using Meltavex.Instrumentation;
-using Meltavex.Instrumentation.Logging;
+using static Meltavex.Instrumentation.Logging;
 using Meltavex.Security;
 
 namespace Meltavex.Diagnostics.Service.Support
@@ -24,7 +24,7 @@ namespace Meltavex.Diagnostics.Service.Support
             host = host ?? DiagnosticsHost.Current;
 
             var preferredBackupAdhoc = new AdHocDataProvider("Service", "Preferred Backup Server", "Check if server is preferred backup.",
-                InformationCost.Free, PreferredBackupDelegate);
+                InformationCost.Trivial, PreferredBackupDelegate);
 
             host.Register(preferredBackupAdhoc);
         }

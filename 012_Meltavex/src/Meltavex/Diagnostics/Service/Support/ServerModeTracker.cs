@@ -2,7 +2,7 @@ using System;
 
 using Meltavex.Diagnostics.Interfaces;
 using Meltavex.Instrumentation;
-using Meltavex.Instrumentation.Logging;
+using static Meltavex.Instrumentation.Logging;
 using Meltavex.Security;
 
 
@@ -22,7 +22,7 @@ namespace Meltavex.Diagnostics.Service.Support
             host = host ?? DiagnosticsHost.Current;
 
             var modeAdhoc = new AdHocDataProvider("Service", "Server Mode", "The mode of the server.",
-                InformationCost.Free, CurrentModeDelegate);
+                InformationCost.Trivial, CurrentModeDelegate);
 
             host.Register(modeAdhoc);
         }

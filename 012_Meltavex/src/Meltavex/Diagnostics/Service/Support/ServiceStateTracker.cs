@@ -18,7 +18,7 @@ namespace Meltavex.Diagnostics.Service.Support
             host = host ?? DiagnosticsHost.Current;
 
             var curStateAdhoc = new AdHocDataProvider("Service", "Current State", "The state of the service."
-                , InformationCost.Free, _currentStateDelegate);
+                , InformationCost.Trivial, _currentStateDelegate);
 
             host.Register(curStateAdhoc);
         }

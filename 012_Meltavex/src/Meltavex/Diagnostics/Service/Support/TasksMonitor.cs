@@ -39,15 +39,15 @@ namespace Meltavex.Diagnostics.Service.Support
             taskName = taskName + " Tasks";
             _taskManager.TaskCompleted += TasksManagerOnTaskCompleted;
             _tasksStateProvider = new AdHocDataProvider(taskName, "Current State", 
-                "The current state of the startup tasks.",InformationCost.Free, _taskStatesDelegate);
+                "The current state of the startup tasks.",InformationCost.Trivial, _taskStatesDelegate);
             _listOfTasksProvider = new AdHocDataProvider(taskName, "Tasks", "List of all tasks to be performed",
-                InformationCost.Free, _listOfTasksDelegate);
+                InformationCost.Trivial, _listOfTasksDelegate);
             _lastCompletedTaskNameProvider = new AdHocDataProvider(taskName, "Last Task Completed", 
-                "The name of the last successfully completed task",InformationCost.Free, _lastCompletedTaskNameDelegate);
+                "The name of the last successfully completed task",InformationCost.Trivial, _lastCompletedTaskNameDelegate);
             _lastCompletedTaskTimeProvider = new AdHocDataProvider(taskName, "Last Task Completion Time",
-                "The time the previous task completed",InformationCost.Free, _lastCompletedTaskTimeDelegate);
+                "The time the previous task completed",InformationCost.Trivial, _lastCompletedTaskTimeDelegate);
             _currentTaskNameProvider = new AdHocDataProvider(taskName, "Current Task", "The current task",
-                InformationCost.Free, _currentTaskNameDelegate);
+                InformationCost.Trivial, _currentTaskNameDelegate);
         }
 
         private DiagnosticValue _taskStatesDelegate()

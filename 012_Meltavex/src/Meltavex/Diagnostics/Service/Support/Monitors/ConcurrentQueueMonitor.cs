@@ -21,7 +21,7 @@ namespace Meltavex.Diagnostics.Service.Support.Monitors
             // Every monitor reports under "Queues", so queue names should be distinct.
             Info = new AdHocStateInfo
             {
-                Cost = InformationCost.Free,
+                Cost = InformationCost.Trivial,
                 HelpText = "The number of elements in the queue.",
                 Name = queueName,
                 Path = "Queues"

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 
-using Meltavex.Instrumentation.Logging;
+using static Meltavex.Instrumentation.Logging;
 using Meltavex.Diagnostics.Interfaces;
 
 namespace Meltavex.Diagnostics.Service.Support.SelfTests
@@ -45,7 +45,7 @@ namespace Meltavex.Diagnostics.Service.Support.SelfTests
                 // if no detail operations are inside this window, notify that it
                 // might be indicative of a problem
                 var context = new Context("Time Threshold", timeThreshold.ToString());
-                Default.Notify("No remote calls were made in the configured time period", context: context);
+                Default.Notify("No remote calls were made in the configured time period", null, context);
                 return;
             }
 

@@ -1,0 +1,7 @@
+namespace Meltavex.Data.Npgsql
+{
+	internal interface IConnectionStringHelper
+	{
+		bool IsHostLocalMachine(string host);
+	}
+}

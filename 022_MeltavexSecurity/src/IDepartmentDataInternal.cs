@@ -1,0 +1,6 @@
+namespace Meltavex.Security
+{
+    public interface IDepartmentDataInternal : IReadDepartment, IChangeDepartment
+    {
+    }
+}

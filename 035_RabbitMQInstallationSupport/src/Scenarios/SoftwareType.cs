@@ -1,0 +1,8 @@
+namespace RabbitMQ.InstallationSupport.Scenarios
+{
+    public enum SoftwareType
+    {
+        Erlang,
+        RabbitMq
+    }
+}
