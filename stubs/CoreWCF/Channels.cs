@@ -40,7 +40,7 @@ namespace CoreWCF.Channels
     /// </summary>
     public sealed class MessageVersion
     {
-        public static MessageVersion Soap11 { get; } = new MessageVersion("http://schemas.xmlsoap.org/soap/envelope/");
+        internal static MessageVersion Soap11 { get; } = new MessageVersion("http://schemas.xmlsoap.org/soap/envelope/");
 
         private MessageVersion(string envelopeNamespace)
         {
@@ -66,9 +66,9 @@ namespace CoreWCF.Channels
             Reason = reason;
         }
 
-        public FaultCode Code { get; }
+        internal FaultCode Code { get; }
 
-        public FaultReason Reason { get; }
+        internal FaultReason Reason { get; }
     }
 
     /// <summary>
@@ -89,9 +89,9 @@ namespace CoreWCF.Channels
 
         public MessageProperties Properties { get; }
 
-        public MessageVersion Version { get; }
+        internal MessageVersion Version { get; }
 
-        public bool IsFault
+        internal bool IsFault
         {
             get { return Fault != null; }
         }
@@ -137,7 +137,7 @@ namespace CoreWCF.Channels
         /// </summary>
         public string Actor { get; }
 
-        public bool MustUnderstand { get; }
+        internal bool MustUnderstand { get; }
 
         internal XmlElement Element { get; }
     }
@@ -152,11 +152,6 @@ namespace CoreWCF.Channels
         internal void Add(MessageHeaderInfo header)
         {
             _headers.Add(header);
-        }
-
-        public int Count
-        {
-            get { return _headers.Count; }
         }
 
         /// <summary>
@@ -212,7 +207,7 @@ namespace CoreWCF.Channels
     {
         public const string Name = "System.ServiceModel.Channels.RemoteEndpointMessageProperty";
 
-        public RemoteEndpointMessageProperty(string address, int port)
+        internal RemoteEndpointMessageProperty(string address, int port)
         {
             Address = address;
             Port = port;
@@ -220,6 +215,6 @@ namespace CoreWCF.Channels
 
         public string Address { get; }
 
-        public int Port { get; }
+        internal int Port { get; }
     }
 }

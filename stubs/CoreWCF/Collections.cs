@@ -10,7 +10,7 @@ namespace CoreWCF.Collections.Generic
     /// </summary>
     public class SynchronizedCollection<T> : Collection<T>
     {
-        public object SyncRoot { get; } = new object();
+        internal object SyncRoot { get; } = new object();
 
         protected override void InsertItem(int index, T item)
         {
@@ -62,7 +62,7 @@ namespace CoreWCF.Collections.Generic
             return item.GetType();
         }
 
-        public T Find<T>()
+        internal T Find<T>()
         {
             foreach (var item in this)
             {

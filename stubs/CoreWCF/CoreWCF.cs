@@ -21,9 +21,9 @@ namespace CoreWCF
             Code = code ?? throw new ArgumentNullException(nameof(code));
         }
 
-        public FaultCode Code { get; }
+        internal FaultCode Code { get; }
 
-        public FaultReason Reason { get; }
+        internal FaultReason Reason { get; }
 
         /// <summary>
         /// The action of the fault message; null when none was given (SOAP 1.1 does not send it).
@@ -68,9 +68,9 @@ namespace CoreWCF
             Namespace = ns ?? string.Empty;
         }
 
-        public string Name { get; }
+        internal string Name { get; }
 
-        public string Namespace { get; }
+        internal string Namespace { get; }
     }
 
     /// <summary>
@@ -137,24 +137,21 @@ namespace CoreWCF
         public SynchronizedCollection<ChannelDispatcherBase> ChannelDispatchers { get; }
     }
 
+    /// <summary>
+    /// None: plain HTTP. Transport: HTTPS; the dispatcher answers such an endpoint only over HTTPS.
+    /// </summary>
     public enum BasicHttpSecurityMode
     {
         None,
         Transport,
-        Message,
-        TransportWithMessageCredential,
-        TransportCredentialOnly,
     }
 
+    /// <summary>
+    /// How a client proves who it is at the transport level; the stand-in asks for no credential.
+    /// </summary>
     public enum HttpClientCredentialType
     {
         None,
-        Basic,
-        Digest,
-        Ntlm,
-        Windows,
-        Certificate,
-        InheritedFromHost,
     }
 
     public sealed class HttpTransportSecurity

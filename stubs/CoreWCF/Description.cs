@@ -30,11 +30,11 @@ namespace CoreWCF.Description
             ServiceType = serviceType;
         }
 
-        public Type ServiceType { get; }
+        internal Type ServiceType { get; }
 
         public KeyedByTypeCollection<IServiceBehavior> Behaviors { get; } = new KeyedByTypeCollection<IServiceBehavior>();
 
-        public Collection<ServiceEndpoint> Endpoints { get; } = new Collection<ServiceEndpoint>();
+        internal Collection<ServiceEndpoint> Endpoints { get; } = new Collection<ServiceEndpoint>();
     }
 
     /// <summary>
@@ -50,13 +50,13 @@ namespace CoreWCF.Description
             ListenUri = listenUri ?? address;
         }
 
-        public Type Contract { get; }
+        internal Type Contract { get; }
 
-        public Binding Binding { get; }
+        internal Binding Binding { get; }
 
-        public Uri Address { get; }
+        internal Uri Address { get; }
 
-        public Uri ListenUri { get; }
+        internal Uri ListenUri { get; }
     }
 
     /// <summary>

@@ -53,7 +53,7 @@ namespace CoreWCF.Dispatcher
 
         public SynchronizedCollection<EndpointDispatcher> Endpoints { get; } = new SynchronizedCollection<EndpointDispatcher>();
 
-        public bool IncludeExceptionDetailInFaults { get; set; }
+        internal bool IncludeExceptionDetailInFaults { get; set; }
     }
 
     public class EndpointDispatcher

@@ -74,21 +74,18 @@ namespace CoreWCF.Configuration
         public string Name
         {
             get { return (string)base["name"]; }
-            set { base["name"] = value; }
         }
 
         [ConfigurationProperty("maxReceivedMessageSize", DefaultValue = 65536L)]
         public long MaxReceivedMessageSize
         {
             get { return (long)base["maxReceivedMessageSize"]; }
-            set { base["maxReceivedMessageSize"] = value; }
         }
 
         [ConfigurationProperty("maxBufferSize", DefaultValue = 65536)]
         public int MaxBufferSize
         {
             get { return (int)base["maxBufferSize"]; }
-            set { base["maxBufferSize"] = value; }
         }
 
         [ConfigurationProperty("readerQuotas")]
@@ -101,28 +98,24 @@ namespace CoreWCF.Configuration
         public TimeSpan OpenTimeout
         {
             get { return (TimeSpan)base["openTimeout"]; }
-            set { base["openTimeout"] = value; }
         }
 
         [ConfigurationProperty("closeTimeout", DefaultValue = "00:01:00")]
         public TimeSpan CloseTimeout
         {
             get { return (TimeSpan)base["closeTimeout"]; }
-            set { base["closeTimeout"] = value; }
         }
 
         [ConfigurationProperty("sendTimeout", DefaultValue = "00:01:00")]
         public TimeSpan SendTimeout
         {
             get { return (TimeSpan)base["sendTimeout"]; }
-            set { base["sendTimeout"] = value; }
         }
 
         [ConfigurationProperty("receiveTimeout", DefaultValue = "00:10:00")]
         public TimeSpan ReceiveTimeout
         {
             get { return (TimeSpan)base["receiveTimeout"]; }
-            set { base["receiveTimeout"] = value; }
         }
     }
 
@@ -135,14 +128,12 @@ namespace CoreWCF.Configuration
         public int MaxArrayLength
         {
             get { return (int)base["maxArrayLength"]; }
-            set { base["maxArrayLength"] = value; }
         }
 
         [ConfigurationProperty("maxStringContentLength", DefaultValue = 8192)]
         public int MaxStringContentLength
         {
             get { return (int)base["maxStringContentLength"]; }
-            set { base["maxStringContentLength"] = value; }
         }
     }
 }

@@ -47,8 +47,6 @@ namespace CoreWCF.Dispatcher
         }
 
         public async Task HandleAsync(HttpContext context, RequestDelegate next)
-        { try { await HandleAsync2(context, next); } catch (Exception e) { Console.Error.WriteLine("DBG " + e); throw; } }
-        public async Task HandleAsync2(HttpContext context, RequestDelegate next)
         {
             var endpoint = FindEndpoint(context.Request);
             if (endpoint == null)
@@ -69,9 +67,7 @@ namespace CoreWCF.Dispatcher
 
             // Inspectors and the operation run in this one synchronous call, so values that an
             // inspector puts into the logical call context are seen by the operation.
-            Console.Error.WriteLine("DBG body " + body.Length);
             var reply = Dispatch(endpoint, body, soapAction, remoteEndpoint);
-            Console.Error.WriteLine("DBG reply " + reply.StatusCode + " " + reply.Body?.Length);
 
             context.Response.StatusCode = reply.StatusCode;
             if (reply.Body != null)
