@@ -296,7 +296,8 @@ namespace Meltavex.SiteManagement.PreAuthorizedSetup {
         /// Closing this form ends the whole wizard, including the hidden form that opened it.
         /// </summary>
         private void FormStep1_FormClosing(object sender, FormClosingEventArgs e) {
-            Application.Exit();
+            // Application.Exit closes every form again; Mono re-enters it from here without end.
+            if (e.CloseReason != CloseReason.ApplicationExitCall) Application.Exit();
         }
 
         protected override void Dispose(bool disposing) {
