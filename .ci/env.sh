@@ -17,3 +17,50 @@ runuser -u postgres -- psql -qtc "SELECT 1 FROM pg_database WHERE datname='$MELT
 for f in $(ls 0*/sql/*.sql 2>/dev/null | sort); do
   runuser -u postgres -- psql -q -v ON_ERROR_STOP=1 -d "$MELTAVEX_DB" < "$f" >/dev/null
 done
+# The LDAP directory of the LDAP tests: a private OpenLDAP slapd (Debian package slapd) on 127.0.0.1:$MELTAVEX_LDAP_PORT with
+# an empty database for dc=meltavex,dc=test (administrator cn=admin,dc=meltavex,dc=test, password $MELTAVEX_LDAP_PASSWORD) and
+# the memberof overlay (users' memberOf, as in Active Directory; entryUUID is the group id). The tests load their entries
+# (tests/Meltavex.Tests/Ldap/directory.ldif) themselves. Files in $MELTAVEX_LDAP_DIR; left running, like PostgreSQL.
+export MELTAVEX_LDAP_PORT=${MELTAVEX_LDAP_PORT:-3890} MELTAVEX_LDAP_PASSWORD=${MELTAVEX_LDAP_PASSWORD:-meltavex}
+export MELTAVEX_LDAP_DIR=${MELTAVEX_LDAP_DIR:-/tmp/meltavex-slapd}
+if ! { [ -f "$MELTAVEX_LDAP_DIR/slapd.pid" ] && kill -0 "$(cat "$MELTAVEX_LDAP_DIR/slapd.pid")" 2>/dev/null; }; then
+  mkdir -p "$MELTAVEX_LDAP_DIR/data"
+  cat > "$MELTAVEX_LDAP_DIR/slapd.conf" <<SLAPD
+include /etc/ldap/schema/core.schema
+include /etc/ldap/schema/cosine.schema
+include /etc/ldap/schema/inetorgperson.schema
+modulepath /usr/lib/ldap
+moduleload back_mdb
+moduleload memberof
+pidfile $MELTAVEX_LDAP_DIR/slapd.pid
+database mdb
+suffix "dc=meltavex,dc=test"
+rootdn "cn=admin,dc=meltavex,dc=test"
+rootpw $MELTAVEX_LDAP_PASSWORD
+directory $MELTAVEX_LDAP_DIR/data
+overlay memberof
+SLAPD
+  slapd -f "$MELTAVEX_LDAP_DIR/slapd.conf" -h "ldap://127.0.0.1:$MELTAVEX_LDAP_PORT/"
+fi
+# Database tests (007/008/017): the code's Local cluster listens on the Main port + 1, so a second cluster "15/local" runs on
+# 127.0.0.1:5433 (same postgres password, database "meltavex"). The backup and dump tools run as the lower-case OS user
+# (Environment.UserName), which is made a superuser with the same password on both clusters. The code calls the PostgreSQL
+# tools as <Binary Root>/15/bin/<tool>.exe: each tool it names gets an .exe alias beside Debian's binary.
+pg_lsclusters -h | awk '{print $2}' | grep -qx local || pg_createcluster 15 local -p 5433 >/dev/null
+pg_ctlcluster 15 local status >/dev/null 2>&1 || pg_ctlcluster 15 local start
+runuser -u postgres -- psql -p 5433 -qc "ALTER ROLE postgres PASSWORD '$MELTAVEX_PG_PASSWORD'" >/dev/null
+runuser -u postgres -- psql -p 5433 -qtc "SELECT 1 FROM pg_database WHERE datname='$MELTAVEX_DB'" | grep -q 1 ||
+  runuser -u postgres -- createdb -p 5433 "$MELTAVEX_DB"
+osuser=$(id -un | tr '[:upper:]' '[:lower:]')
+for port in 5432 5433; do
+  runuser -u postgres -- psql -p $port -qtc "SELECT 1 FROM pg_roles WHERE rolname='$osuser'" | grep -q 1 ||
+    runuser -u postgres -- psql -p $port -qc "CREATE ROLE \"$osuser\" SUPERUSER LOGIN" >/dev/null
+  runuser -u postgres -- psql -p $port -qc "ALTER ROLE \"$osuser\" PASSWORD '$MELTAVEX_PG_PASSWORD'" >/dev/null
+done
+for tool in pg_dump pg_dumpall pg_basebackup psql pg_ctl; do ln -sf $tool /usr/lib/postgresql/15/bin/$tool.exe; done
+# Configuration (issue 7): the local database (shared_local: configuration cache, local settings) is the "meltavex" database
+# of the local cluster above (Main port + 1, where the code's connection-string sources put it); every NNN_*/sql/local/*.sql
+# is applied there, in part order.
+for f in $(ls 0*/sql/local/*.sql 2>/dev/null | sort); do
+  runuser -u postgres -- psql -p 5433 -q -v ON_ERROR_STOP=1 -d "$MELTAVEX_DB" < "$f" >/dev/null
+done

@@ -1084,6 +1084,8 @@ WHERE  n.nspname in ('{0}') and prorettype != 'trigger'::regtype";
             const string existsSql = @"SELECT Count(*) FROM site.post_install_items WHERE sql_to_execute =:prm_execute_sql";
             if ((long)NpgsqlHelper.ExecuteScalar(ConnectionString, CommandType.Text, existsSql, prms.ToArray()) == 0)
             {
+                // A parameter belongs to one command only: the insert gets its own.
+                prms = new List<NpgsqlParameter> { new NpgsqlParameter("prm_execute_sql", executeSql) };
                 prms.Add(new NpgsqlParameter("prm_test_sql", testSql));
                 prms.Add(new NpgsqlParameter("prm_schema", SchemaName));
                 const string insertSql = @"INSERT INTO site.post_install_items (schema, test_sql_continue_if_true, sql_to_execute) VALUES (:prm_schema, :prm_test_sql, :prm_execute_sql)";

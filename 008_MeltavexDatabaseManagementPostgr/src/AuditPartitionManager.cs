@@ -14,8 +14,8 @@ namespace Meltavex.Database.Management.PostgreSql
     /// </summary>
     public class AuditPartitionManager
     {
-        public const string Schema = "shared";
-        public const string ParentTable = "audits";
+        private const string Schema = "shared";
+        private const string ParentTable = "audits";
         private const string TriggerName = "audits_on_insert";
 
         private readonly string _connectionString;
@@ -47,8 +47,7 @@ namespace Meltavex.Database.Management.PostgreSql
 
             var childTable = GetChildTableName(year);
             NpgsqlHelper.ExecuteNonQuery(_connectionString, CommandType.Text,
-                $"CREATE TABLE IF NOT EXISTS {Schema}.{childTable} (CHECK (time_stamp >= '{year:0000}-01-01' AND time_stamp < '{year + 1:0000}-01-01')) INHERITS ({Schema}.{ParentTable}); " +
-                $"CREATE INDEX IF NOT EXISTS {childTable}_time_stamp_index ON {Schema}.{childTable} (time_stamp)");
+                $"CREATE TABLE IF NOT EXISTS {Schema}.{childTable} (CHECK (time_stamp >= '{year:0000}-01-01' AND time_stamp < '{year + 1:0000}-01-01')) INHERITS ({Schema}.{ParentTable})");
         }
 
         /// <summary>

@@ -53,11 +53,12 @@ namespace Meltavex.Database.Management.PostgreSql
 
         /// <summary>
         /// Removes only the machine-scoped copy of the backup path key. The ubiquitous value that
-        /// BackupDirectory reads is left alone.
+        /// BackupDirectory reads is left alone: where both scopes are one store (the default
+        /// registry stores), the copies are equal and nothing is deleted.
         /// </summary>
         public void CleanupOldSettings()
             {
-            if (_Settings.Machine.Exists(BackupPathKeyName))
+            if (_Settings.Machine.Exists(BackupPathKeyName) && _Settings.Machine.GetString(BackupPathKeyName, string.Empty) != _Settings.Ubiquitous.GetString(BackupPathKeyName, string.Empty))
                 {
                 _Settings.Machine.DeleteSetting(BackupPathKeyName);
                 }

@@ -426,8 +426,8 @@ namespace Meltavex.Database.Management.PostgreSql
             string query = "SELECT value FROM " + schemaName + ".settings WHERE name = 'Product Version'";
             // A null result, meaning no Product Version row, selects the INSERT.
             string command = DbHelper.DefaultHelper.ExecuteScalar(connectionString, CommandType.Text, query) == null ?
-                $"INSERT into {schemaName}.settings VALUES('Product Version', '{version.ToString()}')" :
-                "UPDATE value SET value = '" + version.ToString() + "' WHERE name = 'Product Version'";
+                $"INSERT into {schemaName}.settings (name, value) VALUES('Product Version', '{version.ToString()}')" :
+                "UPDATE " + schemaName + ".settings SET value = '" + version.ToString() + "' WHERE name = 'Product Version'";
             DbHelper.DefaultHelper.ExecuteNonQuery(connectionString, CommandType.Text, command);
         }
 
@@ -1311,9 +1311,9 @@ FROM (
                 {
 					var pgSettings = PgSqlSettings.Current;
 					// The toArchive folder is taken as a sibling of the Main data directory, found
-					// by cutting the path at its last backslash.
+					// by cutting the path at its last directory separator.
 					var parentbackupRoot = pgSettings.GetDataDirectory(true);
-                    parentbackupRoot = parentbackupRoot.Substring(0, parentbackupRoot.LastIndexOf('\\'));
+                    parentbackupRoot = parentbackupRoot.Substring(0, parentbackupRoot.LastIndexOf(Path.DirectorySeparatorChar));
                     parentbackupRoot = Path.Combine(parentbackupRoot, "toArchive");
 
                     // Only files without an extension are removed. WAL segment names have none,

@@ -61,7 +61,7 @@ public class PgUserStore
                 ForMain = _db.IsMain,
                 IsReplicationUser = dr.GetBoolean(2),
                 IsSuperuser = dr.GetBoolean(1),
-                IsDisabled = dr.GetBoolean(3)
+                IsDisabled = !dr.GetBoolean(3)
             };
             user.ExistsAccessFile = hbaManager.IsUserListedInAccessFile(_db.IsMain, user.UserName);
 

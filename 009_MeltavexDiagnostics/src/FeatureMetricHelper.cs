@@ -106,9 +106,9 @@ namespace Meltavex.Diagnostics
             {
                 _stopwatch.Stop();
 
-                // Elapsed time is in Stopwatch ticks, whose length depends on Stopwatch.Frequency,
-                // not TimeSpan ticks. _disposedValue ensures EndOperation is called at most once.
-                _writer?.EndOperation(_stopwatch.ElapsedTicks, Success);
+                // Elapsed time is given in TimeSpan ticks, as the writer expects. _disposedValue
+                // ensures EndOperation is called at most once.
+                _writer?.EndOperation(_stopwatch.Elapsed.Ticks, Success);
             }
 
             _disposedValue = true;

@@ -97,8 +97,8 @@ namespace Meltavex.Diagnostics
             if (_isStarted)
             {
                 _stopwatch.Stop();
-                // ElapsedTicks counts Stopwatch ticks, which are not TimeSpan ticks.
-                _writer?.EndOperation(_stopwatch.ElapsedTicks, Success);
+                // The writer takes TimeSpan ticks, so Elapsed is used (Stopwatch ticks differ with Stopwatch.Frequency).
+                _writer?.EndOperation(_stopwatch.Elapsed.Ticks, Success);
                 _isStarted = false;
             }
         }

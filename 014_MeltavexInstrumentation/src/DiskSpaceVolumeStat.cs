@@ -58,6 +58,8 @@ namespace Meltavex.Instrumentation
                 throw new ArgumentException("diskSpaceString");
 
             Volume = DiskSpaceExtensions.ParseVolumeFromStatistic(property);
+            // Byte counts under 10000 are written without a unit letter ("9999"), so they are bytes.
+            if (diskSpaceString != "0" && char.IsDigit(diskSpaceString[diskSpaceString.Length - 1])) diskSpaceString += DiskSpaceUnits.B;
             // The unit is set before Space so the Space setter converts with it.
             DiskSpace.DiskSpaceUnit = (DiskSpaceUnits) Enum.Parse(typeof (DiskSpaceUnits),
                 diskSpaceString.Substring(diskSpaceString.Length - 1, 1));

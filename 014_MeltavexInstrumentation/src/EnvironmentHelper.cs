@@ -1,6 +1,8 @@
 namespace Meltavex.Instrumentation
 {
 using System;
+using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using Meltavex.Common.Services.HealthMonitor.Monitors.Standard;
 
@@ -30,22 +32,34 @@ public class EnvironmentHelper
     /// <summary>
     /// Gets the highest installed version of a .NET (Core) shared runtime, such as "Microsoft.NETCore.App",
     /// "Microsoft.WindowsDesktop.App" or "Microsoft.AspNetCore.App", or <c>null</c> when none is installed.
-    /// The runtimes are the version-named folders under &lt;dotnet root&gt;\shared\&lt;runtimeName&gt;; the root is
-    /// DOTNET_ROOT when set, else the dotnet folder under Program Files.
+    /// The dotnet host lists them ("&lt;runtimeName&gt; &lt;version&gt; [&lt;folder&gt;]" per line, on Windows and elsewhere);
+    /// the host is the one in DOTNET_ROOT when set, else the one on the PATH.
     /// </summary>
     public static Version DotNetVersion(string runtimeName)
     {
-        var dotNetRoot = Environment.GetEnvironmentVariable("DOTNET_ROOT");
-        if (string.IsNullOrEmpty(dotNetRoot))
-            dotNetRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "dotnet");
-        var runtimeFolder = Path.Combine(dotNetRoot, "shared", runtimeName);
-        if (!Directory.Exists(runtimeFolder))
+        var host = Path.Combine(Environment.GetEnvironmentVariable("DOTNET_ROOT") ?? string.Empty, "dotnet");
+        string runtimes;
+        try
+        {
+            using (var process = Process.Start(new ProcessStartInfo(host, "--list-runtimes") { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true }))
+            {
+                runtimes = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+            }
+        }
+        catch (Win32Exception)
+        {
+            // No dotnet host: no runtime is installed.
             return null;
+        }
         Version version = null;
-        // Folders whose names are not plain versions (e.g. previews) are skipped.
-        foreach (var folder in Directory.GetDirectories(runtimeFolder))
-            if (Version.TryParse(Path.GetFileName(folder), out var folderVersion) && (version == null || folderVersion > version))
-                version = folderVersion;
+        // Versions that are not plain versions (e.g. previews) are skipped.
+        foreach (var line in runtimes.Split('\n'))
+        {
+            var parts = line.Split(' ');
+            if (parts.Length > 1 && parts[0] == runtimeName && Version.TryParse(parts[1], out var lineVersion) && (version == null || lineVersion > version))
+                version = lineVersion;
+        }
         return version;
     }
 

@@ -85,14 +85,16 @@ namespace Meltavex.Instrumentation
           IOrderedEnumerable<KeyValuePair<MeltavexEventPropertyNames, object>> propertiesDictionary)
         {
             propertiesDictionary.OrderBy(kp => kp.Key);
+            // Braces in the message are doubled so Serilog shows them as text instead of binding them.
+            var message = meltavexEvent.Message?.Replace("{", "{{").Replace("}", "}}");
             if (_includePropertyTitles)
             {
                 var eventProperties =
                 string.Join(" | ", propertiesDictionary.Select(k => $"{k.Key}: {{{k.Key}}}"));
-                return meltavexEvent.Message + (eventProperties.Length > 0 ? " | " + eventProperties : string.Empty);
+                return message + (eventProperties.Length > 0 ? " | " + eventProperties : string.Empty);
             }
             var eventTemplate = string.Join(" ", propertiesDictionary.Select(k => "{" + k.Key + "}"));
-            return meltavexEvent.Message + (eventTemplate.Length > 0 ? " " + eventTemplate : string.Empty);
+            return message + (eventTemplate.Length > 0 ? " " + eventTemplate : string.Empty);
         }
         /// <summary>
         /// Order follows the enum declaration rather than insertion order, since the result is

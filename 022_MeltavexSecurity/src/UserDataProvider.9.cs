@@ -43,21 +43,22 @@ namespace Meltavex.Security
             // Save the user and alias records inside of a single
             // transaction so everything gets rolled back if something goes wrong.
             //---------------------------------------------------------------
-            using (var ts = new TransactionScope(TransactionScopeAsyncFlowOption.Enabled))
+            using (var ts = new TransactionScope())
             {
                 // The context is created inside the scope so its connection enlists in the ambient
-                // transaction. The async flow option keeps that transaction attached across the
-                // awaits below.
+                // transaction. The calls below are waited for on this thread, which holds the ambient
+                // transaction (Mono's TransactionScope neither flows across awaits nor takes the
+                // async flow option).
                 using (var security = new InternalSecurityContext())
                 {
                     // The reload uses the ID this call returns, not userData.UserID.
-                    int userID = await security.UsersInsertOrUpdateAsync(userData.UserID, userData.UserName, false, userData.FirstName, userData.LastName,
+                    int userID = security.UsersInsertOrUpdateAsync(userData.UserID, userData.UserName, false, userData.FirstName, userData.LastName,
                         userData.HomePhone, userData.WorkPhone, userData.Domain, userData.UseADAuthentication, userData.Email,
-                        userData.IsLdapUser, userData.AccountType, userData.OID).ConfigureAwait(false);
+                        userData.IsLdapUser, userData.AccountType, userData.OID).GetAwaiter().GetResult();
 
                     // Reloaded while the scope is still open. If this throws, Complete is never
                     // reached and disposing the scope rolls back the write.
-                    saved = await ((IUserData)this).GetUserAsync(userID).ConfigureAwait(false);
+                    saved = ((IUserData)this).GetUserAsync(userID).GetAwaiter().GetResult();
                 }
 
                 //-----------------------------------------------------------

@@ -161,8 +161,8 @@ namespace Meltavex.Common.Services.HealthMonitor.Monitors.Standard
 			// Add .Net Framework version
 			try
 			{
-				// This returns null when no "Version" value is found. A missing NDP key or a
-				// malformed version string throws, which is logged here.
+				// This returns null when no "Version" value is found. A malformed version string
+				// throws, which is logged here.
 				Version dotNetFrameworkVersion = DotNetFrameworkVersion();
 				if (dotNetFrameworkVersion != null)
 					machineStat.AddProperty(new Statistic.StatisticProperty(".Net Framework Version", dotNetFrameworkVersion.ToString()));
@@ -333,8 +333,8 @@ namespace Meltavex.Common.Services.HealthMonitor.Monitors.Standard
 			Version version = null;
 			RegistryKey installed_versions = Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Net Framework Setup\\NDP", false);
 			// The highest "Version" value across all child keys wins, whatever the order of
-			// enumeration.
-			foreach (var sub_key_name in installed_versions.GetSubKeyNames())
+			// enumeration. Without the NDP key nothing is installed and null is returned.
+			foreach (var sub_key_name in installed_versions?.GetSubKeyNames() ?? new string[0])
 			{
 				var temp_key = installed_versions.OpenSubKey(sub_key_name, false);
 

@@ -25,12 +25,6 @@ namespace Meltavex.Database.Management.RabbitMq
                 Logging.Default.Verbose("Ignoring RabbitMQ update requests until " + _NextUpdateCheckUtc.ToLocalTime().ToString());
                 return;
             }
-            if (TenantHelper.TenantCount > 0)
-            {
-                Logging.Default.Notify("Unable to update RabbitMQ on a multi-tenant installation");
-                return;
-            }
-
             string updateUtilPath = Path.Combine(PackageSettings.InstallPath, RabbitMqUpdateUtil);
             ProcessStartInfo startInfo = new ProcessStartInfo(updateUtilPath)
             {

@@ -49,6 +49,8 @@ namespace Meltavex.Common.Installation
       if (identity != null)
       {
         id.UserName = identity.Name;
+        try
+        {
         if (identity.User != null)
         {
           id.UserSID = identity.User.Value;
@@ -56,6 +58,10 @@ namespace Meltavex.Common.Installation
         if (identity.Owner != null)
         {
           id.OwnerID = identity.Owner.Value;
+        }
+        }
+        catch (NotImplementedException) // Mono: a process there has no Windows user or owner SID
+        {
         }
       }
       else

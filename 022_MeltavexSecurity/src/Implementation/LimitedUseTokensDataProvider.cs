@@ -94,8 +94,8 @@ namespace Meltavex.Security.Implementation
             // non-zero ID is used as given.
             var productId = lut.ProductId == 0 ? ProductDataProvider.Current.GetProductID(productName: lut.Product) : (int?)lut.ProductId;
             // The challenge response is never stored as given, only as the Base64 text of its
-            // Hash() bytes; a null, empty or whitespace response stores null.
-            string requiredResponse = string.IsNullOrWhiteSpace(lut.RequiredResponse) ? null : System.Convert.ToBase64String(Meltavex.Utilities.Encryption.GetHash(lut.RequiredResponse));
+            // Hash() bytes (lower-cased first when case-insensitive, as the login hashes it); a null, empty or whitespace response stores null.
+            string requiredResponse = string.IsNullOrWhiteSpace(lut.RequiredResponse) ? null : System.Convert.ToBase64String(Meltavex.Utilities.Encryption.GetHash(lut.ResponseCaseInsensitive == true ? lut.RequiredResponse.ToLowerInvariant() : lut.RequiredResponse));
 
             using (var internalContext = new InternalSecurityContext())
             {

@@ -25,9 +25,9 @@ namespace Meltavex.Utilities.Extensions.Linq
         public static IQueryable<T> WhereNotLike<T>(this IQueryable<T> source, Expression<Func<T, string>> valueSelector, string filter)
         {
             var whereExpressions = GetLikeExpressions(valueSelector, filter);
-            foreach (var expr in whereExpressions)
+            if (whereExpressions.Count > 0)
             {
-                source = source.Where(expr.NegateExpression());
+                source = source.Where(whereExpressions.Aggregate((a, b) => Expression.Lambda<Func<T, bool>>(Expression.AndAlso(a.Body, b.Body), a.Parameters)).NegateExpression());
             }
             return source;
         }

@@ -18,6 +18,18 @@ namespace Meltavex.Common.Remoting
     /// <returns>True or false, based on if a value was found for hostAddress and port</returns>
     public static bool DetectHostInfo(out string sourceName, out string hostAddress, out ushort port)
     {
+      // Mono's System.Deployment is empty (no ClickOnce there): ApplicationDeployment is only touched in a separate method.
+      if (Type.GetType("Mono.Runtime") != null)
+      {
+        sourceName = hostAddress = null;
+        port = 0;
+        return false;
+      }
+      return DetectClickOnceHostInfo(out sourceName, out hostAddress, out port);
+    }
+
+    private static bool DetectClickOnceHostInfo(out string sourceName, out string hostAddress, out ushort port)
+    {
       bool found = false;
 
       sourceName = null;

@@ -127,12 +127,12 @@ namespace Meltavex.Common.Remoting
           channelProperties["name"] = channelName;
           channelProperties["port"] = port;
           channelProperties["rejectRemoteRequests"] = !allowRemoteConnections;
+          channelProperties["secure"] = secured; // the "secure" property sets IsSecured (Mono's TcpServerChannel has no IsSecured)
 
           IServerChannelSinkProvider[] serverSinkProviders = new IServerChannelSinkProvider[] { serverFormatterSink };
           TcpServerChannel channel = new TcpServerChannel(channelProperties, serverSinkProviders[0]);
-          channel.IsSecured = secured;
 
-          ChannelServices.RegisterChannel(channel, channel.IsSecured);
+          ChannelServices.RegisterChannel(channel, secured);
         }
       }
       catch (Exception e)
@@ -203,10 +203,10 @@ namespace Meltavex.Common.Remoting
       {
         Hashtable channelProperties = new Hashtable();
         channelProperties["name"] = "MeltavexTcpClientChannel";
+        channelProperties["secure"] = false;  //forcing unsecured connections for the moment (the property form of IsSecured, which Mono lacks)
         BinaryClientFormatterSinkProvider binaryClientSink = new BinaryClientFormatterSinkProvider();
         var tld = new TcpClientChannel(channelProperties, binaryClientSink);
-        tld.IsSecured = false;  //forcing unsecured connections for the moment
-        ChannelServices.RegisterChannel(tld, tld.IsSecured);
+        ChannelServices.RegisterChannel(tld, false);
       }
       catch (Exception e)
       {

@@ -373,7 +373,7 @@ public class ModernHbaConfigurationManager : IHbaConfigurationManager
                     // The new row goes above the general "all" row, because the server uses the
                     // first row that matches a connection. A user-specific row placed below it
                     // would never be reached.
-                    entries.Insert(entries.IndexOf(generalEntry) - 1, newEntry);
+                    entries.Insert(entries.IndexOf(generalEntry), newEntry);
                 }
                 else
                 {

@@ -8,12 +8,12 @@ using Meltavex.Security;
 namespace Meltavex.Diagnostics.Service.Support
 {
     /// <summary>
-    /// Publishes whether this server is the preferred backup. The static Current instance registers
-    /// its provider with DiagnosticsHost.Current as soon as the type is first used.
+    /// Publishes whether this server is the preferred backup. The Current instance is created by the
+    /// first PublishServerMode call and registers its provider with that call's host.
     /// </summary>
     internal class PreferredBackupServerTracker
     {
-        internal static PreferredBackupServerTracker Current = new PreferredBackupServerTracker();
+        internal static PreferredBackupServerTracker Current;
         /// <summary>
         /// The cache is static, so every instance shares one answer for the life of the process.
         /// </summary>

@@ -5,9 +5,9 @@ namespace Meltavex.Diagnostics.Service.Support
     internal class ServiceStateTracker 
     {
         /// <summary>
-        /// The static instance registers with DiagnosticsHost.Current when the type is first used.
+        /// Created by the first SetServiceState call, on the host it was called for.
         /// </summary>
-        internal static ServiceStateTracker Current = new ServiceStateTracker();
+        internal static ServiceStateTracker Current;
         /// <summary>
         /// Until it is set, this holds Starting, the enum's zero value.
         /// </summary>
