@@ -46,7 +46,7 @@ fi
 # 127.0.0.1:5433 (same postgres password, database "meltavex"). The backup and dump tools run as the lower-case OS user
 # (Environment.UserName), which is made a superuser with the same password on both clusters. The code calls the PostgreSQL
 # tools as <Binary Root>/15/bin/<tool>.exe: each tool it names gets an .exe alias beside Debian's binary.
-pg_lsclusters -h | awk '{print $2}' | grep -qx local || pg_createcluster 15 local -p 5433 >/dev/null
+[ -d /etc/postgresql/15/local ] || pg_createcluster 15 local -p 5433 >/dev/null
 pg_ctlcluster 15 local status >/dev/null 2>&1 || pg_ctlcluster 15 local start
 runuser -u postgres -- psql -p 5433 -qc "ALTER ROLE postgres PASSWORD '$MELTAVEX_PG_PASSWORD'" >/dev/null
 runuser -u postgres -- psql -p 5433 -qtc "SELECT 1 FROM pg_database WHERE datname='$MELTAVEX_DB'" | grep -q 1 ||

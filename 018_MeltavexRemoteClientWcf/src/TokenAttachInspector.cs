@@ -15,6 +15,7 @@ namespace Meltavex.Remote.Client.Wcf
         {
             foreach (var context in RemotingCallContext.GetAllData())
             {
+                if (context.Data == null) continue; // a cleared entry (ClearSecurityKey) is not sent
                 var name = context.Name.Replace("@", "_at_");
 
                 int position = request.Headers.FindHeader(name, context.Data.GetType().Namespace, "Meltavex");

@@ -259,7 +259,7 @@ namespace Meltavex.Security
             ValidateCallContext(token);
 
             bool skSaved = false;
-            string sk = System.Runtime.Remoting.Messaging.CallContext.LogicalGetData(SecurityKeyPrefix + token.SystemID.ToString()) as string;
+            string sk = Meltavex.Remote.Client.RemotingHelper.GetContextData(GetSystemCallContextName(token.SystemID));
             if (sk != null && !sk.Equals(token.SecurityKey))
             {
                 skSaved = true;
@@ -280,7 +280,7 @@ namespace Meltavex.Security
 
             if(skSaved)
             {
-                System.Runtime.Remoting.Messaging.CallContext.LogicalSetData(SecurityKeyPrefix + token.SystemID.ToString(), sk);
+                Meltavex.Remote.Client.RemotingHelper.SetContextData(GetSystemCallContextName(token.SystemID), sk);
             }
         }
 
@@ -329,7 +329,7 @@ namespace Meltavex.Security
 
         public static string GetSecurityKey(Guid authenticatingSystemID)
         {
-            string sk = System.Runtime.Remoting.Messaging.CallContext.LogicalGetData(SecurityKeyPrefix + authenticatingSystemID.ToString()) as string;
+            string sk = Meltavex.Remote.Client.RemotingHelper.GetContextData(GetSystemCallContextName(authenticatingSystemID));
             if (string.IsNullOrEmpty(sk))
             {
                 throw new Exceptions.AuthenticationException("No security key was found.");
@@ -358,7 +358,7 @@ namespace Meltavex.Security
 
         public static void Attach(Guid systemID, string key)
         {
-            System.Runtime.Remoting.Messaging.CallContext.LogicalSetData(SecurityKeyPrefix + systemID.ToString(), key);
+            Meltavex.Remote.Client.RemotingHelper.SetContextData(GetSystemCallContextName(systemID), key);
         }
 
         public static void ClearSecurityKey(Guid systemID)
@@ -368,7 +368,7 @@ namespace Meltavex.Security
 
         private static void ValidateCallContext(AuthenticationToken token)
         {
-            string sk = System.Runtime.Remoting.Messaging.CallContext.LogicalGetData(SecurityKeyPrefix + token.SystemID.ToString()) as string;
+            string sk = Meltavex.Remote.Client.RemotingHelper.GetContextData(GetSystemCallContextName(token.SystemID));
             if (string.IsNullOrEmpty(sk) || !sk.Equals(token.SecurityKey))
             {
                 AuthenticationHelper.Attach(token);

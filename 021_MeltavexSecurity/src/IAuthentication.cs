@@ -32,7 +32,7 @@ namespace Meltavex.Security
         /// <param name="certificate">The certificate of the calling machine.</param>
         /// <param name="userLocation">friendly name of the calling machine.</param>
         /// <returns>An certificate with tokenized information</returns>
-        [OperationContract]
+        [OperationContract(Name = "AuthenticateByCredentialsUserLocationAsync")]
         Task<AsyncAuthenticationResult> AuthenticateAsync(MeltavexUserCredentials credentials, string userLocation);
 
         /// <summary>
@@ -62,16 +62,16 @@ namespace Meltavex.Security
         [OperationContract]
         Task<string> GetSecurityChallengeDescriptionAsync(Guid credential);
 
-        [OperationContract]
+        [OperationContract(Name = "GetSecurityChallengeDescriptionByKey")]
         string GetSecurityChallengeDescription(string key);
 
-        [OperationContract]
+        [OperationContract(Name = "GetSecurityChallengeDescriptionByKeyAsync")]
         Task<string> GetSecurityChallengeDescriptionAsync(string key);
 
-        [OperationContract]
+        [OperationContract(Name = "GetSecurityChallengeDescriptionByEncryptedGuidSalt")]
         string GetSecurityChallengeDescription(string encryptedGuid, string salt);
 
-        [OperationContract]
+        [OperationContract(Name = "GetSecurityChallengeDescriptionByEncryptedGuidSaltAsync")]
         Task<string> GetSecurityChallengeDescriptionAsync(string encryptedGuid, string salt);
 
 

@@ -24,7 +24,6 @@ namespace Meltavex.Security
         /// Checks whether the current user is authorized for a specific permission on the server.
         /// </summary>
         /// <param name="permission">A permission to check for.</param>
-        [OperationContract]
         bool IsPermissionAuthorized<PermissionType>(PermissionType permission);
 
         Task<bool> IsPermissionAuthorizedAsync<PermissionType>(PermissionType permission);
@@ -44,7 +43,6 @@ namespace Meltavex.Security
         /// </summary>
         /// <param name="permission">A permission to check for.</param>
         /// <param name="userID">The ID of a user to check.</param>
-        [OperationContract]
         bool IsPermissionAuthorized<PermissionType>(PermissionType permission, int userID);
 
         Task<bool> IsPermissionAuthorizedAsync<PermissionType>(PermissionType permission, int userID);
@@ -54,10 +52,10 @@ namespace Meltavex.Security
         /// </summary>
         /// <param name="permission">The name of a permission to check for.</param>
         /// <param name="userID">The ID of a user to check.</param>
-        [OperationContract]
+        [OperationContract(Name = "IsPermissionAuthorizedByPermissionUserID")]
         bool IsPermissionAuthorized(string permission, int userID);
 
-        [OperationContract]
+        [OperationContract(Name = "IsPermissionAuthorizedByPermissionUserIDAsync")]
         Task<bool> IsPermissionAuthorizedAsync(string permission, int userID);
 
         /// <summary>
@@ -85,7 +83,6 @@ namespace Meltavex.Security
         /// Authorizes the current user on the server for a specific permission.
         /// </summary>
         /// <param name="permission">A permission to check for.</param>
-        [OperationContract]
         void AuthorizePermission<PermissionType>(PermissionType permission);
 
         Task AuthorizePermissionAsync<PermissionType>(PermissionType permission);

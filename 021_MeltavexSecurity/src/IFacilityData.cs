@@ -31,7 +31,7 @@ namespace Meltavex.Security
 		/// Retrieves information about all defined facilities for the current user, filtered with the 
 		/// filter provided,using the user's setting of FilterPatientSelectPages.
 		/// </summary>
-		[OperationContract]
+		[OperationContract(Name = "GetFacilitiesForUserByFilter")]
 		FacilityInfo[] GetFacilitiesForUser(FacilityFilter filter);
 
 		/// <summary>

@@ -155,7 +155,7 @@ namespace Meltavex.Security
         /// </summary>
         /// <param name="privilege">The medical group privilege to check</param>
         /// <param name="userID">specified user, medical group is owned by this user</param>
-        [OperationContract]
+        [OperationContract(Name = "HasPrivilegeByPrivilegeUserID")]
         bool HasPrivilege(MedicalGroupPrivileges privilege, int userID);
     }
 }

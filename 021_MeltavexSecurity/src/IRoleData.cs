@@ -16,7 +16,7 @@ namespace Meltavex.Security
         [OperationContract]
         RoleInfo[] GetRoles();
 
-        [OperationContract]
+        [OperationContract(Name = "GetRolesByFilter")]
         RoleInfo[] GetRoles(RoleFilter filter);
 
         /// <summary>
@@ -40,7 +40,7 @@ namespace Meltavex.Security
         /// </summary>
         /// <param name="roleName">the name of the role to create.</param>
         /// <param name="description">the role's description.</param>
-        [OperationContract]
+        [OperationContract(Name = "CreateRoleByRoleNameDescription")]
         RoleInfo CreateRole(string roleName, string description);
 
         /// <summary>
@@ -57,7 +57,7 @@ namespace Meltavex.Security
         /// <param name="roleID">the role id of the role to modify</param>
         /// <param name="roleName">the new role name</param>
         /// <param name="description">the new role description.</param>
-        [OperationContract]
+        [OperationContract(Name = "SaveRoleByRoleIDRoleNameDescription")]
         RoleInfo SaveRole(int roleID, string roleName, string description);
 
         /// <summary>
@@ -78,7 +78,7 @@ namespace Meltavex.Security
         /// Deletes the role of the specified ID, its role options, and removes all users from that role.
         /// </summary>
         /// <param name="roleID">the name of the role ID to delete.</param>
-        [OperationContract]
+        [OperationContract(Name = "DeleteRoleByRoleID")]
         void DeleteRole(int roleID);
 
         /// <summary>
@@ -98,10 +98,10 @@ namespace Meltavex.Security
         /// Returns UserInfo array of users in the specified role name.
         /// </summary>
         /// <param name="roleName">role name to retrieve users in</param>
-        [OperationContract]
+        [OperationContract(Name = "GetUsersByRoleName")]
         UserInfo[] GetUsers(string roleName);
 
-        [OperationContract]
+        [OperationContract(Name = "GetUsersUnrestrictedByRoleName")]
         UserInfo[] GetUsersUnrestricted(string roleName);
     }
 

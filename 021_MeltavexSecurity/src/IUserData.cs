@@ -21,7 +21,7 @@ namespace Meltavex.Security
         /// <summary>
         /// Retrieves the ID of the user with the given username/Domain (case-insensitive).
         /// </summary>
-		[OperationContract]
+		[OperationContract(Name = "GetUserIDByUserNameDomain")]
         int? GetUserID(string userName, string domain);
 
         /// <summary>
@@ -92,10 +92,10 @@ namespace Meltavex.Security
         /// Retrieves information about a specific user, using their userID.
         /// </summary>
         /// <param name="userID">user ID to find</param>
-		[OperationContract]
+		[OperationContract(Name = "GetUserByUserID")]
         UserInfo GetUser(int userID);
 
-        [OperationContract]
+        [OperationContract(Name = "GetUserByUserIDAsync")]
         Task<UserInfo> GetUserAsync(int userID);
 
         /// <summary>
@@ -114,7 +114,7 @@ namespace Meltavex.Security
         /// </summary>
         /// <param name="userID">userID to save</param>
         /// <param name="userName">unique user name</param>
-		[OperationContract]
+		[OperationContract(Name = "SaveUserByUserIDUserNameFirstNameLastNameHomePhoneWorkPhoneDomainEmailUseADAuthentication")]
         UserInfo SaveUser(int userID,
                             string userName,
                             string firstName,
@@ -154,7 +154,7 @@ namespace Meltavex.Security
         /// <param name="workPhone">Null Terminated Unicode String</param>
         /// <param name="SID">a byte array (of security identifier structure) used to identify the user.</param>
         /// <param name="email">Null Terminated Unicode String</param>
-		[OperationContract]
+		[OperationContract(Name = "CreateUserByAccountNameFirstNameLastNameHomePhoneWorkPhoneSIDEmail")]
         UserInfo CreateUser(string accountName
                         , string firstName
                         , string lastName
@@ -174,7 +174,7 @@ namespace Meltavex.Security
         /// <param name="SID">a byte array (of security identifier structure used to identify the user.  The SID for the newly created user is returned in this parameter</param>
         /// <param name="email"></param>
         /// <returns></returns>
-		[OperationContract]
+		[OperationContract(Name = "CreateUserByAccountNameFirstNameLastNameHomePhoneWorkPhoneOutSIDEmail")]
         UserInfo CreateUser(string accountName
             ,string firstName
             ,string lastName
@@ -205,7 +205,7 @@ namespace Meltavex.Security
         /// <param name="allowAutoLogin">sets the boot auto-login privilege flags</param>
         /// <param name="accountIsLocked">if the account is locked</param>
         /// <returns>the user's info</returns>
-        [OperationContract] UserInfo CreateSystemAccount(
+        [OperationContract(Name = "CreateSystemAccountByMachineNameMachineSIDAllowAutoLoginAccountIsLocked")] UserInfo CreateSystemAccount(
             string machineName, byte[] machineSID, 
             bool allowAutoLogin, bool accountIsLocked);
 
@@ -229,7 +229,7 @@ namespace Meltavex.Security
         /// <param name="userID">ID of user to change</param>
         /// <param name="oldPassword">Old password for the user</param>
         /// <param name="newPassword">New password for the user</param>
-        [OperationContract] void UpdatePassword(int userID, string oldPassword, string newPassword);
+        [OperationContract(Name = "UpdatePasswordByUserIDOldPasswordNewPassword")] void UpdatePassword(int userID, string oldPassword, string newPassword);
 
         /// <summary>
         /// Sets the SID of the given user.
@@ -347,10 +347,10 @@ namespace Meltavex.Security
         /// Authorizes a user to have access to a different product on another server
         /// </summary>
         /// <remarks>Use for limited data, to allow IDSource to update CDI.  Not for full security-use, the parameter is not validated, use at your own risk!</remarks>
-        [OperationContract]
+        [OperationContract(Name = "AuthorizeUserByUserIDUserIsAuthorizedProductID")]
         void AuthorizeUser(int userID, bool userIsAuthorized, int productID);
 
-        [OperationContract]
+        [OperationContract(Name = "AuthorizeUserByUserIDUserIsAuthorizedProductIDAsync")]
         Task AuthorizeUserAsync(int userID, bool userIsAuthorized, int productID);
 
 		/// <summary>
@@ -372,10 +372,10 @@ namespace Meltavex.Security
 		/// </summary>
 		/// <param name="userID">ID of user to check for product authorization.</param>
         /// <param name="productName">The name of the product to check (i.e. MediTrak, RISTrak, PACSFlight, NovaGuide)</param>
-		[OperationContract]
+		[OperationContract(Name = "IsUserAuthorizedByUserIDProductName")]
         bool IsUserAuthorized(int userID, string productName);
 
-        [OperationContract]
+        [OperationContract(Name = "IsUserAuthorizedByUserIDProductNameAsync")]
         Task<bool> IsUserAuthorizedAsync(int userID, string productName);
 
         /// <summary>
@@ -391,7 +391,7 @@ namespace Meltavex.Security
         /// Returns the acceptance of license agreement mode for this user and product.
         /// </summary>
         /// <param name="userID">the ID of the user to check on</param>
-        [OperationContract]
+        [OperationContract(Name = "GetLicenseAgreementAcceptanceByUserID")]
         bool GetLicenseAgreementAcceptance(int userID);
 
         /// <summary>
@@ -406,7 +406,7 @@ namespace Meltavex.Security
         /// </summary>
         /// <param name="userID">the ID of the user to check on</param>
         /// <param name="accepted">whether to require acceptance</param>
-        [OperationContract]
+        [OperationContract(Name = "SetLicenseAgreementAcceptanceByUserIDAccepted")]
         void SetLicenseAgreementAcceptance(int userID, bool accepted);
     }
 
@@ -430,14 +430,14 @@ namespace Meltavex.Security
         /// </summary>
         /// <param name="userID">the user to retrieve the profile for.</param>
         /// <param name="includeDefaults">True to include default value for the specified user profile.</param>
-        [OperationContract]
+        [OperationContract(Name = "GetProfileByUserIDPropertyNameIncludeDefaults")]
         ProfileInfo GetProfile(int userID, string propertyName, bool includeDefaults);
 
         /// <summary>
         /// Returns the given profile property given userID and property name without default values.
         /// </summary>
         /// <param name="userID">the user to retrieve the profile for.</param>
-        [OperationContract]
+        [OperationContract(Name = "GetProfileByUserIDPropertyName")]
         ProfileInfo GetProfile(int userID, string propertyName);
 
         /// <summary>
@@ -453,14 +453,14 @@ namespace Meltavex.Security
         /// </summary>
         /// <param name="userID">the user to retrieve profile for.</param>
         /// <param name="includeDefaults">True to include default value for the specified user profile.</param>
-        [OperationContract]
+        [OperationContract(Name = "GetProfilesByUserIDIncludeDefaults")]
         ProfileInfo[] GetProfiles(int userID, bool includeDefaults);
 
         /// <summary>
         /// Returns the user profiles for the given userID without default values.
         /// </summary>
         /// <param name="userID">the user to retrieve the profile for.</param>
-        [OperationContract]
+        [OperationContract(Name = "GetProfilesByUserID")]
         ProfileInfo[] GetProfiles(int userID);
 
         /// <summary>
@@ -512,14 +512,14 @@ namespace Meltavex.Security
         /// </summary>
         /// <param name="userID">the user to retrieve profile for.</param>
         /// <param name="includeDefaults">True to include default value for the specified user profile.</param>
-        [OperationContract]
+        [OperationContract(Name = "GetProfilesAsAdminByUserIDIncludeDefaults")]
         ProfileInfo[] GetProfilesAsAdmin(int userID, bool includeDefaults);
 
         /// <summary>
         /// Retrieves the user profile for the specified user and does not include defaults.
         /// </summary>
         /// <param name="userID">the user to retrieve profile for.</param>
-        [OperationContract]
+        [OperationContract(Name = "GetProfilesAsAdminByUserID")]
         ProfileInfo[] GetProfilesAsAdmin(int userID);
 
         /// <summary>
@@ -532,7 +532,7 @@ namespace Meltavex.Security
         /// <summary>
         /// Retrieves the default profile for the specified property.
         /// </summary>
-        [OperationContract]
+        [OperationContract(Name = "GetDefaultProfileByPropertyName")]
         ProfileInfo GetDefaultProfile(string propertyName);
 
         /// <summary>
@@ -544,7 +544,7 @@ namespace Meltavex.Security
         /// <summary>
         /// Retrieves all default user profile settings.
         /// </summary>
-        [OperationContract]
+        [OperationContract(Name = "GetDefaultProfilesDefault")]
         ProfileInfo[] GetDefaultProfiles();
 
         /// <summary>
@@ -602,7 +602,7 @@ namespace Meltavex.Security
         /// Sets the specified default profile to the given value.
         /// </summary>
         /// <param name="value">the new value for the profile</param>
-        [OperationContract]
+        [OperationContract(Name = "SetDefaultProfileByPropertyNameValue")]
         void SetDefaultProfile(string propertyName, string value);
 
 
@@ -616,7 +616,7 @@ namespace Meltavex.Security
         /// <summary>
         /// Deletes the specified default profile.
         /// </summary>
-        [OperationContract]
+        [OperationContract(Name = "DeleteDefaultProfileByPropertyName")]
         void DeleteDefaultProfile(string propertyName);
     }
 
@@ -638,14 +638,14 @@ namespace Meltavex.Security
         /// </summary>
         /// <param name="userID">user ID to get roles for.</param>
         /// <param name="productID">product ID</param>
-		[OperationContract]
+		[OperationContract(Name = "GetRolesByUserIDProductID")]
         RoleInfo[] GetRoles(int userID, int productID);
 
         /// <summary>
         /// Returns Roles defined in security database for the current user in the
         /// specified product.
         /// </summary>
-		[OperationContract]
+		[OperationContract(Name = "GetRolesDefault")]
         RoleInfo[] GetRoles();
 
         /// <summary>

@@ -36,7 +36,7 @@ namespace InstrumentationStore
             RemotingServices.Disconnect(Events);
             RemotingServices.Disconnect(Audits);
             RemotingServices.Disconnect(Statistics);
-            foreach (var name in new[] { "MeltavexTcpServerChannel" + _port, "MeltavexIpcServerChannel" + _port })
+            foreach (var name in new[] { "MeltavexTcpServerChannel" + _port, "MeltavexIpcServerChannel" + _port, "unix" }) // "unix": Mono's name for every IPC server channel
             {
                 var channel = ChannelServices.GetChannel(name);
                 if (channel != null)

@@ -32,8 +32,7 @@ namespace Meltavex.Tests.Configuration
         /// <summary>Removes the product's key (every version) under HKLM\Software\MeltaVex.</summary>
         public static void DeleteRegistryProduct(string product)
         {
-            using (var company = Registry.LocalMachine.OpenSubKey(@"Software\MeltaVex", true))
-                company?.DeleteSubKeyTree(product, false);
+            Registry.LocalMachine.OpenSubKey(@"Software\MeltaVex", true)?.DeleteSubKeyTree(product, false); // not closed: on Mono, closing one handle of a key closes all (CompanySettings keeps one)
         }
     }
 }

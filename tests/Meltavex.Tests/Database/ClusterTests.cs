@@ -201,7 +201,9 @@ namespace Meltavex.Tests.Database
         public void MaintenanceScheduler_RunsTheWindowsOperations()
         {
             var tomorrow = (Weekdays)(1 << (int)DateTime.Now.AddDays(1).DayOfWeek);
-            var start = DateTime.Now.TimeOfDay - TimeSpan.FromMinutes(1);
+            // The window opens at the time of day and stays open as long (MaintenanceWindow): opened shortly before now.
+            var now = DateTime.Now.TimeOfDay;
+            var start = now - TimeSpan.FromTicks(Math.Min(TimeSpan.FromMinutes(1).Ticks, now.Ticks / 4));
             var xml = $"<PostgreSQLMaintenanceConfiguration><MaintenanceTimeOfDay>{start:hh\\:mm\\:ss}</MaintenanceTimeOfDay>" +
                       $"<IndexRebuildDays>{tomorrow}</IndexRebuildDays><UpdateOnly>false</UpdateOnly></PostgreSQLMaintenanceConfiguration>";
             var configuration = new Meltavex.Common.Configuration.Configuration(
