@@ -1,0 +1,170 @@
+using System;
+using System.Linq;
+using System.Security;
+using Meltavex.Security;
+using Meltavex.Security.Exceptions;
+using Xunit;
+
+namespace Meltavex.Tests.Security
+{
+    /// <summary>S6–S13 through the hosted data services, each call carrying the session key of an Admin or a Clerk.</summary>
+    [Collection("Security")]
+    public class ManagementTests
+    {
+        readonly SecurityHostFixture _host;
+        public ManagementTests(SecurityHostFixture host) => _host = host;
+
+        T Service<T>(ServiceNames name) where T : class => _host.Service<T>(name);
+
+        // S6: users read, saved, locked; a Clerk may read but not save.
+        [Fact]
+        public void Users_ReadSavedAndLocked_SavingNeedsSaveUsers()
+        {
+            _host.NewUser("ua", _host.AdminRole);
+            int id = _host.NewUser("ub", _host.ClerkRole);
+            var users = Service<IUserData>(ServiceNames.UserDataService);
+
+            _host.LogIn("ua");
+            var user = users.GetUser(id);
+            Assert.Equal(_host.Tag + "ub", user.UserName);
+            user.FirstName = "Changed";
+            users.SaveUser(user);
+            Assert.Equal("Changed", users.GetUser(id).FirstName);
+            Assert.Equal(new[] { _host.Tag + "Clerk" }, users.GetRoles(id).Select(r => r.RoleName).ToArray());
+
+            _host.LogIn("ub");
+            Assert.Equal(id, users.GetUser(id).UserID);
+            Assert.ThrowsAny<SecurityException>(() => users.SaveUser(user));
+
+            _host.LogIn("ua");
+            users.LockUser(id, true);
+            Assert.True(users.IsUserLocked(id));
+        }
+
+        // S7: the product's roles and a role's session timeout (role options).
+        [Fact]
+        public void Roles_AreListed_AndTheirSessionTimeoutSet()
+        {
+            _host.NewUser("ra", _host.AdminRole);
+            var roles = Service<IRoleData>(ServiceNames.RoleDataService);
+
+            _host.LogIn("ra");
+            Assert.Contains(_host.Tag + "Clerk", roles.GetRoles().Select(r => r.RoleName));
+            Assert.Equal(_host.ClerkRole, roles.GetRoleID(_host.Tag + "Clerk"));
+            roles.SetSessionTimeout(_host.ClerkRole, 17);
+            Assert.Equal(17, roles.GetSessionTimeout(_host.ClerkRole));
+        }
+
+        // S8: the product the services serve and its active server.
+        [Fact]
+        public void Product_AndActiveServer()
+        {
+            _host.NewUser("pa", _host.AdminRole);
+            var products = Service<IProductData>(ServiceNames.ProductDataService);
+            _host.LogIn("pa");
+            string before = products.GetActiveServer();
+            try
+            {
+                Assert.Equal(ProductDataProvider.ProductName, products.GetProduct(_host.ProductId).ProductName);
+                products.SetActiveServer(Environment.MachineName);
+                Assert.Equal(Environment.MachineName, products.GetActiveServer());
+                Assert.True(products.IsActiveServer());
+            }
+            finally
+            {
+                SecurityHostFixture.Sql("UPDATE shared.products SET active_server = @s WHERE product_id = @p", ("s", (object)before ?? DBNull.Value), ("p", _host.ProductId));
+            }
+        }
+
+        // S9, S10: a medical group with a member and a patient group; editing groups needs EditMedicalGroups / EditSite.
+        [Fact]
+        public void MedicalAndPatientGroups()
+        {
+            int id = _host.NewUser("ma", _host.AdminRole);
+            _host.NewUser("mb", _host.ClerkRole);
+            var groups = Service<IMedicalGroupData>(ServiceNames.MedicalGroupDataService);
+            var patients = Service<IPatientGroupData>(ServiceNames.PatientGroupDataService);
+
+            _host.LogIn("ma");
+            var group = groups.CreateMedicalGroup(new MedicalGroup { MedicalGroupName = _host.Tag + "mg", Description = "d" });
+            groups.AddUserToMedicalGroup(group.MedicalGroupID, id);
+            Assert.Equal(new[] { id }, groups.GetUsers(group.MedicalGroupID).Select(u => u.UserID).ToArray());
+            var pg = patients.CreatePatientGroup(_host.Tag + "pg", "first");
+            patients.UpdatePatientGroupDescription(pg.PatientGroupID, "second");
+            Assert.Equal("second", patients.GetPatientGroupByName(_host.Tag + "pg").Description);
+            groups.AddPatientGroupToMedicalGroup(group.MedicalGroupID, pg.PatientGroupID);
+            Assert.Equal(new[] { pg.PatientGroupID }, groups.GetPatientGroups(group.MedicalGroupID).Select(p => p.PatientGroupID).ToArray());
+
+            _host.LogIn("mb");
+            Assert.ThrowsAny<SecurityException>(() => groups.CreateMedicalGroup(new MedicalGroup { MedicalGroupName = _host.Tag + "mg2" }));
+            Assert.ThrowsAny<SecurityException>(() => patients.CreatePatientGroup(_host.Tag + "pg2", null));
+        }
+
+        // S11, S12: a facility found by its alias and given to a user; a department of a medical group.
+        [Fact]
+        public void FacilitiesAndDepartments()
+        {
+            int id = _host.NewUser("fa", _host.AdminRole);
+            var facilities = Service<IFacilityData>(ServiceNames.FacilityDataService);
+            var departments = Service<IDepartmentDataInternal>(ServiceNames.DepartmentDataService);
+            var groups = Service<IMedicalGroupData>(ServiceNames.MedicalGroupDataService);
+
+            _host.LogIn("fa");
+            var facility = facilities.SaveFacility(new Facility { Name = _host.Tag + "fac", Description = "f" });
+            facilities.SaveFacilityAlias(facility.FacilityID, _host.Tag + "alias");
+            Assert.Equal(facility.FacilityID, facilities.FindFacility(_host.Tag + "alias", null).Single().FacilityID);
+            facilities.SetUserFacilities(id, new[] { facility.FacilityID });
+            Assert.Equal(facility.FacilityID, facilities.GetUserFacilities(id).Single().FacilityID);
+
+            var group = groups.CreateMedicalGroup(new MedicalGroup { MedicalGroupName = _host.Tag + "dg" });
+            int dept = departments.CreateDepartment(new Department { DepartmentName = _host.Tag + "dep", MedicalGroupID = group.MedicalGroupID, Enabled = true });
+            Assert.Equal(dept, departments.GetDepartmentID(_host.Tag + "dep", group.MedicalGroupID));
+            Assert.Equal(group.MedicalGroupID, departments.GetDepartment(dept).MedicalGroupID);
+        }
+
+        // S13: the site's security settings as the service reads them; auto-login changed by a session with ManageUsers only.
+        [Fact]
+        public void SecuritySettings()
+        {
+            _host.NewUser("sa", _host.AdminRole);
+            _host.NewUser("sb", _host.ClerkRole);
+            var settings = Service<ISecuritySettings>(ServiceNames.SecuritySettingsService);
+
+            Assert.Equal(_host.SystemId, settings.GetAuthenticatingSystemID());
+            _host.WithSettings(() => Assert.Equal((4, 32), (settings.GetMinimumPasswordLength(), settings.GetMaximumPasswordLength())),
+                ("PasswordLengthMin", "4"), ("PasswordLengthMax", "32"));
+            _host.LogIn("sa");
+            var before = settings.GetAutoLoginState();
+            var other = before == AutoLoginStates.Enabled ? AutoLoginStates.Disabled : AutoLoginStates.Enabled;
+            try
+            {
+                settings.SetAutoLoginState(other);
+                Assert.Equal(other, settings.GetAutoLoginState());
+                _host.LogIn("sb");
+                Assert.ThrowsAny<SecurityException>(() => settings.SetAutoLoginState(before));
+            }
+            finally
+            {
+                _host.LogIn("sa");
+                settings.SetAutoLoginState(before);
+            }
+        }
+
+        // S6 password rules (site settings) as the hosted service applies them before any change: too short, too long, too weak.
+        [Theory]
+        [InlineData("ab1", "minimum")]
+        [InlineData("abcdefghijk1", "maximum")]
+        [InlineData("abcdef", "one digit")]
+        public void PasswordRules_RefuseWhatTheSiteSettingsForbid(string password, string reason)
+        {
+            int id = _host.NewUser("pw" + reason.Length);
+            var users = Service<IUserData>(ServiceNames.UserDataService);
+            _host.WithSettings(() =>
+            {
+                var error = Assert.Throws<InvalidPasswordException>(() => users.ValidatePassword(id, password));
+                Assert.Contains(reason, error.Message);
+                users.ValidatePassword(id, "abcdef1");
+            }, ("PasswordLengthMin", "6"), ("PasswordLengthMax", "10"), ("PasswordStrengthRegularExpression", "\\d"), ("PasswordRequirementsText", "one digit"));
+        }
+    }
+}
