@@ -204,8 +204,8 @@ namespace Meltavex.Security
 
             byte[] responseBytes = authStore.AuthenticateCertificate(new CertificateAuthenticationInfo { CertificateRawData = certificate.RawData, UserLocation = Environment.MachineName }).ToMemoryStream().ExtractData(new EncryptionCertificateManager());
 
-            BinaryFormatter f = new BinaryFormatter();
-            AuthenticationResult uid = f.Deserialize(responseBytes.ToMemoryStream()) as AuthenticationResult;
+            // The server writes the result with the serialization extensions (Serialize) unless the client asks for the legacy form.
+            AuthenticationResult uid = responseBytes.Deserialize() as AuthenticationResult;
             if (uid == null)
             {
                 throw new Exceptions.AuthenticationException("The authentication response was not properly understood.");
@@ -231,8 +231,7 @@ namespace Meltavex.Security
 
         public static AuthenticationToken EndAuthenticateWithCertificate(IAuthentication authStore, byte[] data)
         {
-            BinaryFormatter f = new BinaryFormatter();
-            AuthenticationResult uid = f.Deserialize(data.ToMemoryStream()) as AuthenticationResult;
+            AuthenticationResult uid = data.Deserialize() as AuthenticationResult;
             if (uid == null)
             {
                 throw new Exceptions.AuthenticationException("The authentication response was not properly understood.");

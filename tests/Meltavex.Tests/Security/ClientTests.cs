@@ -73,6 +73,12 @@ namespace Meltavex.Tests.Security
                 Assert.Throws<AuthenticationException>(() => AuthenticationHelper.BeginAuthenticateWithCertificate(Auth, certificate));
                 using var db = new InternalSecurityContext();
                 Assert.Single(db.ActiveSessions.Where(s => s.UserID == id).ToList());
+
+                // Past the licence the server writes its AuthenticationResult with Serialize(): the client's end must read that form.
+                var token = AuthenticationHelper.EndAuthenticateWithCertificate(Auth, Meltavex.Utilities.Extensions.SerializationExtensions.Serialize(new AuthenticationResult("written-key", null)));
+                Assert.Equal("written-key", token.SecurityKey);
+                AuthenticationHelper.ClearSecurityKey(_host.SystemId);
+                AuthenticationHelper.CurrentUserToken = null;
             }
             finally
             {
