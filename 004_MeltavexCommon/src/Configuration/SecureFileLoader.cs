@@ -4,8 +4,11 @@ using System.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Xml;
 using System.Diagnostics.CodeAnalysis;
+using System.Runtime.CompilerServices;
 using System.Xml;
 using System.Xml.Serialization;
+
+[assembly: InternalsVisibleTo("PreAuthorizedSetup")]
 
 namespace Meltavex.Common.Configuration
 {
@@ -119,18 +122,26 @@ namespace Meltavex.Common.Configuration
             }
         }
 
-        [SuppressMessage("Microsoft.Security", "CA2202:DoNotDisposeObjectsMultipleTimes")]
         private static void checkSignature(byte[] xml)
+        {
+            checkSignature(publicModulus, new MemoryStream(xml));
+        }
+
+        /// <summary>
+        /// Checks the document's enveloped signature against the RSAKeyValue XML key and returns the document.
+        /// </summary>
+        [SuppressMessage("Microsoft.Security", "CA2202:DoNotDisposeObjectsMultipleTimes")]
+        internal static XmlDocument checkSignature(string rsaKeyXml, Stream xml)
         {
             RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
 
-            rsa.FromXmlString(publicModulus);
+            rsa.FromXmlString(rsaKeyXml);
 
             // Load the XML we are to verify.
             XmlDocument xd = new XmlDocument();
             // A null resolver stops external entities and DTDs in the file from being fetched.
             xd.XmlResolver = null;
-            xd.Load(new MemoryStream(xml));
+            xd.Load(xml);
 
             // Load the signed XML.
             SignedXml sxml = new SignedXml(xd);
@@ -153,6 +164,8 @@ namespace Meltavex.Common.Configuration
             {
                 throw new ApplicationException("Signature verification failed.");
             }
+
+            return xd;
         }
         #endregion
     }

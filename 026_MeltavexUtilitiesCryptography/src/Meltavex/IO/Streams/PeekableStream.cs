@@ -9,15 +9,13 @@ namespace Meltavex.IO.Streams
     /// look at them (<see cref="PeekedBytes"/>) without seeking, and then replays them before the
     /// rest of that stream. Disposing it disposes the wrapped stream.
     /// </summary>
-    public class PeekableStream : Stream
+    public class PeekableStream : ConcatenatedStream
     {
-        private readonly Stream _source;
         private readonly byte[] _peekedBytes;
-        private int _replayed;
 
         private PeekableStream(Stream source, byte[] peekedBytes)
+            : base(new MemoryStream(peekedBytes, false), source)
         {
-            _source = source;
             _peekedBytes = peekedBytes;
         }
 
@@ -51,43 +49,6 @@ namespace Meltavex.IO.Streams
             var bytes = new byte[count];
             Buffer.BlockCopy(buffer, 0, bytes, 0, count);
             return bytes;
-        }
-
-        public override int Read(byte[] buffer, int offset, int count)
-        {
-            if (_replayed < _peekedBytes.Length)
-            {
-                int n = Math.Min(count, _peekedBytes.Length - _replayed);
-                Buffer.BlockCopy(_peekedBytes, _replayed, buffer, offset, n);
-                _replayed += n;
-                return n;
-            }
-            return _source.Read(buffer, offset, count);
-        }
-
-        public override bool CanRead => true;
-        public override bool CanSeek => false;
-        public override bool CanWrite => false;
-        public override long Length => throw new NotSupportedException();
-        public override long Position
-        {
-            get => throw new NotSupportedException();
-            set => throw new NotSupportedException();
-        }
-
-        public override void Flush()
-        {
-        }
-
-        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-        public override void SetLength(long value) => throw new NotSupportedException();
-        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing)
-                _source.Dispose();
-            base.Dispose(disposing);
         }
     }
 

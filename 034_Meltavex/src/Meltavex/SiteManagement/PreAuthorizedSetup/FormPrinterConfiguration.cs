@@ -79,18 +79,6 @@ namespace Meltavex.SiteManagement.PreAuthorizedSetup {
             Application.Exit();
         }
 
-        private void BtnCancel_Click(object sender, EventArgs e) {
-            Application.Exit();
-        }
-
-        /// <summary>
-        /// Closing this form ends the whole wizard, including the hidden form that opened it.
-        /// </summary>
-        private void FormPrinterConfiguration_FormClosing(object sender, FormClosingEventArgs e) {
-            // Application.Exit closes every form again; Mono re-enters it from here without end.
-            if (e.CloseReason != CloseReason.ApplicationExitCall) Application.Exit();
-        }
-
         protected override void Dispose(bool disposing) {
             if (disposing && (this.components != null)) {
                 this.components.Dispose();
@@ -193,7 +181,7 @@ namespace Meltavex.SiteManagement.PreAuthorizedSetup {
             this.btnCancel.TabIndex = 2;
             this.btnCancel.Text = "Cancel";
             this.btnCancel.UseVisualStyleBackColor = true;
-            this.btnCancel.Click += new EventHandler(this.BtnCancel_Click);
+            this.btnCancel.Click += new EventHandler(FormStep1.BtnCancel_Click);
 
             this.progressSteps.Dock = DockStyle.Top;
             this.progressSteps.Location = new System.Drawing.Point(0, 0);
@@ -218,7 +206,7 @@ namespace Meltavex.SiteManagement.PreAuthorizedSetup {
             this.Name = "FormPrinterConfiguration";
             this.StartPosition = FormStartPosition.CenterScreen;
             this.Text = "Printer Configuration";
-            this.FormClosing += new FormClosingEventHandler(this.FormPrinterConfiguration_FormClosing);
+            this.FormClosing += new FormClosingEventHandler(FormStep1.FormStep1_FormClosing);
             this.Load += new EventHandler(this.FormPrinterConfiguration_Load);
             this.panel1.ResumeLayout(false);
             ((ISupportInitialize)this.numCopies).EndInit();

@@ -288,14 +288,14 @@ namespace Meltavex.SiteManagement.PreAuthorizedSetup {
             new FormPrinterConfiguration(this, this._options).Show();
         }
 
-        private void BtnCancel_Click(object sender, EventArgs e) {
+        internal static void BtnCancel_Click(object sender, EventArgs e) {
             Application.Exit();
         }
 
         /// <summary>
         /// Closing this form ends the whole wizard, including the hidden form that opened it.
         /// </summary>
-        private void FormStep1_FormClosing(object sender, FormClosingEventArgs e) {
+        internal static void FormStep1_FormClosing(object sender, FormClosingEventArgs e) {
             // Application.Exit closes every form again; Mono re-enters it from here without end.
             if (e.CloseReason != CloseReason.ApplicationExitCall) Application.Exit();
         }
@@ -474,7 +474,7 @@ namespace Meltavex.SiteManagement.PreAuthorizedSetup {
             this.btnCancel.TabIndex = 2;
             this.btnCancel.Text = "Cancel";
             this.btnCancel.UseVisualStyleBackColor = true;
-            this.btnCancel.Click += new EventHandler(this.BtnCancel_Click);
+            this.btnCancel.Click += new EventHandler(BtnCancel_Click);
 
             this.progressSteps.Dock = DockStyle.Top;
             this.progressSteps.Location = new System.Drawing.Point(0, 0);
@@ -500,7 +500,7 @@ namespace Meltavex.SiteManagement.PreAuthorizedSetup {
             this.Name = "FormStep1";
             this.StartPosition = FormStartPosition.CenterScreen;
             this.Text = "Meltavex AI COVID-19 Installation";
-            this.FormClosing += new FormClosingEventHandler(this.FormStep1_FormClosing);
+            this.FormClosing += new FormClosingEventHandler(FormStep1_FormClosing);
             this.Load += new EventHandler(this.FormStep1_Load);
             this.panel1.ResumeLayout(false);
             this.panel1.PerformLayout();

@@ -1,8 +1,6 @@
-using System;
 using System.IO;
-using System.Security.Cryptography;
-using System.Security.Cryptography.Xml;
 using System.Xml;
+using Meltavex.Common.Configuration;
 
 namespace Meltavex.Utilities.Cryptography
 {
@@ -19,34 +17,7 @@ namespace Meltavex.Utilities.Cryptography
         /// </summary>
         public static XmlDocument ReadSignedXml(string rsaKeyXml, Stream xml)
         {
-            using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
-            {
-                rsa.FromXmlString(rsaKeyXml);
-
-                XmlDocument xd = new XmlDocument();
-                // A null resolver stops external entities and DTDs in the document from being fetched.
-                xd.XmlResolver = null;
-                xd.Load(xml);
-
-                SignedXml sxml = new SignedXml(xd);
-
-                try
-                {
-                    XmlNode signatureNode = xd.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)[0];
-                    sxml.LoadXml(signatureNode as XmlElement);
-                }
-                catch (Exception ex)
-                {
-                    throw new ApplicationException("Unable to extract a signature from the specified file.", ex);
-                }
-
-                if (!sxml.CheckSignature(rsa))
-                {
-                    throw new ApplicationException("Signature verification failed.");
-                }
-
-                return xd;
-            }
+            return SecureFileLoader.checkSignature(rsaKeyXml, xml);
         }
     }
 }
