@@ -68,11 +68,19 @@ namespace Meltavex.Tests.Security
         }
 
         // S3 error path: a session past its expiration is refused activity, and authorization reports it as not authorized.
+        // Session maintenance (the host's thread every 30 s, and any other process on the database) deletes expired sessions, which
+        // would turn the refusal into "not found": the session is held FOR KEY SHARE (blocks its DELETE, not the UPDATE expiring it).
         [Fact]
         public void ExpiredSession_IsRefused()
         {
             _host.NewUser("exp");
-            _host.LogIn("exp", minutes: -1);
+            var key = _host.LogIn("exp");
+            using var hold = new Npgsql.NpgsqlConnection(Meltavex.Data.DbHelper.DefaultConnectionStringSource.GetConnectionString(false));
+            hold.Open();
+            using var tx = hold.BeginTransaction();
+            Assert.Equal(1, new Npgsql.NpgsqlCommand("SELECT 1 FROM shared.active_sessions WHERE session_id = @s FOR KEY SHARE", hold, tx) { Parameters = { new Npgsql.NpgsqlParameter("s", key.SessionID) } }.ExecuteScalar());
+            using (var db = new InternalSecurityContext())
+                Assert.Equal(1, db.ActiveSessionsReportActivityAsync(key.SessionID, DateTime.UtcNow.AddMinutes(-1)).Result);
 
             Assert.Throws<UserCredentialsHaveExpiredException>(() => _host.Service<IAuthentication>(ServiceNames.AuthenticationService).ReportActivity());
             Assert.False(_host.Service<IAuthorization>(ServiceNames.AuthorizationService).IsAuthorized());
