@@ -43,10 +43,9 @@ namespace Meltavex.Tests.Security
                 .Configure(app => app.Run(c => c.Response.WriteAsync(c.Request.Path.Value.EndsWith("/keys") ? keys
                     : "{\"issuer\":\"https://issuer.test/\",\"jwks_uri\":\"" + site + "/keys\"}")))
                 .Build();
-            // Mono's TLS (btls) trusts the user's hashed certificate folder; ce275665 is the OpenSSL subject hash of CN=localhost.
-            string trusted = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "new-certs", "Trust", "ce275665.0");
-            Directory.CreateDirectory(Path.GetDirectoryName(trusted));
-            File.WriteAllText(trusted, "-----BEGIN CERTIFICATE-----\n" + Convert.ToBase64String(tls.RawData, Base64FormattingOptions.InsertLineBreaks) + "\n-----END CERTIFICATE-----\n");
+            // Mono's TLS (btls) trusts the anchors of its default settings, which SslStream copies: in this process only (the user's
+            // hashed certificate folder is shared by every test run on the machine, and another run's certificate would replace this one).
+            Mono.Security.Interface.MonoTlsSettings.DefaultSettings.TrustAnchors = new X509CertificateCollection { tls };
             IConfigurationProcessor server = SSOServerConfigurationProcessor.Current;
             try
             {
@@ -65,7 +64,7 @@ namespace Meltavex.Tests.Security
             }
             finally
             {
-                File.Delete(trusted);
+                Mono.Security.Interface.MonoTlsSettings.DefaultSettings.TrustAnchors = null;
                 server.RevertToDefault();
                 metadata.Dispose();
             }
