@@ -109,32 +109,9 @@ namespace Meltavex.Tests.Security
         }
 
         /// <summary>Runs <paramref name="body"/> with the given site security settings (shared.settings), then puts the earlier ones back.</summary>
-        public void WithSettings(Action body, params (string Name, string Value)[] settings)
-        {
-            var earlier = settings.Select(s => (s.Name, Value: Sql("SELECT value::text FROM shared.settings WHERE name = @n", ("n", s.Name)))).ToList();
-            try
-            {
-                foreach (var s in settings)
-                    Sql("SELECT shared.settings_set_value_by_name(@n::citext, @v::citext)", ("n", s.Name), ("v", s.Value));
-                body();
-            }
-            finally
-            {
-                foreach (var e in earlier)
-                    Sql(e.Value == null ? "DELETE FROM shared.settings WHERE name = @n" : "SELECT shared.settings_set_value_by_name(@n::citext, @v::citext)",
-                        ("n", e.Name), ("v", e.Value ?? DBNull.Value));
-            }
-        }
+        public void WithSettings(Action body, params (string Name, string Value)[] settings) => SecurityData.SecurityDataTest.WithSecuritySettings(body, settings);
 
-        public static object Sql(string text, params (string Name, object Value)[] parameters)
-        {
-            using var conn = new NpgsqlConnection(DbHelper.DefaultConnectionStringSource.GetConnectionString(false));
-            conn.Open();
-            using var cmd = new NpgsqlCommand(text, conn);
-            foreach (var p in parameters)
-                cmd.Parameters.AddWithValue(p.Name, p.Value);
-            return cmd.ExecuteScalar();
-        }
+        public static object Sql(string text, params (string Name, object Value)[] parameters) => SecurityData.SecurityDataTest.Sql(text, parameters);
 
         public void Dispose()
         {

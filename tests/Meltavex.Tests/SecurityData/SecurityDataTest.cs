@@ -50,7 +50,7 @@ namespace Meltavex.Tests.SecurityData
         }
 
         /// <summary>Runs <paramref name="body"/> with the given site security settings (shared.settings), then puts the earlier ones back.</summary>
-        protected void WithSecuritySettings(Action body, params (string Name, string Value)[] settings)
+        internal static void WithSecuritySettings(Action body, params (string Name, string Value)[] settings)
         {
             var earlier = settings.Select(s => (s.Name, Exists: (long)Sql("SELECT count(*) FROM shared.settings WHERE name = @n", ("n", s.Name)) > 0,
                 Value: Sql("SELECT value::text FROM shared.settings WHERE name = @n", ("n", s.Name)))).ToList();
@@ -68,7 +68,7 @@ namespace Meltavex.Tests.SecurityData
             }
         }
 
-        private static object Sql(string text, params (string Name, object Value)[] parameters)
+        internal static object Sql(string text, params (string Name, object Value)[] parameters)
         {
             using var conn = new NpgsqlConnection(DbHelper.DefaultConnectionStringSource.GetConnectionString(false));
             conn.Open();
