@@ -255,14 +255,14 @@ namespace Meltavex.Security
 
         public static void LogOut(AuthenticationToken token)
         {
-            ValidateCallContext(token);
-
             bool skSaved = false;
             string sk = Meltavex.Remote.Client.RemotingHelper.GetContextData(GetSystemCallContextName(token.SystemID));
             if (sk != null && !sk.Equals(token.SecurityKey))
             {
                 skSaved = true;
             }
+
+            ValidateCallContext(token);
 
             Attach(token);
 

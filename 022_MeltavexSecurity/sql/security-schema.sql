@@ -58,6 +58,8 @@ CREATE TABLE IF NOT EXISTS shared.people_users (
     is_deleted                    boolean NOT NULL DEFAULT false
 );
 CREATE INDEX IF NOT EXISTS people_users_user_name ON shared.people_users (user_name);
+-- Users are read by user name with Single: one live user a name (a soft-deleted user keeps its row).
+CREATE UNIQUE INDEX IF NOT EXISTS people_users_live_user_name ON shared.people_users (user_name) WHERE NOT is_deleted;
 
 CREATE TABLE IF NOT EXISTS shared.memberships (
     user_id          integer NOT NULL REFERENCES shared.people_users ON DELETE CASCADE,
@@ -159,6 +161,8 @@ CREATE TABLE IF NOT EXISTS shared.patient_groups (
     description      citext,
     is_default       boolean NOT NULL DEFAULT false
 );
+-- Patient groups are read by name with Single.
+CREATE UNIQUE INDEX IF NOT EXISTS patient_groups_name ON shared.patient_groups (name);
 
 CREATE TABLE IF NOT EXISTS shared.facilities (
     facility_id              serial PRIMARY KEY,
@@ -188,6 +192,8 @@ CREATE TABLE IF NOT EXISTS shared.facility_aliases (
     alias       citext NOT NULL,
     PRIMARY KEY (facility_id, alias)
 );
+-- Facilities are read by alias with Single: an alias names one facility.
+CREATE UNIQUE INDEX IF NOT EXISTS facility_aliases_alias ON shared.facility_aliases (alias);
 
 -- Written through EF (FacilityDataProvider). A facility a user holds cannot be deleted.
 CREATE TABLE IF NOT EXISTS shared.user_facilities (
@@ -1662,7 +1668,7 @@ RETURNS integer
 LANGUAGE sql AS $$
     WITH changed AS (
         INSERT INTO shared.facility_aliases (facility_id, alias) VALUES (prm_facility_id, prm_alias)
-        ON CONFLICT DO NOTHING
+        ON CONFLICT (facility_id, alias) DO NOTHING
         RETURNING 1)
     SELECT count(*)::integer FROM changed;
 $$;
@@ -2107,3 +2113,14 @@ INSERT INTO shared.role_options (role_id, session_timeout) VALUES (0, 60) ON CON
 -- Seed: the product the Meltavex assembly names (Settings.ProductName when the library is the representative
 -- assembly); other products are added by products_insert_or_update when first used.
 INSERT INTO shared.products (product_name) VALUES ('Meltavex') ON CONFLICT (product_name) DO NOTHING;
+
+-- Seed: the password rules and storage format the security settings read with no default of their own
+-- (SecuritySettingsProvider), and the site's EncryptionKey (made once per database, like AuthenticationSystemID).
+INSERT INTO shared.settings (name, value)
+VALUES ('CurrentPasswordStorageFormat', '1'),
+       ('PasswordLengthMin', '8'),
+       ('PasswordLengthMax', '128'),
+       ('PasswordStrengthRegularExpression', '\d'),
+       ('PasswordRequirementsText', 'The password must contain at least one digit.'),
+       ('EncryptionKey', replace(gen_random_uuid()::text, '-', ''))
+ON CONFLICT (name) DO NOTHING;

@@ -28,7 +28,11 @@ namespace Meltavex.Security
         {
             var tokenHandler = new JsonWebTokenHandler();
             var ssoConfig = _getSsoServerConfig?.Invoke();
-           
+            // No SSO server configuration received yet: no token can be valid.
+            if (ssoConfig == null)
+            {
+                return new TokenValidationResult { IsValid = false };
+            }
 
             // ClockSkew lets a token that expired up to five minutes ago still pass the lifetime
             // check.

@@ -45,7 +45,7 @@ namespace Meltavex.Security {
             Meltavex.Instrumentation.Logging.Context log = new Meltavex.Instrumentation.Logging.Context();
             PatientGroupInfo newPatientGroup = _PatientGroupData.GetPatientGroupByID(patientGroupID);
             log.Add(LoggingContextNames.NewPatientGroup, newPatientGroup.Name);
-            log.Add(LoggingContextNames.OldPatientGroup, oldPatientGroup.Name);
+            log.Add(LoggingContextNames.OldPatientGroup, oldPatientGroup?.Name);
             Meltavex.Instrumentation.Logging.Default.Audit("Default Patient Group Changed", String.Empty, username, log);
         }
 

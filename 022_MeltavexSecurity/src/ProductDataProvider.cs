@@ -23,8 +23,8 @@ namespace Meltavex.Security
     public static IProductDataInternal Current = new ProductDataProvider();
 
     /// <summary>
-    /// Null means the active server has not been looked up yet. Within this class it is assigned
-    /// only while null, so the first lookup is kept.
+    /// Null means the active server has not been looked up yet. It is looked up once and replaced
+    /// by SetActiveServer.
     /// </summary>
     private static string _ActiveServer;
     private static int? _ProductID;
@@ -206,6 +206,7 @@ namespace Meltavex.Security
       Log.Default.Notify(string.Format("Updating the active server for {0} to {1}.", ProductName, machineName));
       using var dbContext = new InternalSecurityContext();
       dbContext.ProductsSetActiveServerAsync(ProductName, machineName).GetAwaiter().GetResult();
+      _ActiveServer = machineName;
     }
 
     ProductInfo IProductData.CreateProduct(string productName, string description)

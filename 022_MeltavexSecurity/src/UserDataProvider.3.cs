@@ -177,9 +177,10 @@ public partial class UserDataProvider : IUserDataInternal, IUserData, IUserMedic
         UserInfo userInfo = null;
         Logging.Default.Verbose("Saving user.", userID, userName, 0, firstName, lastName, homePhone, workPhone, domain,
             useADAuthentication, email);
-        // The ambient scope flows across awaits. The read-back happens before Complete, so if
+        // The calls below are waited for on this thread, which holds the ambient transaction (Mono's
+        // TransactionScope takes no async flow option). The read-back happens before Complete, so if
         // GetUser throws, the scope is disposed without completing.
-        using (TransactionScope transactionScope = new TransactionScope(TransactionScopeAsyncFlowOption.Enabled))
+        using (TransactionScope transactionScope = new TransactionScope())
         {
             using InternalSecurityContext context = new InternalSecurityContext();
             int userID2 = context.UsersInsertOrUpdateAsync(userID, userName, false, firstName, lastName, homePhone,

@@ -201,8 +201,7 @@ namespace Meltavex.Security
 
         /// <summary>
         /// All writes share one TransactionScope, so either every profile is saved or none is.
-        /// AsyncFlowOption.Enabled lets the ambient transaction follow the async store calls across
-        /// threads. Unlike SetProfile, no user or name check runs here. Any exception, including
+        /// The store calls are waited for on this thread, which holds the ambient transaction. Unlike SetProfile, no user or name check runs here. Any exception, including
         /// one from a null array, is logged at Verbose and not rethrown.
         /// </summary>
         void IUserProfiles.SetProfiles(ProfileInfo[] profiles)
@@ -210,7 +209,7 @@ namespace Meltavex.Security
             var productID = ProductDataProvider.ProductID;
             try
             {
-                using (TransactionScope tran = new TransactionScope(TransactionScopeAsyncFlowOption.Enabled))
+                using (TransactionScope tran = new TransactionScope())
                 {
                     using (InternalSecurityContext dc = new Data.Internal.InternalSecurityContext())
                     {

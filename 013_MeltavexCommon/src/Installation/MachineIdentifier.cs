@@ -230,7 +230,7 @@ namespace Meltavex.Common.Installation
         ms.Position = 0;
 
         byte[] result;
-        if (!SignedBytes.Validate(ms, out result, null, this.PublicKey))
+        if (!SignedBytes.Validate(ms, out result, null, this.PublicKey) || !result.SequenceEqual(GetSignatureCriteria()))
         {
           throw new Exception("Could not validate identifier.");
         }

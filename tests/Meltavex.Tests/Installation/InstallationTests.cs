@@ -115,9 +115,9 @@ namespace Meltavex.Tests.Installation
         }
 
         // I2: on Mono the machine identifier takes the registry SID (no Active Directory, no Windows user SID), is signed
-        // with the machine's key and validates; one whose public key was swapped in transmission does not.
+        // with the machine's key and validates; one whose public key or a signed field was changed in transmission does not.
         [Fact]
-        public void MachineIdentifierIsSignedAndASwappedKeyFailsValidation()
+        public void MachineIdentifierIsSignedAndAChangedKeyOrFieldFailsValidation()
         {
             var id = MachineIdentifier.GetIdentifier();
             Assert.StartsWith("S-1-5-21-", id.SecurityID);
@@ -130,11 +130,16 @@ namespace Meltavex.Tests.Installation
                 serializer.WriteObject(writer, id);
             var document = new XmlDocument();
             document.LoadXml(xml.ToString());
+            var renamed = (XmlDocument)document.Clone();
+            renamed.GetElementsByTagName("_computerName")[0].InnerText = "OTHER-HOST";
             using (var other = new RSACryptoServiceProvider(1024))
                 document.GetElementsByTagName("_publicKey")[0].InnerText = other.ToXmlString(false);
-            var altered = (MachineIdentifier)serializer.ReadObject(new XmlNodeReader(document));
-            Assert.Equal(id.SecurityID, altered.SecurityID);
-            Assert.Equal("Could not validate identifier.", Assert.Throws<Exception>(() => altered.ValidateIdentifier()).Message);
+            foreach (var changed in new[] { document, renamed })
+            {
+                var altered = (MachineIdentifier)serializer.ReadObject(new XmlNodeReader(changed));
+                Assert.Equal(id.SecurityID, altered.SecurityID);
+                Assert.Equal("Could not validate identifier.", Assert.Throws<Exception>(() => altered.ValidateIdentifier()).Message);
+            }
         }
     }
 }

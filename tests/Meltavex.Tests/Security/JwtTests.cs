@@ -50,10 +50,12 @@ namespace Meltavex.Tests.Security
             try
             {
                 metadata.Start();
+                var auth = _host.Service<IAuthentication>(ServiceNames.AuthenticationService);
+                // No SSO server configuration received yet: refused like any invalid token.
+                Assert.Throws<InvalidCredentialTypeException>(() => auth.AuthenticateJWT(Token(signer, "api://meltavex"), "127.0.0.1"));
                 string xml = "<SSOServerConfig><IdentityProviderName>Local</IdentityProviderName><ValidIssuers><string>https://issuer.test/</string></ValidIssuers>"
                     + "<ValidAudiences><string>api://meltavex</string></ValidAudiences><SigningAddress>" + site + "/.well-known/openid-configuration</SigningAddress></SSOServerConfig>";
                 server.Process(new Meltavex.Common.Configuration.Configuration(new ConfigurationDefinition("sso", server.ConfigurationType, xml, null, null), new Dictionary<string, string>(), false));
-                var auth = _host.Service<IAuthentication>(ServiceNames.AuthenticationService);
 
                 // Signed by the metadata's key: valid, so the login goes on to the user and stops there (no role of this product).
                 var valid = Assert.ThrowsAny<Exception>(() => auth.AuthenticateJWT(Token(signer, "api://meltavex"), "127.0.0.1"));

@@ -16,9 +16,10 @@ namespace Meltavex.Tests.Security
 
         T Service<T>(ServiceNames name) where T : class => _host.Service<T>(name);
 
-        // S6: users read, saved, locked; a Clerk may read but not save.
+        // S6: users created, read, saved, locked; a new user's password changed under the site's seeded rules; a Clerk may
+        // read but not save.
         [Fact]
-        public void Users_ReadSavedAndLocked_SavingNeedsSaveUsers()
+        public void Users_CreatedReadSavedAndLocked_SavingNeedsSaveUsers()
         {
             _host.NewUser("ua", _host.AdminRole);
             int id = _host.NewUser("ub", _host.ClerkRole);
@@ -31,6 +32,12 @@ namespace Meltavex.Tests.Security
             users.SaveUser(user);
             Assert.Equal("Changed", users.GetUser(id).FirstName);
             Assert.Equal(new[] { _host.Tag + "Clerk" }, users.GetRoles(id).Select(r => r.RoleName).ToArray());
+            var created = users.CreateUser(_host.Tag + "uc", "New", "User", null, null, null, null, false);
+            Assert.Equal("New", users.GetUser(created.UserID).FirstName);
+            Assert.Throws<InvalidPasswordException>(() => users.UpdatePassword(created.UserID, "nodigits"));
+            users.UpdatePassword(created.UserID, "f1rstpassword");
+            users.UpdatePassword(created.UserID, "f1rstpassword", "s3condpassword");
+            Assert.Throws<InvalidPasswordException>(() => users.UpdatePassword(created.UserID, "f1rstpassword", "th1rdpassword"));
 
             _host.LogIn("ub");
             Assert.Equal(id, users.GetUser(id).UserID);
@@ -66,13 +73,16 @@ namespace Meltavex.Tests.Security
             try
             {
                 Assert.Equal(ProductDataProvider.ProductName, products.GetProduct(_host.ProductId).ProductName);
+                products.SetActiveServer(_host.Tag);
+                Assert.Equal(_host.Tag, products.GetActiveServer());
+                Assert.False(products.IsActiveServer());
                 products.SetActiveServer(Environment.MachineName);
                 Assert.Equal(Environment.MachineName, products.GetActiveServer());
                 Assert.True(products.IsActiveServer());
             }
             finally
             {
-                SecurityHostFixture.Sql("UPDATE shared.products SET active_server = @s WHERE product_id = @p", ("s", (object)before ?? DBNull.Value), ("p", _host.ProductId));
+                products.SetActiveServer(before);
             }
         }
 
@@ -94,6 +104,18 @@ namespace Meltavex.Tests.Security
             Assert.Equal("second", patients.GetPatientGroupByName(_host.Tag + "pg").Description);
             groups.AddPatientGroupToMedicalGroup(group.MedicalGroupID, pg.PatientGroupID);
             Assert.Equal(new[] { pg.PatientGroupID }, groups.GetPatientGroups(group.MedicalGroupID).Select(p => p.PatientGroupID).ToArray());
+            // The site's first default patient group (none before it).
+            var earlier = SecurityHostFixture.Sql("SELECT patient_group_id FROM shared.patient_groups WHERE is_default");
+            SecurityHostFixture.Sql("UPDATE shared.patient_groups SET is_default = false");
+            try
+            {
+                patients.SetDefaultPatientGroup(pg.PatientGroupID);
+                Assert.Equal(pg.PatientGroupID, patients.GetDefaultPatientGroup().PatientGroupID);
+            }
+            finally
+            {
+                SecurityHostFixture.Sql("UPDATE shared.patient_groups SET is_default = patient_group_id IS NOT DISTINCT FROM @e::integer", ("e", earlier ?? DBNull.Value));
+            }
 
             _host.LogIn("mb");
             Assert.ThrowsAny<SecurityException>(() => groups.CreateMedicalGroup(new MedicalGroup { MedicalGroupName = _host.Tag + "mg2" }));
@@ -120,6 +142,32 @@ namespace Meltavex.Tests.Security
             int dept = departments.CreateDepartment(new Department { DepartmentName = _host.Tag + "dep", MedicalGroupID = group.MedicalGroupID, Enabled = true });
             Assert.Equal(dept, departments.GetDepartmentID(_host.Tag + "dep", group.MedicalGroupID));
             Assert.Equal(group.MedicalGroupID, departments.GetDepartment(dept).MedicalGroupID);
+        }
+
+        // The names the code reads with Single: a second live user of a name (an OIDC login with a new oid; a soft-deleted user
+        // frees its name), a second patient group of a name, and an alias another facility holds are refused.
+        [Fact]
+        public void DuplicateNames_AreRefused()
+        {
+            int id = _host.NewUser("du", _host.AdminRole);
+            IUserDataInternal users = UserDataProvider.Current;
+            var patients = Service<IPatientGroupData>(ServiceNames.PatientGroupDataService);
+            var facilities = Service<IFacilityData>(ServiceNames.FacilityDataService);
+            _host.LogIn("du");
+
+            Assert.ThrowsAny<Exception>(() => users.CreateVerifiedUserAsync(_host.Tag + "du", "F", "L", Guid.NewGuid().ToString()).GetAwaiter().GetResult());
+            SecurityHostFixture.Sql("UPDATE shared.people_users SET is_deleted = true WHERE user_id = @u", ("u", id));
+            Assert.NotEqual(id, users.CreateVerifiedUserAsync(_host.Tag + "du", "F", "L", Guid.NewGuid().ToString()).GetAwaiter().GetResult().UserID);
+
+            _host.NewUser("dv", _host.AdminRole);
+            _host.LogIn("dv");
+            patients.CreatePatientGroup(_host.Tag + "dpg", null);
+            Assert.ThrowsAny<Exception>(() => patients.CreatePatientGroup(_host.Tag + "dpg", null));
+            var first = facilities.SaveFacility(new Facility { Name = _host.Tag + "df1" });
+            var second = facilities.SaveFacility(new Facility { Name = _host.Tag + "df2" });
+            facilities.SaveFacilityAlias(first.FacilityID, _host.Tag + "dal");
+            Assert.ThrowsAny<Exception>(() => facilities.SaveFacilityAlias(second.FacilityID, _host.Tag + "dal"));
+            Assert.Equal(first.FacilityID, facilities.FindFacility(_host.Tag + "dal", null).Single().FacilityID);
         }
 
         // S13: the site's security settings as the service reads them; auto-login changed by a session with ManageUsers only.
@@ -157,7 +205,7 @@ namespace Meltavex.Tests.Security
         [InlineData("abcdef", "one digit")]
         public void PasswordRules_RefuseWhatTheSiteSettingsForbid(string password, string reason)
         {
-            int id = _host.NewUser("pw" + reason.Length);
+            int id = _host.NewUser("pw" + password.Length);
             var users = Service<IUserData>(ServiceNames.UserDataService);
             _host.WithSettings(() =>
             {

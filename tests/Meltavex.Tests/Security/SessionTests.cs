@@ -45,6 +45,23 @@ namespace Meltavex.Tests.Security
             Assert.ThrowsAny<System.Security.SecurityException>(() => auth.GetCurrentUser());
         }
 
+        // S18: logging one session out through the client helper ends it and puts back the key of the session attached before.
+        [Fact]
+        public void LogOut_PutsBackTheKeyAttachedBefore()
+        {
+            _host.NewUser("lo1");
+            _host.NewUser("lo2");
+            var leaving = _host.LogIn("lo2");
+            var staying = _host.LogIn("lo1");
+            var auth = _host.Service<IAuthentication>(ServiceNames.AuthenticationService);
+
+            AuthenticationHelper.LogOut(new AuthenticationToken(auth, leaving.ToString()));
+            Assert.Equal(staying.ToString(), Meltavex.Remote.Client.RemotingHelper.GetContextData(AuthenticationHelper.GetSystemCallContextName(_host.SystemId)));
+            Assert.Equal(_host.Tag + "lo1", auth.GetCurrentUser().UserName);
+            using var db = new InternalSecurityContext();
+            Assert.Empty(db.ActiveSessions.Where(s => s.SessionID == leaving.SessionID).ToList());
+        }
+
         // S1 error paths, each refused before the licence check and with no session: wrong password, locked account, user
         // not in the product; a password that must be changed first is refused after the data layer made the session.
         [Theory]
