@@ -60,7 +60,12 @@ done
 for tool in pg_dump pg_dumpall pg_basebackup psql pg_ctl; do ln -sf $tool /usr/lib/postgresql/15/bin/$tool.exe; done
 # Configuration (issue 7): the local database (shared_local: configuration cache, local settings) is the "meltavex" database
 # of the local cluster above (Main port + 1, where the code's connection-string sources put it); every NNN_*/sql/local/*.sql
-# is applied there, in part order.
+# is applied there, in part order. Issue 19: the same schema also goes to "meltavex_upstream" on that cluster, the cache of
+# the upstream ConfigurationStore in the distribution tests.
+runuser -u postgres -- psql -p 5433 -qtc "SELECT 1 FROM pg_database WHERE datname='meltavex_upstream'" | grep -q 1 ||
+  runuser -u postgres -- createdb -p 5433 meltavex_upstream
 for f in $(ls 0*/sql/local/*.sql 2>/dev/null | sort); do
-  runuser -u postgres -- psql -p 5433 -q -v ON_ERROR_STOP=1 -d "$MELTAVEX_DB" < "$f" >/dev/null
+  for db in "$MELTAVEX_DB" meltavex_upstream; do
+    runuser -u postgres -- psql -p 5433 -q -v ON_ERROR_STOP=1 -d "$db" < "$f" >/dev/null
+  done
 done

@@ -321,7 +321,7 @@ namespace Meltavex.Configuration
                 }
             }
 
-            static void SaveReceipt(ConfigurationIdentifier receipt, string product, string application)
+            internal static void SaveReceipt(ConfigurationIdentifier receipt, string product, string application)
             {
                 var scopedApp = GetScope(product, application);
                 using (var ctx = new LocalConfigurationContext())
@@ -700,7 +700,8 @@ namespace Meltavex.Configuration
         /// <summary>
         /// Non-cached saves must carry this site's SystemID. They are pushed to the remote store
         /// and then pulled back by an immediate refresh, which only reaches the local cache when
-        /// the type is actively requested by its application.
+        /// the type is actively requested by its application. Without a reachable remote store this
+        /// store is the top one and keeps them in its local store, marked as edited here.
         /// </summary>
         static void SaveConfiguration(Configuration configuration, bool forCaching)
         {
@@ -716,9 +717,13 @@ namespace Meltavex.Configuration
                 {
                     throw new NotSupportedException("Saving configurations for sites other than this one is not permitted.");
                 }
+            }
 
+            var remote = forCaching ? null : ConfigurationStore.ConnectToRemoteStore();
+            if (remote != null)
+            {
                 Logging.Default.Verbose("Saving configuration to remote store.");
-                ConfigurationStore.ConnectToRemoteStore().Save(configuration);
+                remote.Save(configuration);
                 ConfigurationRequestManager.UpdateLocalStore();
             }
             else
@@ -782,8 +787,9 @@ namespace Meltavex.Configuration
         }
 
         /// <summary>
-        /// Failures while acknowledging are swallowed. When the remote store is unreachable the
-        /// acknowledgement is simply not sent.
+        /// Failures while acknowledging are swallowed. Without a reachable remote store this store is
+        /// the top one: a successful acknowledgement is recorded here as the receipt of the
+        /// acknowledging product and application.
         /// </summary>
         void AcknowledgeConfiguration(ConfigurationAcknowledgement acknowledgment)
         {
@@ -794,6 +800,11 @@ namespace Meltavex.Configuration
                 if (remote != null)
                 {
                     remote.AcknowledgeConfiguration(acknowledgment);
+                }
+                else if (acknowledgment.Success)
+                {
+                    var configuration = GetLocalConfiguration(acknowledgment.ConfigurationID);
+                    ConfigurationRequestManager.SaveReceipt(new ConfigurationIdentifier(configuration.Definition.ConfigurationType, acknowledgment.ConfigurationUpdatedUTC, acknowledgment.ConfigurationID), acknowledgment.ProductName, acknowledgment.Application);
                 }
             }
             catch (Exception)

@@ -1,12 +1,16 @@
 using System;
+using System.Runtime.Serialization;
 
 namespace Meltavex.Common.Configuration
 {
     /// <summary>
     /// For clients of the CES, once a configuration is obtained and its enforcer is attempted, the
-    /// CES is sent an acknowledgement of the results of the attempt.
+    /// CES is sent an acknowledgement of the results of the attempt. The known types let the
+    /// serializer accept either kind where IConfigurationStore.AcknowledgeConfiguration takes this one.
     /// </summary>
     [Serializable]
+    [KnownType(typeof(SuccessfulConfigurationAcknowledgement))]
+    [KnownType(typeof(UnsuccessfulConfigurationAcknowledgement))]
     public abstract class ConfigurationAcknowledgement
     {
         private bool _success;

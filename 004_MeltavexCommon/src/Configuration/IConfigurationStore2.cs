@@ -13,8 +13,10 @@ namespace Meltavex.Common.Configuration
         /// <summary>
         /// Returns identifiers only; pass their UIDs to GetConfiguration to fetch the contents.
         /// </summary>
+        [OperationContract]
         ConfigurationIdentifier[] GetConfigurationIdentifiers(SiteQualifier site, string product, string application, string[] configurationTypes);
 
+        [OperationContract]
         Configuration[] GetConfiguration(Guid[] configurationUIDs);
         #endregion
 	}

@@ -48,7 +48,8 @@ namespace CoreWCF.Dispatcher
 
         public async Task HandleAsync(HttpContext context, RequestDelegate next)
         {
-            var endpoint = FindEndpoint(context.Request);
+            string soapAction = context.Request.Headers["SOAPAction"].ToString().Trim().Trim('"');
+            var endpoint = FindEndpoint(context.Request, soapAction);
             if (endpoint == null)
             {
                 await next(context);
@@ -62,7 +63,6 @@ namespace CoreWCF.Dispatcher
                 return;
             }
 
-            string soapAction = context.Request.Headers["SOAPAction"].ToString().Trim().Trim('"');
             var remoteEndpoint = new RemoteEndpointMessageProperty(context.Connection.RemoteIpAddress?.ToString(), context.Connection.RemotePort);
 
             // Inspectors and the operation run in this one synchronous call, so values that an
@@ -80,16 +80,18 @@ namespace CoreWCF.Dispatcher
             }
         }
 
-        private EndpointEntry FindEndpoint(HttpRequest request)
+        private EndpointEntry FindEndpoint(HttpRequest request, string soapAction)
         {
             if (!HttpMethods.IsPost(request.Method))
                 return null;
 
             // A client given a URL address posts to "<address path>/wcf/<name>" (often with "//").
             string path = NormalizePath(request.PathBase.Add(request.Path).Value);
-            return _endpoints.FirstOrDefault(e =>
+            var endpoints = _endpoints.Where(e =>
                 (string.Equals(path, e.Path, StringComparison.OrdinalIgnoreCase) || path.EndsWith("/wcf" + e.Path, StringComparison.OrdinalIgnoreCase))
-                && (e.Binding.Security.Mode != BasicHttpSecurityMode.Transport || request.IsHttps));
+                && (e.Binding.Security.Mode != BasicHttpSecurityMode.Transport || request.IsHttps)).ToList();
+            // Several contracts of one service may share an address: the one with the operation the SOAPAction names answers.
+            return endpoints.FirstOrDefault(e => e.Operations.Any(o => o.Action == soapAction)) ?? endpoints.FirstOrDefault();
         }
 
         private static string NormalizePath(string path)

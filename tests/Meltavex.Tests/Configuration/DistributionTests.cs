@@ -2,10 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Threading;
 using Meltavex.Common.Configuration;
 using Meltavex.Common.Remoting;
 using Meltavex.Configuration;
 using Meltavex.Configuration.Data.Local;
+using Meltavex.Data;
+using Meltavex.Remote.Client.Wcf;
+using Meltavex.Remoting.Server.Wcf;
 using Npgsql;
 using Xunit;
 using ConnectPoint = Meltavex.Remote.Client.ConnectPoint;
@@ -28,7 +32,11 @@ namespace Meltavex.Tests.Configuration
         {
             ConfigurationDb.Scalar(true, "DELETE FROM shared_local.configuration_definitions WHERE definition_name::text LIKE @t || '%'", ("t", _tag));
             ConfigurationDb.Scalar(true, "DELETE FROM shared_local.configuration_retrieval WHERE configuration_type::text LIKE @t || '%' OR configuration_type = 'Connect Points'", ("t", _tag));
+            ConfigurationDb.Scalar(true, "DELETE FROM shared_local.configuration_receipts WHERE configuration_type::text LIKE @t || '%' OR configuration_type = 'Connect Points'", ("t", _tag));
+            foreach (var table in new[] { "configuration_definitions", "configuration_retrieval", "configuration_receipts" })
+                ConfigurationDb.Scalar(ConfigurationDb.UpstreamServers, true, $"DELETE FROM shared_local.{table} WHERE configuration_type::text LIKE @t || '%'", ("t", _tag));
             ConfigurationDb.DeleteRegistryProduct(_tag);
+            ConfigurationDb.DeleteRegistryProduct(LowerProduct);
         }
 
         /// <summary>Defines a type through the store and caches one configuration of it for this process's product and application.</summary>
@@ -135,6 +143,97 @@ namespace Meltavex.Tests.Configuration
             }
             Assert.Throws<NotSupportedException>(() => _store.Save(new Config()));
             Assert.Throws<NotSupportedException>(() => _store.Save(new Config { SystemID = Guid.NewGuid() }));
+        }
+
+        /// <summary>The product of the lower store's application domain (its representative assembly is this one), whose registry
+        /// hint points at the upstream store; the upstream store's domain (product "Meltavex", no hint) has no store above it.</summary>
+        private static readonly string LowerProduct = typeof(DistributionTests).Assembly.GetName().Name;
+
+        private class Lower : ConfigurationStore
+        {
+            public static IConfigurationStore Upstream => ConnectToRemoteStore();
+        }
+
+        /// <summary>One side of the upstream round trip, each in its own application domain (the stores keep their state in statics).</summary>
+        public class Side : MarshalByRefObject
+        {
+            public void HostUpstream(int port)
+            {
+                DbHelper.DefaultConnectionStringSource = ConfigurationDb.UpstreamServers;
+                RemotingServer.HostObjectForRemoteAccess<IConfigurationStore, ConfigurationStore>("ConfigurationStore");
+                RemotingServer.HostObjectForRemoteAccess<IConfigurationStore2, ConfigurationStore>("ConfigurationStore");
+                RemotingServer.StartHost(port, false, null);
+            }
+
+            public void StopUpstream() => RemotingServer.StopHost();
+
+            /// <summary>Runs the lower store and its ConfigurationManager; returns the receipt scope, then what the processor received.</summary>
+            public string[] RunLower(int port, string type, Guid configurationUID, Guid systemId)
+            {
+                ConfigurationDb.UseTestServers();
+                Settings.RepresentativeAssembly = typeof(Side).Assembly;
+                Remote.Client.RemotingHelper.Current.UseWcf();
+                ConnectPointSettings.SetConnectPoint(Settings.ProductName, new ConnectPoint("127.0.0.1", port));
+                ConnectPointManager.SetProductConnectionTester(Settings.ProductName, new Tester());
+                var definition = new ConfigurationDefinition(type, type, "<Greeting><Text ParameterName=\"Text\">none</Text></Greeting>", "test definition", "tests");
+                Lower.Upstream.Save(definition); // a store keeps the definitions it is given; this one goes up through its upstream connection
+
+                IConfigurationStore lower = new Lower();
+                var filter = new ConfigurationFilter { Product = Settings.ProductName, Application = ApplicationSettings.ApplicationName };
+                filter.ConfigurationReceipts[type] = null;
+                Assert.Null(Assert.Single(lower.GetConfiguration(filter))); // first request: starts the definition sync, makes the type synced
+                var wait = DateTime.UtcNow.AddSeconds(30);
+                while (lower.GetConfigurationDefinitions(new ConfigurationDefinitionFilter { DefinitionName = type }).Length == 0 && DateTime.UtcNow < wait)
+                    Thread.Sleep(100);
+                lower.Save(new Config(configurationUID, definition, systemId, Settings.ProductName, ApplicationSettings.ApplicationName, DateTime.UtcNow, null, null)
+                    { Parameters = new Dictionary<string, string> { { "Text", "hello" } } });
+
+                var processor = new Processor { ConfigurationType = type };
+                ConfigurationManager.Add(processor);
+                ConfigurationManager.Start(lower, true);
+                ConfigurationManager.Stop();
+                return new[] { Settings.ProductName + ApplicationSettings.ApplicationName }.Concat(processor.Values).ToArray();
+            }
+        }
+
+        // C3 upstream: a definition and a configuration saved through a lower store reach the upstream store (this code's
+        // ConfigurationStore, hosted with RemotingServer; with no store above it, it keeps the configuration); the lower store's
+        // definition and configuration syncs bring them down, its ConfigurationManager applies the configuration, and the
+        // acknowledgement is recorded upstream as the receipt of the lower product and application.
+        [Fact]
+        public void UpstreamStore_ReceivesSavesAnswersSyncsAndRecordsAcknowledgement()
+        {
+            int port = Remoting.WcfHost.FreePort();
+            var type = _tag + " Upstream";
+            var configurationUID = Guid.NewGuid();
+            var systemId = Guid.Parse((string)ConfigurationDb.Scalar(false, "SELECT value::text FROM shared.settings WHERE name = 'AuthenticationSystemID'"));
+            var upstreamDomain = AppDomain.CreateDomain("upstream", null, AppDomain.CurrentDomain.SetupInformation);
+            var lowerDomain = AppDomain.CreateDomain("lower", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                var upstream = (Side)upstreamDomain.CreateInstanceAndUnwrap(typeof(Side).Assembly.FullName, typeof(Side).FullName);
+                upstream.HostUpstream(port);
+                try
+                {
+                    var lower = (Side)lowerDomain.CreateInstanceAndUnwrap(typeof(Side).Assembly.FullName, typeof(Side).FullName);
+                    var result = lower.RunLower(port, type, configurationUID, systemId);
+
+                    Assert.Equal("<Greeting><Text ParameterName=\"Text\">hello</Text></Greeting>", Assert.Single(result.Skip(1)));
+                    Assert.True((bool)ConfigurationDb.Scalar(ConfigurationDb.UpstreamServers, true,
+                        "SELECT is_edit_local FROM shared_local.configurations WHERE configuration_id = @id", ("id", configurationUID)));
+                    Assert.Equal(configurationUID, ConfigurationDb.Scalar(ConfigurationDb.UpstreamServers, true,
+                        "SELECT configuration_uid FROM shared_local.configuration_receipts WHERE configuration_type = @t AND scope = @s", ("t", type), ("s", result[0])));
+                }
+                finally
+                {
+                    upstream.StopUpstream();
+                }
+            }
+            finally
+            {
+                AppDomain.Unload(lowerDomain);
+                AppDomain.Unload(upstreamDomain);
+            }
         }
     }
 }
