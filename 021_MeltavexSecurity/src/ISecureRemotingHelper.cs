@@ -28,6 +28,7 @@ namespace Meltavex.Security
         /// <param name="machineIdentifier">Unique Machine Identifier</param>
         /// <param name="messageIdentifier">Message identifier, unique to this module only (2nd call causes exception because it is a repeat)</param>
         /// <returns>Encrypted Result</returns>
+        [OperationContract(Name = "Execute2")]
         EncryptedBytes Execute(byte[] encryptedData, string machineIdentifier, Guid messageIdentifier);
 
 

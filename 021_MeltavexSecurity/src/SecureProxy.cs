@@ -1,6 +1,6 @@
 using System;
 using System.Security.Cryptography.X509Certificates;
-using Meltavex.Common.Remoting;
+using Meltavex.Remote.Client;
 using Meltavex.Utilities;
 using Meltavex.Utilities.Cryptography;
 using Meltavex.Utilities.Extensions;
@@ -65,7 +65,7 @@ namespace Meltavex.Security
             Byte[] buffer = null;
 
             if (messageType.IsSerializable)
-                buffer = msg.Serialize();
+                buffer = SecureRemotingHelper.ToBinary(msg);
 
             _encryptionCertificateManager.ExcludeRecoveryCertificate = true;
 
@@ -78,14 +78,14 @@ namespace Meltavex.Security
             ISecureRemotingHelper unwrapper = RemotingHelper.GetRemoteObject<ISecureRemotingHelper>
                                                         ("SecureRemotingService", _connectPoint);
 
-            byte[] encryptedBytesBuffer = encryptedBytes.Serialize();
+            byte[] encryptedBytesBuffer = encryptedBytes.ToStream().StreamToBytes();
             string encodedEncryptedBytesBuffer = Convert.ToBase64String(encryptedBytesBuffer);
             Guid uniqueDataID = Guid.NewGuid();
             Trace.WriteLine(String.Format("Secure Proxy Data ID:{2}: Raw Data Length: {0:N0} ({1})",
                 encryptedBytesBuffer.Length, encodedEncryptedBytesBuffer, uniqueDataID));
             var encryptedResult = unwrapper.Execute(encryptedBytesBuffer, SecureRemotingHelper.MachineIdentifier ?? String.Empty, uniqueDataID);
 
-            return CryptoHelper.DecryptAndVerifyWithKey(encryptedResult.Serialize(), _encryptionCertificateManager, _signingCertificateManager).Deserialize() as IMessage;
+            return SecureRemotingHelper.FromBinary(CryptoHelper.DecryptAndVerifyWithKey(encryptedResult.ToStream().StreamToBytes(), _encryptionCertificateManager, _signingCertificateManager)) as IMessage;
         }
     }
 }

@@ -1,20 +1,25 @@
 using System;
+using System.Collections.Concurrent;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.ServiceModel;
 using System.Diagnostics;
+using System.Security;
 using System.ServiceModel.Description;
-using Meltavex.Utilities.Extensions;
 using System.Runtime.Remoting.Messaging;
+using System.Runtime.Serialization.Formatters.Binary;
 using Meltavex.Common.Remoting;
 using Meltavex.Utilities.Cryptography;
 
 namespace Meltavex.Security
 {
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall)]
-    public class SecureRemotingHelper
+    public class SecureRemotingHelper : ISecureRemotingHelper
     {
+        private static readonly ConcurrentDictionary<Tuple<String, Guid>, Boolean> _ExecutedMessages = new ConcurrentDictionary<Tuple<String, Guid>, Boolean>();
+
         private static String _MachineIdentifier = null;
         public static String MachineIdentifier 
         { 
@@ -58,6 +63,35 @@ namespace Meltavex.Security
             return (TRequestedInterface)proxy.GetTransparentProxy();
         }
 
+        public EncryptedBytes Execute(byte[] encryptedData, string machineIdentifier, Guid messageIdentifier)
+        {
+            if (!_ExecutedMessages.TryAdd(Tuple.Create(machineIdentifier, messageIdentifier), true))
+                throw new SecurityException(String.Format("The message {0} from machine '{1}' is a repeat.", messageIdentifier, machineIdentifier));
+
+            return Execute(encryptedData);
+        }
+
+        /// <summary>
+        /// Decrypts the call with this user's certificates and verifies the caller's signature against the trusted
+        /// certificates; the result is signed with this user's certificate and encrypted for the caller's certificate.
+        /// </summary>
+        public EncryptedBytes Execute(byte[] encryptedData)
+        {
+            var signingCertificateManager = new SigningCertificateManager();
+            byte[] signedData = CryptoHelper.Decrypt(encryptedData, new EncryptionCertificateManager());
+            byte[] data;
+
+            if (!SignedBytes.Validate(new MemoryStream(signedData), out data, signingCertificateManager))
+                throw new SecurityException("The signature could not be validated.");
+
+            var caller = signingCertificateManager.GetVerificationCertificate(SignedBytes.ToSignedBytes(signedData).Thumbprint);
+            return Execute(typeof(SecureRemotingHelper).Assembly, data, new CertificateManager
+            {
+                SigningCertificateManager = signingCertificateManager,
+                EncryptionCertificateManager = new SpecialEncryptionCertificateManager(caller)
+            });
+        }
+
         /// <summary>
         /// Execute a remote call
         /// </summary>
@@ -69,7 +103,7 @@ namespace Meltavex.Security
             try
             {
                 // deserialize the call
-                IMessage imsg = data.Deserialize() as IMessage;
+                IMessage imsg = FromBinary(data) as IMessage;
                 callMessage = imsg as IMethodCallMessage;
                 String messageTypeName = imsg.Properties["__TypeName"].ToString();
                 Type messageType = Type.GetType(messageTypeName);
@@ -98,7 +132,7 @@ namespace Meltavex.Security
             }
 
             // send back response
-            byte[] encodedBytes = rm.Serialize();
+            byte[] encodedBytes = ToBinary(rm);
             int bufferCount = 0;
 
             if (encodedBytes != null)
@@ -128,6 +162,28 @@ namespace Meltavex.Security
             Object instance = Activator.CreateInstance(serviceLayerType);
 
             return method.Invoke(instance, parameters);
+        }
+
+        // Remoting messages travel in BinaryFormatter form: the Serialize extension writes JSON, which cannot build them again
+        internal static byte[] ToBinary(Object graph)
+        {
+            using (var stream = new MemoryStream())
+            {
+                new BinaryFormatter().Serialize(stream, graph);
+                return stream.ToArray();
+            }
+        }
+
+        internal static Object FromBinary(byte[] data)
+        {
+            using (var stream = new MemoryStream(data))
+                return new BinaryFormatter().Deserialize(stream);
+        }
+
+        class CertificateManager : ICertificateManager
+        {
+            public ISigningCertificateManager SigningCertificateManager { get; set; }
+            public IEncryptionCertificateManager EncryptionCertificateManager { get; set; }
         }
     }
 }

@@ -158,8 +158,9 @@ namespace Meltavex.Utilities.Cryptography
             // Check Temp Certificates
             if (_tempTrustedCertificates.Any(c => c.Thumbprint == thumbprint))
             {
-                // Single throws if the same thumbprint was added more than once.
-                return _tempTrustedCertificates.Single(c => c.Thumbprint == thumbprint);
+                // The same certificate may have been added more than once (SecureProxy adds its
+                // recipients on each call).
+                return _tempTrustedCertificates.First(c => c.Thumbprint == thumbprint);
             }
 
             // Unlike the Trusted People lookups, exceptions from this last search reach the

@@ -1,6 +1,6 @@
 // The host's part for the security services, and no more: each service hosted with RemotingServer under its
-// ServiceNames name, session maintenance, the SSO configuration processors and the JWT validator they feed started,
-// then it waits.
+// ServiceNames name (SecureProxy's unwrapper under "SecureRemotingService"), session maintenance, the SSO configuration
+// processors and the JWT validator they feed started, then it waits.
 using System;
 using System.Threading;
 using Meltavex.Common.Configuration;
@@ -34,6 +34,7 @@ namespace Meltavex.Examples
             RemotingServer.HostObjectForRemoteAccess<IFacilityData, FacilityDataService>(ServiceNames.FacilityDataService.ToString());
             RemotingServer.HostObjectForRemoteAccess<IDepartmentDataInternal, DepartmentDataService>(ServiceNames.DepartmentDataService.ToString());
             RemotingServer.HostObjectForRemoteAccess<ILdapAdministration, LdapAdministrationService>(ServiceNames.LdapAdministrationService.ToString());
+            RemotingServer.HostObjectForRemoteAccess<ISecureRemotingHelper, SecureRemotingHelper>("SecureRemotingService");
             RemotingServer.StartHost(port, false, null);
 
             AuthenticationSessionProvider.Manage();

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Meltavex.Common.Configuration;
@@ -10,12 +11,14 @@ using Meltavex.Security.Configuration;
 using Meltavex.Security.Data.Internal;
 using Meltavex.Security.Exceptions;
 using Meltavex.Tests.Utilities;
+using Meltavex.Utilities.Cryptography;
+using Meltavex.Utilities.Extensions;
 using Newtonsoft.Json;
 using Xunit;
 
 namespace Meltavex.Tests.Security
 {
-    /// <summary>S15 limited-use URL keys, S16 client certificates, S17 SSO intake, S18 the client helpers, against the hosted services.</summary>
+    /// <summary>S15 limited-use URL keys, S16 client certificates, S17 SSO intake, S18 the client helpers and secure calls, against the hosted services.</summary>
     [Collection("Security")]
     public class ClientTests
     {
@@ -131,6 +134,61 @@ namespace Meltavex.Tests.Security
             Assert.False(AuthenticationHelper.IsValid(token, true));
             using var db = new InternalSecurityContext();
             Assert.Empty(db.ActiveSessions.Where(s => s.SessionID == key.SessionID).ToList());
+        }
+
+        // S18: a call through SecureProxy (signed with the caller's certificate, encrypted for the host's, answered the other
+        // way round; host and caller are one user here, so one certificate serves both) answers as the plain calls do, call
+        // after call.
+        [Fact]
+        public void SecureProxy_AnswersAsThePlainCall()
+        {
+            var plain = _host.Service<IProductData>(ServiceNames.ProductDataService);
+            string product = plain.GetProduct(_host.ProductId).ProductName;
+            int? expected = plain.GetProductID(product);
+            WithUserCertificate(() =>
+            {
+                var secure = SecureRemotingHelper.GetRemoteObject<IProductData>(ServiceNames.ProductDataService.ToString(), "127.0.0.1", _host.Port, CryptoHelper.NamedFilters.GetCurrentUserCertificateFilter());
+                Assert.Equal(expected, secure.GetProductID(product));
+                Assert.Equal(product, secure.GetProduct(_host.ProductId).ProductName);
+            });
+            Assert.Equal(_host.ProductId, expected);
+        }
+
+        // S18: the secure unwrapper refuses a request it has run before (same machine and message identifiers) and a request
+        // changed on the way.
+        [Fact]
+        public void SecureRemotingService_RefusesARepeatAndATamperedRequest()
+        {
+            WithUserCertificate(() =>
+            {
+                var unwrapper = Meltavex.Remote.Client.RemotingHelper.GetRemoteObject<ISecureRemotingHelper>("SecureRemotingService", "127.0.0.1", _host.Port);
+                var recipient = new EncryptionCertificateManager(CryptoHelper.NamedFilters.GetCurrentUserCertificateFilter());
+                byte[] request = CryptoHelper.SignAndEncryptWithKey(new byte[] { 1, 2, 3 }, new SigningCertificateManager(), recipient).ToStream().StreamToBytes();
+                var id = Guid.NewGuid();
+
+                Assert.NotNull(unwrapper.Execute(request, "test", id));
+                Assert.Throws<SecurityException>(() => unwrapper.Execute(request, "test", id));
+                request[request.Length / 2] ^= 1;
+                Assert.Contains("changed in transit", Assert.Throws<Exception>(() => unwrapper.Execute(request, "test", Guid.NewGuid())).Message);
+            });
+        }
+
+        // The test run is root, which the DN helper names by the machine SID (as a service host sets it): the user's certificate
+        // carries that name.
+        static void WithUserCertificate(Action body)
+        {
+            string machineSid = CertificateDistinguishedNameHelper.MachineSID;
+            CertificateDistinguishedNameHelper.MachineSID = "S-1-5-21-7-8-9";
+            using var certificates = new TestCertificates();
+            try
+            {
+                certificates.Add(CertificateDistinguishedNameHelper.GetMyClientCertificateSubjectName(), StoreName.My, StoreLocation.CurrentUser);
+                body();
+            }
+            finally
+            {
+                CertificateDistinguishedNameHelper.MachineSID = machineSid;
+            }
         }
     }
 }
