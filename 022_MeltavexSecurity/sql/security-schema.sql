@@ -250,6 +250,8 @@ CREATE TABLE IF NOT EXISTS shared.departments (
     medical_group_id integer NOT NULL REFERENCES shared.medical_groups ON DELETE CASCADE,
     enabled          boolean NOT NULL DEFAULT true
 );
+-- A department is read by its name and medical group with SingleOrDefault.
+CREATE UNIQUE INDEX IF NOT EXISTS departments_medical_group_name ON shared.departments (medical_group_id, department_name);
 
 CREATE TABLE IF NOT EXISTS shared.user_aliases (
     user_id integer NOT NULL REFERENCES shared.people_users ON DELETE CASCADE,

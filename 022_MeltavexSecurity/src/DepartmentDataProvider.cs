@@ -27,6 +27,7 @@ namespace Meltavex.Security
 
         Department[] IReadDepartment.GetDepartments(DepartmentFilter filter)
         {
+            filter = filter ?? new DepartmentFilter();
             Logging.Default.Verbose("Reading all Departments in medicalgroup", filter.MedicalGroupID?.ToString());
             using (var dbcontext = new Data.Internal.InternalSecurityReadOnlyContext())
             {
@@ -58,7 +59,7 @@ namespace Meltavex.Security
             using (var dbcontext = new Data.Internal.InternalSecurityReadOnlyContext())
             {
                 return dbcontext.Departments.Where(d => d.DepartmentName == name && d.MedicalGroupID == medicalgroup)
-                    .Select(d => d.DepartmentID).SingleOrDefault();
+                    .Select(d => (int?)d.DepartmentID).SingleOrDefault();
             }
         }
 

@@ -7,6 +7,7 @@ using Meltavex.Common.Configuration;
 using Meltavex.Remoting.Server.Wcf;
 using Meltavex.Security;
 using Meltavex.Security.Configuration;
+using Meltavex.Utilities.Cryptography;
 
 namespace Meltavex.Examples
 {
@@ -15,6 +16,9 @@ namespace Meltavex.Examples
         public static void Main(string[] args)
         {
             int port = args.Length > 0 ? int.Parse(args[0]) : 8090;
+            // A host run as root or the system user names its certificates by the machine SID (MachineIdentifier.CurrentMachineSid(),
+            // which License.LocalMachineSID holds).
+            CertificateDistinguishedNameHelper.MachineSID = License.LocalMachineSID;
             Start(port);
             ConfigurationManager.Start(false);
             Console.WriteLine("Security services on 127.0.0.1:{0}.", port);

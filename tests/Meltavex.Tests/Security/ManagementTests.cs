@@ -122,7 +122,8 @@ namespace Meltavex.Tests.Security
             Assert.ThrowsAny<SecurityException>(() => patients.CreatePatientGroup(_host.Tag + "pg2", null));
         }
 
-        // S11, S12: a facility found by its alias and given to a user; a department of a medical group.
+        // S11, S12: a facility found by its alias and given to a user; a department of a medical group, listed by a null filter
+        // (all); an unknown name has no id and a second department of one name in the group is refused.
         [Fact]
         public void FacilitiesAndDepartments()
         {
@@ -142,6 +143,9 @@ namespace Meltavex.Tests.Security
             int dept = departments.CreateDepartment(new Department { DepartmentName = _host.Tag + "dep", MedicalGroupID = group.MedicalGroupID, Enabled = true });
             Assert.Equal(dept, departments.GetDepartmentID(_host.Tag + "dep", group.MedicalGroupID));
             Assert.Equal(group.MedicalGroupID, departments.GetDepartment(dept).MedicalGroupID);
+            Assert.Contains(departments.GetDepartments(null), d => d.DepartmentID == dept);
+            Assert.Null(departments.GetDepartmentID(_host.Tag + "nodep", group.MedicalGroupID));
+            Assert.ThrowsAny<Exception>(() => departments.CreateDepartment(new Department { DepartmentName = _host.Tag + "dep", MedicalGroupID = group.MedicalGroupID }));
         }
 
         // The names the code reads with Single: a second live user of a name (an OIDC login with a new oid; a soft-deleted user
