@@ -6,6 +6,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Text;
 
 
 #endregion
@@ -50,7 +51,7 @@ namespace PreAuthorizedSetupExtractor
                     StartInfo =
                     {
                         FileName = Path.Combine(OutputDirectory, ExeName),
-                        Arguments = string.Join(" ", args),
+                        Arguments = string.Join(" ", args.Select(QuoteArgument)),
                         UseShellExecute = true,
                         Verb = "runas"
                     }
@@ -72,10 +73,40 @@ namespace PreAuthorizedSetupExtractor
                     //ignored
                 }
 
+                var hadConsole = GetConsoleWindow() != IntPtr.Zero;
+
                 ShowConsoleWindow();
 
                 Console.WriteLine(message);
+
+                if (!hadConsole)
+                {
+                    Console.WriteLine("Press any key to close this window.");
+                    Console.ReadKey(true);
+                }
             }
+        }
+
+        private static string QuoteArgument(string a)
+        {
+            if (a.Length > 0 && a.IndexOfAny(new[] { ' ', '\t', '"' }) < 0)
+                return a;
+
+            var sb = new StringBuilder("\"");
+            var backslashes = 0;
+            foreach (var c in a)
+            {
+                if (c == '\\')
+                {
+                    backslashes++;
+                    continue;
+                }
+                sb.Append('\\', c == '"' ? backslashes * 2 + 1 : backslashes);
+                backslashes = 0;
+                sb.Append(c);
+            }
+            sb.Append('\\', backslashes * 2).Append('"');
+            return sb.ToString();
         }
 
         static void ExtractEmbeddedZipResource()
