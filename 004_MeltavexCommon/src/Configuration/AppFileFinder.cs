@@ -31,7 +31,7 @@ namespace Meltavex.Common.Configuration
             }
 
             DirectoryInfo productDir = new DirectoryInfo(productFolder);
-            bool assemblyIsInProductFolder = assemblyFolder.StartsWith(productDir.FullName, System.StringComparison.OrdinalIgnoreCase);
+            bool assemblyIsInProductFolder = (assemblyFolder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar).StartsWith(productDir.FullName.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, System.StringComparison.OrdinalIgnoreCase);
             DirectoryInfo assemblyDir = new DirectoryInfo(assemblyFolder);
             // Trailing separators are trimmed on both sides so "C:\P\" and "C:\P" compare equal.
             // Case is ignored.
