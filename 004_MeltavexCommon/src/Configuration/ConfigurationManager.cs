@@ -266,10 +266,9 @@ namespace Meltavex.Common.Configuration
                                 {
                                     if (!_processors.ContainsKey(receivedConfig.Definition.ConfigurationType))
                                     {
-                                        // This return leaves the whole method, so configurations
-                                        // later in the array are not processed or acknowledged in
-                                        // this run.
-                                        return;
+                                        // Skip this configuration; configurations later in the
+                                        // array are still processed and acknowledged in this run.
+                                        continue;
                                     }
                                     currentProcessors = _processors[receivedConfig.Definition.ConfigurationType];
                                 }
@@ -291,16 +290,16 @@ namespace Meltavex.Common.Configuration
 
                                 triggerConfigurationEvent(string.Format("'{0}' configuration processed successfully.", receivedConfig.Definition.ConfigurationType), details);
 
-                                // UpdatedUTC.Value throws if it has no value; the catch below then
-                                // evaluates the same expression.
-                                acknowledgement = new SuccessfulConfigurationAcknowledgement(receivedConfig.ConfigurationUID.GetValueOrDefault(), receivedConfig.UpdatedUTC.Value);
+                                // A missing UpdatedUTC falls back to its default value here and in
+                                // the catch below.
+                                acknowledgement = new SuccessfulConfigurationAcknowledgement(receivedConfig.ConfigurationUID.GetValueOrDefault(), receivedConfig.UpdatedUTC.GetValueOrDefault());
                             }
                             catch (Exception ex)
                             {
                                 triggerError(new ApplicationException(
                                     string.Format("Unable to apply retrieved '{0}' configuration.",
                                                   receivedConfig.Definition.ConfigurationType), ex));
-                                acknowledgement = new UnsuccessfulConfigurationAcknowledgement(receivedConfig.ConfigurationUID.GetValueOrDefault(), receivedConfig.UpdatedUTC.Value, ex);
+                                acknowledgement = new UnsuccessfulConfigurationAcknowledgement(receivedConfig.ConfigurationUID.GetValueOrDefault(), receivedConfig.UpdatedUTC.GetValueOrDefault(), ex);
                             }
 
                             // An acknowledgement is sent for every configuration that reaches this
