@@ -78,11 +78,10 @@ namespace Meltavex.Common.Configuration.ConnectPoints
                 {
                     bestPossiblePoint = newPoints[0]; //assuming there is at least 1 point if newPoints is not empty
                 }
-                else
+                else if (inConfiguredPoints == null)
                 {
                     // previously working point is the best place to start
-                    bestPossiblePoint = new ManagedConnectPoint(lastPointUsed, ProductName);
-                    newPoints.Add(bestPossiblePoint);
+                    bestPossiblePoint = newPoints[newPoints.Count - 1];
                 }
             }
 
