@@ -96,6 +96,7 @@ namespace Meltavex.Common.Configuration
         private string _productName;
         private static string _ConnectionStringOverride = null;
         private string _ConnectionString;
+        private string _IsolatedConnectionString;
 
         public static void OverrideConnectionString(string connectionString)
         {
@@ -159,6 +160,7 @@ namespace Meltavex.Common.Configuration
             set
             {
                 _ConnectionString = null;
+                _IsolatedConnectionString = null;
 
                 if (ConnectionStringHelper.IsPostgreSQL(value))
                 {
@@ -188,6 +190,7 @@ namespace Meltavex.Common.Configuration
             set
             {
                 Ubiquitous.SetBool(IsIsolatedSettingName, value);
+                _IsIsolatedByProduct[this._productName] = value;
             }
         }
 
@@ -205,9 +208,9 @@ namespace Meltavex.Common.Configuration
                     return _ConnectionStringOverride;
                 }
 
-                if (!string.IsNullOrWhiteSpace(_ConnectionString))
+                if (!string.IsNullOrWhiteSpace(_IsolatedConnectionString))
                 {
-                    return _ConnectionString;
+                    return _IsolatedConnectionString;
                 }
 
                 string result = Ubiquitous.GetString("Isolated Connection String", string.Empty);
@@ -239,8 +242,8 @@ namespace Meltavex.Common.Configuration
                     builder["transaction scope local"] = true.ToString();
                 }
 
-                _ConnectionString = builder.ConnectionString;
-                return _ConnectionString;
+                _IsolatedConnectionString = builder.ConnectionString;
+                return _IsolatedConnectionString;
             }
         }
     }
