@@ -270,7 +270,8 @@ namespace Meltavex.Common.Configuration
                 {
                     // For one-way calls no reply is awaited and the result is not used for a
                     // return value.
-                    returnMsg = messageSink.AsyncProcessMessage(inboundMsg, null) as IMessage;
+                    messageSink.AsyncProcessMessage(inboundMsg, null);
+                    returnMsg = new ReturnMessage(null, null, 0, null, inboundMsg as IMethodCallMessage);
                 }
                 else
                 {
