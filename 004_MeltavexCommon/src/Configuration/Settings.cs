@@ -440,7 +440,7 @@ namespace Meltavex.Common.Configuration
             int index = tenant.IndexOfAny(new char[] { '"', ' ' });
             // Cut at the first quote or space; a delimiter at index 0 gives an empty tenant, so
             // null is returned.
-            if (index > 0)
+            if (index >= 0)
             {
                 tenant = tenant.Substring(0, index);
             }
