@@ -76,9 +76,9 @@ namespace Meltavex.Common.Remoting
 
         void IConfigurationProcessor.RevertToDefault()
         {
-            // Changing a value while enumerating Keys throws InvalidOperationException on .NET
-            // Framework 4.0 once more than one product is cached.
-            foreach (string productName in this.connectPointCache.Keys)
+            // The keys are copied first: changing a value while enumerating Keys throws
+            // InvalidOperationException on .NET Framework.
+            foreach (string productName in new List<string>(this.connectPointCache.Keys))
             {
                 this.connectPointCache[productName] = null;
                 if (ProductConnectPointsChanged != null)
