@@ -650,7 +650,7 @@ namespace Meltavex.Common.Remoting
                         var cs = new ProductSettings().ConnectionString;
                         // Outside the PostgreSQL case, loopback and the Site Management host are
                         // both tried on port 5432. If Site Management has no saved address,
-                        // GetConnectPoint returns null and .Address throws here.
+                        // only loopback is tried.
                         if (false == string.IsNullOrWhiteSpace(cs) && ProductSettings.Current.IsPostgreSQL)
                         {
                             preferredPoint = ConvertNameToConnectPoint(cs);
@@ -661,8 +661,12 @@ namespace Meltavex.Common.Remoting
                             preferredPoint = new ConnectPointSample("127.0.0.1", 5432, "Database");
                             points.Add(preferredPoint);
 
-                            ConnectPointSample mgmtPoint = new ConnectPointSample(new ConnectPoint(ConnectPointSettings.GetConnectPoint("Site Management").Address, 5432), "Database");
-                            points.Add(mgmtPoint);
+                            ConnectPoint mgmtHostPoint = ConnectPointSettings.GetConnectPoint("Site Management");
+                            if (mgmtHostPoint != null)
+                            {
+                                ConnectPointSample mgmtPoint = new ConnectPointSample(new ConnectPoint(mgmtHostPoint.Address, 5432), "Database");
+                                points.Add(mgmtPoint);
+                            }
                         }
                     }
                 }
