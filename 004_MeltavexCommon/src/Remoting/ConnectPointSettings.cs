@@ -75,13 +75,16 @@ namespace Meltavex.Common.Remoting
 
         private static Settings GetProductSettings(string productName)
         {
-            // This cache is not locked, while tester threads call in from several products at
+            // This cache is locked, since tester threads call in from several products at
             // once.
-            if (!_ProductSettings.ContainsKey(productName))
+            lock (_ProductSettings)
             {
-                _ProductSettings[productName] = new ProductSettings(productName);
+                if (!_ProductSettings.ContainsKey(productName))
+                {
+                    _ProductSettings[productName] = new ProductSettings(productName);
+                }
+                return _ProductSettings[productName];
             }
-            return _ProductSettings[productName];
         }
 
         private static readonly Settings _CompanySettings = new CompanySettings();
