@@ -244,7 +244,7 @@ namespace Meltavex.DatabaseInstallation.Npgsql
 		{
 			// Single quotes are doubled so that each name is a valid string literal. A count of
 			// zero means the column is not present.
-			return String.Format(@"SELECT COUNT(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE table_schema = '{0}' AND table_name = '{1}' AND column_name = '{2}'", this.Schema.Replace("'", "''"), this.Table.Replace("'", "''"), this.Column.Replace("'", "''"));
+			return String.Format(@"SELECT COUNT(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE table_schema = '{0}' AND table_name = '{1}' AND column_name = '{2}'", this.Schema.ToLowerInvariant().Replace("'", "''"), this.Table.ToLowerInvariant().Replace("'", "''"), this.Column.ToLowerInvariant().Replace("'", "''"));
 		}
 
 		/// <summary>
@@ -447,7 +447,7 @@ namespace Meltavex.DatabaseInstallation.Npgsql
 					}
 					else
 					{
-						parsedValue = "'" + this.DefaultValueExpression + "'";
+						parsedValue = "'" + this.DefaultValueExpression.Replace("'", "''") + "'";
 					}
 					isParsed = true;
 					break;
