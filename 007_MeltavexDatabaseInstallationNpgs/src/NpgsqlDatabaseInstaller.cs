@@ -215,7 +215,7 @@ namespace Meltavex.DatabaseInstallation.Npgsql
 
             public string GetDropObjectSql()
             {
-                return $"DROP INDEX {Schema}.{Name}";
+                return $"DROP INDEX IF EXISTS {Schema}.{OldName}; DROP INDEX IF EXISTS {Schema}.{Name}";
             }
 
             protected virtual string GetColumnClause()
@@ -345,12 +345,12 @@ namespace Meltavex.DatabaseInstallation.Npgsql
             {
                 // Matches by constraint name and actions only, not by schema, table or columns, so
                 // a same-named key with different columns still counts as an exact match.
-                return $"SELECT COUNT(*) FROM pg_constraint c LEFT JOIN pg_class t ON c.conrelid  = t.oid WHERE c.contype = 'f' and c.conname = '{Name}' AND c.confupdtype = '{ConvertConstraintOption(UpdateOption)}' AND c.confdeltype = '{ConvertConstraintOption(DeleteOption)}'";
+                return $"SELECT COUNT(*) FROM pg_constraint c LEFT JOIN pg_class t ON c.conrelid  = t.oid WHERE c.contype = 'f' and (c.conname = '{OldName}' OR c.conname = '{Name}') AND c.confupdtype = '{ConvertConstraintOption(UpdateOption)}' AND c.confdeltype = '{ConvertConstraintOption(DeleteOption)}'";
             }
 
             public string GetObjectDeleteSql()
             {
-                return $"ALTER TABLE {OnTable} DROP CONSTRAINT {Name} CASCADE";
+                return $"ALTER TABLE {OnTable} DROP CONSTRAINT IF EXISTS {OldName} CASCADE; ALTER TABLE {OnTable} DROP CONSTRAINT IF EXISTS {Name} CASCADE";
             }
 
             private char ConvertConstraintOption(CascadeOptions option)
@@ -396,13 +396,13 @@ namespace Meltavex.DatabaseInstallation.Npgsql
 
             public override string ToSql()
             {
-                string strClustered = Clustered ? "CLUSTERED " : "NONCLUSTERED ";
-                return $"ALTER TABLE {Table} ADD CONSTRAINT {Name} PRIMARY KEY {strClustered} ({string.Join(",", _columns)})";
+                string strClustered = Clustered ? $"; ALTER TABLE {Table} CLUSTER ON {Name}" : string.Empty;
+                return $"ALTER TABLE {Table} ADD CONSTRAINT {Name} PRIMARY KEY ({string.Join(",", _columns)}){strClustered}";
             }
 
             public override string GetObjectCountSql()
             {
-                return $"SELECT COUNT(*) FROM INFORMATION_SCHEMA.TABLE_CONSTRAINTS WHERE TABLE_NAME = '{Name}' AND CONSTRAINT_TYPE = 'PRIMARY KEY' AND CONSTRAINT_SCHEMA = '{Schema}'";
+                return $"SELECT COUNT(*) FROM INFORMATION_SCHEMA.TABLE_CONSTRAINTS WHERE (CONSTRAINT_NAME = '{OldName}' OR CONSTRAINT_NAME = '{Name}') AND CONSTRAINT_TYPE = 'PRIMARY KEY' AND CONSTRAINT_SCHEMA = '{Schema}'";
             }
         }
 
@@ -898,7 +898,8 @@ $BODY$;");
         {
             if ((long)ExecuteScalar(indexHelper.GetObjectCountSql()) != 0)
             {
-                ExecuteNonQuery("DROP INDEX " + indexHelper.Schema + "." + indexHelper.Name + " CASCADE");
+                ExecuteNonQuery("DROP INDEX IF EXISTS " + indexHelper.Schema + "." + indexHelper.OldName + " CASCADE");
+                ExecuteNonQuery("DROP INDEX IF EXISTS " + indexHelper.Schema + "." + indexHelper.Name + " CASCADE");
             }
         }
 
