@@ -170,9 +170,9 @@ namespace Meltavex.DatabaseInstallation.Npgsql {
 
         private static string EscapeLiteral(string value)
         {
-            // Doubles single quotes so a name can sit inside a quoted SQL string literal, for
-            // example a'b becomes a''b.
-            return value?.Replace("'", "''");
+            // Lower-cases the name as PostgreSQL folds the unquoted names of the DDL, and doubles
+            // single quotes so it can sit inside a quoted SQL string literal: A'b becomes a''b.
+            return value?.ToLowerInvariant().Replace("'", "''");
         }
 
         /// <summary>
@@ -215,7 +215,18 @@ namespace Meltavex.DatabaseInstallation.Npgsql {
             }
             // Key columns are listed in ordinal order, not the order they were flagged. For
             // example, keys at positions 2 and 1 give "PRIMARY KEY (b, a)" if b is first.
-            sb.AppendFormat("  CONSTRAINT {0} PRIMARY KEY ({1})", PkConstraintName(), String.Join(", ", keyColumnNames));
+            if (keyColumnNames.Count > 0)
+            {
+                sb.AppendFormat("  CONSTRAINT {0} PRIMARY KEY ({1})", PkConstraintName(), String.Join(", ", keyColumnNames));
+            }
+            else
+            {
+                var text = sb.ToString().TrimEnd();
+                if (text.EndsWith(","))
+                {
+                    sb.Clear().AppendLine(text.Substring(0, text.Length - 1));
+                }
+            }
 
             sb.AppendLine(")");
 
