@@ -73,6 +73,7 @@ namespace Meltavex.Diagnostics.Interfaces
             // Edition is placed between name and package. For example, name "X", package "Y" and
             // edition "Z" give "X Z Y". A null part leaves a doubled or trailing space.
             get{ return string.Format("{0} {2} {1}", ProductName, ProductPackage, ProductEdition); }
+            private set { }
         }
     }
 }
