@@ -196,11 +196,12 @@ namespace Meltavex.Common.Installation
                 // the final spot.
                 try
                 {
-                    File.Delete(to);
+                    if (!File.Exists(downloadStateFile.FullName))
+                        tempFile.Delete();
                 }
                 catch (Exception ex2)
                 {
-                    ex2.Data["FileName"] = to;
+                    ex2.Data["FileName"] = tempFile.FullName;
                     Logging.Default.Error("Unable to delete file that was only partially downloaded.", ErrorSeverity.Minor, ex2);
                 }
             }
@@ -531,6 +532,7 @@ namespace Meltavex.Common.Installation
         {
             MemoryStream outStream = new MemoryStream();
             CopyFileFromRemote(file, outStream, version, maxWaitTime, null, null, new DownloadState());
+            outStream.Position = 0;
             return outStream;
         }
         #endregion
@@ -590,7 +592,7 @@ namespace Meltavex.Common.Installation
 
         public static void GetFile(string file, string to, VersionQualifier version, TimeSpan? maxWaitTime, WaitHandle quitHandle)
         {
-            CopyFileFromRemote(file, to, version, null, null, quitHandle);
+            CopyFileFromRemote(file, to, version, maxWaitTime, null, quitHandle);
         }
 
         public static void GetFile(string file, string to)
