@@ -49,6 +49,7 @@ namespace Meltavex.Common.Installation
             var stream = new MemoryStream();
             XmlSerializer ser = new XmlSerializer(typeof(InstallationManifest));
             ser.Serialize(stream, im);
+            stream.Position = 0;
             return stream;
         }
 
