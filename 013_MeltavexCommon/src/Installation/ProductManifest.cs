@@ -80,6 +80,7 @@ namespace Meltavex.Common.Installation
 
             XmlSerializer serializer = new XmlSerializer(typeof(ProductManifest));
             serializer.Serialize(stream, pm);
+            stream.Position = 0;
             return stream;
         }
 
