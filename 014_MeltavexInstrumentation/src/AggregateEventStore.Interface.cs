@@ -9,6 +9,7 @@ namespace Meltavex.Instrumentation
     [ServiceContract]
     public interface IAggregateEventStore
     {
+        [OperationContract]
         void AddByDate(Guid systemID, DateTime date, params Meltavex.Instrumentation.DTOs.EventAggregate[] events);
     }
 }
