@@ -11,8 +11,8 @@ namespace Meltavex.Instrumentation
 
         public DiskSpace(double space, DiskSpaceUnits diskSpaceUnit)
         {
-            _space = space;
             DiskSpaceUnit = diskSpaceUnit;
+            Space = space;
         }
 
         private double _bytes;
