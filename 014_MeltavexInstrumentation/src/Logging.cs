@@ -747,13 +747,15 @@ namespace Meltavex.Instrumentation
             // Exception messages come first, then the caller's details followed by "; " when there
             // are any.
             details = Logging.ExceptionMessages(ex) + (details == String.Empty ? details : details + "; ");
-            if (loggingContext == null) loggingContext = new Instrumentation.Logging.Context();
-            // Add throws if the supplied context already has a "Location" or "ExceptionType" key,
-            // and it modifies the caller's context.
-            loggingContext.Add("Location", callerContext);
+            Context reportContext = new Instrumentation.Logging.Context();
+            if (loggingContext != null) foreach (KeyValuePair<string, string> pair in loggingContext) reportContext[pair.Key] = pair.Value;
+            loggingContext = reportContext;
+            // Entries are set on a copy of the supplied context, so existing "Location" or
+            // "ExceptionType" values are replaced in the report only.
+            loggingContext["Location"] = callerContext;
             if (ex != null)
                 {
-                loggingContext.Add("ExceptionType", ex.GetType().Name);
+                loggingContext["ExceptionType"] = ex.GetType().Name;
                 string exReport = LoggingExtensions.GetMeltavexExceptionReport(ex);
                 if (exReport != null && exReport != String.Empty)
                     {
