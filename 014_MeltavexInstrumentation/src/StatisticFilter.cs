@@ -8,14 +8,23 @@ namespace Meltavex.Instrumentation
     [Serializable]
     public class StatisticFilter : IItemFilter<Meltavex.Instrumentation.Statistic>
         {
+        [DataMember]
         public String MachineName;
+        [DataMember]
         public Guid? SiteUID;
+        [DataMember]
         public String MachineID;
+        [DataMember]
         public DateTime? TimeRangeBegin;
+        [DataMember]
         public DateTime? TimeRangeEnd;
+        [DataMember]
         public String Name;
+        [DataMember]
         public String Property;
+        [DataMember]
         public bool? IsCurrent;
+        [DataMember]
         public String Product;
         /// <summary>
         /// Determines that a statistic matches the selection criteria of this filter
