@@ -43,9 +43,9 @@ namespace Meltavex.Instrumentation
                         : Value;
                 case DoubleTypeID:
                     double doubleValue;
-                    // Exponents are not allowed, so a value that "R" writes as "1E+20" falls back
-                    // to the raw string. NaN and Infinity do the same.
-                    return double.TryParse(restOfValue, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out doubleValue)
+                    // Exponents are allowed, so a value that "R" writes as "1E+20" parses back.
+                    // NaN and Infinity fall back to the raw string.
+                    return double.TryParse(restOfValue, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out doubleValue)
                         ? doubleValue
                         : Value;
                 case LongTypeID:
