@@ -29,6 +29,8 @@ public class NonSecurityNode : JsonStructureBase, INonSecurityNode
             var deserializedNonSecurityNOde = DeserializeFromJson<NonSecurityNode>(nodeString);
             PatientID = deserializedNonSecurityNOde.PatientID;
             PatientGroup = deserializedNonSecurityNOde.PatientGroup;
+            Url = deserializedNonSecurityNOde.Url;
+            MedicalGroup = deserializedNonSecurityNOde.MedicalGroup;
             StudyUID = deserializedNonSecurityNOde.StudyUID;
             AdditionalStudyUIDs = deserializedNonSecurityNOde.AdditionalStudyUIDs;
             StudyUIDsUpdateWindow = deserializedNonSecurityNOde.StudyUIDsUpdateWindow;
