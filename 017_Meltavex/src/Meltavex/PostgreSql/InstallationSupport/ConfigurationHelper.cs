@@ -149,9 +149,9 @@ public class ConfigurationHelper : IConfigurationHelper {
         if (!_fileInfo.Directory.Exists) {
             _fileInfo.Directory.Create();
         }
-        // The file is overwritten, not appended to. With ASCII encoding, characters outside ASCII
-        // are written as '?'.
-        using (var writer = new StreamWriter(_fileInfo.FullName, false, Encoding.ASCII)) {
+        // The file is overwritten, not appended to. UTF-8 without a byte order mark keeps
+        // characters outside ASCII as they were read.
+        using (var writer = new StreamWriter(_fileInfo.FullName, false, new UTF8Encoding(false))) {
             foreach (var property in _entries) {
                 writer.WriteLine(property.ToText());
             }
