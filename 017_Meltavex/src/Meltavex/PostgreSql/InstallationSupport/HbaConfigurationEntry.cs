@@ -28,8 +28,8 @@ namespace Meltavex.PostgreSql.InstallationSupport
         public HbaConfigurationEntry(string row)
         {
             _autoGenerateOptionsIfEmpty = false;
-            // Splits on spaces and tabs; only the sixth field becomes Options, so "md5 a=1 b=2"
-            // keeps "a=1".
+            // Splits on spaces and tabs; the sixth and later fields become Options, so "md5 a=1 b=2"
+            // keeps "a=1 b=2".
             var parts = row.Split([" ", "\t"], StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length < 5)
             {
@@ -43,7 +43,7 @@ namespace Meltavex.PostgreSql.InstallationSupport
 
             if (parts.Length > 5)
             {
-                Options = parts[5];
+                Options = string.Join(" ", parts.Skip(5));
             }
         }
 
