@@ -120,8 +120,8 @@ namespace PostgreSql.Configuration
                 if (!string.IsNullOrEmpty(oldEntry.Name))
                 {
                     var newEntry = GetNewEntry(oldEntry);
-                    // wal_keep_segments is turned into megabytes at 16 per segment so it lines up
-                    // with wal_keep_size; a non-numeric value throws.
+                    // From 13.0 on, wal_keep_segments is turned into megabytes at 16 per segment so it
+                    // lines up with wal_keep_size; a non-numeric value then throws.
                     string oldValue = ConvertOldValue(oldEntry.Name, oldEntry.Value);
                     if (oldConfigManager._settingsToUpdate.ContainsKey(oldEntry.Name)) //We know about the setting
                     {
@@ -284,6 +284,10 @@ namespace PostgreSql.Configuration
             switch (oldSetting)
             {
                 case "wal_keep_segments":
+                    if (!IsValidForVersion("wal_keep_size"))
+                    {
+                        return oldValue;
+                    }
                     return (Convert.ToInt32(oldValue) * 16).ToString(); //Less complicated calculation than determining the exact bytes. *16mb
                 default:
                     return oldValue;
