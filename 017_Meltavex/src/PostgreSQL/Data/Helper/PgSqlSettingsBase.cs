@@ -96,8 +96,8 @@ namespace PostgreSQL.Data.Helper
             get
             {
                 // When no next version is stored, this falls back to the current feature version,
-                // so CurrentVersion must not be null here.
-                return new PgSqlVersion(ProductSettings.Ubiquitous.GetString(_PostgreSqlNextVersionKeyName, CurrentVersion.FeatureVersion));
+                // so CurrentVersion must not be null in that case.
+                return new PgSqlVersion(ProductSettings.Ubiquitous.GetString(_PostgreSqlNextVersionKeyName, CurrentVersion?.FeatureVersion));
             }
             set
             {
