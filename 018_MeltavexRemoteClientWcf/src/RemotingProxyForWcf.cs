@@ -26,7 +26,7 @@ namespace Meltavex.Remote.Client.Wcf
                 InterfaceTypeString = invocation.Method.DeclaringType.AssemblyQualifiedName,
                 ServiceType = this.ServiceName,
                 MethodName = invocation.Method.Name,
-                MethodParameters = invocation.Arguments.Select(a => new ParameterWrapper { ParameterType = a.GetType().AssemblyQualifiedName, ParameterValue = a }).ToArray(),
+                MethodParameters = invocation.Arguments.Select((a, i) => new ParameterWrapper { ParameterType = (a?.GetType() ?? invocation.Method.GetParameters()[i].ParameterType).AssemblyQualifiedName, ParameterValue = a }).ToArray(),
                 MethodCallMessage = invocation.Method.ReturnParameter.ParameterType.AssemblyQualifiedName,
             };
 
