@@ -275,7 +275,7 @@ namespace Meltavex.Remote.Client.Wcf
         {
             return _allowHttpFallback && _binding.Security.Mode != BasicHttpSecurityMode.None
                                       && (connectionException is CommunicationException)
-                                      && (connectionException.Message.Contains("mismatch of the security binding") || connectionException.Message.Contains("Could not establish trust relationship for the SSL/TLS secure channel with authority"));
+                                      && connectionException.Message.Contains("mismatch of the security binding");
         }
 
         private void InvokeRemoteFunction(Castle.DynamicProxy.IInvocation invocation, bool revertToHttp = false)
