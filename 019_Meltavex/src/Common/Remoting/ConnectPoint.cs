@@ -91,7 +91,7 @@ namespace Meltavex.Common.Remoting
 
     public override int GetHashCode()
     {
-      return stringRepresentation.GetHashCode();
+      return StringComparer.InvariantCultureIgnoreCase.GetHashCode(stringRepresentation);
     }
   }
 }
