@@ -122,7 +122,7 @@ namespace Meltavex.Common.Remoting
         if (ChannelServices.GetChannel(channelName) == null)
         {
           BinaryServerFormatterSinkProvider serverFormatterSink = new BinaryServerFormatterSinkProvider();
-          serverFormatterSink.TypeFilterLevel = TypeFilterLevel.Full;
+          serverFormatterSink.TypeFilterLevel = TypeFilterLevel.Low;
           Hashtable channelProperties = new Hashtable();
           channelProperties["name"] = channelName;
           channelProperties["port"] = port;
@@ -156,7 +156,7 @@ namespace Meltavex.Common.Remoting
         if (ChannelServices.GetChannel(channelName) == null)
         {
           BinaryServerFormatterSinkProvider serverFormatterSink = new BinaryServerFormatterSinkProvider();
-          serverFormatterSink.TypeFilterLevel = TypeFilterLevel.Full;
+          serverFormatterSink.TypeFilterLevel = TypeFilterLevel.Low;
           Hashtable ipcProperties = new Hashtable();
           ipcProperties["name"] = channelName;
           ipcProperties["portName"] = portName;
