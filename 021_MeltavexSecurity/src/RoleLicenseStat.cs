@@ -11,6 +11,7 @@ namespace Meltavex.Security
     public class RoleLicenseStat
     {
         private int _RoleID;
+        [DataMember]
         public int RoleID
         {
             get
@@ -26,6 +27,7 @@ namespace Meltavex.Security
             }
         }
         private string _RoleName;
+        [DataMember]
         public string RoleName
         {
             get
@@ -42,6 +44,7 @@ namespace Meltavex.Security
             }
         }
         private int _ProductID;
+        [DataMember]
         public int ProductID
         {
             get
@@ -58,6 +61,7 @@ namespace Meltavex.Security
             }
         }
         private DateTime _ReportDate;
+        [DataMember]
         public DateTime ReportDate
         {
             get
@@ -80,6 +84,7 @@ namespace Meltavex.Security
             }
         }
         private int _SessionCount;
+        [DataMember]
         public int SessionCount
         {
             get
@@ -96,6 +101,7 @@ namespace Meltavex.Security
             }
         }
         private string _ProductName;
+        [DataMember]
         public string ProductName
         {
             get
@@ -112,6 +118,7 @@ namespace Meltavex.Security
             }
         }
         private string _ShortName;
+        [DataMember]
         public string ShortName
         {
             get
