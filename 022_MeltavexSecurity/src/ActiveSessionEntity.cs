@@ -159,10 +159,10 @@ public class ActiveSessionEntity
 		}
 		set
 		{
-			if (string.IsNullOrWhiteSpace(SessionScope))
+			if (value == IsLimitedUse)
 				return;
 
-			SessionScope = "{}";
+			SessionScope = value ? "{}" : null;
 		}
 	}
 
