@@ -115,7 +115,7 @@ public class ActiveSessionInfoEntity
         }
         set
         {
-            if (string.IsNullOrWhiteSpace(SessionScope))
+            if (!value || !string.IsNullOrWhiteSpace(SessionScope))
                 return;
 
             SessionScope = "{}";
