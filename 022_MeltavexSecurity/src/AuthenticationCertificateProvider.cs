@@ -86,7 +86,9 @@ public class AuthenticationCertificateProvider {
 		string certificatesListing = string.Join(", ", certificates.Select((cert, index) => $"(@serialNo{index}, @thumbprint{index}, @issuer{index})"));
 		using NpgsqlCommand command = connection.CreateCommand();
 		// A row survives only if serial, thumbprint and issuer all match one given certificate.
-		string sql = $"DELETE FROM shared.authentication_certificates WHERE (serial_no, thumbprint, issuer) not in ({certificatesListing})";
+		string sql = certificates.Length == 0
+			? "DELETE FROM shared.authentication_certificates"
+			: $"DELETE FROM shared.authentication_certificates WHERE (serial_no, thumbprint, issuer) not in ({certificatesListing})";
 		command.CommandText = sql;
 		command.CommandType = System.Data.CommandType.Text;
 		for (int index = 0; index < certificates.Length; index++) {
