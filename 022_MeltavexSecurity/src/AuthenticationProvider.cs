@@ -433,7 +433,11 @@ namespace Meltavex.Security
             // 3) Authentication Successful, so create the security token and set the culture.
             // but first, we need a current password
             if (userAuthData.PasswordRequiresChange && !allowPasswordExpiration)
+            {
+                await UndoLoginAsync(userSessionInfo.SessionID)
+                    .ConfigureAwait(false);
                 throw new PasswordHasExpiredException();
+            }
 
             var response = await CompleteAuthenticationAsync(userSessionInfo, ipAddress, false)
                 .ConfigureAwait(false);
@@ -461,7 +465,7 @@ namespace Meltavex.Security
                 userName = fullNameParts[1];
             }
 
-            if (userAuthData.IsLdapUser && defaultDomain.Equals("LDAP", StringComparison.InvariantCultureIgnoreCase) && !String.IsNullOrWhiteSpace(fromADDomain))
+            if (userAuthData.IsLdapUser && (String.IsNullOrWhiteSpace(defaultDomain) || defaultDomain.Equals("LDAP", StringComparison.InvariantCultureIgnoreCase)) && !String.IsNullOrWhiteSpace(fromADDomain))
                 defaultDomain = fromADDomain;
 
             if (!String.IsNullOrWhiteSpace(fromADDomain) && !fromADDomain.Equals(defaultDomain, StringComparison.InvariantCultureIgnoreCase))
@@ -1024,6 +1028,8 @@ namespace Meltavex.Security
 
             mybuilder.Scheme = baseUri.Scheme.ToLowerInvariant();
             mybuilder.Host = baseUri.Host;
+            if (!baseUri.IsDefaultPort)
+                mybuilder.Port = baseUri.Port;
             mybuilder.Path = baseUri.AbsolutePath;
             mybuilder.Query = "key=" + limitedUseToken.Key;
 

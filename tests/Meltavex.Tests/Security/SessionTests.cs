@@ -63,7 +63,7 @@ namespace Meltavex.Tests.Security
         }
 
         // S1 error paths, each refused before the licence check and with no session: wrong password, locked account, user
-        // not in the product; a password that must be changed first is refused after the data layer made the session.
+        // not in the product; a password that must be changed first is refused and the session the data layer made is ended.
         [Theory]
         [InlineData("wrong", typeof(InvalidUserOrPasswordException))]
         [InlineData("locked", typeof(UserAccountIsLockedException))]
@@ -81,7 +81,7 @@ namespace Meltavex.Tests.Security
             var error = Assert.ThrowsAny<Exception>(() => AuthenticationHelper.Authenticate(auth, _host.Tag + kind, kind == "wrong" ? "Wrong" : "Pa55word!"));
             // Types without a message constructor (locked, expired password) reach the client as the FaultException naming them.
             Assert.StartsWith(refusal.FullName + ",", (error as System.ServiceModel.FaultException)?.Code.Namespace ?? error.GetType().AssemblyQualifiedName);
-            Assert.Equal(kind == "change" ? 1 : 0, db.ActiveSessions.Count(s => s.UserID == id));
+            Assert.Equal(0, db.ActiveSessions.Count(s => s.UserID == id));
         }
 
         // S3 error path: a session past its expiration is refused activity, and authorization reports it as not authorized.
