@@ -210,7 +210,7 @@ namespace Meltavex.Security
         [Obsolete("Use AuthorizeAnyPermissionsAsync(string[] permissions) instead", true)]
         Task IAuthorization.AuthorizeAnyPermissionsAsync<TPermissionType>(TPermissionType[] permissions)
         {
-            return Task.FromResult<Action>(() => Current.AuthorizeAnyPermissions<TPermissionType>(permissions));
+            return AuthorizeAnyPermissionsAsync(permissions.Select(x => x.ToString()).ToArray());
         }
 
         [Obsolete("Use AuthorizeAnyPermissions(string[] permissions) instead", true)]
@@ -419,9 +419,12 @@ namespace Meltavex.Security
                     permissions.Merge(sessionPermissions);
                 }
 
-                lock (_PermissionCacheLock)
+                if (sessionID != Guid.Empty)
                 {
-                    _PermissionCache[sessionID] = permissions;
+                    lock (_PermissionCacheLock)
+                    {
+                        _PermissionCache[sessionID] = permissions;
+                    }
                 }
             }
 
@@ -473,9 +476,12 @@ namespace Meltavex.Security
                     permissions.Merge(sessionPermissions);
                 }
 
-                lock (_PermissionCacheLock)
+                if (sessionID != Guid.Empty)
                 {
-                    _PermissionCache[sessionID] = permissions;
+                    lock (_PermissionCacheLock)
+                    {
+                        _PermissionCache[sessionID] = permissions;
+                    }
                 }
             }
 
