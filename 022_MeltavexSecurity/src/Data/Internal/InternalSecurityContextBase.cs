@@ -48,10 +48,17 @@ namespace Meltavex.Security.Data.Internal
             get { return this.GetCommandTimeout(); }
             set
             {
-                // The value is also pushed to the database facade, so EF Core commands on this
-                // context use the same limit as the stored procedure calls.
+                // A nonzero value is also pushed to the database facade, so EF Core commands on this
+                // context use the same limit as the stored procedure calls. Zero clears the facade's value.
                 this._commandTimeout = value;
-                this.Database.SetCommandTimeout(this._commandTimeout);
+                if (this._commandTimeout == System.TimeSpan.Zero)
+                {
+                    this.Database.SetCommandTimeout((int?)null);
+                }
+                else
+                {
+                    this.Database.SetCommandTimeout(this._commandTimeout);
+                }
             }
         }
 
