@@ -89,9 +89,9 @@ namespace Meltavex.Security.Data.Internal
             }
             set
             {
-                if (value.Kind != DateTimeKind.Local)
+                if (value.Kind != DateTimeKind.Utc)
                 {
-                    value = value.ToUniversalTime().ToLocalTime();
+                    value = value.Kind == DateTimeKind.Local ? value.ToUniversalTime() : DateTime.SpecifyKind(value, DateTimeKind.Utc);
                 }
 
                 if (_ModifiedTimeUtc != value)
