@@ -56,11 +56,11 @@ public class ExternalParametersLookupEntity {
 		get { return _ExpirationUtc;  }
 		set
 		{
-			// Non-null values are held as Local time, not UTC. Utc values are shifted and
-			// Unspecified ones are relabelled. At UTC+2, 12:00 Utc becomes 14:00 Local. Null
+			// Non-null values are held as UTC. Local values are shifted and
+			// Unspecified ones are relabelled. At UTC+2, 14:00 Local becomes 12:00 Utc. Null
 			// passes through and stays null.
-			if (value.HasValue && value.Value.Kind != DateTimeKind.Local)
-				value = value.Value.ToUniversalTime().ToLocalTime();
+			if (value.HasValue && value.Value.Kind != DateTimeKind.Utc)
+				value = value.Value.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(value.Value, DateTimeKind.Utc) : value.Value.ToUniversalTime();
 			if (_ExpirationUtc != value) _ExpirationUtc = value;
 		}
 	}
