@@ -88,9 +88,6 @@ public class LdapUserSynchronizationBackgroundJob : BackgroundJobBase
                         {
                             dbUserRoles = dbc.UsersInRoles.Where(uir => uir.UserID == existingUser.UserID).Select(uir => uir.RoleID).ToArray();
                             dbMedicalGroups = dbc.UsersInMedicalGroups.Where(uim => uim.UserID == existingUser.UserID).Select(uim => uim.MedicalGroupID).ToArray();
-                            // Clears the stored SID of every matched LDAP account on each run,
-                            // before roles and groups are diffed.
-                            dbc.UsersSetSIDAsync(existingUser.UserID, null).GetAwaiter().GetResult();
                         }
 
                         // diff and add/remove
