@@ -29,25 +29,25 @@ namespace Meltavex.Security.Implementation
         /// </summary>
         /// <param name="key">The unique key identifier of an LUT.</param>
         /// <returns>A value indicating whether a security challenge LUT's response is case insensitive.</returns>
-        public bool SecurityChallengeCaseInsensitive(string key) => (this.GetLUTEntry(key: key, parameterUID: Guid.Empty, limitedUseID: null)?.ResponseCaseInsensitive).Value;
+        public bool SecurityChallengeCaseInsensitive(string key) => this.GetLUTEntry(key: key, parameterUID: Guid.Empty, limitedUseID: null)?.ResponseCaseInsensitive == true;
         /// <summary>
         /// Determines whether a security challenge response for a limited use token will be case insensitive asynchronously.
         /// </summary>
         /// <param name="key">The unique key identifier of an LUT.</param>
         /// <returns>A value indicating whether a security challenge LUT's response is case insensitive.</returns>
-        public async Task<bool> SecurityChallengeCaseInsensitiveAsync(string key) => ((await this.GetLUTEntryAsync(key: key, parameterUID: Guid.Empty, limitedUseID: null).ConfigureAwait(continueOnCapturedContext: false))?.ResponseCaseInsensitive).Value;
+        public async Task<bool> SecurityChallengeCaseInsensitiveAsync(string key) => (await this.GetLUTEntryAsync(key: key, parameterUID: Guid.Empty, limitedUseID: null).ConfigureAwait(continueOnCapturedContext: false))?.ResponseCaseInsensitive == true;
         /// <summary>
         /// Determines whether a security challenge response for a limited use token will be case insensitive.
         /// </summary>
         /// <param name="parameterUID">The unique identifier of an LUT's parameters.</param>
         /// <returns>A value indicating whether a security challenge LUT's response is case insensitive.</returns>
-        public bool SecurityChallengeCaseInsensitive(Guid parameterUID) => (this.GetLUTEntry(key: null, parameterUID: parameterUID, limitedUseID: null)?.ResponseCaseInsensitive).Value;
+        public bool SecurityChallengeCaseInsensitive(Guid parameterUID) => this.GetLUTEntry(key: null, parameterUID: parameterUID, limitedUseID: null)?.ResponseCaseInsensitive == true;
         /// <summary>
         /// Determines whether a security challenge response for a limited use token will be case insensitive.
         /// </summary>
         /// <param name="parameterUID">The unique identifier of an LUT's parameters.</param>
         /// <returns>A value indicating whether a security challenge LUT's response is case insensitive.</returns>
-        public async Task<bool> SecurityChallengeCaseInsensitiveAsync(Guid parameterUID) => ((await this.GetLUTEntryAsync(key: null, parameterUID: parameterUID, limitedUseID: null).ConfigureAwait(continueOnCapturedContext: false))?.ResponseCaseInsensitive).Value;
+        public async Task<bool> SecurityChallengeCaseInsensitiveAsync(Guid parameterUID) => (await this.GetLUTEntryAsync(key: null, parameterUID: parameterUID, limitedUseID: null).ConfigureAwait(continueOnCapturedContext: false))?.ResponseCaseInsensitive == true;
         /// <summary>
         /// Gets the security challenge description for a limited use token.
         /// </summary>
