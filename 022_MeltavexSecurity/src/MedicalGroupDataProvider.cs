@@ -118,6 +118,9 @@ namespace Meltavex.Security {
 			// Read before saving so the audit entry can record the old values next to the new
 			// ones.
 			var originalMedicalGroup = ProcessGetMedicalGroup(medicalGroup.MedicalGroupID);
+			if (originalMedicalGroup == null) {
+				throw new ArgumentException($"MedicalGroupID {medicalGroup.MedicalGroupID} was not found");
+			}
 
 			// If there are values that were changed then update medical group
 			if (originalMedicalGroup.MedicalGroupID != medicalGroup.MedicalGroupID ||
