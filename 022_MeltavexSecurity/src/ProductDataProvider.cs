@@ -67,7 +67,7 @@ namespace Meltavex.Security
         {
           using var dbContext = new InternalSecurityReadOnlyContext();
 
-          _ProductID = dbContext.Products.Where(p => p.ProductName == ProductName).Select(p => p.ProductID).SingleOrDefault();
+          _ProductID = dbContext.Products.Where(p => p.ProductName == ProductName).Select(p => (int?)p.ProductID).SingleOrDefault();
           if (!_ProductID.HasValue)
           {
             throw new ApplicationException("Unable to determine the product requesting authentication.");
