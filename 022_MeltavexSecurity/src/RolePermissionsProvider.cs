@@ -194,21 +194,20 @@ namespace Meltavex.Security
 		{
 			Logging.Default.Verbose($"Revoking permissions for roleID {roleID}.");
 			using (var context = new InternalSecurityContext())
+			using (var transaction = context.Database.BeginTransaction())
 			{
 				// Existing revocations for the role are deleted first, so the array replaces the
 				// stored list rather than adding to it. An empty array leaves nothing revoked.
 				context.RevokedPermissionsDeleteAsync(roleID)
 					.GetAwaiter()
 					.GetResult();
-			}
-			foreach (var permission in permissions)
-			{
-				using (var context = new InternalSecurityContext())
+				foreach (var permission in permissions)
 				{
 					context.RevokedPermissionsInsertAsync(roleID, permission)
 						.GetAwaiter()
 						.GetResult();
 				}
+				transaction.Commit();
 			}
 		}
 
