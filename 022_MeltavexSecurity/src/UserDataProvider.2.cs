@@ -58,7 +58,7 @@ namespace Meltavex.Security
 				//(EX. userblah / userblah@nove / nove\userblah)
 				//If fullUserName is null, use userName and domain
 				//Then if fullUserName is null, userName is blank and domain is populated then finally if fullusername is populated use that.
-				int[] intIDForUsers = await context.UserFindByUserNameAsync(userName, domain, fullUserName);
+				int[] intIDForUsers = await context.UserFindByUserNameAsync(userName, domain, fullUserName).ConfigureAwait(false);
 
 
 				if (intIDForUsers == null || intIDForUsers.Length == 0)
