@@ -199,7 +199,18 @@ public partial class UserDataService : IUserData, IUserCombined
     void IUserData.UpdatePassword(int userID, string oldPassword, string newPassword) =>
         _Users.UpdatePassword(userID, oldPassword, newPassword);
 
-    void IUserData.SetSecurityID(int userID, byte[] sid) => _Users.SetSecurityID(userID, sid);
+    void IUserData.SetSecurityID(int userID, byte[] sid)
+    {
+        try
+        {
+            AuthorizationProvider.Current.AuthorizeAppPermission(Permission.SaveUsers);
+        }
+        catch
+        {
+            AuthorizationProvider.Current.AuthorizeUser(userID);
+        }
+        _Users.SetSecurityID(userID, sid);
+    }
 
     void IUserData.ValidatePassword(int userID, string newPassword) => _Users.ValidatePassword(userID, newPassword);
 
