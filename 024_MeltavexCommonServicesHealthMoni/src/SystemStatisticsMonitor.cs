@@ -118,10 +118,10 @@ namespace Meltavex.Common.Services.HealthMonitor.Monitors.Standard
 			// Collect information for this machine
 			AddWmiProperties("Win32_OperatingSystem", ["Status", "BootDevice", "Caption", "CodeSet", "CurrentTimeZone", "SystemDirectory", "WindowsDirectory"], (name, value) => { machineStat.AddProperty(new Statistic.StatisticProperty(name, value)); });
 
-			// CIM datetimes carry fractional seconds and an offset after the last '.', which are
-			// cut off. The remaining digits are read as UTC. A value without '.' makes Substring
+			// CIM datetimes carry fractional seconds and an offset after the last '.', which the
+			// converter applies, giving local time. A malformed value makes the converter
 			// throw. AddWmiProperties then logs it and skips the rest of that table's properties.
-			AddWmiProperties("Win32_OperatingSystem", ["InstallDate", "LastBootUpTime"], (name, value) => { machineStat.AddProperty(new Statistic.StatisticProperty(name, DateTime.ParseExact(value.Substring(0, value.LastIndexOf('.')), "yyyyMMddHHmmss", null, System.Globalization.DateTimeStyles.AssumeUniversal))); });
+			AddWmiProperties("Win32_OperatingSystem", ["InstallDate", "LastBootUpTime"], (name, value) => { machineStat.AddProperty(new Statistic.StatisticProperty(name, DateTime.SpecifyKind(ManagementDateTimeConverter.ToDateTime(value), DateTimeKind.Local))); });
 
 			// Win32_OperatingSystem reports these in kilobytes, while TotalPhysicalMemory is in
 			// bytes. The suffix scales whatever unit the source uses.
@@ -259,7 +259,7 @@ namespace Meltavex.Common.Services.HealthMonitor.Monitors.Standard
 					if (strDriveName.Equals(d["DeviceID"]) || enumDriveType == DriveType.CDRom || strDriveName.Equals(strDriveLetter))
 						continue;
 
-					AddDriveProperties(storageStat, strDriveName, d["FileSystem"].ToString(), enumDriveType, strDriveLetter, d["Label"].ToString(), long.Parse(d["FreeSpace"].ToString()), long.Parse(d["Capacity"].ToString()));
+					AddDriveProperties(storageStat, strDriveName, d["FileSystem"]?.ToString(), enumDriveType, strDriveLetter, d["Label"]?.ToString(), Convert.ToInt64(d["FreeSpace"]), Convert.ToInt64(d["Capacity"]));
 				}
 			}
 			catch (ManagementException ex)
