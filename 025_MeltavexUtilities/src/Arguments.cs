@@ -40,11 +40,11 @@ namespace Meltavex.Utilities
         }
 
         /// <summary>
-        /// Copies entries, and the source's comparer is carried over only when the dictionary copy
-        /// constructor does so.
+        /// Copies entries; keys compare case-insensitively by invariant culture, as in the other
+        /// constructors.
         /// </summary>
         public Arguments(Arguments otherArguments)
-            : base(otherArguments)
+            : base(otherArguments, StringComparer.InvariantCultureIgnoreCase)
         {
         }
 
