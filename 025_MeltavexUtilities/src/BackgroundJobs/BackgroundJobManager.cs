@@ -8,12 +8,14 @@ namespace Meltavex.Utilities.BackgroundJobs
     public class BackgroundJobManager
     {
         Dictionary<string, Thread> _threads = new Dictionary<string, Thread>();
+        Dictionary<string, IBackgroundJob> _jobs = new Dictionary<string, IBackgroundJob>();
         ManualResetEvent _quit = new ManualResetEvent(false);
         bool _isRunning;
 
         public virtual void AddJob(IBackgroundJob job)
         {
             if (_isRunning) { throw new NotSupportedException("Background jobs cannot be added while jobs are running.");}
+            _jobs[job.FriendlyName] = job;
             _threads[job.FriendlyName] = new Thread(() => job.Run(_quit));
             _threads[job.FriendlyName].IsBackground = true;
             _threads[job.FriendlyName].Name = job.FriendlyName;
@@ -23,8 +25,16 @@ namespace Meltavex.Utilities.BackgroundJobs
         public void Start()
         {
             _quit.Reset();
-            foreach (var k in _threads.Keys)
+            foreach (var k in new List<string>(_threads.Keys))
             {
+                if ((_threads[k].ThreadState & System.Threading.ThreadState.Unstarted) == 0)
+                {
+                    var job = _jobs[k];
+                    _threads[k] = new Thread(() => job.Run(_quit));
+                    _threads[k].IsBackground = true;
+                    _threads[k].Name = job.FriendlyName;
+                    _threads[k].Priority = job.ThreadPriority;
+                }
                 _threads[k].Start();
             }
             _isRunning = true;
