@@ -65,7 +65,7 @@ namespace Meltavex.Utilities.Cryptography
 			this.GetKey(true);
 			// Read after GetKey, so the name reflects any suffix increments made while finding a
 			// usable container.
-			return String.Format("{0}{1}", CspContainerName, Suffix);
+			return GetCsp().KeyContainerName;
 		}
 
 		/// <summary>
