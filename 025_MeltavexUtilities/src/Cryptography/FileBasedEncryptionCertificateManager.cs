@@ -65,7 +65,8 @@ namespace Meltavex.Utilities.Cryptography
 
         X509Certificate2[] IEncryptionCertificateManager.GetEncryptionCertificates()
         {
-            return new[]{GetEncryptionCertificate()};
+            var recovery = _excludeRecoveryCertificate ? null : GetRecoveryCertificate();
+            return recovery == null ? new[]{GetEncryptionCertificate()} : new[]{GetEncryptionCertificate(), recovery};
         }
 
         bool IEncryptionCertificateManager.IsRecoveryCertificateAvailable()
