@@ -80,7 +80,7 @@ namespace Meltavex.Utilities.Cryptography
 
         public X509Certificate2 GetSigningCertificate()
         {
-            return CryptoHelper.FindLocalCertificate(_certificateFilter);
+            return CryptoHelper.FindLocalCertificate(_certificateFilter) ?? _certificate;
         }
     }
 }
