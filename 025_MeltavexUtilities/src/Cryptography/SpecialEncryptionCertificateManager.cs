@@ -44,7 +44,7 @@ namespace Meltavex.Utilities.Cryptography
             get { return true; }
             set
             {
-                if (value)
+                if (!value)
                 {
                     throw new NotSupportedException("Recovery certificates are not supported for this type.");
                 }
