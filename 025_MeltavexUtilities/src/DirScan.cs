@@ -290,7 +290,14 @@ namespace Meltavex.Utilities
 			// First make sure we've stopped all processing.
 			Stop ();
 
+			// Let any files still being processed finish before their folder is moved back.
+			if (waitHandles != null)
+				foreach (WaitHandle handle in waitHandles)
+					if (handle != null)
+						handle.WaitOne ();
+
 			waitHandles = new WaitHandle[ConcurrencyLevel];
+			nextWaitHandle = 0;
 
 			// Before we start, lets move any files which exist in _Processing back into the main
 			// path to be processed.
