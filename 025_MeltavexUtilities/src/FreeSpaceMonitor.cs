@@ -63,13 +63,13 @@ namespace Meltavex.Utilities
         /// </summary>
         public void Start()
         {
-            // Stop signals any running loop and resets FreeSpaceMB to MaxValue before the event is
-            // cleared for the new thread.
+            // Stop signals any running loop and resets FreeSpaceMB to MaxValue before a fresh
+            // event is created for the new thread.
             Stop();
             
-            _shutdown.Reset();
+            ManualResetEvent shutdown = _shutdown = new ManualResetEvent(false);
 
-            Thread thread = new Thread(MonitorFileSystem);
+            Thread thread = new Thread(() => MonitorFileSystem(shutdown));
             thread.Name = "Free Space Monitor";
             // As a background thread, the monitor does not keep the process alive.
             thread.IsBackground = true;
@@ -209,7 +209,7 @@ namespace Meltavex.Utilities
         /// <summary>
         /// Monitors the file system.
         /// </summary>
-        private void MonitorFileSystem()
+        private void MonitorFileSystem(ManualResetEvent shutdown)
         {
             int lastFreeMB = 0;
 
@@ -283,7 +283,7 @@ namespace Meltavex.Utilities
                 }
             }
             // Wait until shutdown is signaled or until the interval expires
-            while (!_shutdown.WaitOne(_interval, true));
+            while (!shutdown.WaitOne(_interval, true));
         }
 
         /// <summary>
