@@ -14,8 +14,8 @@ class ObjOps {
     #region Properties
     static Object lock_ = new object();
     /// <summary>
-    /// Keyed by Type.Name, not full name, so two types with the same short name in different
-    /// namespaces share one entry.
+    /// Keyed by Type.FullName, so two types with the same short name in different
+    /// namespaces keep separate entries.
     /// </summary>
     static Dictionary<string, PropertyInfo[]> dictElements = new Dictionary<string, PropertyInfo[]>();
     #endregion Properties
@@ -40,7 +40,7 @@ class ObjOps {
 
         PropertyInfo[] fromInfo;
         lock (lock_){
-            fromInfo = Array.FindAll<PropertyInfo>(dictElements[from.GetType().Name], p => !exclusions.Contains(p.Name));
+            fromInfo = Array.FindAll<PropertyInfo>(dictElements[from.GetType().FullName], p => !exclusions.Contains(p.Name));
         }
 
         foreach (PropertyInfo PinfoFrom in fromInfo) {
@@ -53,7 +53,7 @@ class ObjOps {
         object val = propFrom.GetValue(from, null);
         PropertyInfo[] toInfo;
         lock (lock_){
-            toInfo = dictElements[to.GetType().Name];
+            toInfo = dictElements[to.GetType().FullName];
         }
         PropertyInfo propTo = Array.Find(toInfo, b => { return b.Name == propFrom.Name; });
         if (propTo != null) {
@@ -87,12 +87,12 @@ class ObjOps {
     #region Void Methods
     static void AddTypeToStaticLists(Type Ttype) {
         lock (lock_) {
-            if (!dictElements.ContainsKey(Ttype.Name)) {
+            if (!dictElements.ContainsKey(Ttype.FullName)) {
                 // Only value types, enums and types in the System namespace are cached, so nested
                 // reference objects are never copied. A type's Name never contains a dot, so the
                 // "System.Object" test never excludes anything.
                 PropertyInfo[] props = Array.FindAll<PropertyInfo>(Ttype.GetProperties(BindingFlags.Public | BindingFlags.Instance), p => (p.PropertyType.IsValueType || p.PropertyType.IsEnum || p.PropertyType.Namespace == "System") && p.PropertyType.Name != "System.Object");
-                dictElements.Add(Ttype.Name, props);
+                dictElements.Add(Ttype.FullName, props);
             }
         }        
     }
