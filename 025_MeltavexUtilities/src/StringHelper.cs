@@ -214,7 +214,7 @@ namespace Meltavex.Utilities
             var intPart = s.Substring(0, intPartLength);
             var decPart = s.Substring(intPartLength);
 
-            if (Decimal.TryParse($"{intPart}.{decPart}", out value))
+            if (Decimal.TryParse($"{intPart}.{decPart}", System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out value))
                 return value;
             return null;
         }
