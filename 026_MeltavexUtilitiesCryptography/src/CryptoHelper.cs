@@ -351,9 +351,9 @@ namespace Meltavex.Utilities.Cryptography
             }
         }
         /// <summary>
-        /// Formats the value as space-separated hex byte pairs, dropping every "00" pair wherever
-        /// it appears. For example, 0x1A2B gives "0000001A2B", then "1A 2B". Likewise, 0x10002
-        /// gives "0000010002", then "01 02".
+        /// Formats the value as space-separated hex byte pairs, dropping only the leading "00"
+        /// pairs. For example, 0x1A2B gives "0000001A2B", then "1A 2B". Likewise, 0x10002
+        /// gives "0000010002", then "01 00 02".
         /// </summary>
         public static string SerialNumberToString(int serialNumber)
         {
@@ -367,7 +367,7 @@ namespace Meltavex.Utilities.Cryptography
                 decodedInput[i % 2] = serialNumberAsHexString[i];
                 if (idx == 1)
                 {
-                    if (!(decodedInput[0] == '0' && decodedInput[1] == '0'))
+                    if (builder.Length > 0 || !(decodedInput[0] == '0' && decodedInput[1] == '0'))
                     {
                         builder.Append(' ');
                         builder.Append(decodedInput);
