@@ -55,6 +55,13 @@ namespace Meltavex.Utilities.Cryptography
         public static Stream StartExtractData(Stream encryptedInputStream, IEncryptionCertificateManager certificateManager, string altKeyContainerName = null)
         {
             var encryptionService = CryptoHelper.GetEncryptionProvider();
+            if (altKeyContainerName != null)
+            {
+                var decryptedOutputStream = new MemoryStream();
+                encryptionService.DecryptStream(encryptedInputStream, decryptedOutputStream, certificateManager, altKeyContainerName);
+                decryptedOutputStream.Position = 0;
+                return decryptedOutputStream;
+            }
             return encryptionService.DecryptStream(encryptedInputStream, certificateManager);
         }
 
