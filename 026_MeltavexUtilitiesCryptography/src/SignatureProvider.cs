@@ -37,7 +37,10 @@ namespace Meltavex.Utilities.Cryptography
             var legit = false;
             if (props.FromCertificate)
             {
-                RSA rsaProvider = certificateManager.GetVerificationCertificate(props.Thumbprint).GetRSAPublicKey();
+                var verificationCert = certificateManager.GetVerificationCertificate(props.Thumbprint);
+                if (verificationCert == null)
+                    return false;
+                RSA rsaProvider = verificationCert.GetRSAPublicKey();
                 legit = rsaProvider.VerifyData(data, props.Signature, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);
             }
             else
