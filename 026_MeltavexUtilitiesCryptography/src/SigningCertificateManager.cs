@@ -41,8 +41,8 @@ namespace Meltavex.Utilities.Cryptography
                 return;
             }
 
-            // Signing lookups then search the stores by this thumbprint. The instance certificate
-            // itself is only ever returned for verification.
+            // Signing lookups then search the stores by this thumbprint, falling back to the
+            // instance certificate when no store copy is found.
             _certificateFilter = new CertificateFilter { Thumbprint = certificate.Thumbprint };
             _signingCertificate = certificate;
         }
@@ -177,12 +177,13 @@ namespace Meltavex.Utilities.Cryptography
         /// Get the signing certificate
         /// Priority:
         ///   Current User - Personal
+        ///   Instance Signing Certificate
         /// </summary>
         /// <returns>The X509 Certificate to use for signing - null if one not found</returns>
         public X509Certificate2 GetSigningCertificate()
         {
             // Searched on every call; nothing is cached.
-            return CryptoHelper.FindLocalCertificate(_certificateFilter);
+            return CryptoHelper.FindLocalCertificate(_certificateFilter) ?? _signingCertificate;
         }
 
         /// <summary>
