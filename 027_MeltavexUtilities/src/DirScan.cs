@@ -178,6 +178,10 @@ namespace Meltavex.Utilities
 			// before anything is recreated.
 			Stop();
 
+			// Let files still being processed finish before their folder is handed back below.
+			if (_workerTasks != null)
+				try { Task.WaitAll(_workerTasks.Where(t => t != null).ToArray()); } catch (AggregateException) { }
+
 			// Must exist before the processing thread starts, since StartWorkOn fills and reuses
 			// these slots.
 			_workerTasks = new Task[ConcurrencyLevel];
@@ -336,7 +340,7 @@ namespace Meltavex.Utilities
 		/// <summary>
 		/// Indicates if the source path is currently being processed.
 		/// </summary>
-		public bool Processing { get { return _workerTasks.Any(t => (t != null) && (t.Status == TaskStatus.Running)); } }
+		public bool Processing { get { return _workerTasks.Any(t => (t != null) && !t.IsCompleted); } }
 
 		/// <summary>
 		/// Constants which define the name of the paths used when dealing with a directory containing
