@@ -71,7 +71,7 @@ namespace Meltavex.Utilities.Extensions
             lock (_ObjectTypesLock)
             {
                 fromObjProps = Array.FindAll(
-                    _ObjectTypes[from.GetType().Name],
+                    _ObjectTypes[from.GetType().AssemblyQualifiedName],
                     p => !exclusions.Contains(p.Name)
                     );
             }
@@ -90,7 +90,7 @@ namespace Meltavex.Utilities.Extensions
             PropertyInfo[] toObjProps;
             lock (_ObjectTypesLock)
             {
-                toObjProps = _ObjectTypes[to.GetType().Name];
+                toObjProps = _ObjectTypes[to.GetType().AssemblyQualifiedName];
             }
             var toProp = Array.Find(toObjProps, t => t.Name == fromProp.Name);
             if (toProp == null)
@@ -126,13 +126,13 @@ namespace Meltavex.Utilities.Extensions
         {
             lock (_ObjectTypesLock)
             {
-                if (!_ObjectTypes.ContainsKey(type.Name))
+                if (!_ObjectTypes.ContainsKey(type.AssemblyQualifiedName))
                 {
                     var fromObjProps = Array.FindAll(
                         type.GetProperties(BindingFlags.Public | BindingFlags.Instance),
                         p => (p.PropertyType.IsValueType || p.PropertyType.IsEnum || p.PropertyType.Namespace == "System")
                         && p.PropertyType.FullName != "System.Object");
-                    _ObjectTypes.Add(type.Name, fromObjProps);
+                    _ObjectTypes.Add(type.AssemblyQualifiedName, fromObjProps);
                 }
             }
         }
