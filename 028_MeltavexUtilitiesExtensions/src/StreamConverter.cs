@@ -35,6 +35,12 @@ namespace Meltavex.Utilities.Extensions
             int bytesRead;
             while ((bytesRead = value.Read(buffer, 0, bufferSize)) > 0)
             {
+                // Fill the buffer completely so only the final chunk can carry padding
+                int more;
+                while (bytesRead < bufferSize && (more = value.Read(buffer, bytesRead, bufferSize - bytesRead)) > 0)
+                {
+                    bytesRead += more;
+                }
                 // Convert buffer to base64 string
                 string base64 = Convert.ToBase64String(buffer, 0, bytesRead);
 
