@@ -15,7 +15,10 @@ namespace Meltavex.Utilities.Extensions
             {
                 if (stream != null)
                 {
-                    stream.Position = 0;
+                    if (stream.CanSeek)
+                    {
+                        stream.Position = 0;
+                    }
                     stream.CopyTo(ms);
                     bytes = ms.ToArray();
                 }
