@@ -5,6 +5,7 @@ namespace Meltavex.Utilities.Extensions
     {
         public static string ToCamelCase(this string value)
         {
+            if (value.Length == 0) return value;
             return Char.ToLowerInvariant(value[0]) + value.Substring(1);
         }
 
