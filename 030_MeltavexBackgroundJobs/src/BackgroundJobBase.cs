@@ -71,7 +71,15 @@ namespace Meltavex.BackgroundJobs
                 {
                     LastRunStartTimeUtc = DateTime.UtcNow;
                     TryingAction = true;
-                    success = TryAction(quit);
+                    try
+                    {
+                        success = TryAction(quit);
+                    }
+                    catch (Exception ex)
+                    {
+                        Trace.WriteLine("The task " + FriendlyName + " threw an exception: " + ex);
+                        success = false;
+                    }
 
                     LastRunEndTimeUtc = DateTime.UtcNow;
                     TryingAction = false;
