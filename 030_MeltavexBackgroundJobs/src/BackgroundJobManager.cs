@@ -28,6 +28,7 @@ namespace Meltavex.BackgroundJobs
         /// </summary>
         readonly Dictionary<string, Thread> _jobs = new Dictionary<string, Thread>();
         readonly Dictionary<string, IBackgroundJob2> _managedJobs = new Dictionary<string, IBackgroundJob2>();
+        readonly Dictionary<string, IBackgroundJob> _jobDefinitions = new Dictionary<string, IBackgroundJob>();
         readonly ManualResetEvent _quitEvent = new ManualResetEvent(false);
 
         bool _started;
@@ -107,6 +108,7 @@ namespace Meltavex.BackgroundJobs
 
             // The thread is created here but started only in Start, and a repeated name replaces
             // the earlier thread. Background threads do not keep the process alive.
+            _jobDefinitions[job.FriendlyName] = job;
             _jobs[job.FriendlyName] = new Thread(() => job.Run(_quitEvent))
             {
                 IsBackground = true,
@@ -120,11 +122,25 @@ namespace Meltavex.BackgroundJobs
         /// </summary>
         public void Start()
         {
+            if (_started)
+            {
+                return;
+            }
+
             // Clears a quit signal left set by an earlier Stop.
             _quitEvent.Reset();
 
-            foreach (var name in _jobs.Keys)
+            foreach (var name in _jobs.Keys.ToList())
             {
+                if ((_jobs[name].ThreadState & System.Threading.ThreadState.Unstarted) == 0)
+                {
+                    if (_jobs[name].IsAlive)
+                    {
+                        // Stop could not end this run; with the quit signal cleared it carries on.
+                        continue;
+                    }
+                    _AddJob(_jobDefinitions[name]);
+                }
                 _jobs[name].Start();
                 if (_managedJobs.ContainsKey(name))
                 {
