@@ -16,6 +16,7 @@ namespace Meltavex.SiteManagement
         }
 
         private bool _wasAborted = false;
+        private bool _hadErrors = false;
 
         public override bool TryAction(System.Threading.WaitHandle quitHandle)
         {
@@ -39,9 +40,10 @@ namespace Meltavex.SiteManagement
 
                 try
                 {
+                    _wasAborted = _hadErrors = false;
                     //NR-DEMOSALES - 1.2.840.10008.114051.851149.1850320634.412263477.1538105637 - 742868163
                     SearchAndDestroy("NR-DEMOSALES", "742868163", "1.2.840.10008.114051.851149.1850320634.412263477.1538105637", quitHandle);
-                    if (!_wasAborted)
+                    if (!_wasAborted && !_hadErrors)
                     {
                         settings.Machine.SetBool("PHI Cleaned", true);
                         TaskComplete = true;
@@ -80,12 +82,13 @@ namespace Meltavex.SiteManagement
                         {
                             file.Delete();
                         }
-                        studyFolder.Delete();
+                        studyFolder.Delete(true);
                     }
                 }
                 catch
                 {
-                    // just swallow all errors and hope for the best
+                    // keep going with the other drives, but do not mark the machine as cleaned
+                    _hadErrors = true;
                 }
             }
         }
