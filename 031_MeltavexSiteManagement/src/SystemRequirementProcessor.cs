@@ -114,7 +114,7 @@ namespace Meltavex.SiteManagement
                 bool downloadFailed = false;
                 try
                 {
-                    InstallDotNetFrameworkUpdate(workingDirectory, dotNetUpdateFileName, xmlSerializer, updateName, out downloadFailed);
+                    return InstallDotNetFrameworkUpdate(workingDirectory, dotNetUpdateFileName, xmlSerializer, updateName, out downloadFailed);
                 }
                 catch
                 {
@@ -132,7 +132,7 @@ namespace Meltavex.SiteManagement
             return false;
         }
 
-        private static void InstallDotNetFrameworkUpdate(DirectoryInfo workingDirectory, string dotNetUpdateFileName, XmlSerializer xmlSerializer,
+        private static bool InstallDotNetFrameworkUpdate(DirectoryInfo workingDirectory, string dotNetUpdateFileName, XmlSerializer xmlSerializer,
             string updateName, out bool downloadFailed)
         {
             var dotNetUpdateInfo = new FileInfo(Path.Combine(workingDirectory.FullName, dotNetUpdateFileName));
@@ -152,7 +152,7 @@ namespace Meltavex.SiteManagement
                 }
             }
 
-            RunInstaller(workingDirectory, dotNetUpdateInfo, xmlSerializer, updateName);
+            return RunInstaller(workingDirectory, dotNetUpdateInfo, xmlSerializer, updateName);
         }
 
 
