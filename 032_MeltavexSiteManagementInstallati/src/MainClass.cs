@@ -22,7 +22,7 @@ namespace Meltavex.SiteManagement.Installation
         {
           // Each argument must be "name:value". Without a colon, indexing throws and the outer
           // catch prints the format message.
-          string toCheck = arg.Split(":".ToCharArray())[1];
+          string toCheck = arg.Split(":".ToCharArray(), 2)[1];
           string requirementName = arg.Split(":".ToCharArray())[0];
 
           try
