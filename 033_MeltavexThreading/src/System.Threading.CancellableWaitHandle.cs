@@ -30,7 +30,8 @@ namespace Meltavex.Threading
             // source.
             _registeredHandle = ThreadPool.RegisterWaitForSingleObject(handle, (state, _) =>
             {
-                ((CancellationTokenSource)state).Cancel();
+                // A Dispose that came first leaves nothing to cancel.
+                try { ((CancellationTokenSource)state).Cancel(); } catch (ObjectDisposedException) { }
             }, _cancellationTokenSource, -1, true);
         }
 
@@ -43,7 +44,8 @@ namespace Meltavex.Threading
 
             _registeredHandle = ThreadPool.RegisterWaitForSingleObject(handle, (state, _) =>
             {
-                ((CancellationTokenSource)state).Cancel();
+                // A Dispose that came first leaves nothing to cancel.
+                try { ((CancellationTokenSource)state).Cancel(); } catch (ObjectDisposedException) { }
             }, _cancellationTokenSource, -1, true);
         }
 
