@@ -177,7 +177,10 @@ namespace Meltavex.Threading
             }
             catch (Exception e)
             {
-                Debugger.Break();
+                if (Debugger.IsAttached)
+                {
+                    Debugger.Break();
+                }
 
                 // The exception is reported, then rethrown to the caller.
                 TimedLockMessages.SendLockExceptionMessage(e);
@@ -278,7 +281,10 @@ namespace Meltavex.Threading
             }
             catch (Exception e)
             {
-                Debugger.Break();
+                if (Debugger.IsAttached)
+                {
+                    Debugger.Break();
+                }
 
                 // Unlike Lock, failures here are reported but not rethrown. This includes Exit on
                 // a thread not owning the monitor, or on a default instance.
