@@ -269,6 +269,7 @@ namespace Meltavex.SiteManagement.PreAuthorizedSetup {
                 // The drive is re-read just before it is used, since the timer may not have caught
                 // the latest choice.
                 this.UpdateDriveInfo();
+                if (this.btnNext.Enabled == false) return;
 
                 // The key is re-read because the user may have typed one after the form loaded.
                 InstallationLUT info = this.GetLatestInstallationInfo();
