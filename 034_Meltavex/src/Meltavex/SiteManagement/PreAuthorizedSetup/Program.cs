@@ -94,7 +94,7 @@ namespace Meltavex.SiteManagement.PreAuthorizedSetup
             {
                 try
                 {
-                    using (var fileStream = new FileStream(optionsFilePath, FileMode.Open))
+                    using (var fileStream = new FileStream(optionsFilePath, FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
                         var xmlSerializer = new XmlSerializer(options.GetType());
                         // Options is replaced only on success, so an unreadable file leaves the
