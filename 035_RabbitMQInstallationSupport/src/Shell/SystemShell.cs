@@ -235,12 +235,15 @@ namespace RabbitMQ.InstallationSupport.Shell
 
                 // The cast applies before the multiply, so 90.5 s gives 90000 ms and 0.5 s gives 0
                 // ms. A zero or negative timeout waits without limit. If the process is still
-                // running when a timed wait ends, reading ExitCode throws
-                // InvalidOperationException.
+                // running when a timed wait ends, it is killed and its exit is awaited.
                 if (timeout != null && timeout.Value.TotalSeconds > 0)
                 {
                     int Timeout = (int)timeout.Value.TotalSeconds * 1000;
-                    process.WaitForExit(Timeout);
+                    if (!process.WaitForExit(Timeout))
+                    {
+                        process.Kill();
+                        process.WaitForExit(Timeout);
+                    }
                 }
                 else
                 {
