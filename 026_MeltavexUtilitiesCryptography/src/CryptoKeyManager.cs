@@ -49,7 +49,7 @@ namespace Meltavex.Utilities.Cryptography
             // Must run before the name is built, because a failing container advances the suffix.
             // Building the name first would return a container that did not work.
             GetKey(true); // verify that the key actually exists/is valid
-            return string.Format("{0}{1}", _CspParameterPrefix, _cspParameterSuffix);
+            return GetCspParameters().KeyContainerName;
         }
 
         private string GetKey(bool privateKey)
