@@ -135,7 +135,10 @@ namespace Meltavex.Utilities.Cryptography
 
             if (value.FromCertificate)
             {
-                using (var certKey = (RSACryptoServiceProvider)certificateManager.GetVerificationCertificate(value.Thumbprint).PublicKey.Key)
+                var verificationCert = certificateManager.GetVerificationCertificate(value.Thumbprint);
+                if (verificationCert == null)
+                    return false;
+                using (var certKey = (RSACryptoServiceProvider)verificationCert.PublicKey.Key)
                 {
                     isValid = certKey.VerifyData(data, new SHA1CryptoServiceProvider(), value.Signature);
                 }
