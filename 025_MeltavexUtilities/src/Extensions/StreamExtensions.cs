@@ -5,7 +5,7 @@ namespace Meltavex.Utilities.Extensions{
     public static class StreamExtensions{
         
         /// <summary>
-        /// Returns null for a null stream. Requires a seekable stream because Position is set to 0.
+        /// Returns null for a null stream. A seekable stream is read from its start, any other from where it stands.
         /// </summary>
         public static byte[] StreamToBytes(this Stream stream){
             byte[] myByteArray = null; 
@@ -13,7 +13,9 @@ namespace Meltavex.Utilities.Extensions{
             using(var ms = new MemoryStream()){
                 //Ensure we are at the beginning so we read the entire stream
                 if (stream != null) {
-                    stream.Position = 0;
+                    if (stream.CanSeek) {
+                        stream.Position = 0;
+                    }
                     stream.CopyTo(ms);
                     myByteArray = ms.ToArray();
                 }
