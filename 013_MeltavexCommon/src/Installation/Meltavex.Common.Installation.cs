@@ -62,12 +62,11 @@ namespace Meltavex.Common.Installation
 
         public static Stream Serialize(PackageManifest pm)
         {
-            // The stream is returned to the caller without being disposed, and it is left
-            // positioned where writing ended. A caller has to move Position back to zero before
-            // reading from it.
+            // The stream is returned to the caller without being disposed, rewound for reading.
             var ms = new MemoryStream(); 
             var xs = new XmlSerializer(typeof(PackageManifest));
             xs.Serialize(ms, pm);
+            ms.Position = 0;
             return ms;
         }
 
