@@ -90,7 +90,7 @@ namespace Meltavex.Remote.Client
 
         public override int GetHashCode()
         {
-            return stringRepresentation.GetHashCode();
+            return StringComparer.InvariantCultureIgnoreCase.GetHashCode(stringRepresentation);
         }
     }
 }
