@@ -96,7 +96,15 @@ namespace Meltavex.Configuration.Data
                 _commandTimeout = value;
                 // The value is also pushed to EF Core, so queries issued through the context use
                 // the same timeout, not only the procedure calls in this class.
-                Database.SetCommandTimeout(_commandTimeout);
+                // Zero means unset: it clears the facade's value, so the default applies.
+                if (_commandTimeout == TimeSpan.Zero)
+                {
+                    Database.SetCommandTimeout((int?)null);
+                }
+                else
+                {
+                    Database.SetCommandTimeout(_commandTimeout);
+                }
             }
         }
 
