@@ -84,7 +84,15 @@ namespace Meltavex.Configuration.Data
                 _commandTimeout = value;
                 // The value is also pushed to EF Core, so ordinary queries on this context get the
                 // same timeout.
-                Database.SetCommandTimeout(_commandTimeout);
+                // Zero means unset: it clears the facade's value, so the default applies.
+                if (_commandTimeout == TimeSpan.Zero)
+                {
+                    Database.SetCommandTimeout((int?)null);
+                }
+                else
+                {
+                    Database.SetCommandTimeout(_commandTimeout);
+                }
             }
         }
 
