@@ -77,7 +77,15 @@ namespace Meltavex.Configuration.Data.Local
                 // this context use it. The commands built in this file come from the raw
                 // connection, and their CommandTimeout is never set here. For them the span acts
                 // only through the cancellation token that the overloads without a token create.
-                Database.SetCommandTimeout(_commandTimeout);
+                // Zero means unset: it clears the facade's value, so the default applies.
+                if (_commandTimeout == TimeSpan.Zero)
+                {
+                    Database.SetCommandTimeout((int?)null);
+                }
+                else
+                {
+                    Database.SetCommandTimeout(_commandTimeout);
+                }
             }
         }
         /// <summary>
