@@ -78,7 +78,7 @@ namespace Meltavex.PostgreSql.InstallationSupport
 
 			File.WriteAllLines(confFile,
 							   lines,
-							   Encoding.ASCII);
+							   new UTF8Encoding(false));
 		}
 
 		/// <summary>
