@@ -14,22 +14,33 @@ namespace Meltavex.Instrumentation
     [Serializable]
     public class EventFilter : IItemFilter<Meltavex.Instrumentation.Event>
         {
+        [DataMember]
         public long? ID;
+        [DataMember]
         public String MachineName;
+        [DataMember]
         public String MachineID;
+        [DataMember]
         public String Product;
+        [DataMember]
         public String[] Applications;
+        [DataMember]
         public String Version;
 
+        [DataMember]
         public DateTime? TimeRangeOccurredBegin;
+        [DataMember]
         public DateTime? TimeRangeOccurredBeginUTC;
+        [DataMember]
         public DateTime? TimeRangeOccurredEnd;
+        [DataMember]
         public DateTime? TimeRangeOccurredEndUTC;
 
         private DateTime? _timeRangeStoredUTCBegin = null;
         /// <summary>
         /// Setting this property will overwrite whatever Kind is specified on input.
         /// </summary>
+        [DataMember]
         public DateTime? TimeRangeStoredUTCBegin
             {
             get
@@ -59,6 +70,7 @@ namespace Meltavex.Instrumentation
         /// <summary>
         /// Setting this property will overwrite whatever Kind is specified on input.
         /// </summary>
+        [DataMember]
         public DateTime? TimeRangeStoredUTCEnd
             {
             get
@@ -82,15 +94,25 @@ namespace Meltavex.Instrumentation
                 }
             }
 
+        [DataMember]
         public String[] Severities;
+        [DataMember]
         public int? PriorityLimit;
+        [DataMember]
         public String Category;
+        [DataMember]
         public String Activity;
+        [DataMember]
         public String User;
+        [DataMember]
         public String Message;
+        [DataMember]
         public String Details;
+        [DataMember]
         public String Context;
+        [DataMember]
         public String Thread;
+        [DataMember]
         public Guid? SiteUID;
 
         /// <summary>
