@@ -12,14 +12,23 @@ namespace Meltavex.Instrumentation
     [DataContract]
     public class AuditFilter : IItemFilter<Audit>
     {
+        [DataMember]
         public string UserName;
+        [DataMember]
         public string MachineName;
+        [DataMember]
         public string MachineID;
+        [DataMember]
         public string Product;
+        [DataMember]
         public string[] Applications;
+        [DataMember]
         public string Operation;
+        [DataMember]
         public string Context;
+        [DataMember]
         public DateTime? TimeRangeBegin;
+        [DataMember]
         public DateTime? TimeRangeEnd;
 
         #region IItemFilter<Audit> Members
