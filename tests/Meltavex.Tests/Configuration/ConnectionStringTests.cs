@@ -45,6 +45,12 @@ namespace Meltavex.Tests.Configuration
             Assert.Equal("5433", NpgsqlHelper.ExecuteScalar(source.GetConnectionString(true), CommandType.Text,
                 "SELECT current_setting('port') WHERE to_regclass('shared_local.settings') IS NOT NULL"));
             Assert.Equal(5433, TenantHelper.GetDefaultPortForService("Database", "Local"));
+
+            // The main and the isolated string are cached apart: reading one first does not answer the other.
+            _product.SetString("Isolated Connection String", "Host=127.0.0.1;Port=5999;Database=meltavex;User Id=postgres");
+            var settings = new ProductSettings(Settings.ProductName);
+            Assert.Contains("5432", settings.ConnectionString);
+            Assert.Contains("5999", settings.IsolatedConnectionString);
         }
 
         // C6: the fixed source translates Devart keys, keeps the caller's options, puts the local database at port + 1 and asks

@@ -28,6 +28,9 @@ namespace Meltavex.Tests.Database
             var error = Assert.Throws<Exception>(() => Current.Shell.Run(new BinCommand("false"), "user", secret));
             Assert.Equal(1, error.Data["ExitCode"]);
             Assert.Equal("user " + secret.DisplayText, error.Data["Arguments"]);
+
+            // A command still running when its timeout ends is killed and reported as failed.
+            Assert.NotEqual(0, Current.Shell.TryRun(new BinCommand("sleep"), TimeSpan.FromSeconds(1), "30").ExitCode);
         }
 
         // B7 settings: the shared Erlang cookie is kept in the site settings; the default vhost is named after the site code.

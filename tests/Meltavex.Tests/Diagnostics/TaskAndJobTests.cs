@@ -94,6 +94,28 @@ namespace Meltavex.Tests.Diagnostics
             pinned.Release.Set();
             Assert.True(pinned.Thread.Join(5000));
             Assert.Equal(1, pinned.SuccessCount);
+
+            // Start after Stop runs the jobs again.
+            long runs = polite.RunCount;
+            busy.Release.Set();
+            manager.Start();
+            Assert.True(SpinWait.SpinUntil(() => polite.RunCount > runs, 5000));
+            manager.Stop(TimeSpan.FromSeconds(1));
+        }
+
+        class FailingJob : BackgroundJobBase
+        {
+            public FailingJob() : base("Failing") { }
+            public override bool TryAction(WaitHandle quitHandle) => throw new InvalidOperationException();
+        }
+
+        // A run that throws counts as an unsuccessful run instead of ending the job's thread.
+        [Fact]
+        public void JobRunThatThrowsCountsAsFailed()
+        {
+            var job = new FailingJob();
+            ((IBackgroundJob)job).Run(new ManualResetEvent(true));
+            Assert.Equal((1, 0), (job.RunCount, job.SuccessCount));
         }
 
         // D10: a thread waiting on a TimedLock reports who holds it, then gets the lock once it is released.

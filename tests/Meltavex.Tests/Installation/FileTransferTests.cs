@@ -127,5 +127,17 @@ namespace Meltavex.Tests.Installation
             Assert.Equal(_server.Content, File.ReadAllBytes(to));
             Assert.False(File.Exists(to + ".state"));
         }
+
+        // I3: a quit during the update of an installed file leaves that file as it was.
+        [Fact]
+        public void QuitDuringAnUpdateKeepsTheInstalledFile()
+        {
+            string to = Target();
+            Directory.CreateDirectory(Path.GetDirectoryName(to));
+            File.WriteAllText(to, "installed");
+            var store = new WatchedStore(_server.Store) { QuitAfterPage = 1 };
+            FileTransfer.GetFile("setup.bin", to, null, null, store, store.Quit);
+            Assert.Equal("installed", File.ReadAllText(to));
+        }
     }
 }

@@ -28,13 +28,15 @@ namespace Meltavex.Tests.Ldap
             Assert.Equal(new[] { radiologist, reviewer }, Roles(alice.UserID));
             Assert.Equal(1, Scalar("SELECT count(*) FROM shared.users_in_medical_groups WHERE user_id = @u AND medical_group_id = @g", ("u", alice.UserID), ("g", cardiology)));
             Assert.Empty(UserDataProvider.Current.GetUsersByUsernames(new[] { "ldap.carol" }.ToHashSet()));
+            Scalar("UPDATE shared.people_users SET sid = 'S-1-5-21-1-2-3-1001' WHERE user_id = @u RETURNING 1", ("u", alice.UserID));
 
-            // Alice leaves the Reviewers group: the next pass takes away its role and medical group.
+            // Alice leaves the Reviewers group: the next pass takes away its role and medical group, and keeps her SID.
             ChangeDirectory(c => c.Modify("cn=Reviewers,ou=groups," + Suffix,
                 new LdapModification(LdapModification.REPLACE, new LdapAttribute("member", "uid=ldap.bob,ou=people," + Suffix))));
             Assert.True(job.TryAction(new ManualResetEvent(false)));
             Assert.Equal(new[] { radiologist }, Roles(alice.UserID));
             Assert.Equal(0, Scalar("SELECT count(*) FROM shared.users_in_medical_groups WHERE user_id = @u", ("u", alice.UserID)));
+            Assert.Equal(1, Scalar("SELECT count(*) FROM shared.people_users WHERE user_id = @u AND sid IS NOT NULL", ("u", alice.UserID)));
         }
 
         [Fact]

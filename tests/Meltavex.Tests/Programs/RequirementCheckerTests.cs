@@ -47,6 +47,7 @@ namespace Meltavex.Tests.Programs
         [InlineData("Minimum CLR Version:4.0", "")]
         [InlineData("Minimum .Net Runtime Version:1.0", "")]
         [InlineData("Minimum .Net Runtime Version:99.0", "The requirement Minimum .Net Runtime Version has not been met.")]
+        [InlineData("Minimum .Net Runtime Version:Microsoft.NETCore.App:1.0", "")]
         [InlineData("Minimum IIS Version", "Incorrectly formatted arguments. Pass 'help' for more info")]
         [InlineData("Maximum Physical Memory:1G", "The system requirement 'Maximum Physical Memory' is not supported in this version of Site Management.")]
         public void EachRequirementIsJudgedForThisMachine(string argument, string expected)

@@ -31,6 +31,11 @@ namespace Meltavex.Tests.Security
             Assert.False(Service.IsPermissionAuthorized(nameof(Permission.SaveUsers)));
             Assert.ThrowsAny<SecurityException>(() => Service.AuthorizePermission(nameof(Permission.SaveUsers)));
             Assert.ThrowsAny<SecurityException>(() => Service.AuthorizeAnyPermissions(new[] { nameof(Permission.AccessNSSuites), nameof(Permission.SaveUsers) }));
+
+            // By user ID, users with no session are judged by their own roles, not by a set cached for another.
+            int admin = _host.NewUser("nsa", _host.AdminRole), clerk = _host.NewUser("nsc", _host.ClerkRole);
+            Assert.True(Service.IsPermissionAuthorized(nameof(Permission.SaveUsers), admin));
+            Assert.False(Service.IsPermissionAuthorized(nameof(Permission.SaveUsers), clerk));
         }
 
         // S4 emergency access: granted to a session holding EmergencyAccess (BreakTheGlass is then held), refused to one without.

@@ -37,11 +37,11 @@ namespace Meltavex.Tests.Security
                 Security = new SecurityChallengeSecurityNode { Type = "Challenge", SecurityChallengeInfo = new SecurityChallengeSecurityNode.SecurityChallenge { ChallengeDescription = "Year of birth" } },
                 NonSecurity = new NonSecurityNode { PatientID = "P1" },
             });
-            string url = AuthenticationProvider.Current.GetLimitedUseTokenUrl(parameters, _host.Tag + "viewer", "https://portal.example/view", maxUses: 2, requiredResponse: "1970");
+            string url = AuthenticationProvider.Current.GetLimitedUseTokenUrl(parameters, _host.Tag + "viewer", "https://portal.example:8443/view", maxUses: 2, requiredResponse: "1970");
             string key = new Uri(url).Query.Substring("?key=".Length);
             try
             {
-                Assert.StartsWith("https://portal.example/view?key=", url);
+                Assert.StartsWith("https://portal.example:8443/view?key=", url);
                 Assert.True(key.Length >= 25);
                 using (var db = new InternalSecurityContext())
                 {

@@ -30,6 +30,12 @@ namespace Meltavex.Tests.Utilities
             public string Modality { get; } = "CT";
         }
 
+        class TrickleStream : MemoryStream
+        {
+            public TrickleStream(byte[] data) : base(data) { }
+            public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 1000));
+        }
+
         // U5: the pluggable serializer (default JsonBinarySerializer) writes an object with its type name and reads it back
         // as that type, streams included; the typed, stream and deep-copy forms agree, and XML serialization round-trips.
         [Fact]
@@ -40,6 +46,10 @@ namespace Meltavex.Tests.Utilities
             var copy = Assert.IsType<Study>(study.Serialize().Deserialize());
             Assert.Equal(new byte[] { 7, 8, 9 }, ((MemoryStream)copy.Thumbnail).ToArray());
             Assert.Equal(new DateTime(2026, 1, 2), copy.Taken);
+            // A stream that hands out its bytes in short reads round-trips whole.
+            var bytes = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray();
+            study.Thumbnail = new TrickleStream(bytes);
+            Assert.Equal(bytes, ((MemoryStream)((Study)study.Serialize().Deserialize()).Thumbnail).ToArray());
             study.Thumbnail = null;
             Assert.Equal("A1", study.BinarySerialize().BinaryDeserialize<Study>().Accession);
             Assert.Equal(3, study.ToStream().BinaryDeserialize<Study>().Images);
