@@ -702,7 +702,7 @@ namespace Meltavex.Database.Management.PostgreSql
 			// xlog-named function and columns, and anything older computes the difference by hand.
 			if (pgSettings.CurrentVersion >= PgSqlVersion10)
             {
-                return GetBackupByteLagQer10AndUp();
+                return GetBackupByteLagQuery10AndUp();
             }
 
             if (pgSettings.CurrentVersion >= legacyVersion)
@@ -713,7 +713,7 @@ namespace Meltavex.Database.Management.PostgreSql
             return GetBackupByteLagQuery92();
         }
 
-        private string GetBackupByteLagQer10AndUp()
+        private string GetBackupByteLagQuery10AndUp()
         {
             return "SELECT client_addr, pg_wal_lsn_diff(sent_lsn, replay_lsn) as byte_lag, now() FROM pg_stat_replication;";
         }

@@ -183,9 +183,9 @@ public partial class UserDataProvider : IUserDataInternal, IUserData, IUserMedic
         using (TransactionScope transactionScope = new TransactionScope())
         {
             using InternalSecurityContext context = new InternalSecurityContext();
-            int userID2 = context.UsersInsertOrUpdateAsync(userID, userName, false, firstName, lastName, homePhone,
+            int savedUserID = context.UsersInsertOrUpdateAsync(userID, userName, false, firstName, lastName, homePhone,
                 workPhone, domain, useADAuthentication, email, false).GetAwaiter().GetResult();
-            userInfo = ((IUserData)this).GetUser(userID2);
+            userInfo = ((IUserData)this).GetUser(savedUserID);
             transactionScope.Complete();
         }
 
@@ -193,25 +193,25 @@ public partial class UserDataProvider : IUserDataInternal, IUserData, IUserMedic
         // placement starts.
         AddNewUserToCurrentUserMedicalGroupsAsync(userID, userInfo).GetAwaiter().GetResult();
 
-        Logging.Context context3 = new Logging.Context();
-        context3.Add(LoggingContextNames.UserName, userName);
-        context3.Add(LoggingContextNames.FirstName, userInfo.FirstName);
-        context3.Add(LoggingContextNames.LastName, userInfo.LastName);
-        context3.Add(LoggingContextNames.HomePhone, userInfo.HomePhone);
-        context3.Add(LoggingContextNames.WorkPhone, userInfo.WorkPhone);
-        context3.Add(LoggingContextNames.EmailAddress, userInfo.Email);
-        Logging.Context[] changes = new Logging.Context[1] { context3 };
+        Logging.Context auditContext = new Logging.Context();
+        auditContext.Add(LoggingContextNames.UserName, userName);
+        auditContext.Add(LoggingContextNames.FirstName, userInfo.FirstName);
+        auditContext.Add(LoggingContextNames.LastName, userInfo.LastName);
+        auditContext.Add(LoggingContextNames.HomePhone, userInfo.HomePhone);
+        auditContext.Add(LoggingContextNames.WorkPhone, userInfo.WorkPhone);
+        auditContext.Add(LoggingContextNames.EmailAddress, userInfo.Email);
+        Logging.Context[] changes = new Logging.Context[1] { auditContext };
         if (userInfoBeforeChanges == null)
         {
             Logging.Default.Audit("User Created", changes);
         }
         else
         {
-            context3.Add(LoggingContextNames.PreviousFirstName, userInfoBeforeChanges.FirstName);
-            context3.Add(LoggingContextNames.PreviousLastName, userInfoBeforeChanges.LastName);
-            context3.Add(LoggingContextNames.PreviousHomePhone, userInfoBeforeChanges.HomePhone);
-            context3.Add(LoggingContextNames.PreviousWorkPhone, userInfoBeforeChanges.WorkPhone);
-            context3.Add(LoggingContextNames.PreviousEmailAddress, userInfoBeforeChanges.Email);
+            auditContext.Add(LoggingContextNames.PreviousFirstName, userInfoBeforeChanges.FirstName);
+            auditContext.Add(LoggingContextNames.PreviousLastName, userInfoBeforeChanges.LastName);
+            auditContext.Add(LoggingContextNames.PreviousHomePhone, userInfoBeforeChanges.HomePhone);
+            auditContext.Add(LoggingContextNames.PreviousWorkPhone, userInfoBeforeChanges.WorkPhone);
+            auditContext.Add(LoggingContextNames.PreviousEmailAddress, userInfoBeforeChanges.Email);
             Logging.Default.Audit("User Updated", changes);
         }
 
@@ -329,12 +329,12 @@ public partial class UserDataProvider : IUserDataInternal, IUserData, IUserMedic
         }
 
         using InternalSecurityContext internalSecurityContext = new InternalSecurityContext();
-        string text = (from u in internalSecurityContext.Users.Where(u => u.UserID == userID)
+        string userName = (from u in internalSecurityContext.Users.Where(u => u.UserID == userID)
             select u.UserName).Single();
         // The old password must be encoded with the format and salt stored for this user, or it
         // cannot match the stored value. PasswordFormat.Value throws if the stored format is null.
         UserAuthenticationData userAuthenticationData = (from u in internalSecurityContext
-                .UsersSelectForAuthenticationAsync(text).GetAwaiter().GetResult()
+                .UsersSelectForAuthenticationAsync(userName).GetAwaiter().GetResult()
             select u).SingleOrDefault();
         byte[] passwordSalt = null;
         if (userAuthenticationData.PasswordSalt != null)
@@ -347,17 +347,17 @@ public partial class UserDataProvider : IUserDataInternal, IUserData, IUserMedic
         oldPassword = encodingHelper.EncodeData(oldPassword, valueOrDefault.Value, passwordSalt);
         // The stored check must return this same user's ID. Both a null result and a different ID
         // are rejected as an invalid password.
-        int? num = internalSecurityContext.UsersSelectValidatePasswordAsync(userID, oldPassword).GetAwaiter()
+        int? validatedUserID = internalSecurityContext.UsersSelectValidatePasswordAsync(userID, oldPassword).GetAwaiter()
             .GetResult();
-        valueOrDefault = num;
+        valueOrDefault = validatedUserID;
         if (!valueOrDefault.HasValue)
         {
             throw new InvalidPasswordException();
         }
 
-        int userID2 = userAuthenticationData.UserID;
-        valueOrDefault = num;
-        if (userID2 != valueOrDefault.GetValueOrDefault())
+        int storedUserID = userAuthenticationData.UserID;
+        valueOrDefault = validatedUserID;
+        if (storedUserID != valueOrDefault.GetValueOrDefault())
         {
             throw new InvalidPasswordException();
         }
@@ -367,10 +367,10 @@ public partial class UserDataProvider : IUserDataInternal, IUserData, IUserMedic
 
     void IUserData.SetSecurityID(int userID, byte[] sid)
     {
-        string sid2 = Win32.GetSidAsString(sid);
-        Logging.Default.Verbose("Setting user SID.", userID, sid2);
+        string sidString = Win32.GetSidAsString(sid);
+        Logging.Default.Verbose("Setting user SID.", userID, sidString);
         using InternalSecurityContext context = new InternalSecurityContext();
-        context.UsersSetSIDAsync(userID, sid2).GetAwaiter().GetResult();
+        context.UsersSetSIDAsync(userID, sidString).GetAwaiter().GetResult();
     }
 
     /// <summary>
@@ -490,30 +490,30 @@ public partial class UserDataProvider : IUserDataInternal, IUserData, IUserMedic
         int[] roleIDs = (from r in internalSecurityReadOnlyContext.RoleGroups
             where r.GroupName == roleGroup && r.ProductID == productID
             select r.RoleID).ToArray();
-        IQueryable<int> queryable = (from r in internalSecurityReadOnlyContext.UsersInRoles
+        IQueryable<int> roleUserIDs = (from r in internalSecurityReadOnlyContext.UsersInRoles
             join m in internalSecurityReadOnlyContext.Memberships
                     .Where(m => m.ProductID == ProductDataProvider.ProductID && m.Enabled == true)
                 on r.UserID equals m.UserID
             where roleIDs.Contains(r.RoleID)
             select r.UserID).Distinct();
-        IQueryable<int> userIDs = queryable;
+        IQueryable<int> userIDs = roleUserIDs;
         if (filterByMedicalGroupRestrictions)
         {
             // With the restriction on, a user is kept only if they share at least one medical
             // group with the active user. Holders of the PacsRisAdminStr role are then removed.
             // For example, if the active user is in groups {1,2}, a user in {2,5} is kept, a user
             // in {5} is dropped, and an admin-role user in {2} is also dropped.
-            IQueryable<int> published = (from umg in internalSecurityReadOnlyContext.UsersInMedicalGroups
+            IQueryable<int> activeUserMedicalGroupIDs = (from umg in internalSecurityReadOnlyContext.UsersInMedicalGroups
                 where umg.UserID == AuthenticationSessionProvider.Current.GetActiveUsersID()
                 select umg.MedicalGroupID);
-            IQueryable<int> queryable2 = (from m in internalSecurityReadOnlyContext.UsersInMedicalGroups
-                where published.Contains(m.MedicalGroupID)
+            IQueryable<int> usersSharingAGroup = (from m in internalSecurityReadOnlyContext.UsersInMedicalGroups
+                where activeUserMedicalGroupIDs.Contains(m.MedicalGroupID)
                 select m.UserID).Distinct();
-            userIDs = queryable.Intersect(queryable2);
-            IQueryable<int> queryable3 = (from r in internalSecurityReadOnlyContext.UsersInRoles
+            userIDs = roleUserIDs.Intersect(usersSharingAGroup);
+            IQueryable<int> adminRoleUserIDs = (from r in internalSecurityReadOnlyContext.UsersInRoles
                 where r.RoleName == PacsRisAdminStr
                 select r.UserID).Distinct();
-            userIDs = userIDs.Except(queryable3);
+            userIDs = userIDs.Except(adminRoleUserIDs);
         }
 
         // The rows are loaded into memory with ToList and then grouped by UserID to drop

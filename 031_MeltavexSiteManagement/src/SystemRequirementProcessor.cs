@@ -173,8 +173,8 @@ namespace Meltavex.SiteManagement
             var sid = Win32.GetLocalMachineSID();
             var preferredConnectPointForAnyMeltavexServices = ConnectPointManager.GetPreferredConnectPoint();
             IFileStore fileStore = Common.Remoting.RemotingHelper.GetRemoteObject<IFileStore>("FileStore", preferredConnectPointForAnyMeltavexServices);
-            var boqualifier = new VersionQualifier(requiredVersion);
-            var installerFileInfo = fileStore.GetFileInformation(sid, runtime, boqualifier);
+            var versionQualifier = new VersionQualifier(requiredVersion);
+            var installerFileInfo = fileStore.GetFileInformation(sid, runtime, versionQualifier);
             if (string.IsNullOrEmpty(installerFileInfo?.Name) || !Version.TryParse(installerFileInfo.VersionString, out var installerVersion))
             {
                 _DotNetRuntimeUpgradeAttempted[guardKey] = false;
@@ -246,7 +246,7 @@ namespace Meltavex.SiteManagement
                 bool downloadFailed = false;
                 try
                 {
-                    return InstallDotNetUpdate(workingDirectory, dotNetUpdateFileName, runtime, boqualifier, xmlSerializer, runtime, out downloadFailed);
+                    return InstallDotNetUpdate(workingDirectory, dotNetUpdateFileName, runtime, versionQualifier, xmlSerializer, runtime, out downloadFailed);
                 }
                 catch
                 {

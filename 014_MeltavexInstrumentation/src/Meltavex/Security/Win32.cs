@@ -298,12 +298,12 @@ namespace Meltavex.Security
                 RegistryKey system = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("System", false);
                 if (system != null)
                 {
-                    RegistryKey nvidia = system.OpenSubKey("Meltavex");
-                    if (nvidia != null)
+                    RegistryKey meltavexKey = system.OpenSubKey("Meltavex");
+                    if (meltavexKey != null)
                     {
                         // A value that is present but cannot be parsed as an SDDL SID throws
                         // inside the try and falls through to the account lookups.
-                        var preCreatedId = nvidia.GetValue("ID", string.Empty) as string;
+                        var preCreatedId = meltavexKey.GetValue("ID", string.Empty) as string;
                         if (!string.IsNullOrEmpty(preCreatedId))
                         {
                             Win32._localMachineSecurityID = new SecurityIdentifier(preCreatedId);
@@ -413,12 +413,12 @@ namespace Meltavex.Security
                 // Writing under HKLM needs administrative rights, and any failure, including a
                 // missing System key, is silently ignored.
                 RegistryKey system = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("System", true);
-                RegistryKey nvidia = system.OpenSubKey("Meltavex", true);
-                if (nvidia == null)
+                RegistryKey meltavexKey = system.OpenSubKey("Meltavex", true);
+                if (meltavexKey == null)
                 {
-                    nvidia = system.CreateSubKey("Meltavex");
+                    meltavexKey = system.CreateSubKey("Meltavex");
                 }
-                nvidia.SetValue("ID", sddl, Microsoft.Win32.RegistryValueKind.String);
+                meltavexKey.SetValue("ID", sddl, Microsoft.Win32.RegistryValueKind.String);
             }
             catch (Exception)
             { }

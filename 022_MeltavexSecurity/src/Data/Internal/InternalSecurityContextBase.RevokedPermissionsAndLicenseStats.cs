@@ -140,11 +140,11 @@ namespace Meltavex.Security.Data.Internal
                             // property_name, property_values_string and property_values_binary may
                             // be NULL, and a NULL in any of them becomes a C# null.
                             item.PropertyName = reader.IsDBNull(reader.GetOrdinal("property_name")) ? null : (string)reader.GetValue(reader.GetOrdinal("property_name"));
-                            var tempObj_PropertyValuesString_81 = reader.GetValue(reader.GetOrdinal("property_values_string"));
-                            item.PropertyValuesString = (tempObj_PropertyValuesString_81 is DBNull) ? null : (string)tempObj_PropertyValuesString_81;
+                            var propertyValuesString = reader.GetValue(reader.GetOrdinal("property_values_string"));
+                            item.PropertyValuesString = (propertyValuesString is DBNull) ? null : (string)propertyValuesString;
 
-                            var tempObj_PropertyValuesBinary_107 = reader.GetValue(reader.GetOrdinal("property_values_binary"));
-                            item.PropertyValuesBinary = (tempObj_PropertyValuesBinary_107 is DBNull) ? null : (byte[])tempObj_PropertyValuesBinary_107;
+                            var propertyValuesBinary = reader.GetValue(reader.GetOrdinal("property_values_binary"));
+                            item.PropertyValuesBinary = (propertyValuesBinary is DBNull) ? null : (byte[])propertyValuesBinary;
 
                             item.LastUpdatedDate = (DateTime)reader.GetValue(reader.GetOrdinal("last_updated_date"));
                             results.Add(item);
@@ -287,11 +287,11 @@ namespace Meltavex.Security.Data.Internal
                             item.UserID = (int)reader.GetValue(reader.GetOrdinal("user_id"));
                             item.ProductID = (int)reader.GetValue(reader.GetOrdinal("product_id"));
                             item.PropertyName = reader.IsDBNull(reader.GetOrdinal("property_name")) ? null : (string)reader.GetValue(reader.GetOrdinal("property_name"));
-                            var tempObj_PropertyValuesString_229 = reader.GetValue(reader.GetOrdinal("property_values_string"));
-                            item.PropertyValuesString = (tempObj_PropertyValuesString_229 is DBNull) ? null : (string)tempObj_PropertyValuesString_229;
+                            var propertyValuesString = reader.GetValue(reader.GetOrdinal("property_values_string"));
+                            item.PropertyValuesString = (propertyValuesString is DBNull) ? null : (string)propertyValuesString;
 
-                            var tempObj_PropertyValuesBinary_255 = reader.GetValue(reader.GetOrdinal("property_values_binary"));
-                            item.PropertyValuesBinary = (tempObj_PropertyValuesBinary_255 is DBNull) ? null : (byte[])tempObj_PropertyValuesBinary_255;
+                            var propertyValuesBinary = reader.GetValue(reader.GetOrdinal("property_values_binary"));
+                            item.PropertyValuesBinary = (propertyValuesBinary is DBNull) ? null : (byte[])propertyValuesBinary;
 
                             item.LastUpdatedDate = (DateTime)reader.GetValue(reader.GetOrdinal("last_updated_date"));
                             results.Add(item);

@@ -57,13 +57,13 @@ namespace Meltavex.PostgreSql.InstallationSupport
             ZipFile.ExtractToDirectory(zipFileWithPath, targetDir);
             
             // There is a PgSql folder created we need to move all the files out of
-            var nebulousPath = Path.Combine(targetDir, "pgsql");
+            var pgsqlFolderPath = Path.Combine(targetDir, "pgsql");
             // Flattens a top-level pgsql folder into the target. Everything is moved out first, so
             // the non-recursive delete finds it empty.
-            if (Directory.Exists(nebulousPath))
+            if (Directory.Exists(pgsqlFolderPath))
             {
-                MoveAll(nebulousPath, targetDir);
-                Directory.Delete(nebulousPath);
+                MoveAll(pgsqlFolderPath, targetDir);
+                Directory.Delete(pgsqlFolderPath);
             }
         }
 
@@ -78,11 +78,11 @@ namespace Meltavex.PostgreSql.InstallationSupport
             ZipFile.ExtractToDirectory(zipFileWPath, targetDir);
 
             // There is a PgSql folder created we need to move all the files out of
-            var nebulousPath = Path.Combine(targetDir, "pgsql");
-            if (Directory.Exists(nebulousPath))
+            var pgsqlFolderPath = Path.Combine(targetDir, "pgsql");
+            if (Directory.Exists(pgsqlFolderPath))
             {
-                MoveAll(nebulousPath, targetDir);
-                Directory.Delete(nebulousPath);
+                MoveAll(pgsqlFolderPath, targetDir);
+                Directory.Delete(pgsqlFolderPath);
             }
         }
 

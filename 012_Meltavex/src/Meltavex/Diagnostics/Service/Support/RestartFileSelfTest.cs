@@ -15,9 +15,9 @@ namespace Meltavex.Diagnostics.Service.Support
 
         public RestartFileSelfTest()
         {
-            var gasFile = new FileInfo(Settings.RepresentativeAssembly.Location);
+            var assemblyFile = new FileInfo(Settings.RepresentativeAssembly.Location);
             // For example, "C:\svc\Service.dll" gives "C:\svc\Service.dll.RestartRequest".
-            RestartFileName = gasFile.FullName + _RestartFileExtension;
+            RestartFileName = assemblyFile.FullName + _RestartFileExtension;
         }
 
         void ISelfTest.RunTest()
