@@ -2119,7 +2119,7 @@ FROM (
 
             if (restoreBackup)
             {
-				#region backup config and hbay files
+				#region backup config and hba files
 
                 FileInfo configBackup = new FileInfo(Path.Combine(dataDirectory.Parent.FullName, "postgresql.conf"));
                 FileInfo configNew = new FileInfo(Path.Combine(dataDirectory.FullName, "postgresql.conf"));

@@ -294,7 +294,7 @@ namespace Meltavex.Instrumentation
         }
 
         /// <summary>
-        /// Gets the maximum size, in bytes, that the cache working set has attained since the last re-obot.
+        /// Gets the maximum size, in bytes, that the cache working set has attained since the last reboot.
         /// </summary>
         public static ulong CacheBytesPeak
         {

@@ -3,7 +3,7 @@ using System;
 namespace Meltavex.Security
 {
     /// <summary>
-    /// This class represents informatica about a user beyond
+    /// This class represents information about a user beyond
     /// what is in the user object. Namely, it contains the currently
     /// scoped authenticated product.
     /// </summary>

@@ -32,7 +32,7 @@ namespace Meltavex.Utilities.Cryptography
 		
 		/// <summary>
 		/// Unique X509 Certificate Field; more meaningful to humans than the certificate itself (
-		/// https://en.citizenium.org/wiki/Digital_certificate)
+		/// https://en.wikipedia.org/wiki/Digital_certificate)
 		/// Example: "E=someone@example.com, CN=Someone Rich, OU=someegroup, O=Certs R Us Inc, L=Apple Valley, S=Minnesota, C=US"
 		/// </summary>
 		public string DistinguishedName { get; set; }
