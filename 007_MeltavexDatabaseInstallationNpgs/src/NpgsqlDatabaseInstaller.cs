@@ -916,7 +916,7 @@ $BODY$;");
             List<string> resourceItems = arrResourceNames
                 .Where(f => f.Contains(schemaPattern)
                 && f.EndsWith(".function", StringComparison.InvariantCultureIgnoreCase))
-                .ToArray().ToList();
+                .ToList();
 
             foreach (var itemName in resourceItems)
             {

@@ -152,7 +152,7 @@ namespace Meltavex.Database.Management.PostgreSql
                 {
                 while (dataReader.Read())
                     {
-                    DateTime? dateInLocal;
+                    DateTime dateInLocal;
                     DateTime? archiveStartUtc;
                     // GetDateTime can return Kind Unspecified, and the constructor rejects any
                     // Kind but Utc. ToLocalTime treats Unspecified as UTC, so the round trip keeps
@@ -160,8 +160,8 @@ namespace Meltavex.Database.Management.PostgreSql
                     if (!dataReader.IsDBNull(2))
                         {
                         dateInLocal = dataReader.GetDateTime(2);
-                        dateInLocal = ((DateTime)dateInLocal).ToLocalTime();
-                        archiveStartUtc = ((DateTime)dateInLocal).ToUniversalTime();
+                        dateInLocal = dateInLocal.ToLocalTime();
+                        archiveStartUtc = dateInLocal.ToUniversalTime();
                         }
                     else
                         {
@@ -172,8 +172,8 @@ namespace Meltavex.Database.Management.PostgreSql
                     if (!dataReader.IsDBNull(3))
                         {
                         dateInLocal = dataReader.GetDateTime(3);
-                        dateInLocal = ((DateTime)dateInLocal).ToLocalTime();
-                        archiveEndUtc = ((DateTime)dateInLocal).ToUniversalTime();
+                        dateInLocal = dateInLocal.ToLocalTime();
+                        archiveEndUtc = dateInLocal.ToUniversalTime();
                         }
                     else
                         {
@@ -184,8 +184,8 @@ namespace Meltavex.Database.Management.PostgreSql
                     if (!dataReader.IsDBNull(4))
                         {
                         dateInLocal = dataReader.GetDateTime(4);
-                        dateInLocal = ((DateTime)dateInLocal).ToLocalTime();
-                        backupSopUtc = ((DateTime)dateInLocal).ToUniversalTime(); ;
+                        dateInLocal = dateInLocal.ToLocalTime();
+                        backupSopUtc = dateInLocal.ToUniversalTime();
                         }
                     else
                         {
@@ -196,8 +196,8 @@ namespace Meltavex.Database.Management.PostgreSql
                     if (!dataReader.IsDBNull(5))
                         {
                         dateInLocal = dataReader.GetDateTime(5);
-                        dateInLocal = ((DateTime)dateInLocal).ToLocalTime();
-                        backupEopUtc = ((DateTime)dateInLocal).ToUniversalTime(); ;
+                        dateInLocal = dateInLocal.ToLocalTime();
+                        backupEopUtc = dateInLocal.ToUniversalTime();
                         }
                     else
                         {

@@ -2373,7 +2373,7 @@ FROM (
             BackupFilter filter = new BackupFilter(); // these backups are not part of a database operation
             // Only backups that started more than 8 days ago are read, so newer backups are never
             // removed by this pass.
-            filter.BackupStartMaxUTC = DateTime.Now.AddDays((double)-8).ToUniversalTime();  // 1 backup per week, for now.
+            filter.BackupStartMaxUTC = DateTime.Now.AddDays(-8).ToUniversalTime();  // 1 backup per week, for now.
             filter.OrderByMyRecentStartDate = false;
             // The cut-off is local time, three months back. The next line moves it to the 1st of
             // that month. For example, run on the 17th: -17 + 1 = -16 days, keeping the time of

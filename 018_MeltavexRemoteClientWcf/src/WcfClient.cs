@@ -168,7 +168,7 @@ namespace Meltavex.Remote.Client.Wcf
 
                 var bindingsSection = serviceModelSectionGroup?.Bindings;
                 var bindings = new BasicHttpBinding();
-                bindings.MaxReceivedMessageSize = 30000000;
+                bindings.MaxReceivedMessageSize = DefaultMaxSizes;
                 bindings.MaxBufferSize = DefaultMaxSizes;
                 bindings.ReaderQuotas.MaxArrayLength = DefaultMaxSizes;
                 bindings.ReaderQuotas.MaxStringContentLength = DefaultMaxSizes;

@@ -18,7 +18,7 @@ namespace Meltavex.Security
 			{
 				throw new InvalidOperationException("This monitor is already started.");
 			}
-			_Timer = new Timer(OnReportStatus, null, TimeSpan.FromMinutes(1.0), TimeSpan.FromHours(12.0));
+			_Timer = new Timer(OnReportStatus, null, TimeSpan.FromMinutes(1.0), _defaultInterval);
 		}
 
 		public static void Stop()

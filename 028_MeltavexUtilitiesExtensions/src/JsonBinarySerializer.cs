@@ -94,8 +94,7 @@ namespace Meltavex.Utilities.Extensions
         public Stream ToStream<T>(T objectToCovert)
         {
             var data = JsonConvert.SerializeObject(objectToCovert, JsonSettings);
-            var stream = new MemoryStream(Encoding.UTF8.GetBytes(data)) { Position = 0 };
-            return stream;
+            return new MemoryStream(Encoding.UTF8.GetBytes(data));
         }
 
         private class JsonData

@@ -108,12 +108,12 @@ namespace Meltavex.Common.Remoting
 
                 // Example: tests taking 120 ms, 80 ms and 200 ms leave best at 80 ms and worst at
                 // 200 ms.
-                if ((_bestConnectTime == null) || ((TimeSpan)_bestConnectTime) > result)
+                if ((_bestConnectTime == null) || _bestConnectTime > result)
                 {
                     _bestConnectTime = result;
                 }
 
-                if ((_worstConnectTime == null) || ((TimeSpan)_worstConnectTime) < result)
+                if ((_worstConnectTime == null) || _worstConnectTime < result)
                 {
                     _worstConnectTime = result;
                 }

@@ -99,7 +99,7 @@ namespace Meltavex.Configuration.Data
                 // Zero means unset: it clears the facade's value, so the default applies.
                 if (_commandTimeout == TimeSpan.Zero)
                 {
-                    Database.SetCommandTimeout((int?)null);
+                    Database.SetCommandTimeout(null);
                 }
                 else
                 {

@@ -53,7 +53,7 @@ namespace Meltavex.Security.Data.Internal
                 this._commandTimeout = value;
                 if (this._commandTimeout == System.TimeSpan.Zero)
                 {
-                    this.Database.SetCommandTimeout((int?)null);
+                    this.Database.SetCommandTimeout(null);
                 }
                 else
                 {

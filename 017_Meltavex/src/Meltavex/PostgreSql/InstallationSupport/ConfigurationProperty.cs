@@ -261,7 +261,7 @@ namespace Meltavex.PostgreSql.InstallationSupport
                 {
                     // Tabs are probably around 8 characters: 
                     // the amount of tabs needed is (desired length - current length)/8.
-                    var val = (double)(39 - text.Length) / 8.0;
+                    var val = (39 - text.Length) / 8.0;
                     numberOfTabs = 1 + (int)val;
                 }
                 // Go a little further if we need more Tabs
