@@ -58,9 +58,9 @@ for port in 5432 5433; do
   runuser -u postgres -- psql -p $port -qc "ALTER ROLE \"$osuser\" PASSWORD '$MELTAVEX_PG_PASSWORD'" >/dev/null
 done
 for tool in pg_dump pg_dumpall pg_basebackup psql pg_ctl; do ln -sf $tool /usr/lib/postgresql/15/bin/$tool.exe; done
-# Configuration (issue 7): the local database (shared_local: configuration cache, local settings) is the "meltavex" database
+# Configuration: the local database (shared_local: configuration cache, local settings) is the "meltavex" database
 # of the local cluster above (Main port + 1, where the code's connection-string sources put it); every NNN_*/sql/local/*.sql
-# is applied there, in part order. Issue 19: the same schema also goes to "meltavex_upstream" on that cluster, the cache of
+# is applied there, in part order. The same schema also goes to "meltavex_upstream" on that cluster, the cache of
 # the upstream ConfigurationStore in the distribution tests.
 runuser -u postgres -- psql -p 5433 -qtc "SELECT 1 FROM pg_database WHERE datname='meltavex_upstream'" | grep -q 1 ||
   runuser -u postgres -- createdb -p 5433 meltavex_upstream

@@ -17,7 +17,7 @@ namespace Meltavex.Tests.Configuration
             public void Test(ConnectPoint connectPoint) => throw new ApplicationException($"{connectPoint.Port} is down");
         }
 
-        // C5: a point seeded from the product's registry hint is tested before use; when its test fails, no preferred point is
+        // A point seeded from the product's registry hint is tested before use; when its test fails, no preferred point is
         // handed out and the failure says why.
         [Fact]
         public void HintedPoint_FailingItsTest_IsNotPreferred()
@@ -31,7 +31,7 @@ namespace Meltavex.Tests.Configuration
             Assert.Equal(3999, Assert.Single(ConnectPointManager.GetConnectPoints(_product)).Port);
         }
 
-        // C5: the stored form of a point list reads back, and a malformed one is refused.
+        // The stored form of a point list reads back, and a malformed one is refused.
         [Fact]
         public void ConnectPointStrings_RoundTripOrAreRefused()
         {

@@ -30,7 +30,7 @@ namespace Meltavex.Tests.Configuration
             DbHelper.DefaultConnectionStringSource = null;
         }
 
-        // C6: on an isolated server (the default) the process-wide source is built from the product's connection string
+        // On an isolated server (the default) the process-wide source is built from the product's connection string
         // setting, a Devart-style string as the product stores it: the main database at its port, the local one at port + 1.
         [Fact]
         public void DefaultSource_FromProductSettings_ReachesMainAndLocal()
@@ -53,7 +53,7 @@ namespace Meltavex.Tests.Configuration
             Assert.Contains("5999", settings.IsolatedConnectionString);
         }
 
-        // C6: the fixed source translates Devart keys, keeps the caller's options, puts the local database at port + 1 and asks
+        // The fixed source translates Devart keys, keeps the caller's options, puts the local database at port + 1 and asks
         // for SSL only from hosts that are not this machine.
         [Theory]
         [InlineData("127.0.0.1", SslMode.Disable)]

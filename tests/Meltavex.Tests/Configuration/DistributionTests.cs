@@ -70,7 +70,7 @@ namespace Meltavex.Tests.Configuration
             }
         }
 
-        // C3 + C5: one poll of ConfigurationManager delivers the cached configurations to their processors with receipts: a
+        // One poll of ConfigurationManager delivers the cached configurations to their processors with receipts: a
         // value type (parameters resolved into the definition) and "Connect Points", which the ConnectPointManager applies;
         // its points are then tested in order, the failing one skipped, and the next one preferred.
         // Start works once per process: no other test, nor a host started in the test process (examples/SecurityHost's Start), may call it.
@@ -110,7 +110,7 @@ namespace Meltavex.Tests.Configuration
             }
         }
 
-        // C3: a caller that already holds the receipt of the current configuration is not sent it again.
+        // A caller that already holds the receipt of the current configuration is not sent it again.
         [Fact]
         public void Store_SkipsConfigurationTheCallerHoldsTheReceiptOf()
         {
@@ -129,7 +129,7 @@ namespace Meltavex.Tests.Configuration
             Assert.Empty(_store.GetConfiguration(Filter(served.CreateReceipt())));
         }
 
-        // C3 rules: a definition needs its name and type; a configuration cannot be cached without its definition (the store
+        // Rules: a definition needs its name and type; a configuration cannot be cached without its definition (the store
         // relies on that failure to wake its definition sync); only this site's configurations may be saved upstream.
         [Fact]
         public void Store_RefusesIncompleteDefinitionsOrphansAndForeignConfigurations()
@@ -196,7 +196,7 @@ namespace Meltavex.Tests.Configuration
             }
         }
 
-        // C3 upstream: a definition and a configuration saved through a lower store reach the upstream store (this code's
+        // Upstream: a definition and a configuration saved through a lower store reach the upstream store (this code's
         // ConfigurationStore, hosted with RemotingServer; with no store above it, it keeps the configuration); the lower store's
         // definition and configuration syncs bring them down, its ConfigurationManager applies the configuration, and the
         // acknowledgement is recorded upstream as the receipt of the lower product and application.

@@ -7,7 +7,7 @@ namespace Meltavex.Tests.Configuration
 {
     public class LicenceTests
     {
-        // C2: the check stays in force here: no licence file means no licence, and a file without the vendor's signature is refused.
+        // The check stays in force here: no licence file means no licence, and a file without the vendor's signature is refused.
         [Fact]
         public void Licence_AbsentOrUnsigned_IsRefused()
         {

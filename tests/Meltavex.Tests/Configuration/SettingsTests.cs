@@ -19,7 +19,7 @@ namespace Meltavex.Tests.Configuration
                 ConfigurationDb.Scalar(local, $"DELETE FROM {(local ? "shared_local" : "shared")}.settings WHERE name::text LIKE '%' || @p || '%'", ("p", _product));
         }
 
-        // C1 (registry): typed values round-trip in the machine key; a newer version's key falls back to the previous version's value.
+        // Registry: typed values round-trip in the machine key; a newer version's key falls back to the previous version's value.
         [Fact]
         public void RegistryStore_RoundTripsAndFallsBackToPreviousVersion()
         {
@@ -38,7 +38,7 @@ namespace Meltavex.Tests.Configuration
             Assert.False(v2.Exists("Greeting"));
         }
 
-        // C1 (database): the stores Settings gets from the factory settings.config names (here asked for directly, as a
+        // Database: the stores Settings gets from the factory settings.config names (here asked for directly, as a
         // settings.config beside the test host would switch every test to it). Site values live in shared.settings under the area name; a registry
         // value is moved into the database and, once the row is there, deleted; a Machine value moves over from the local
         // database; Ubiquitous stays in the registry.

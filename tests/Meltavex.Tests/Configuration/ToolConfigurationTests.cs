@@ -24,7 +24,7 @@ namespace Meltavex.Tests.Configuration
         private ToolConfiguration Tool(string name, string location, bool writeToFile) =>
             new ToolConfiguration(name, "a viewer", 0, 1, _product, "{0}", "a=b", "/tmp/x", "xml", location, writeToFile, false);
 
-        // C4: a product's tool configurations are added, replaced by name, read and removed.
+        // A product's tool configurations are added, replaced by name, read and removed.
         [Fact]
         public void ToolConfigurations_AreAddedReadReplacedAndRemoved()
         {
@@ -40,7 +40,7 @@ namespace Meltavex.Tests.Configuration
             Assert.Equal("Report", Assert.Single(_store.GetToolConfigurations(_product)).DisplayName);
         }
 
-        // C4 rules: a tool needs a display name, and belongs to a product the site knows.
+        // Rules: a tool needs a display name, and belongs to a product the site knows.
         [Fact]
         public void ToolConfigurations_WithoutNameOrKnownProduct_AreRefused()
         {

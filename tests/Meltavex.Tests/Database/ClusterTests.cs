@@ -24,7 +24,6 @@ namespace Meltavex.Tests.Database
         private static MaintenanceOperation[] History(PgDatabase db, string operation) =>
             db.GetOperationHistory(new OperationFilter { Operation = operation, Success = true });
 
-        // B2
         [Fact]
         public void Status_QueriesAnswer()
         {
@@ -42,7 +41,7 @@ namespace Meltavex.Tests.Database
             Assert.Null(state.Lag);
         }
 
-        // B3: a base backup (pg_basebackup, forced) and a pg_dump archive land in the saved backup folder (which the backup
+        // A base backup (pg_basebackup, forced) and a pg_dump archive land in the saved backup folder (which the backup
         // keeps) with the globals, each with its site.backups row under a successful "Backup" operation.
         [Fact]
         public void Backup_WritesFilesAndBackupRows()
@@ -62,7 +61,7 @@ namespace Meltavex.Tests.Database
             Assert.Equal(DatabaseFixture.BackupDir("Main"), new Settings("Database Management").Ubiquitous.GetString("Database Backups - Main", ""));
         }
 
-        // B3 on a backup server: a schema dumped (schema only) from the active server's database is restored here and can
+        // On a backup server: a schema dumped (schema only) from the active server's database is restored here and can
         // be dropped; the standby's WAL segments waiting in toArchive (names without extension) are deleted.
         [Fact]
         public void BackupServer_RestoresAndDropsSchema_AndClearsToArchive()
@@ -117,7 +116,7 @@ namespace Meltavex.Tests.Database
             public void PerformSwapActiveAndBackupServers() => throw new NotSupportedException();
         }
 
-        // G27: both branches of SetSchemaVersionForSchema write the "Product Version" row of the schema's settings table.
+        // Both branches of SetSchemaVersionForSchema write the "Product Version" row of the schema's settings table.
         [Fact]
         public void SetSchemaVersionForSchema_UpdatesOrInsertsTheVersionRow()
         {
@@ -134,7 +133,7 @@ namespace Meltavex.Tests.Database
             Assert.Equal("1.0", DatabaseFixture.Scalar(MainCs, "SELECT value FROM dbtests.settings WHERE name = 'Product Version'"));
         }
 
-        // B4: vacuum, the partial rebuild of the tables listed for regular reindexing, the removal of old operation rows
+        // Vacuum, the partial rebuild of the tables listed for regular reindexing, the removal of old operation rows
         // and backup files, and the WAL transfer from toArchive into the backup folder.
         [Fact]
         public void Maintenance_VacuumReindexAndCleanups()
@@ -194,7 +193,7 @@ namespace Meltavex.Tests.Database
 
         private static object IndexFile(string index) => DatabaseFixture.Scalar(MainCs, $"SELECT pg_relation_filenode('{index}')");
 
-        // B4 scheduler: the host builds the manager, hands it the "PostgreSQL Maintenance" configuration and runs each
+        // Scheduler: the host builds the manager, hands it the "PostgreSQL Maintenance" configuration and runs each
         // processor. The Local processor (Main's asks the Windows service state) runs its window's operations: the partial
         // rebuild (not a rebuild day), the backup and the vacuum, each recorded as a successful operation.
         [Fact]
@@ -230,7 +229,7 @@ namespace Meltavex.Tests.Database
             }
         }
 
-        // B5: a new read-only role gets its rows in the product-format pg_hba.conf, each directly above the general row
+        // A new read-only role gets its rows in the product-format pg_hba.conf, each directly above the general row
         // of its address, active or commented like it; PgUserStore then reads the role back (enabled, listed, md5) and sees
         // it disabled once it cannot log in.
         [Fact]
@@ -264,7 +263,7 @@ namespace Meltavex.Tests.Database
             }
         }
 
-        // B5: WAL archiving settings are written into each cluster's postgresql.conf (on for Main, off for Local), the other
+        // WAL archiving settings are written into each cluster's postgresql.conf (on for Main, off for Local), the other
         // lines are kept, and a second pass changes nothing.
         [Fact]
         public void WalArchivingSettings_AreSetAndKept()

@@ -10,7 +10,7 @@ namespace Meltavex.Tests.Database
     {
         private static readonly string Cs = DatabaseFixture.ConnectionString(5432);
 
-        // B1: a fresh database gets the extensions, site schema and product schema at version 1; version 2 then adds its
+        // A fresh database gets the extensions, site schema and product schema at version 1; version 2 then adds its
         // column, and its index (deferred, as on a big table) is built by the post-install processor.
         [Fact]
         public void Installer_CreatesThenUpgradesSchema_InFreshDatabase()
@@ -44,7 +44,7 @@ namespace Meltavex.Tests.Database
             }
         }
 
-        // B1: one lock at a time per database; it can be validated and extended while held, and neither once released.
+        // One lock at a time per database; it can be validated and extended while held, and neither once released.
         [Fact]
         public void SiteLocks_AcquireClashExtendRelease()
         {

@@ -14,7 +14,7 @@ namespace Meltavex.Tests.Database
             public BinCommand(string file) { BaseFolder = "/bin"; ExecutionFile = file; }
         }
 
-        // B7: a secret argument reaches the process as its value, while a failing command's exception shows only its mask.
+        // A secret argument reaches the process as its value, while a failing command's exception shows only its mask.
         [Fact]
         public void Shell_PassesSecretsButMasksThemInErrors()
         {
@@ -33,7 +33,7 @@ namespace Meltavex.Tests.Database
             Assert.NotEqual(0, Current.Shell.TryRun(new BinCommand("sleep"), TimeSpan.FromSeconds(1), "30").ExitCode);
         }
 
-        // B7 settings: the shared Erlang cookie is kept in the site settings; the default vhost is named after the site code.
+        // Settings: the shared Erlang cookie is kept in the site settings; the default vhost is named after the site code.
         [Fact]
         public void Settings_KeepCookieAndNameVhostAfterSite()
         {

@@ -25,7 +25,7 @@ namespace Meltavex.Tests.Diagnostics
             return host;
         }
 
-        // D1: registered values, operation timing, self tests and identification, read back from the host.
+        // Registered values, operation timing, self tests and identification, read back from the host.
         [Fact]
         public void HostReportsValuesTimingsSelfTestsAndIdentification()
         {
@@ -63,7 +63,7 @@ namespace Meltavex.Tests.Diagnostics
             Assert.Equal(expected, host.GetAdHocProperties(new AdHocStateFilter { Name = name, PathFilter = path, MaxCost = maxCost }).Length);
         }
 
-        // D2: typed values survive encoding, and the JSON adapter and client carry the host's answers unchanged.
+        // Typed values survive encoding, and the JSON adapter and client carry the host's answers unchanged.
         [Fact]
         public void ValuesAndHostRoundTripThroughJson()
         {

@@ -21,7 +21,7 @@ namespace Meltavex.Tests.Diagnostics
             return new Logging(manager);
         }
 
-        // D3: Logging.Default, set up as the programs set it up (Serilog file sink, then ConfigureForUtilities), writes
+        // Logging.Default, set up as the programs set it up (Serilog file sink, then ConfigureForUtilities), writes
         // each event with its details and context through SerilogWriter into the file.
         [Fact]
         public void DefaultLoggingReachesSerilogFileWithContext()
@@ -106,7 +106,7 @@ namespace Meltavex.Tests.Diagnostics
             eventsOnly.Audit("Login", "ok", "alice");
         }
 
-        // D4: events, audits and statistics are uploaded over .NET Remoting to a store on 127.0.0.1; priority 6+ events stay local.
+        // Events, audits and statistics are uploaded over .NET Remoting to a store on 127.0.0.1; priority 6+ events stay local.
         [Fact]
         public void UploadsReachTheRemoteStore()
         {

@@ -27,7 +27,7 @@ namespace Meltavex.Tests.Diagnostics
 
         static object Value(IDiagnosticsHost host, string path, string name) => host.GetAdHocState(new AdHocStateInfo { Path = path, Name = name })?.Value;
 
-        // D5: start-up tasks, background jobs, the service state and restart requests, published through the host.
+        // Start-up tasks, background jobs, the service state and restart requests, published through the host.
         [Fact]
         public void StandardMonitorsPublishThroughTheHost()
         {
@@ -106,7 +106,7 @@ namespace Meltavex.Tests.Diagnostics
             Assert.False(failing.Stopped);
         }
 
-        // D6: machine and security statistics from what Mono offers (WMI parts are Windows host calls).
+        // Machine and security statistics from what Mono offers (WMI parts are Windows host calls).
         [Fact]
         public void SystemStatisticsHoldWhatMonoOffers()
         {
@@ -149,7 +149,7 @@ namespace Meltavex.Tests.Diagnostics
             return new StatisticInfo { PropertyName = volume + " - AvailableFreeSpace", EncodedPropertyValue = StatisticValueEncoder.EncodeValue(value), Created = when, Updated = when };
         }
 
-        // D7: free space falling 1G a day on a standard volume (2G kept back) runs out in the remaining days.
+        // Free space falling 1G a day on a standard volume (2G kept back) runs out in the remaining days.
         [Fact]
         public void DiskSpacePredictorForecastsExhaustion()
         {

@@ -12,7 +12,7 @@ namespace Meltavex.Tests.Diagnostics
 {
     public class TaskAndJobTests
     {
-        // D8: tasks run in order; a failing task is retried until it succeeds before the next one starts.
+        // Tasks run in order; a failing task is retried until it succeeds before the next one starts.
         [Fact]
         public void TaskManagerRetriesFailingTasksInOrder()
         {
@@ -70,7 +70,7 @@ namespace Meltavex.Tests.Diagnostics
             }
         }
 
-        // D9: jobs run until Stop; one that ignores the quit signal is aborted once the wait is spent, unless it is not abortable.
+        // Jobs run until Stop; one that ignores the quit signal is aborted once the wait is spent, unless it is not abortable.
         [Fact]
         public void BackgroundJobManagerStopsAndAbortsJobs()
         {
@@ -118,7 +118,7 @@ namespace Meltavex.Tests.Diagnostics
             Assert.Equal((1, 0), (job.RunCount, job.SuccessCount));
         }
 
-        // D10: a thread waiting on a TimedLock reports who holds it, then gets the lock once it is released.
+        // A thread waiting on a TimedLock reports who holds it, then gets the lock once it is released.
         [Fact]
         public void TimedLockReportsTheHolderThenAcquires()
         {

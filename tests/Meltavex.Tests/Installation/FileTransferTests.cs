@@ -88,7 +88,7 @@ namespace Meltavex.Tests.Installation
 
         string Target() => Path.Combine(_server.Folder, "downloads-" + Guid.NewGuid().ToString("N"), "setup.bin");
 
-        // I3: a file of a few megabytes downloads page by page (GZip, SHA-256 per page) from the remote FileStore over .NET
+        // A file of a few megabytes downloads page by page (GZip, SHA-256 per page) from the remote FileStore over .NET
         // Remoting, intact; a file the store does not have comes back as FileNotFoundException.
         [Fact]
         public void FileDownloadsIntactFromTheRemoteStore()
@@ -103,7 +103,7 @@ namespace Meltavex.Tests.Installation
             Assert.Throws<FileNotFoundException>(() => FileTransfer.GetFile("absent.bin", Target(), null, null, _server.Store, null));
         }
 
-        // I3: a download stopped after page 1 (quit requested, or page 2's hash not matching) keeps its pages and a .state
+        // A download stopped after page 1 (quit requested, or page 2's hash not matching) keeps its pages and a .state
         // file; the next call fetches only the remaining pages, page 2 again, and the file is intact.
         [Theory]
         [InlineData(1, 0)]
@@ -128,7 +128,7 @@ namespace Meltavex.Tests.Installation
             Assert.False(File.Exists(to + ".state"));
         }
 
-        // I3: a quit during the update of an installed file leaves that file as it was.
+        // A quit during the update of an installed file leaves that file as it was.
         [Fact]
         public void QuitDuringAnUpdateKeepsTheInstalledFile()
         {

@@ -52,7 +52,7 @@ namespace Meltavex.Tests.Installation
             }
         }
 
-        // I1: an installation manifest (product > package: indicators incl. nested OneOf, settings, dependencies) is written
+        // An installation manifest (product > package: indicators incl. nested OneOf, settings, dependencies) is written
         // and read back as XML; its status report keeps names and statuses and drops the package contents.
         [Fact]
         public void ManifestRoundTripsAsXmlAndReportsStatus()
@@ -76,7 +76,7 @@ namespace Meltavex.Tests.Installation
             Assert.Empty(report.PackageManifests.Single().Indicators);
         }
 
-        // I1: a product without a name cannot be written (the name is the required attribute), though it can be reported.
+        // A product without a name cannot be written (the name is the required attribute), though it can be reported.
         [Fact]
         public void ProductWithoutANameIsNotWritten()
         {
@@ -88,7 +88,7 @@ namespace Meltavex.Tests.Installation
             Assert.Single(manifest.ToStatusReport().ProductManifests);
         }
 
-        // I1: plug-in install: the plug-ins of an assembly are found and run with their notifications passed on; an assembly
+        // Plug-in install: the plug-ins of an assembly are found and run with their notifications passed on; an assembly
         // without any is refused.
         [Fact]
         public void PlugInsOfAnAssemblyInstall()
@@ -114,7 +114,7 @@ namespace Meltavex.Tests.Installation
             }
         }
 
-        // I2: on Mono the machine identifier takes the registry SID (no Active Directory, no Windows user SID), is signed
+        // On Mono the machine identifier takes the registry SID (no Active Directory, no Windows user SID), is signed
         // with the machine's key and validates; one whose public key or a signed field was changed in transmission does not.
         [Fact]
         public void MachineIdentifierIsSignedAndAChangedKeyOrFieldFailsValidation()

@@ -28,7 +28,7 @@ namespace Meltavex.Tests.Programs
             return output.ToString();
         }
 
-        // P4: `help` lists the validators.
+        // `help` lists the validators.
         [Fact]
         public void HelpListsTheValidators()
         {
@@ -37,7 +37,7 @@ namespace Meltavex.Tests.Programs
                 Check("help").Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries));
         }
 
-        // P4: each `Name:value` is judged for this machine: nothing printed when met, else the validator's message; a value that
+        // Each `Name:value` is judged for this machine: nothing printed when met, else the validator's message; a value that
         // cannot be read, an argument without a colon and an unknown name each get their own message. The .NET runtime rows need a
         // dotnet host on the PATH (the one running these tests): it lists this machine's runtimes on Windows and on Mono alike.
         [Theory]

@@ -137,7 +137,7 @@ namespace Meltavex.Tests.Programs
             RunForms(() => typeof(FormStep1).Assembly.EntryPoint.Invoke(null, new object[] { args }), step);
         }
 
-        // P2: with no arguments the options come from Options.xml beside the program (TELBEVEX address and port, free space);
+        // With no arguments the options come from Options.xml beside the program (TELBEVEX address and port, free space);
         // the drive list shows this machine's drives; Next with no key asks TELBEVEX to authorize the machine, and the stand-in's
         // refusal (InvalidPasswordException across WCF) is shown by FormError as the code words it.
         [Fact]
@@ -180,7 +180,7 @@ namespace Meltavex.Tests.Programs
             Assert.Contains(RefusingInstallationStore.Refusal, details);
         }
 
-        // P2: a key given on the command line (one line there: CommandLineParser refuses a token holding a line break) that is
+        // A key given on the command line (one line there: CommandLineParser refuses a token holding a line break) that is
         // framed and well-formed but not signed by the vendor is refused on load; the free-space rule then refuses this machine's drive for a minimum beyond it.
         [Fact]
         public void UnsignedKeyIsRefusedAndTooLittleFreeSpaceBlocksNext()
@@ -212,7 +212,7 @@ namespace Meltavex.Tests.Programs
             Assert.StartsWith("Not enough space in ", spaceError);
         }
 
-        // P3 (behind the licence, so opened on its own): step 2 lists this machine's printers and saves the number of copies
+        // Behind the licence, so opened on its own: step 2 lists this machine's printers and saves the number of copies
         // (and a printer, where there is one) under HKLM\Software\Meltavex\Default Printer.
         [Fact]
         public void PrinterConfigurationShowsThePrintersAndSavesTheChoice()
@@ -242,7 +242,7 @@ namespace Meltavex.Tests.Programs
         static readonly string Extractor = Path.Combine(Path.GetDirectoryName(new Uri(typeof(ExtractorTests).Assembly.CodeBase).LocalPath),
             "PreAuthorizedSetupExtractor.exe");
 
-        // P1: the extractor unpacks its embedded wizard beside itself, keeping a file that is already there, and starts
+        // The extractor unpacks its embedded wizard beside itself, keeping a file that is already there, and starts
         // PreAuthorizedSetup.exe with its own arguments: the wizard's log shows the key it was given being read.
         [Fact]
         public void ExtractorUnpacksAndStartsTheWizardWithItsArguments()
@@ -286,7 +286,7 @@ namespace Meltavex.Tests.Programs
             }
         }
 
-        // P1 error path: when it cannot unpack (a file stands where its folder goes), it writes Setup.log.txt beside itself.
+        // Error path: when it cannot unpack (a file stands where its folder goes), it writes Setup.log.txt beside itself.
         [Fact]
         public void ExtractorWritesSetupLogWhenItCannotUnpack()
         {

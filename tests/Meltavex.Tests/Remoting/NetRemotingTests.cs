@@ -24,7 +24,7 @@ namespace Meltavex.Tests.Remoting
             public Version ReadVersion() => new Version(6, 8, 0, 1);
         }
 
-        // R3: a host prepared with the code's .NET Remoting helper (TCP and IPC server channels, whose static constructor
+        // A host prepared with the code's .NET Remoting helper (TCP and IPC server channels, whose static constructor
         // registers the client channels) serves a hosted type; the client reads its version over tcp://127.0.0.1. A server
         // that is down reads as version 0.0.
         [Fact]
@@ -47,7 +47,7 @@ namespace Meltavex.Tests.Remoting
             }
         }
 
-        // R3: a process not deployed by ClickOnce finds no host information (on Mono, whose System.Deployment is empty, too).
+        // A process not deployed by ClickOnce finds no host information (on Mono, whose System.Deployment is empty, too).
         [Fact]
         public void ProcessNotDeployedByClickOnceFindsNoHostInfo()
         {
@@ -55,7 +55,7 @@ namespace Meltavex.Tests.Remoting
             Assert.Equal((null, null, 0), (sourceName, hostAddress, (int)port));
         }
 
-        // R4: the heartbeat stamps the provider's status at once (the provider hands out copies, so only Set changes it).
+        // The heartbeat stamps the provider's status at once (the provider hands out copies, so only Set changes it).
         [Fact]
         public void HeartbeatStampsTheProvidersStatus()
         {
@@ -70,7 +70,7 @@ namespace Meltavex.Tests.Remoting
                 Assert.True(SpinWait.SpinUntil(() => provider.GetCommonProcessStatus().Heartbeat > DateTime.UtcNow.AddMinutes(-1), 5000));
         }
 
-        // R4: the monitor logs the last heartbeat as a statistic property "<process> - Heartbeat" (sortable time, no zone).
+        // The monitor logs the last heartbeat as a statistic property "<process> - Heartbeat" (sortable time, no zone).
         [Fact]
         public void MonitorLogsTheHeartbeatAsAStatistic()
         {

@@ -87,7 +87,7 @@ namespace Meltavex.Tests.Remoting
 
         public void Dispose() => RemotingHelper.Current.Close();
 
-        // R1: a client call through RemotingHelper after UseWcf (as 034 Program.Main sets it up): in-parameters (a
+        // A client call through RemotingHelper after UseWcf (as 034 Program.Main sets it up): in-parameters (a
         // [Serializable] class, a nullable TimeSpan), the result, an out parameter, and the token set with SetContextData
         // arriving as a SOAP header in the server's RemotingCallContext, beside the client address.
         [Fact]
@@ -103,7 +103,7 @@ namespace Meltavex.Tests.Remoting
             Assert.Equal("S-1-5-21-1|1.2|00:01:30|" + token + "|127.0.0.1", Encoding.UTF8.GetString(data));
         }
 
-        // R1/R2 error path: the server's ErrorHandler names the exception type in the fault, the client rethrows that type.
+        // Error path: the server's ErrorHandler names the exception type in the fault, the client rethrows that type.
         [Fact]
         public void ServerExceptionComesBackAsItsOwnType()
         {
@@ -113,7 +113,7 @@ namespace Meltavex.Tests.Remoting
             Assert.Equal("no such file: missing", error.Message);
         }
 
-        // R2: a hosted version service answers ReadServerVersion; a server that is down reads as version 0.0, and a call to it
+        // A hosted version service answers ReadServerVersion; a server that is down reads as version 0.0, and a call to it
         // fails with a communication error.
         [Fact]
         public void HostedVersionServiceAnswersAndAServerThatIsDownDoesNot()
@@ -126,7 +126,7 @@ namespace Meltavex.Tests.Remoting
             Assert.ThrowsAny<System.ServiceModel.CommunicationException>(() => store.GetFile("S", "a.zip", null, null, 1, out _));
         }
 
-        // R4: the request store contract: a request carries a known request type whose data members arrive (members without
+        // The request store contract: a request carries a known request type whose data members arrive (members without
         // [DataMember] arrive as their defaults), and a response carries its error back to the server (an Exception: the
         // contract lists no derived exception types).
         [Fact]

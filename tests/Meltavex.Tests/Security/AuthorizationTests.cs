@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Meltavex.Tests.Security
 {
-    /// <summary>S4 authorization through the hosted AuthorizationService; S5 role permission sets and revocations (loader seam).</summary>
+    /// <summary>Authorization through the hosted AuthorizationService; role permission sets and revocations (loader seam).</summary>
     [Collection("Security")]
     public class AuthorizationTests
     {
@@ -14,7 +14,7 @@ namespace Meltavex.Tests.Security
 
         IAuthorization Service => _host.Service<IAuthorization>(ServiceNames.AuthorizationService);
 
-        // S4: the session's roles decide: the Admin set grants SaveUsers, the Clerk set does not; any-of passes on one match.
+        // The session's roles decide: the Admin set grants SaveUsers, the Clerk set does not; any-of passes on one match.
         [Fact]
         public void PermissionsFollowTheSessionsRoles()
         {
@@ -38,7 +38,7 @@ namespace Meltavex.Tests.Security
             Assert.False(Service.IsPermissionAuthorized(nameof(Permission.SaveUsers), clerk));
         }
 
-        // S4 emergency access: granted to a session holding EmergencyAccess (BreakTheGlass is then held), refused to one without.
+        // Emergency access: granted to a session holding EmergencyAccess (BreakTheGlass is then held), refused to one without.
         [Fact]
         public void EmergencyAccess_GrantsBreakTheGlass_OnlyWithThePermission()
         {
@@ -55,7 +55,7 @@ namespace Meltavex.Tests.Security
             Assert.False(Service.IsPermissionAuthorized(nameof(Permission.BreakTheGlass)));
         }
 
-        // S5: a revocation stored for a role takes the permission from the role's loaded set (new sessions see it);
+        // A revocation stored for a role takes the permission from the role's loaded set (new sessions see it);
         // revoking an empty list gives it back. The Clerk and Default sets stay empty.
         [Fact]
         public void RevokedPermission_IsRefused_UntilTheRevocationIsReplaced()

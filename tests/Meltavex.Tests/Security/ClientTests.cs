@@ -18,7 +18,7 @@ using Xunit;
 
 namespace Meltavex.Tests.Security
 {
-    /// <summary>S15 limited-use URL keys, S16 client certificates, S17 SSO intake, S18 the client helpers and secure calls, against the hosted services.</summary>
+    /// <summary>Limited-use URL keys, client certificates, SSO intake, the client helpers and secure calls, against the hosted services.</summary>
     [Collection("Security")]
     public class ClientTests
     {
@@ -27,7 +27,7 @@ namespace Meltavex.Tests.Security
 
         IAuthentication Auth => _host.Service<IAuthentication>(ServiceNames.AuthenticationService);
 
-        // S15: a URL key made by the provider; its token holds the limits given, and the hosted service reads the key's
+        // A URL key made by the provider; its token holds the limits given, and the hosted service reads the key's
         // security challenge from the token's parameters (an unknown key has none).
         [Fact]
         public void LimitedUseUrlKey_CarriesItsTokenAndChallenge()
@@ -58,7 +58,7 @@ namespace Meltavex.Tests.Security
             }
         }
 
-        // S16: a client certificate mapped to one user (not to a second), then a certificate login through the client helper:
+        // A client certificate mapped to one user (not to a second), then a certificate login through the client helper:
         // the data layer finds the user and makes the session, and the licence check refuses the login.
         [Fact]
         public void ClientCertificate_MapsToOneUser_AndItsLoginMeetsTheLicenceCheck()
@@ -90,7 +90,7 @@ namespace Meltavex.Tests.Security
             Assert.DoesNotContain(AuthenticationCertificateProvider.GetAuthenticationCertificates(), c => c.Thumbprint == certificate.Thumbprint);
         }
 
-        // S17: the SSO configurations arrive through the processors the host registered; the hosted settings service hands out
+        // The SSO configurations arrive through the processors the host registered; the hosted settings service hands out
         // the client configuration, and the server configuration fills its issuers from the tenant.
         [Fact]
         public void SsoConfigurations_AreTakenIn()
@@ -116,7 +116,7 @@ namespace Meltavex.Tests.Security
         static Meltavex.Common.Configuration.Configuration Xml(string type, string xml) =>
             new Meltavex.Common.Configuration.Configuration(new ConfigurationDefinition(type, type, xml, null, null), new Dictionary<string, string>(), false);
 
-        // S18: the client helper's token over the hosted service, behind the licence check: activity, validity, a ticket;
+        // The client helper's token over the hosted service, behind the licence check: activity, validity, a ticket;
         // after LogOut the token is no longer valid.
         [Fact]
         public void AuthenticationHelper_TokenLifecycle()
@@ -136,7 +136,7 @@ namespace Meltavex.Tests.Security
             Assert.Empty(db.ActiveSessions.Where(s => s.SessionID == key.SessionID).ToList());
         }
 
-        // S18: a call through SecureProxy (signed with the caller's certificate, encrypted for the host's, answered the other
+        // A call through SecureProxy (signed with the caller's certificate, encrypted for the host's, answered the other
         // way round; host and caller are one user here, so one certificate serves both) answers as the plain calls do, call
         // after call.
         [Fact]
@@ -154,7 +154,7 @@ namespace Meltavex.Tests.Security
             Assert.Equal(_host.ProductId, expected);
         }
 
-        // S18: the secure unwrapper refuses a request it has run before (same machine and message identifiers) and a request
+        // The secure unwrapper refuses a request it has run before (same machine and message identifiers) and a request
         // changed on the way.
         [Fact]
         public void SecureRemotingService_RefusesARepeatAndATamperedRequest()

@@ -20,7 +20,7 @@ using Xunit;
 namespace Meltavex.Tests.Security
 {
     /// <summary>
-    /// S17 JWT validation: the SSO server configuration (taken in by its processor) names local OpenID metadata, served over
+    /// JWT validation: the SSO server configuration (taken in by its processor) names local OpenID metadata, served over
     /// HTTPS on 127.0.0.1 with a self-signed certificate this test alone trusts; the hosted AuthenticationService validates tokens with it.
     /// </summary>
     [Collection("Security")]

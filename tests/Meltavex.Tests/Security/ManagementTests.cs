@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Meltavex.Tests.Security
 {
-    /// <summary>S6–S13 through the hosted data services, each call carrying the session key of an Admin or a Clerk.</summary>
+    /// <summary>Users, roles, groups, facilities and the other managed data through the hosted data services, each call carrying the session key of an Admin or a Clerk.</summary>
     [Collection("Security")]
     public class ManagementTests
     {
@@ -16,7 +16,7 @@ namespace Meltavex.Tests.Security
 
         T Service<T>(ServiceNames name) where T : class => _host.Service<T>(name);
 
-        // S6: users created, read, saved, locked; a new user's password changed under the site's seeded rules; a Clerk may
+        // Users created, read, saved, locked; a new user's password changed under the site's seeded rules; a Clerk may
         // read but not save.
         [Fact]
         public void Users_CreatedReadSavedAndLocked_SavingNeedsSaveUsers()
@@ -48,7 +48,7 @@ namespace Meltavex.Tests.Security
             Assert.True(users.IsUserLocked(id));
         }
 
-        // S7: the product's roles and a role's session timeout (role options).
+        // The product's roles and a role's session timeout (role options).
         [Fact]
         public void Roles_AreListed_AndTheirSessionTimeoutSet()
         {
@@ -62,7 +62,7 @@ namespace Meltavex.Tests.Security
             Assert.Equal(17, roles.GetSessionTimeout(_host.ClerkRole));
         }
 
-        // S8: the product the services serve and its active server.
+        // The product the services serve and its active server.
         [Fact]
         public void Product_AndActiveServer()
         {
@@ -86,7 +86,7 @@ namespace Meltavex.Tests.Security
             }
         }
 
-        // S9, S10: a medical group with a member and a patient group; editing groups needs EditMedicalGroups / EditSite.
+        // A medical group with a member and a patient group; editing groups needs EditMedicalGroups / EditSite.
         [Fact]
         public void MedicalAndPatientGroups()
         {
@@ -122,7 +122,7 @@ namespace Meltavex.Tests.Security
             Assert.ThrowsAny<SecurityException>(() => patients.CreatePatientGroup(_host.Tag + "pg2", null));
         }
 
-        // S11, S12: a facility found by its alias and given to a user; a department of a medical group, listed by a null filter
+        // A facility found by its alias and given to a user; a department of a medical group, listed by a null filter
         // (all); an unknown name has no id and a second department of one name in the group is refused.
         [Fact]
         public void FacilitiesAndDepartments()
@@ -174,7 +174,7 @@ namespace Meltavex.Tests.Security
             Assert.Equal(first.FacilityID, facilities.FindFacility(_host.Tag + "dal", null).Single().FacilityID);
         }
 
-        // S13: the site's security settings as the service reads them; auto-login changed by a session with ManageUsers only.
+        // The site's security settings as the service reads them; auto-login changed by a session with ManageUsers only.
         [Fact]
         public void SecuritySettings()
         {
@@ -202,7 +202,7 @@ namespace Meltavex.Tests.Security
             }
         }
 
-        // S6 password rules (site settings) as the hosted service applies them before any change: too short, too long, too weak.
+        // Password rules (site settings) as the hosted service applies them before any change: too short, too long, too weak.
         [Theory]
         [InlineData("ab1", "minimum")]
         [InlineData("abcdefghijk1", "maximum")]

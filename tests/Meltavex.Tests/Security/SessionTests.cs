@@ -7,14 +7,14 @@ using Xunit;
 
 namespace Meltavex.Tests.Security
 {
-    /// <summary>S1 login through the hosted AuthenticationService with the client helper; S3 sessions through the same service.</summary>
+    /// <summary>Login through the hosted AuthenticationService with the client helper; sessions through the same service.</summary>
     [Collection("Security")]
     public class SessionTests
     {
         readonly SecurityHostFixture _host;
         public SessionTests(SecurityHostFixture host) => _host = host;
 
-        // S1: the code's client helper logs in over the hosted service; the password is right, so the session row is made, and
+        // The code's client helper logs in over the hosted service; the password is right, so the session row is made, and
         // then the licence check refuses the non-system login (no licence file here): AuthenticationException, no token.
         [Fact]
         public void PasswordLogin_IsRefusedForWantOfALicence()
@@ -28,7 +28,7 @@ namespace Meltavex.Tests.Security
             Assert.Single(db.ActiveSessions.Where(s => s.UserID == id).ToList());
         }
 
-        // S3: a session's key, attached by the client helper, is carried to the service: current user, activity, ticket, log out.
+        // A session's key, attached by the client helper, is carried to the service: current user, activity, ticket, log out.
         [Fact]
         public void SessionKey_ReachesTheService_UntilLogOut()
         {
@@ -45,7 +45,7 @@ namespace Meltavex.Tests.Security
             Assert.ThrowsAny<System.Security.SecurityException>(() => auth.GetCurrentUser());
         }
 
-        // S18: logging one session out through the client helper ends it and puts back the key of the session attached before.
+        // Logging one session out through the client helper ends it and puts back the key of the session attached before.
         [Fact]
         public void LogOut_PutsBackTheKeyAttachedBefore()
         {
@@ -62,7 +62,7 @@ namespace Meltavex.Tests.Security
             Assert.Empty(db.ActiveSessions.Where(s => s.SessionID == leaving.SessionID).ToList());
         }
 
-        // S1 error paths, each refused before the licence check and with no session: wrong password, locked account, user
+        // Error paths, each refused before the licence check and with no session: wrong password, locked account, user
         // not in the product; a password that must be changed first is refused and the session the data layer made is ended.
         [Theory]
         [InlineData("wrong", typeof(InvalidUserOrPasswordException))]
@@ -84,7 +84,7 @@ namespace Meltavex.Tests.Security
             Assert.Equal(0, db.ActiveSessions.Count(s => s.UserID == id));
         }
 
-        // S3 error path: a session past its expiration is refused activity, and authorization reports it as not authorized.
+        // Error path: a session past its expiration is refused activity, and authorization reports it as not authorized.
         // Session maintenance (the host's thread every 30 s, and any other process on the database) deletes expired sessions, which
         // would turn the refusal into "not found": the session is held FOR KEY SHARE (blocks its DELETE, not the UPDATE expiring it).
         [Fact]

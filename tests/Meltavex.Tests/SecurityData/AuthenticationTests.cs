@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Meltavex.Tests.SecurityData
 {
-    /// <summary>Logins and sessions (S1 behind the licence check, S3): the steps AuthenticationProvider takes before CompleteAuthenticationAsync.</summary>
+    /// <summary>Logins (behind the licence check) and sessions: the steps AuthenticationProvider takes before CompleteAuthenticationAsync.</summary>
     public class AuthenticationTests : SecurityDataTest
     {
         /// <summary>UserDataProvider.UpdatePassword encodes with the site's storage format (0 plain, 1 hash, 2 encrypted with a salt).</summary>

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Meltavex.Tests.SecurityData
 {
-    /// <summary>Limited-use tokens (S15): saved by LimitedUseTokensDataProvider, used as AuthenticationProvider.AuthenticateForLimitedUseAsync does.</summary>
+    /// <summary>Limited-use tokens: saved by LimitedUseTokensDataProvider, used as AuthenticationProvider.AuthenticateForLimitedUseAsync does.</summary>
     public class LimitedUseTokenTests : SecurityDataTest
     {
         private string Save(int? maxUses = null, string response = null, int? lockout = null, DateTime? expires = null, bool caseInsensitive = false)

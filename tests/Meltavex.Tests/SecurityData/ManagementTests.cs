@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Meltavex.Tests.SecurityData
 {
-    /// <summary>Insert-or-update and delete of users (S6), roles (S7), medical groups (S9), facilities (S11) and profiles.</summary>
+    /// <summary>Insert-or-update and delete of users, roles, medical groups, facilities and profiles.</summary>
     public class ManagementTests : SecurityDataTest
     {
         [Fact]

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Meltavex.Tests.Utilities
 {
-    /// <summary>U4: BodyLocationHelper places exam codes (its keyword lists come from the Strings resources) on a body grid.</summary>
+    /// <summary>BodyLocationHelper places exam codes (its keyword lists come from the Strings resources) on a body grid.</summary>
     public class BodyLocationTests
     {
         [Theory]

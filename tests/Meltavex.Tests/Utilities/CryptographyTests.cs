@@ -11,7 +11,7 @@ using Xunit;
 namespace Meltavex.Tests.Utilities
 {
     /// <summary>
-    /// U1 (encrypt/decrypt, sign/verify) and U2 (certificate managers, filters, DN helper). The certificates carry the names the
+    /// Encrypt/decrypt, sign/verify, and the certificate managers, filters and DN helper. The certificates carry the names the
     /// code's DN helper gives and sit in the stores its managers search; the test run is root, which the DN helper treats as the
     /// LSA (SYSTEM) user, so the host's MachineSID is set as a service host sets it.
     /// </summary>
@@ -43,7 +43,7 @@ namespace Meltavex.Tests.Utilities
                 return EncryptionHeader.GetHeader(stream).KeyInfo.Select(k => k.Thumbprint).ToArray();
         }
 
-        // U1: text encrypted with the default manager is wrapped ("NRE" header) for this year's site certificate and the
+        // Text encrypted with the default manager is wrapped ("NRE" header) for this year's site certificate and the
         // recovery certificate, and decrypts back with the site certificate's private key from the store; so do streams.
         [Fact]
         public void DataEncryptedForTheSiteCertificateDecryptsBack()
@@ -65,7 +65,7 @@ namespace Meltavex.Tests.Utilities
             Assert.Equal(data, decrypted.ToArray());
         }
 
-        // U1: signed-then-encrypted data verifies back, in the JSON container (SignAndEncrypt) and in the BinaryFormatter
+        // Signed-then-encrypted data verifies back, in the JSON container (SignAndEncrypt) and in the BinaryFormatter
         // EncryptedBytes/SignedBytes form (SignAndEncryptWithKey, as 021 sends it), with certificates and with the local key pair.
         [Fact]
         public void SignedAndEncryptedDataVerifiesWithCertificatesAndWithTheLocalKey()
@@ -88,7 +88,7 @@ namespace Meltavex.Tests.Utilities
             Assert.Equal(data, CryptoHelper.DecryptAndVerifyWithKey(Convert.FromBase64String(withKey), null, null, publicKey));
         }
 
-        // U1: a signature verifies only over the bytes that were signed and with the signer's public key, in both signature
+        // A signature verifies only over the bytes that were signed and with the signer's public key, in both signature
         // formats (SignedBytes: BinaryFormatter, read by 013 MachineIdentifier; SignatureProvider: JSON).
         [Theory]
         [InlineData(false)]
@@ -132,7 +132,7 @@ namespace Meltavex.Tests.Utilities
             return copy;
         }
 
-        // U1/U2: data encrypted for a certificate known only by its public part (SpecialEncryptionCertificateManager) cannot be
+        // Data encrypted for a certificate known only by its public part (SpecialEncryptionCertificateManager) cannot be
         // decrypted here: the manager refuses decryption and the store holds no matching private key.
         [Fact]
         public void DataForACertificateWithoutItsPrivateKeyHereIsRefused()
@@ -148,7 +148,7 @@ namespace Meltavex.Tests.Utilities
             Assert.Contains("No certificate is available", refused.Message);
         }
 
-        // U2: the site manager encrypts only while the recovery certificate is there, unless recovery is excluded; without this
+        // The site manager encrypts only while the recovery certificate is there, unless recovery is excluded; without this
         // year's site certificate it falls back to last year's.
         [Fact]
         public void SiteManagerNeedsTheRecoveryCertificateAndFallsBackToLastYear()
@@ -168,7 +168,7 @@ namespace Meltavex.Tests.Utilities
             Assert.Equal(new[] { lastYear.Thumbprint, recovery.Thumbprint }, new EncryptionCertificateManager().GetEncryptionCertificates().Select(c => c.Thumbprint));
         }
 
-        // U2: the file-based managers encrypt for the site certificate file plus the recovery certificate file and decrypt with
+        // The file-based managers encrypt for the site certificate file plus the recovery certificate file and decrypt with
         // the .pfx; a recovery certificate is no encryption certificate, and without both files nothing is encrypted.
         [Fact]
         public void FileBasedManagersUseTheirCertificateFiles()
@@ -202,7 +202,7 @@ namespace Meltavex.Tests.Utilities
             }
         }
 
-        // U2: among certificates of one subject the filter prefers the one valid now, ValidOn picks by date, and a filter with no
+        // Among certificates of one subject the filter prefers the one valid now, ValidOn picks by date, and a filter with no
         // criteria or one that matches nothing finds nothing.
         [Fact]
         public void FilterPrefersTheCurrentCertificateAndMatchesNothingElse()
@@ -219,7 +219,7 @@ namespace Meltavex.Tests.Utilities
             Assert.Throws<NotSupportedException>(() => CryptoHelper.FindLocalCertificate(new CertificateFilter()));
         }
 
-        // U2: the LSA (SYSTEM) user's client certificate is named after the machine SID, which the host must supply.
+        // The LSA (SYSTEM) user's client certificate is named after the machine SID, which the host must supply.
         [Fact]
         public void SystemUserCertificateIsNamedAfterTheMachineSid()
         {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Meltavex.Tests.Utilities
 {
-    /// <summary>U3: DirScan watching a folder and handing each file to an IFileProcessor.</summary>
+    /// <summary>DirScan watching a folder and handing each file to an IFileProcessor.</summary>
     public sealed class DirScanTests : IDisposable
     {
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "meltavex-dirscan-" + Guid.NewGuid().ToString("N"));
@@ -48,7 +48,7 @@ namespace Meltavex.Tests.Utilities
             File.WriteAllText(path, content);
         }
 
-        // U3: files dropped into the watched folder (and a subfolder) after Start are moved to _Processing, handed to the
+        // Files dropped into the watched folder (and a subfolder) after Start are moved to _Processing, handed to the
         // processor and deleted once it succeeds; files of another pattern stay.
         [Fact]
         public void DroppedFilesAreProcessedAndRemoved()
@@ -77,7 +77,7 @@ namespace Meltavex.Tests.Utilities
             Assert.Equal(new[] { "notes.txt" }, Directory.EnumerateFiles(_folder, "*", SearchOption.AllDirectories).Select(Path.GetFileName));
         }
 
-        // U3: a failed file goes to _Failed To Process when invalid or when retries are off, and to _Retry when the processor
+        // A failed file goes to _Failed To Process when invalid or when retries are off, and to _Retry when the processor
         // timed out or retries are on; the failure is reported.
         [Theory]
         [InlineData("invalid", true, "_Failed To Process")]
@@ -110,7 +110,7 @@ namespace Meltavex.Tests.Utilities
             Assert.False(File.Exists(Path.Combine(_folder, "c.dcm")));
         }
 
-        // U3: a file left in _Processing by an earlier run is handed back to the scan on Start and processed.
+        // A file left in _Processing by an earlier run is handed back to the scan on Start and processed.
         [Fact]
         public void FileLeftInProcessingIsProcessedOnStart()
         {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Meltavex.Tests.Utilities
 {
-    /// <summary>U5: serialization, stream, LINQ and data helper extensions (028).</summary>
+    /// <summary>Serialization, stream, LINQ and data helper extensions (028).</summary>
     public class ExtensionTests
     {
         [Serializable]
@@ -36,7 +36,7 @@ namespace Meltavex.Tests.Utilities
             public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 1000));
         }
 
-        // U5: the pluggable serializer (default JsonBinarySerializer) writes an object with its type name and reads it back
+        // The pluggable serializer (default JsonBinarySerializer) writes an object with its type name and reads it back
         // as that type, streams included; the typed, stream and deep-copy forms agree, and XML serialization round-trips.
         [Fact]
         public void ObjectsRoundTripThroughTheSerializers()
@@ -63,7 +63,7 @@ namespace Meltavex.Tests.Utilities
             Assert.StartsWith("<StudyRow ", XMLSerializationHelper.SerializeToString(new StudyRow()));
         }
 
-        // U5: LIKE filters ('%' or '*' wildcards, "[%]" for a literal) become StartsWith/EndsWith/Contains/Equals, and NOT LIKE
+        // LIKE filters ('%' or '*' wildcards, "[%]" for a literal) become StartsWith/EndsWith/Contains/Equals, and NOT LIKE
         // keeps exactly the rest.
         [Theory]
         [InlineData("abc", "abc")]
@@ -92,7 +92,7 @@ namespace Meltavex.Tests.Utilities
             Assert.Equal(values, values.ContainsAny(v => v, new string[0]));
         }
 
-        // U5: a copy through a stream yields its MD5 and leaves the copy rewound; MD5 strings convert both ways.
+        // A copy through a stream yields its MD5 and leaves the copy rewound; MD5 strings convert both ways.
         [Fact]
         public void CopyGivesTheChecksumOfWhatWasCopied()
         {
@@ -110,7 +110,7 @@ namespace Meltavex.Tests.Utilities
             Assert.Throws<ArgumentException>(() => "ABCD".FromMd5EncodedString());
         }
 
-        // U5: ExtractData copies same-named properties of the same (or nullable) type, a null nullable as its default; the
+        // ExtractData copies same-named properties of the same (or nullable) type, a null nullable as its default; the
         // equality helper compares public properties except the ignored ones.
         [Fact]
         public void ExtractDataCopiesMatchingProperties()
