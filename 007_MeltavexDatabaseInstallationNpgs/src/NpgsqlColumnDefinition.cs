@@ -242,9 +242,9 @@ namespace Meltavex.DatabaseInstallation.Npgsql
 		/// <returns>Sql to find the database object.</returns>
 		public String GetObjectCountSql()
 		{
-			// Single quotes are doubled so that each name is a valid string literal. A count of
-			// zero means the column is not present.
-			return String.Format(@"SELECT COUNT(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE table_schema = '{0}' AND table_name = '{1}' AND column_name = '{2}'", this.Schema.ToLowerInvariant().Replace("'", "''"), this.Table.ToLowerInvariant().Replace("'", "''"), this.Column.ToLowerInvariant().Replace("'", "''"));
+			// Each name is lower-cased and quoted as the table definition's catalog queries do. A count
+			// of zero means the column is not present.
+			return String.Format(@"SELECT COUNT(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE table_schema = '{0}' AND table_name = '{1}' AND column_name = '{2}'", NpgsqlTableDefinition.EscapeLiteral(this.Schema), NpgsqlTableDefinition.EscapeLiteral(this.Table), NpgsqlTableDefinition.EscapeLiteral(this.Column));
 		}
 
 		/// <summary>

@@ -168,7 +168,7 @@ namespace Meltavex.DatabaseInstallation.Npgsql {
             return oc;
         }
 
-        private static string EscapeLiteral(string value)
+        internal static string EscapeLiteral(string value)
         {
             // Lower-cases the name as PostgreSQL folds the unquoted names of the DDL, and doubles
             // single quotes so it can sit inside a quoted SQL string literal: A'b becomes a''b.
