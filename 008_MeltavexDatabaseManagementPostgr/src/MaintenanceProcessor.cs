@@ -50,7 +50,8 @@ public class MaintenanceProcessor : DatabaseMaintenanceProcessor
         _cleanupTasks.AddRange(
             [EventCleanup, StatisticCleanup, ExpiredLimitedUseTokensCleanup]);
     }
-    public override TimeSpan MaintenanceWindow => CurrentConfiguration.MaintenanceTimeOfDay;
+    // The window stays open for two hours from MaintenanceTimeOfDay.
+    public override TimeSpan MaintenanceWindow => TimeSpan.FromHours(2);
 
     public override DatabaseMaintenanceProcessor[] GetProcessors()
     {

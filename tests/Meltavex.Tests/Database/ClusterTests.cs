@@ -200,21 +200,29 @@ namespace Meltavex.Tests.Database
         public void MaintenanceScheduler_RunsTheWindowsOperations()
         {
             var tomorrow = (Weekdays)(1 << (int)DateTime.Now.AddDays(1).DayOfWeek);
-            // The window opens at the time of day and stays open as long (MaintenanceWindow): opened shortly before now.
+            // The window opens at the time of day and stays open two hours (MaintenanceWindow): one that opened three
+            // hours ago runs nothing, one opened shortly before now runs its operations.
             var now = DateTime.Now.TimeOfDay;
-            var start = now - TimeSpan.FromTicks(Math.Min(TimeSpan.FromMinutes(1).Ticks, now.Ticks / 4));
-            var xml = $"<PostgreSQLMaintenanceConfiguration><MaintenanceTimeOfDay>{start:hh\\:mm\\:ss}</MaintenanceTimeOfDay>" +
-                      $"<IndexRebuildDays>{tomorrow}</IndexRebuildDays><UpdateOnly>false</UpdateOnly></PostgreSQLMaintenanceConfiguration>";
-            var configuration = new Meltavex.Common.Configuration.Configuration(
-                new ConfigurationDefinition("PostgreSQL Maintenance", "PostgreSQL Maintenance", xml, "", "tests"), new Dictionary<string, string>(), false);
+            var closed = TimeSpan.FromTicks((now + TimeSpan.FromHours(21)).Ticks % TimeSpan.TicksPerDay);
+            var opened = now - TimeSpan.FromTicks(Math.Min(TimeSpan.FromMinutes(1).Ticks, now.Ticks / 4));
             var site = new Settings("Database Management").Site;
             site.SetString("Allow PostgreSQL Updates On", tomorrow.ToString());
             var manager = new MaintenanceManager();
             try
             {
-                ((IConfigurationProcessor)manager).Process(configuration);
-                var local = (MaintenanceProcessor)manager.GetProcessors().Single(p => !((MaintenanceProcessor)p).Database.IsMain);
-                local.Run(CancellationToken.None);
+                MaintenanceProcessor Run(TimeSpan start)
+                {
+                    var xml = $"<PostgreSQLMaintenanceConfiguration><MaintenanceTimeOfDay>{start:hh\\:mm\\:ss}</MaintenanceTimeOfDay>" +
+                              $"<IndexRebuildDays>{tomorrow}</IndexRebuildDays><UpdateOnly>false</UpdateOnly></PostgreSQLMaintenanceConfiguration>";
+                    ((IConfigurationProcessor)manager).Process(new Meltavex.Common.Configuration.Configuration(
+                        new ConfigurationDefinition("PostgreSQL Maintenance", "PostgreSQL Maintenance", xml, "", "tests"), new Dictionary<string, string>(), false));
+                    var processor = (MaintenanceProcessor)manager.GetProcessors().Single(p => !((MaintenanceProcessor)p).Database.IsMain);
+                    processor.Run(CancellationToken.None);
+                    return processor;
+                }
+
+                Assert.Empty(History(Run(closed).Database, PostgreSQLOperations.LogicalBackup));
+                var local = Run(opened);
 
                 foreach (var operation in new[] { PostgreSQLOperations.ReIndexPartial, PostgreSQLOperations.LogicalBackup, PostgreSQLOperations.VacuumAnalyze })
                 {
