@@ -411,9 +411,15 @@ namespace Meltavex.Common.Installation
             if (maxWaitTime != null)
             {
                 CopyFileFromRemoteDelegate dlgt = new CopyFileFromRemoteDelegate(CopyFileFromRemote);
-                IAsyncResult ar = dlgt.BeginInvoke(pageGetter, to, quitHandle, downloadState, null, null);
+                // The thread stops at its next page once the caller quits or the time runs out, and is
+                // waited for, so it writes nothing into the stream or the download state after this.
+                using var stop = new ManualResetEvent(false);
+                IAsyncResult ar = dlgt.BeginInvoke(pageGetter, to, stop, downloadState, null, null);
                 TimeSpan maxTimeWait = maxWaitTime.Value;
-                if (ar.AsyncWaitHandle.WaitOne(maxTimeWait, true) == false)
+                int signaled = WaitHandle.WaitAny(new[] { ar.AsyncWaitHandle, quitHandle }, maxTimeWait, true);
+                stop.Set();
+                ar.AsyncWaitHandle.WaitOne();
+                if (signaled == WaitHandle.WaitTimeout)
                 {
                     // Timeout
                     TimeoutException tex = new TimeoutException(String.Format("maxWaitTime exceeded getting file {0} from remote store", getter.file));

@@ -64,13 +64,15 @@ namespace Meltavex.Tests.Installation
             readonly ICompressedFileStore _remote;
             public readonly List<int> Pages = new List<int>();
             public readonly ManualResetEvent Quit = new ManualResetEvent(false);
-            public int QuitAfterPage, CorruptHashOfPage;
+            public int QuitAfterPage, CorruptHashOfPage, DelayPage;
 
             public WatchedStore(ICompressedFileStore remote) { _remote = remote; }
 
             public byte[] GetFile(string machineSID, string file, VersionQualifier versionQualifier, int page, out int totalPages, out byte[] pageHash, out bool fileIsCompressed)
             {
                 Pages.Add(page);
+                if (page == DelayPage)
+                    Thread.Sleep(1000);
                 byte[] data = _remote.GetFile(machineSID, file, versionQualifier, page, out totalPages, out pageHash, out fileIsCompressed);
                 if (page == CorruptHashOfPage)
                     pageHash[0] ^= 0xFF;
@@ -138,6 +140,19 @@ namespace Meltavex.Tests.Installation
             var store = new WatchedStore(_server.Store) { QuitAfterPage = 1 };
             FileTransfer.GetFile("setup.bin", to, null, null, store, store.Quit);
             Assert.Equal("installed", File.ReadAllText(to));
+        }
+
+        // A download that runs out of time stops at the page in hand: nothing reaches the caller's stream after the
+        // TimeoutException.
+        [Fact]
+        public void DownloadPastItsMaximumWaitStops()
+        {
+            var store = new WatchedStore(_server.Store) { DelayPage = 2 };
+            var stream = new MemoryStream();
+            Assert.Throws<TimeoutException>(() => FileTransfer.GetFile("setup.bin", stream, null, TimeSpan.FromMilliseconds(300), store, null));
+            long written = stream.Length;
+            Thread.Sleep(1500);
+            Assert.Equal(written, stream.Length);
         }
     }
 }
