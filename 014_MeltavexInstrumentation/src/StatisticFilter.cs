@@ -41,6 +41,7 @@ namespace Meltavex.Instrumentation
             matches = matches && (String.IsNullOrEmpty(this.Product) || String.Compare(this.Product, item.Product, StringComparison.InvariantCultureIgnoreCase) == 0);
             matches = matches && (!this.TimeRangeBegin.HasValue || this.TimeRangeBegin < item.Updated);
             matches = matches && (!this.TimeRangeEnd.HasValue || this.TimeRangeEnd > item.Updated);
+            matches = matches && (!this.IsCurrent.HasValue || this.IsCurrent == item.IsCurrent);
             // Passes when any property name equals Property, ignoring case; property values are
             // not compared.
             if (!String.IsNullOrEmpty(this.Property))

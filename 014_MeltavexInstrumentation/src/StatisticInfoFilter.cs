@@ -71,7 +71,8 @@ public class StatisticInfoFilter : IItemFilter<StatisticInfo>
             & (string.IsNullOrEmpty(Product) || string.Equals(Product, item.Product, StringComparison.InvariantCultureIgnoreCase))
             & (string.IsNullOrEmpty(Property) || string.Equals(Property, item.PropertyName, StringComparison.InvariantCultureIgnoreCase))
             & (!TimeRangeBegin.HasValue || (TimeRangeBegin < item.Updated))
-            & (!TimeRangeEnd.HasValue || (TimeRangeEnd > item.Updated));
+            & (!TimeRangeEnd.HasValue || (TimeRangeEnd > item.Updated))
+            & (!IsCurrent.HasValue || IsCurrent == item.IsCurrent);
     }
 }
 }

@@ -81,11 +81,15 @@ namespace Meltavex.Tests.Remoting
             provider.SetCommonProcessStatus(status);
             var statistics = new List<Statistic>();
             var manager = new BasicInstrumentationManager();
-            ((BasicStore<Statistic, StatisticFilter>)manager.StatisticStore).CustomItemHandler = statistics.Add;
+            var store = (BasicStore<Statistic, StatisticFilter>)manager.StatisticStore;
+            store.CustomItemHandler = statistics.Add;
             var logging = Logging.Default;
             Logging.Default = new Logging(manager);
             try
             {
+                new MonitorNow(provider).Run();
+                // A store filtered to past values lets the new (current) statistic pass by.
+                store.Filter = new StatisticFilter { IsCurrent = false };
                 new MonitorNow(provider).Run();
             }
             finally
