@@ -26,6 +26,18 @@ namespace Meltavex.Tests.Database
             Assert.Equal(major.ToString(), version.FeatureVersion);
         }
 
+        // A row is read into its columns and written back: a "local" row has no address column.
+        [Theory]
+        [InlineData("host all nrsvc 127.0.0.1/32 md5", "127.0.0.1/32", "md5", null)]
+        [InlineData("local all postgres peer", null, "peer", null)]
+        [InlineData("local\tall\tpostgres\tpeer map=pg", null, "peer", "map=pg")]
+        public void HbaEntry_ReadsItsColumns(string row, string address, string method, string options)
+        {
+            var entry = new HbaConfigurationEntry(row);
+            Assert.Equal((address, method, options), (entry.Address, entry.AuthenticationMethod, entry.Options));
+            Assert.Equal(row.Split(new[] { ' ', '\t' }), entry.ToEntryText().Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries));
+        }
+
         private IHbaConfigurationManager Manager(string content)
         {
             File.WriteAllText(Path.Combine(_dir, "pg_hba.conf"), content);

@@ -22,28 +22,30 @@ namespace Meltavex.PostgreSql.InstallationSupport
         }
   
         /// <summary>
-        /// Throws NotSupportedException when a row has fewer than five fields; IsEntry only rejects
-        /// blank and comment rows, so it does not guard against this.
+        /// Throws NotSupportedException when a row has fewer than five fields (four for a "local"
+        /// row, which has no address); IsEntry only rejects blank and comment rows, so it does not
+        /// guard against this.
         /// </summary>
         public HbaConfigurationEntry(string row)
         {
             _autoGenerateOptionsIfEmpty = false;
-            // Splits on spaces and tabs; the sixth and later fields become Options, so "md5 a=1 b=2"
+            // Splits on spaces and tabs; the fields after the method become Options, so "md5 a=1 b=2"
             // keeps "a=1 b=2".
             var parts = row.Split([" ", "\t"], StringSplitOptions.RemoveEmptyEntries);
-            if (parts.Length < 5)
+            int methodIndex = parts.Length > 0 && parts[0] == "local" ? 3 : 4;
+            if (parts.Length < methodIndex + 1)
             {
-                throw new NotSupportedException("There should be at least 5 fields for an entry in the hba config file.");
+                throw new NotSupportedException($"There should be at least {methodIndex + 1} fields for an entry in the hba config file.");
             }
             ConnectionType = parts[0];
             Database = parts[1];
             UserName = parts[2];
-            Address = parts[3];
-            AuthenticationMethod = parts[4];
+            Address = methodIndex == 4 ? parts[3] : null;
+            AuthenticationMethod = parts[methodIndex];
 
-            if (parts.Length > 5)
+            if (parts.Length > methodIndex + 1)
             {
-                Options = string.Join(" ", parts.Skip(5));
+                Options = string.Join(" ", parts.Skip(methodIndex + 1));
             }
         }
 
