@@ -84,9 +84,10 @@ namespace Meltavex.Diagnostics
         public void BeginOperation()
         {
             // Calling this again while started does nothing, so the writer sees one begin per end.
+            // Each operation is timed from zero.
             if (!_isStarted)
             {
-                _stopwatch.Start();
+                _stopwatch.Restart();
                 _writer?.BeginOperation();
                 _isStarted = true;
             }

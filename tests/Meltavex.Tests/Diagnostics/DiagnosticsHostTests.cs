@@ -50,6 +50,24 @@ namespace Meltavex.Tests.Diagnostics
             Assert.Equal(typeof(DiagnosticsHost).Assembly.GetName().Version, id.DiagnosticsVersion);
         }
 
+        // One helper that runs two operations times the second from zero.
+        [Fact]
+        public void RepeatedOperationIsTimedFromZero()
+        {
+            IDiagnosticsHost host = new DiagnosticsHost();
+            var source = new OperationStateSource("Twice", "Tests");
+            host.Register(source);
+            TimeSpan Total() => host.GetOperationDetails(new OperationFilter { Category = "Tests" }).Single().TotalDuration;
+            var helper = new OperationStateHelper(source, false);
+            helper.BeginOperation();
+            Thread.Sleep(50);
+            helper.EndOperation();
+            var first = Total();
+            helper.BeginOperation();
+            helper.EndOperation();
+            Assert.InRange(Total() - first, TimeSpan.Zero, TimeSpan.FromTicks(first.Ticks / 2));
+        }
+
         // Name matches whole ignoring case, the path is a case-sensitive prefix, MaxCost is inclusive.
         [Theory]
         [InlineData(null, "Db", null, 2)]
