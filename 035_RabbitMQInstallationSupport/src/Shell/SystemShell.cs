@@ -12,7 +12,7 @@ namespace RabbitMQ.InstallationSupport.Shell
         /// An argument containing any of these is wrapped in double quotes. Backslash and colon are
         /// included, so every full Windows path gets quoted. Spaces alone do not trigger quoting.
         /// </summary>
-        static char[] _cmdReservedChars = new char[] { ':', '&', '\\', '<', '>', '^', '|', '"' };
+        static char[] _cmdReservedChars = new char[] { ':', '&', '\\', '<', '>', '^', '|', '"', ' ', '\t' };
         readonly bool _verboseMode;
 
         public SystemShell(bool verboseMode)
@@ -291,7 +291,7 @@ namespace RabbitMQ.InstallationSupport.Shell
                 argument = argument.Replace("\"", "\\\"");
             }
 
-            // we only need to put quotes around reserved chars
+            // we only need to put quotes around reserved chars and blanks (which would split the argument)
             return argument.IndexOfAny(_cmdReservedChars) > -1 ? $"\"{argument}\"" : argument;
         }
     }

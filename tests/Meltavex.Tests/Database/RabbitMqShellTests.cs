@@ -29,6 +29,9 @@ namespace Meltavex.Tests.Database
             Assert.Equal(1, error.Data["ExitCode"]);
             Assert.Equal("user " + secret.DisplayText, error.Data["Arguments"]);
 
+            // An argument holding a blank reaches the process whole.
+            Assert.Equal(0, Current.Shell.TryRun(new BinCommand("test"), "a b").ExitCode);
+
             // A command still running when its timeout ends is killed and reported as failed.
             Assert.NotEqual(0, Current.Shell.TryRun(new BinCommand("sleep"), TimeSpan.FromSeconds(1), "30").ExitCode);
         }
