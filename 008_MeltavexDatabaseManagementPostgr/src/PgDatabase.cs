@@ -1167,8 +1167,9 @@ FROM (
                     // backup pair up by name.
                     process.Start();
 
-					// Reading the standard error allows a full script buffer to build up and does not block.
-					string stdErr = process.StandardError.ReadToEnd();
+					// Standard error is read in the background, so a full pipe cannot stall the tool and
+					// the loop below can extend the operation while the tool runs.
+					var stdErr = process.StandardError.ReadToEndAsync();
 
                     // Monitor the process to extend the operation if necessary.
                     TimeSpan extendBy = BackupTimeOut - TimeSpan.FromHours(1);
@@ -1196,7 +1197,7 @@ FROM (
                     // process has exited.
                     if (process.ExitCode != 0)
                     {
-						throw new Exception("Unable to create backup.") { Data = { { "Args", startInfo.Arguments }, { "Return Code", process.ExitCode }, { "Stderr", stdErr } } };
+						throw new Exception("Unable to create backup.") { Data = { { "Args", startInfo.Arguments }, { "Return Code", process.ExitCode }, { "Stderr", stdErr.Result } } };
                     }
                     // Set only after both the globals step and the data step exit with code 0. Any
                     // earlier throw ends the operation as unsuccessful in the finally block.
