@@ -153,7 +153,7 @@ public class PgUserStore
         };
         // Replication is granted only to a superuser whose name equals the lowercased account name
         // of this process.
-        pgUserInfo.IsReplicationUser = pgUserInfo.IsSuperuser && managedUserInfo.UserName == Environment.UserName.ToLower();
+        pgUserInfo.IsReplicationUser = pgUserInfo.IsSuperuser && pgUserInfo.UserName == Environment.UserName.ToLower();
         return pgUserInfo;
     }
 
