@@ -119,13 +119,14 @@ namespace Meltavex.Security
       bool hasActiveUser;
       MedicalGroupRestrictions restrictions = null;
 
-      // Any failure to get the active user ID is treated as "no active user", not as an error.
+      // Only a call with no security key attached counts as "no active user"; any other failure
+      // to get the active user ID is an error.
       try
       {
         userID = AuthenticationSessionProvider.Current.GetActiveUsersID();
         hasActiveUser = true;
       }
-      catch
+      catch (System.Security.SecurityException)
       {
         userID = -1;
         hasActiveUser = false;
