@@ -10,7 +10,7 @@ namespace RabbitMQ.InstallationSupport.Shell
     {
         /// <summary>
         /// An argument containing any of these is wrapped in double quotes. Backslash and colon are
-        /// included, so every full Windows path gets quoted. Spaces alone do not trigger quoting.
+        /// included, so every full Windows path gets quoted; so are blanks, which would split the argument.
         /// </summary>
         static char[] _cmdReservedChars = new char[] { ':', '&', '\\', '<', '>', '^', '|', '"', ' ', '\t' };
         readonly bool _verboseMode;
@@ -291,7 +291,7 @@ namespace RabbitMQ.InstallationSupport.Shell
                 argument = argument.Replace("\"", "\\\"");
             }
 
-            // we only need to put quotes around reserved chars and blanks (which would split the argument)
+            // we only need to put quotes around reserved chars
             return argument.IndexOfAny(_cmdReservedChars) > -1 ? $"\"{argument}\"" : argument;
         }
     }
